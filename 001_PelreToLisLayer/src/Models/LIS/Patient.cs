@@ -1,0 +1,17 @@
+namespace PelreTo.LisLayer.Models.LIS;
+
+/// <summary>
+/// Sex and AgeUnit default to '\0' when unset.
+/// </summary>
+public class Patient
+{
+    public string ID { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string DateOfBirth { get; set; } = "";
+    public char Sex { get; set; }
+    /// <summary>
+    /// Age counts in the unit given by AgeUnit.
+    /// </summary>
+    public int Age { get; set; } = 0;
+    public char AgeUnit { get; set; }
+}

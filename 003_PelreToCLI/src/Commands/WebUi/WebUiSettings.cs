@@ -1,0 +1,27 @@
+using System.ComponentModel;
+using PelreTo.CLI.Settings;
+using Spectre.Console.Cli;
+
+namespace PelreTo.CLI.Commands.WebUi;
+
+/// <summary>
+/// Format comes from the shared base settings. Both path options are optional.
+/// </summary>
+public class WebUiSettings : PelreToSettings
+{
+    [CommandOption("--source-path")]
+    [Description("Path to the PelreTo.Web source directory")]
+    public string? SourcePath { get; set; }
+}
+
+public class WebUiDeploySettings : PelreToSettings
+{
+    [CommandOption("--target-path")]
+    [Description("Target path for deploying wwwroot files")]
+    public string? TargetPath { get; set; }
+}
+
+/// <summary>
+/// This command takes only the shared base options.
+/// </summary>
+public class WebUiStatusSettings : PelreToSettings;

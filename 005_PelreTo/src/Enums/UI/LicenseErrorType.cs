@@ -1,0 +1,16 @@
+namespace PelreTo.Enums.UI;
+
+/// <summary>
+/// Unknown is last, not 0. A default-initialised value therefore reports Expired, not Unknown.
+/// </summary>
+public enum LicenseErrorType
+{
+    Expired,               // Invalid or expired license
+    Disabled,              // Administrator disabled, need password
+    NoLicense,             // No license in claims header
+    ReassignmentBlocked,   // License re-assignment blocked
+    ServerMismatch,        // Server ID in claims is not same as current server
+    ConnectionError,       // Cannot connect to license server
+    MinimumVersionRequired, // 426 or X-Min-Version present
+    Unknown                // Any other unhandled claims header
+}

@@ -1,0 +1,3 @@
+namespace PelreTo.Evaluators.Orphee;
+
+public enum BarcodeSource { SID, PID, ID }

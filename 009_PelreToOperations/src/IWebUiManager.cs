@@ -1,0 +1,14 @@
+namespace PelreTo.Operations;
+
+/// <summary>
+/// Web UI build and deployment management.
+/// </summary>
+public interface IWebUiManager
+{
+    /// <summary>
+    /// A null path leaves the choice of source or target location to the implementation.
+    /// </summary>
+    Task<WebUiBuildResult> BuildAsync(string? sourcePath = null);
+    Task<WebUiDeployResult> DeployAsync(string? targetPath = null);
+    WebUiStatusResult GetStatus();
+}

@@ -1,0 +1,25 @@
+namespace PelreTo.DatabaseLayer.Migrations;
+
+/// <summary>
+/// Migration to fix user active status for existing users
+/// Sets Active=1 for all users whose Active value is 0 or missing
+/// </summary>
+public class Migration_20240205000000_FixUserActiveStatus : BaseMigration
+{
+    public override Version Version => new Version(1, 5, 0);
+    public override string Description => "Set Active=1 for default users (Admin and user)";
+
+    /// <summary>
+    /// This applies to every user, not only the default accounts, so accounts that were
+    /// deliberately deactivated become active again.
+    /// </summary>
+    public override void Up()
+    {
+        // Update all existing users to have Active=1 (they should all be active by default)
+        ExecuteSql(@"
+            UPDATE users
+            SET active = 1
+            WHERE active = 0 OR active IS NULL
+        ");
+    }
+}
