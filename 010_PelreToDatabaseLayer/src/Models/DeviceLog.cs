@@ -53,7 +53,7 @@ namespace PelreTo.DatabaseLayer.Models
         {
             // Only the Enum part of the parsed result is returned, so the property's string form
             // is what gets stored and filtered on.
-            return SessionTypeExtensions.ParseSessionType(SessionType).Enum;
+            return SessionTypeExtensions.ParseSessionType(SessionType).SessionType;
         }
 
         /// <summary>
