@@ -27,12 +27,12 @@ public sealed class AzureBlobDestination : IBackupDestination, IDisposable
             await client.CreateContainerIfNotExistsAsync().ConfigureAwait(false);
 
             result.Success = true;
-            result.Detail = "Container " + Container + " accessible.";
+            result.Message = "Container " + Container + " accessible.";
         }
         catch (Exception ex)
         {
             result.Success = false;
-            result.Detail = ex.Message;
+            result.Message = ex.Message;
         }
         return result;
     }

@@ -50,7 +50,7 @@ public sealed class FolderDestination : IBackupDestination, IDisposable
             result.Message = "Connected and verified write access to " + fullRoot;
             // Folders marked as managed externally are reported read-only, matching DeleteAsync,
             // which refuses to remove anything from them.
-            result.Protection = _config.ManagedExternally ? ProtectionLevel.ReadOnlyPublic : ProtectionLevel.None;
+            result.Protection = _config.ManagedExternally ? ProtectionLevel.External : ProtectionLevel.Basic;
         }
         catch (UnauthorizedAccessException)
         {

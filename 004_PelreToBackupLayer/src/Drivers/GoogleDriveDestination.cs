@@ -87,7 +87,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         try
         {
             var token = await GetAccessTokenAsync().ConfigureAwait(false);
-            using var req = new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/drive/v3/about?fields=user,storageQuota");
+            using var req = new HttpRequestMessage(HttpMethod.Get, GoogleOAuthDefaults.ApiBaseUrl + "/drive/v3/about?fields=user,storageQuota");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var resp = await Http.SendAsync(req).ConfigureAwait(false);
             var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -159,7 +159,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         string? pageToken = null;
         do
         {
-            var url = $"https://www.googleapis.com/drive/v3/files?q={Uri.EscapeDataString("'" + folderId + "' in parents and trashed = false")}&fields=nextPageToken,files(id,name,size,modifiedTime)&pageSize=200";
+            var url = $"{GoogleOAuthDefaults.ApiBaseUrl}/drive/v3/files?q={Uri.EscapeDataString("'" + folderId + "' in parents and trashed = false")}&fields=nextPageToken,files(id,name,size,modifiedTime)&pageSize=200";
             // The page token is appended unescaped, as Drive returns it.
             if (pageToken != null) url += "&pageToken=" + pageToken;
 
@@ -202,7 +202,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         var id = await FindFileIdAsync(token, fileName).ConfigureAwait(false)
             ?? throw new InvalidOperationException($"'{fileName}' was not found on Google Drive.");
 
-        using var req = new HttpRequestMessage(HttpMethod.Get, $"https://www.googleapis.com/drive/v3/files/{id}?alt=media");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{GoogleOAuthDefaults.ApiBaseUrl}/drive/v3/files/{id}?alt=media");
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var resp = await Http.SendAsync(req).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
@@ -220,7 +220,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         // False means the backup wasn't found; it is not an error.
         if (id == null) return false;
 
-        using var req = new HttpRequestMessage(HttpMethod.Delete, $"https://www.googleapis.com/drive/v3/files/{id}");
+        using var req = new HttpRequestMessage(HttpMethod.Delete, $"{GoogleOAuthDefaults.ApiBaseUrl}/drive/v3/files/{id}");
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var resp = await Http.SendAsync(req).ConfigureAwait(false);
         // The sidecar is deleted only after the backup itself is gone. A failure here throws
@@ -230,7 +230,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         var metaId = await FindFileIdAsync(token, fileName + ".meta").ConfigureAwait(false);
         if (metaId != null)
         {
-            using var metaReq = new HttpRequestMessage(HttpMethod.Delete, $"https://www.googleapis.com/drive/v3/files/{metaId}");
+            using var metaReq = new HttpRequestMessage(HttpMethod.Delete, $"{GoogleOAuthDefaults.ApiBaseUrl}/drive/v3/files/{metaId}");
             metaReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             await Http.SendAsync(metaReq).ConfigureAwait(false); // best-effort sidecar delete, its status is not checked
         }
@@ -281,7 +281,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         // A null parent means the top level of My Drive, which the query names with the 'root'
         // alias.
         var parentClause = parent == null ? "'root' in parents" : $"'{parent}' in parents";
-        var search = "https://www.googleapis.com/drive/v3/files?q=" +
+        var search = GoogleOAuthDefaults.ApiBaseUrl + "/drive/v3/files?q=" +
                      Uri.EscapeDataString($"name = '{EscapeQueryValue(name)}' and mimeType = 'application/vnd.google-apps.folder' and trashed = false and {parentClause}") +
                      "&fields=files(id)&pageSize=1";
         using var searchReq = new HttpRequestMessage(HttpMethod.Get, search);
@@ -298,7 +298,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         // Without "parents", Drive creates the folder at the top level of My Drive, which matches
         // the null-parent search above.
         if (parent != null) metadata["parents"] = new[] { parent };
-        using var create = new HttpRequestMessage(HttpMethod.Post, "https://www.googleapis.com/drive/v3/files")
+        using var create = new HttpRequestMessage(HttpMethod.Post, GoogleOAuthDefaults.ApiBaseUrl + "/drive/v3/files")
         {
             Content = new StringContent(JsonSerializer.Serialize(metadata), Encoding.UTF8, "application/json"),
         };
@@ -318,7 +318,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         // Folder ids are put into the query unescaped; only the file name goes through
         // EscapeQueryValue.
         var query = Uri.EscapeDataString($"name = '{EscapeQueryValue(fileName)}' and '{folderId}' in parents and trashed = false");
-        using var req = new HttpRequestMessage(HttpMethod.Get, $"https://www.googleapis.com/drive/v3/files?q={query}&fields=files(id)&pageSize=1");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"{GoogleOAuthDefaults.ApiBaseUrl}/drive/v3/files?q={query}&fields=files(id)&pageSize=1");
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var resp = await Http.SendAsync(req).ConfigureAwait(false);
         var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -339,7 +339,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
         var metadata = JsonSerializer.Serialize(new { name = Path.GetFileName(path), parents = new[] { folderId } });
         // The session request carries only the JSON metadata: the file's name and its single
         // parent folder.
-        using var session = new HttpRequestMessage(HttpMethod.Post, "https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable&supportsAllDrives=true")
+        using var session = new HttpRequestMessage(HttpMethod.Post, GoogleOAuthDefaults.ApiBaseUrl + "/upload/drive/v3/files?uploadType=resumable&supportsAllDrives=true")
         {
             Content = new StringContent(metadata, Encoding.UTF8, "application/json"),
         };

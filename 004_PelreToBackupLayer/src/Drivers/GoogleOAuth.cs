@@ -18,6 +18,18 @@ public static class GoogleOAuthDefaults
     /// It literally cannot read the rest of the clinic's Drive.
     /// </summary>
     public const string Scope = "https://www.googleapis.com/auth/drive.file";
+
+    /// <summary>
+    /// Host of the OAuth device-code and token endpoints ("/device/code", "/token"). The service
+    /// sets it from configuration (BackupDestinations:Google:OAuthBaseUrl) to use another host.
+    /// </summary>
+    public static string OAuthBaseUrl { get; set; } = "https://oauth2.googleapis.com";
+
+    /// <summary>
+    /// Host of the Drive v3 API ("/drive/v3/...", "/upload/drive/v3/..."); set from
+    /// BackupDestinations:Google:ApiBaseUrl.
+    /// </summary>
+    public static string ApiBaseUrl { get; set; } = "https://www.googleapis.com";
 }
 
 /// <summary>
