@@ -21,7 +21,7 @@ namespace PelreTo.LisHttpDriver.Helpers
         private static readonly Dictionary<string, (Func<HttpListenerContext, Task> Action, HttpMethods method)> routes = [];
         public static event Action<HttpListenerRequest, int, string>? OnUnmatchedRequest;
 
-        private static string DefaultContentType = ContentType.APPLICATION_JSON.GetStringValue() ?? "application/json";
+        private static string DefaultContentType = ContentType.ApplicationJson.GetStringValue() ?? "application/json";
 
         /// <summary>
         /// Mapping the same pattern again replaces its handler and method. Each pattern carries
@@ -141,7 +141,7 @@ namespace PelreTo.LisHttpDriver.Helpers
         {
             // JSON error bodies are produced only while the default type is JSON. Any other
             // setting falls back to sending the bare message as text/plain.
-            if (DefaultContentType == ContentType.APPLICATION_JSON.GetStringValue())
+            if (DefaultContentType == ContentType.ApplicationJson.GetStringValue())
             {
                 response.ContentType = "application/json";
                 dynamic errorObject = new JObject();
