@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PelreTo.Connections;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.DatabaseLayer.Repositories;
 using PelreTo.DTOs;
 using PelreTo.Evaluators;
 using PelreTo.Facades;
@@ -293,7 +291,7 @@ namespace PelreTo.Controllers
             if (!string.IsNullOrEmpty(setting.Value))
             {
                 try { parsed = JObject.Parse(setting.Value); }
-                catch (Exception ex) { _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.DatabaseLayer, $"Failed to parse extra options JSON for analyzer {id}: {ex.Message}", "", PelreTo.Enums.Logging.LogLevel.Warning, ex.ToString()); }
+                catch (Exception ex) { _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.DATABASE, $"Failed to parse extra options JSON for analyzer {id}: {ex.Message}", "", PelreTo.Enums.Logging.LogLevel.WARN, ex.ToString()); }
             }
             // Keys absent from the stored JSON keep the schema's value. Checkbox becomes bool,
             // number becomes int, anything else a string.
@@ -384,7 +382,7 @@ namespace PelreTo.Controllers
 
             if (!int.TryParse(saved.Port, out var portNum))
             {
-                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FirewallHelper, $"Analyzer '{saved.Name}' has non-numeric port '{saved.Port}'; skipping firewall rule creation.", "", PelreTo.Enums.Logging.LogLevel.Warning, "");
+                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FIREWALL, $"Analyzer '{saved.Name}' has non-numeric port '{saved.Port}'; skipping firewall rule creation.", "", PelreTo.Enums.Logging.LogLevel.WARN, "");
                 return;
             }
 
@@ -395,7 +393,7 @@ namespace PelreTo.Controllers
             }
             catch (Exception ex)
             {
-                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FirewallHelper, "Firewall rule sync failed for new analyzer '" + saved.Name + "': " + ex.Message, "", PelreTo.Enums.Logging.LogLevel.Warning, ex.ToString());
+                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FIREWALL, "Firewall rule sync failed for new analyzer '" + saved.Name + "': " + ex.Message, "", PelreTo.Enums.Logging.LogLevel.WARN, ex.ToString());
             }
         }
 
@@ -408,7 +406,7 @@ namespace PelreTo.Controllers
             // any rule for the old port is left as it was.
             if (!int.TryParse(saved.Port, out var portNum))
             {
-                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FirewallHelper, $"Analyzer '{saved.Name}' has non-numeric port '{saved.Port}'; skipping firewall rule update.", "", PelreTo.Enums.Logging.LogLevel.Warning, "");
+                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FIREWALL, $"Analyzer '{saved.Name}' has non-numeric port '{saved.Port}'; skipping firewall rule update.", "", PelreTo.Enums.Logging.LogLevel.WARN, "");
                 return;
             }
 
@@ -418,7 +416,7 @@ namespace PelreTo.Controllers
             }
             catch (Exception ex)
             {
-                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FirewallHelper, "Firewall rule sync failed for analyzer '" + saved.Name + "': " + ex.Message, "", PelreTo.Enums.Logging.LogLevel.Warning, ex.ToString());
+                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FIREWALL, "Firewall rule sync failed for analyzer '" + saved.Name + "': " + ex.Message, "", PelreTo.Enums.Logging.LogLevel.WARN, ex.ToString());
             }
         }
 
@@ -429,7 +427,7 @@ namespace PelreTo.Controllers
 
             if (!int.TryParse(analyzer.Port, out var portNum))
             {
-                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FirewallHelper, $"Analyzer '{analyzer.Name}' has non-numeric port '{analyzer.Port}'; skipping firewall rule removal.", "", PelreTo.Enums.Logging.LogLevel.Warning, "");
+                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FIREWALL, $"Analyzer '{analyzer.Name}' has non-numeric port '{analyzer.Port}'; skipping firewall rule removal.", "", PelreTo.Enums.Logging.LogLevel.WARN, "");
                 return;
             }
 
@@ -440,7 +438,7 @@ namespace PelreTo.Controllers
             }
             catch (Exception ex)
             {
-                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FirewallHelper, "Firewall rule removal failed for analyzer '" + analyzer.Name + "': " + ex.Message, "", PelreTo.Enums.Logging.LogLevel.Warning, ex.ToString());
+                _logging.LogSystem(PelreTo.Enums.Logging.LogComponent.FIREWALL, "Firewall rule removal failed for analyzer '" + analyzer.Name + "': " + ex.Message, "", PelreTo.Enums.Logging.LogLevel.WARN, ex.ToString());
             }
         }
 

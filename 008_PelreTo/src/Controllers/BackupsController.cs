@@ -27,7 +27,7 @@ namespace PelreTo.Controllers
         [HttpPost]
         public ActionResult<Services.BackupResult> CreateBackup([FromBody] CreateBackupRequest? request)
         {
-            var result = _backup.CreateBackup(note: request?.Note ?? "");
+            var result = _backup.CreateBackup(PelreTo.Models.BackupType.Manual, request?.Note ?? "");
 
             if (!result.Success)
                 return StatusCode(500, result);

@@ -357,7 +357,7 @@ public class DestinationsController : ControllerBase
                 return Ok(new GoogleConnectStatusResponse("expired", poll.ErrorMessage, null));
 
             // Success without tokens falls through to the error branch below.
-            case GoogleDeviceFlowStatus.Success when poll.Tokens is not null:
+            case GoogleDeviceFlowStatus.Completed when poll.Tokens is not null:
                 var config = DestinationSettingsStore.Instance.Find(session.DestinationId);
                 if (config is null)
                 {
@@ -380,7 +380,7 @@ public class DestinationsController : ControllerBase
                 GoogleSessions.TryRemove(connectId, out _);
 
                 // The protection level is reset for a freshly linked account.
-                DestinationSyncManager.Instance.SetProtection(config.Id, ProtectionLevel.None);
+                DestinationSyncManager.Instance.SetProtection(config.Id, ProtectionLevel.Basic);
 
                 return Ok(new GoogleConnectStatusResponse("complete", null, email));
             }

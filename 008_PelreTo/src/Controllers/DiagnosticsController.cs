@@ -29,7 +29,7 @@ public class DiagnosticsController : ControllerBase
         string? summaryText;
         // An empty diagnostics list is not reported as all mapped, so it falls through to the
         // issue summary and ends up with an empty text.
-        if (diagnostics.Count > 0 && diagnostics.All(d => d.Status == FieldDiagnosticStatus.Mapped))
+        if (diagnostics.Count > 0 && diagnostics.All(d => d.Status == FieldDiagnosticStatus.Ok))
         {
             summaryText = "All fields mapped correctly";
         }

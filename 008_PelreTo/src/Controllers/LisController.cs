@@ -232,7 +232,7 @@ public class LisController : ControllerBase
                 // "All fields mapped correctly" needs at least one diagnostic; an empty
                 // diagnostics list falls through to the else branch and produces an empty summary
                 // text.
-                if (diagnostics.Count > 0 && diagnostics.All(d => d.Status == FieldDiagnosticStatus.Success))
+                if (diagnostics.Count > 0 && diagnostics.All(d => d.Status == FieldDiagnosticStatus.Ok))
                     summaryText = "All fields mapped correctly";
                 else
                 {

@@ -35,7 +35,7 @@ public class TestListsController : ControllerBase
     [HttpPost]
     public ActionResult<TestList> Create(TestList testList)
     {
-        var created = _data.SaveTestList(testList, create: true);
+        var created = _data.SaveTestList(testList, forceInsert: true);
         // This returns 201, and the Location header points at GetById using the ID the save
         // assigned.
         return CreatedAtAction(nameof(GetById), new { id = created.ID }, created);
@@ -46,7 +46,7 @@ public class TestListsController : ControllerBase
     {
         // The route id wins over any ID in the body, so the URL decides which list is saved.
         testList.ID = id;
-        var updated = _data.SaveTestList(testList, create: false);
+        var updated = _data.SaveTestList(testList, forceInsert: false);
         return Ok(updated);
     }
 

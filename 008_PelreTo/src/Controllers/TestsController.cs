@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PelreTo.Attributes;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.DTOs;
 using PelreTo.Evaluators;

@@ -62,7 +62,7 @@ public class UsersController : ControllerBase
     {
         // This reads the user through User.GetUserByID, not the facade. ID 0 again means not
         // found.
-        var user = User.GetUserByID(id);
+        var user = PelreTo.DatabaseLayer.Models.User.GetUserByID(id);
         if (user.ID == 0)
             return NotFound();
 

@@ -4,7 +4,6 @@ using PelreTo.Facades;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using PelreTo.ApplicationServices;
 using PelreTo.BackupLayer;
 using PelreTo.DatabaseLayer.Helpers;
 using PelreTo.DatabaseLayer.Models;
@@ -14,7 +13,6 @@ using PelreTo.Helpers.Logging;
 using PelreTo.LicenseServerLayer;
 using PelreTo.LicenseServerLayer.Exceptions;
 using PelreTo.LicenseServerLayer.Models.Responses;
-using PelreTo.LisLayer.Models.LisData;
 using PelreTo.LisLayer.Models.Settings;
 using PelreTo.LisLayer.LisEventArgs;
 using PelreTo.Operations;
@@ -86,7 +84,7 @@ namespace PelreTo.Services
                 var backupResult = _backup.CreateLicenseUpdateBackup("v" + Helper.GetApplicationVersion());
                 if (backupResult.Success)
                 {
-                    _logging.LogSystem(LogComponent.Backup,
+                    _logging.LogSystem(LogComponent.BACKUP,
                         $"License-update backup created: {backupResult.BackupPath}");
                 }
                 else
@@ -134,14 +132,14 @@ namespace PelreTo.Services
 
             if (!licenseValid)
             {
-                _logging.LogSystem(LogComponent.System, "StartupService: License is invalid or missing. LIS services and device connections will be disabled until a valid license is configured.", level: LogLevel.Warning);
+                _logging.LogSystem(LogComponent.SYSTEM, "StartupService: License is invalid or missing. LIS services and device connections will be disabled until a valid license is configured.", logLevel: LogLevel.WARN);
                 _logger.LogInformation("StartupService: Startup paused — no valid license. Web API will remain available for license configuration.");
                 return;
             }
 
             if (!CheckMinimumValidVersion())
             {
-                _logging.LogSystem(LogComponent.System, "StartupService: Application version is below the license minimum allowed version. LIS services and device connections will be disabled until the application is updated.", level: LogLevel.Warning);
+                _logging.LogSystem(LogComponent.SYSTEM, "StartupService: Application version is below the license minimum allowed version. LIS services and device connections will be disabled until the application is updated.", logLevel: LogLevel.WARN);
                 _logger.LogWarning("StartupService: Startup paused — application version below license minimum. Web API will remain available; update required.");
                 return;
             }
@@ -314,8 +312,8 @@ namespace PelreTo.Services
                 catch (Exception backupEx)
                 {
                     _logger.LogWarning(backupEx, "StartupService: Pre-migration backup failed. Proceeding with migration anyway.");
-                    _logging.LogSystem(LogComponent.Backup,
-                        $"Backup failed before migration: {backupEx.Message}", level: LogLevel.Error);
+                    _logging.LogSystem(LogComponent.BACKUP,
+                        $"Backup failed before migration: {backupEx.Message}", logLevel: LogLevel.ERROR);
                 }
 
                 _dataAccess.DoMigrations(currentVersion);
@@ -406,16 +404,16 @@ namespace PelreTo.Services
             LicenseProblemState? problemState = License.GetLicenseProblemState();
             if (problemState is not null)
             {
-                _logging.LogSystem(LogComponent.System,
+                _logging.LogSystem(LogComponent.SYSTEM,
                     $"StartupService: License problem detected - Type: {problemState.ProblemType}, Message: {problemState.Message}",
-                    level: LogLevel.Error);
+                    logLevel: LogLevel.ERROR);
                 return false;
             }
 
             var license = _configuration.GetCurrentLicense();
             if (license is null || !license.IsServerKeyValid() || !license.IsServerKeyExpired())
             {
-                _logging.LogSystem(LogComponent.System, "StartupService: No valid license found. Admin must set license via Web UI.", level: LogLevel.Warning);
+                _logging.LogSystem(LogComponent.SYSTEM, "StartupService: No valid license found. Admin must set license via Web UI.", logLevel: LogLevel.WARN);
                 return false;
             }
 
@@ -429,6 +427,12 @@ namespace PelreTo.Services
             {
                 _logger.LogCritical("StartupService: License not found during minimum version check.");
                 return false;
+            }
+
+            // A licence without a minimum version allows every version.
+            if (string.IsNullOrEmpty(license.MinimumAllowedVersion))
+            {
+                return true;
             }
 
             var appVersion = new Version(Helper.GetApplicationVersion());
@@ -456,7 +460,7 @@ namespace PelreTo.Services
             foreach (var device in license.Devices)
             {
                 var allAnalyzers = _dataAccess.SearchAnalyzers(
-                    supportedDeviceID: device.ID)
+                    supportedDeviceId: device.ID)
                     .ToList();
 
                 if (allAnalyzers.Count > device.Count)
@@ -469,20 +473,18 @@ namespace PelreTo.Services
                             _logger.LogWarning("StartupService: Auto-deleted overflow analyzer {AnalyzerName} (ID: {AnalyzerId}) - license allows 0 of this type.",
                                 analyzer.Name, analyzer.ID);
                         }
-                        _logging.LogSystem(LogComponent.LicenseAndSupportedDevices,
+                        _logging.LogSystem(LogComponent.SYSTEM,
                             $"Auto-deleted {allAnalyzers.Count} overflow analyzer(s) for device {device.Name} (ID: {device.ID}) - license allows 0.",
-                            specificErrorKey: $"ANALYZER_OVERFLOW_AUTO_DELETED_{DateTimeOffset.Now.ToUnixTimeSeconds()}",
-                            level: LogLevel.Warning);
+                            logLevel: LogLevel.WARN);
                     }
                     else
                     {
                         _logger.LogCritical("StartupService: Analyzer overflow for device {DeviceName} (ID: {DeviceId}): {ActualCount} analyzers exceed {AllowedCount} allowed. Admin must remove excess analyzers via Web UI.",
                             device.Name, device.ID, allAnalyzers.Count, device.Count);
-                        _logging.LogSystem(LogComponent.LicenseAndSupportedDevices,
+                        _logging.LogSystem(LogComponent.SYSTEM,
                             $"Analyzer overflow for device {device.Name} (ID: {device.ID}): {allAnalyzers.Count} total > {device.Count} allowed. " +
                             "User must select which analyzers to remove via Web UI.",
-                            specificErrorKey: $"ANALYZER_OVERFLOW_{DateTimeOffset.Now.ToUnixTimeSeconds()}",
-                            level: LogLevel.Warning);
+                            logLevel: LogLevel.WARN);
                         hasOverflow = true;
                     }
                 }
@@ -493,7 +495,7 @@ namespace PelreTo.Services
 
         private void DatabaseLogService_OnLogServiceError(object? sender, LogServiceEventArgs e)
         {
-            _logging.LogSystem(LogComponent.Database, $"Database Log Service Error: {e.Message}", level: LogLevel.Error);
+            _logging.LogSystem(LogComponent.DATABASE, $"Database Log Service Error: {e.Message}", logLevel: LogLevel.ERROR);
         }
 
         private void LISDataService_OnLISActionNeeded(object? sender, LISActionNeededEventArgs e)

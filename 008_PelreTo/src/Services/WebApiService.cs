@@ -37,10 +37,12 @@ private readonly IMonitorFacade _monitor;
     private readonly IBackupFacade _backup;
     private readonly IDiagnosticsFacade _diagnostics;
     private readonly ISystemToolsFacade _systemTools;
+    private readonly IHostApplicationLifetime _lifetime;
 
-    public WebApiService(IConfiguration configuration, IDataAccessFacade dataAccess, IConfigurationFacade configurationFacade, ILoggingFacade logging, IDeviceRuntimeFacade deviceRuntime, ILISFacade lis, IMonitorFacade monitor, IBackupFacade backup, IDiagnosticsFacade diagnostics, ISystemToolsFacade systemTools)
+    public WebApiService(IConfiguration configuration, IDataAccessFacade dataAccess, IConfigurationFacade configurationFacade, ILoggingFacade logging, IDeviceRuntimeFacade deviceRuntime, ILISFacade lis, IMonitorFacade monitor, IBackupFacade backup, IDiagnosticsFacade diagnostics, ISystemToolsFacade systemTools, IHostApplicationLifetime lifetime)
     {
         _configuration = configuration;
+        _lifetime = lifetime;
         _dataAccess = dataAccess;
         _configurationFacade = configurationFacade;
         _logging = logging;
@@ -55,6 +57,8 @@ private readonly IMonitorFacade _monitor;
     public async Task StartAsync(CancellationToken cancellationToken)
     {
         var builder = WebApplication.CreateBuilder();
+        // The inner app sees the outer configuration too (shared config of the data folder: WebApi:ApiKey ...).
+        builder.Configuration.AddConfiguration(_configuration);
 
         var port = 2021;
         builder.WebHost.UseUrls(_configuration["WebApi:Url"] ?? $"http://0.0.0.0:{port}");
@@ -142,6 +146,9 @@ private readonly IMonitorFacade _monitor;
         });
 
         _app = builder.Build();
+        // Stopping the inner app (POST api/system/service/restart) stops the whole service, so its
+        // supervisor (systemd, SCM) can start it again.
+        _app.Lifetime.ApplicationStopping.Register(_lifetime.StopApplication);
 
         // Order matters here. Authentication must run before ApiKeyMiddleware and UseAuthorization
         // so the user and its permission claims are already set. GlobalExceptionMiddleware comes
@@ -289,8 +296,8 @@ private readonly IMonitorFacade _monitor;
                 return new BackgroundServiceComponentHealth(
                     Status: "Stopped",
                     Message: "Background service paused — license issue: " + licenseMessage,
-                    ElapsedSecondsSinceLastCheck: (int)elapsedSeconds,
-                    ConnectedDevices: 0);
+                    LastAliveSecondsAgo: (int)elapsedSeconds,
+                    DeviceCount: 0);
             }
 
             // This compares the seconds since the last alive timestamp. For example, now=1000 and
@@ -300,8 +307,8 @@ private readonly IMonitorFacade _monitor;
                 return new BackgroundServiceComponentHealth(
                     Status: "Unhealthy",
                     Message: $"No heartbeat for {elapsedSeconds}s",
-                    ElapsedSecondsSinceLastCheck: (int)elapsedSeconds,
-                    ConnectedDevices: deviceCount);
+                    LastAliveSecondsAgo: (int)elapsedSeconds,
+                    DeviceCount: deviceCount);
             }
 
             if (deviceCount == 0)
@@ -309,15 +316,15 @@ private readonly IMonitorFacade _monitor;
                 return new BackgroundServiceComponentHealth(
                     Status: "Degraded",
                     Message: "Service running, no devices connected",
-                    ElapsedSecondsSinceLastCheck: (int)elapsedSeconds,
-                    ConnectedDevices: 0);
+                    LastAliveSecondsAgo: (int)elapsedSeconds,
+                    DeviceCount: 0);
             }
 
             return new BackgroundServiceComponentHealth(
                 Status: "Healthy",
                 Message: $"Running, {deviceCount} device(s) connected",
-                ElapsedSecondsSinceLastCheck: (int)elapsedSeconds,
-                ConnectedDevices: deviceCount);
+                LastAliveSecondsAgo: (int)elapsedSeconds,
+                DeviceCount: deviceCount);
         }
         catch (Exception ex)
         {
@@ -325,8 +332,8 @@ private readonly IMonitorFacade _monitor;
             return new BackgroundServiceComponentHealth(
                 Status: "Unhealthy",
                 Message: "Check failed: " + ex.Message,
-                ElapsedSecondsSinceLastCheck: (int)elapsedSeconds,
-                ConnectedDevices: deviceCount);
+                LastAliveSecondsAgo: (int)elapsedSeconds,
+                DeviceCount: deviceCount);
         }
     }
 
@@ -342,7 +349,7 @@ private readonly IMonitorFacade _monitor;
                 return new WebApiComponentHealth(
                     Status: "Unhealthy",
                     Message: "No active listening addresses",
-                    ThreadPoolUsagePercent: 0);
+                    ThreadPoolUtilization: 0);
             }
 
             ThreadPool.GetAvailableThreads(out var workerThreads, out var completionPortThreads);
@@ -359,21 +366,21 @@ private readonly IMonitorFacade _monitor;
                 return new WebApiComponentHealth(
                     Status: "Degraded",
                     Message: $"Thread pool under pressure: {usagePercent}% utilized",
-                    ThreadPoolUsagePercent: usagePercent);
+                    ThreadPoolUtilization: usagePercent);
             }
 
             var addresses = string.Join(", ", addressesFeature.Addresses);
             return new WebApiComponentHealth(
                 Status: "Healthy",
                 Message: "Listening on " + addresses,
-                ThreadPoolUsagePercent: usagePercent);
+                ThreadPoolUtilization: usagePercent);
         }
         catch (Exception ex)
         {
             return new WebApiComponentHealth(
                 Status: "Unhealthy",
                 Message: "Check failed: " + ex.Message,
-                ThreadPoolUsagePercent: 0);
+                ThreadPoolUtilization: 0);
         }
     }
 
@@ -387,7 +394,7 @@ private readonly IMonitorFacade _monitor;
                 return new LicenseComponentHealth(
                     Status: "Unhealthy",
                     Message: licenseCheck.Message,
-                    ExpirationDate: null);
+                    Expiry: null);
             }
 
             // A valid check is assumed to always carry a License object; if it is null, the
@@ -406,7 +413,7 @@ private readonly IMonitorFacade _monitor;
                     return new LicenseComponentHealth(
                         Status: "Degraded",
                         Message: $"Licensed until {expirationString} ({daysRemaining:F0} days remaining)",
-                        ExpirationDate: expirationString);
+                        Expiry: expirationString);
                 }
             }
 
@@ -417,14 +424,14 @@ private readonly IMonitorFacade _monitor;
             return new LicenseComponentHealth(
                 Status: "Healthy",
                 Message: message,
-                ExpirationDate: expirationString);
+                Expiry: expirationString);
         }
         catch (Exception ex)
         {
             return new LicenseComponentHealth(
                 Status: "Unhealthy",
                 Message: "Check failed: " + ex.Message,
-                ExpirationDate: null);
+                Expiry: null);
         }
     }
 

@@ -1,9 +1,4 @@
-using PelreTo.Crypto;
-using PelreTo.DatabaseLayer.DBCommunication;
-using PelreTo.DatabaseLayer.Infrastructure;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.Operations.Services;
-using PelreTo.Operations.TCP;
 using Microsoft.AspNetCore.SignalR;
 
 namespace PelreTo.Services.TcpTest;

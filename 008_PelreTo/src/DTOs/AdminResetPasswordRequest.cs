@@ -1,0 +1,7 @@
+namespace PelreTo.DTOs;
+
+public record AdminResetPasswordRequest
+{
+    public int UserId { get; init; }
+    public string NewPassword { get; init; } = "";
+}
