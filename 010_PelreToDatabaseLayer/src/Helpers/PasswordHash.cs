@@ -33,7 +33,9 @@ namespace PelreTo.DatabaseLayer.Helpers
         {
             // Extract the parameters from the hash
             char[] delimiter = { ':' };
-            string[] split = correctHash.Split(delimiter);
+            string[]? split = correctHash?.Split(delimiter);
+            // A user stored without a password has no hash to check against.
+            if (split is not { Length: 3 }) return false;
             int iterations = Int32.Parse(split[ITERATION_INDEX]);
             byte[] salt = Convert.FromBase64String(split[SALT_INDEX]);
             byte[] hash = Convert.FromBase64String(split[PBKDF2_INDEX]);
