@@ -1,0 +1,178 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using PelreTo.LisHttpDriver;
+using PelreTo.LisLayer.Exceptions;
+using PelreTo.LisLayer.LisEventArgs;
+using PelreTo.LisLayer.Models;
+using PelreTo.LisLayer.Models.LabDataStructure;
+using PelreTo.LisLayer.Models.Settings;
+
+namespace PelreTo.Tests.Lis;
+
+/// <summary>
+/// The HTTP LIS driver against the stand-in stubs/lis_http.py, started per test on a free port
+/// with a copy of its example data file.
+/// </summary>
+public sealed class LisHttpDriverTests : IDisposable
+{
+    private readonly string dataFile;
+    private readonly Process lis;
+    private readonly string baseUrl;
+
+    private static readonly LabDataStructure Structure = new()
+    {
+        Order = new Order
+        {
+            UseStructure = true,
+            Columns = new OrderColumns
+            {
+                SampleNumber = "sample_no", DeviceName = "device", Patient = "patient", TransactionDate = "received_at",
+                SampleType = "sample_type", Priority = "priority", Tests = "tests",
+            },
+        },
+        Patient = new LabPatient
+        {
+            Columns = new PatientColumns
+            {
+                Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit",
+            },
+        },
+        Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests
+        {
+            UseStructure = true,
+            Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" },
+        },
+    };
+
+    public LisHttpDriverTests()
+    {
+        var stubs = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(stubs.FullName, "stubs", "lis_http.py"))) stubs = stubs.Parent!;
+        dataFile = Path.Combine(TestEnv.FreshDataDir(), "lis.json");
+        File.Copy(Path.Combine(stubs.FullName, "stubs", "lis_http_data.json"), dataFile);
+
+        var port = FreePort();
+        baseUrl = $"http://127.0.0.1:{port}";
+        var start = new ProcessStartInfo("python3") { RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(stubs.FullName, "stubs", "lis_http.py"));
+        start.ArgumentList.Add(port.ToString());
+        start.ArgumentList.Add(dataFile);
+        lis = Process.Start(start)!;
+        lis.BeginErrorReadLine();
+
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); return; }
+            catch (SocketException) when (DateTime.UtcNow < deadline) { Thread.Sleep(50); }
+        }
+    }
+
+    public void Dispose()
+    {
+        lis.Kill();
+        lis.WaitForExit(5000);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private LISHttpDriverService Driver(string token = "lis-token", int? localPort = null) => new(new HttpConnectionSettings
+    {
+        TransactionInfoAPI = baseUrl + "/orders",
+        ResultAPI = baseUrl + "/results",
+        OrderCompletedAPI = baseUrl + "/orders/completed",
+        LabTestsAPI = baseUrl + "/tests",
+        BearerToken = token,
+        LocalAPIAddress = "127.0.0.1",
+        LocalAPIPort = localPort,
+    }, Structure);
+
+    [Fact]
+    public async Task GetsAnOrderMappedThroughTheLabDataStructureAndReportsAnUnknownSample()
+    {
+        var driver = Driver();
+        var log = new List<LISLogMessageEventArgs>();
+        driver.OnLISDriverLogMessage += (_, e) => log.Add(e);
+
+        var order = await driver.GetOrderBySampleNumberAsync("S1001", true, "BS600M", "session-1");
+
+        Assert.Equal("S1001", order.SampleNumber);
+        Assert.Equal("Serum", order.SampleType);
+        Assert.Equal(["101", "102"], order.Tests);
+        Assert.Equal(("P-17", "Ann Smith", 'F', 45, 'Y'), (order.Patient.ID, order.Patient.Name, order.Patient.Sex, order.Patient.Age, order.Patient.AgeUnit));
+        Assert.Collection(log,
+            sent => Assert.True(sent.IsOut && sent.Location == Location.Order && sent.BarCode == "S1001" && sent.HttpMethod == "GET"),
+            received => Assert.True(!received.IsOut && received.HttpStatusCode == 200 && received.Data.Contains("\"full_name\": \"Ann Smith\"")
+                                    && received.RequestId == log[0].RequestId && received.SessionId == "session-1"));
+
+        var error = await Assert.ThrowsAsync<LISHttpException>(() => driver.GetOrderBySampleNumberAsync("S9999", true));
+        Assert.Equal(404, error.HttpStatusCode);
+        Assert.Equal("Sample S9999 not found", error.Message);
+    }
+
+    [Fact]
+    public async Task SavesResultsThenMarksTheOrderProcessed()
+    {
+        var driver = Driver();
+
+        await driver.SaveResultsAsync([new LisResult { SampleNumber = "S1002", TestCode = "GLU", Result = "5.4" }]);
+        await driver.SetOrderAsProcessedAsync("S1002", ["201", "101"]);
+
+        var stored = JObject.Parse(File.ReadAllText(dataFile))["orders"]!.Single(o => (string)o["sample_no"]! == "S1002");
+        Assert.Equal("5.4", (string)stored["results"]![0]!["Result"]!);
+        Assert.True((bool)stored["processed"]!);
+        Assert.Empty((await driver.GetOrderBySampleNumberAsync("S1002", false)).Tests);
+        Assert.Equal(2, (await driver.GetOrderBySampleNumberAsync("S1002", true)).Tests.Count);
+    }
+
+    [Fact]
+    public async Task GetsAllTestsAndTestsByFilter()
+    {
+        var driver = Driver();
+
+        var all = await driver.GetAllTestsAsync();
+        var filtered = await driver.GetTestsByFilterAsync(new TestWhere { Name = "gluc" });
+
+        Assert.Equal(["GLU", "CHOL", "CBC"], all.Select(t => t.Code));
+        var glucose = Assert.Single(filtered);
+        Assert.Equal(("101", "Glucose", "Chemistry"), (glucose.ID, glucose.Name, glucose.TestType));
+    }
+
+    [Fact]
+    public async Task AnOrderPushedToTheLocalApiIsRaisedAndOneWithoutSampleNumberIsRefused()
+    {
+        var port = FreePort();
+        var driver = Driver(localPort: port);
+        var pushed = new TaskCompletionSource<LISAutomaticOrderMessageEventArgs>();
+        driver.OnLISDriverOrderMessage += (_, e) => pushed.TrySetResult(e);
+        using var client = new HttpClient();
+
+        var body = """{"sample_no":"S2001","device":"XN350","patient":{"full_name":"Cleo Ray"},"tests":["201"]}""";
+        var accepted = await client.PostAsync($"http://127.0.0.1:{port}/order", new StringContent(body, Encoding.UTF8, "application/json"));
+        var refused = await client.PostAsync($"http://127.0.0.1:{port}/order", new StringContent("""{"device":"XN350"}""", Encoding.UTF8, "application/json"));
+
+        var e = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(HttpStatusCode.OK, accepted.StatusCode);
+        Assert.Equal(("S2001", "XN350", "Cleo Ray", "201"), (e.Order.SampleNumber, e.DeviceName, e.Order.Patient.Name, e.Order.Tests.Single()));
+        Assert.Equal(422, (int)refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task AWrongBearerTokenIsRefusedAsTheLisError()
+    {
+        var error = await Assert.ThrowsAsync<LISHttpException>(() => Driver("wrong-token").GetAllTestsAsync());
+
+        Assert.Equal(401, error.HttpStatusCode);
+        Assert.Equal("Invalid bearer token", error.Message);
+    }
+}
