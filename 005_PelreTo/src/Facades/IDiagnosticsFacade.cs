@@ -34,13 +34,13 @@ namespace PelreTo.Facades
         /// <summary>
         /// Gets field diagnostic summary counts.
         /// </summary>
-        (int ok, int noMapping, int notFound, int empty, int usingDefault) GetFieldDiagnosticsSummary(
+        (int TotalFields, int MissingFields, int EmptyFields, int FieldsNotFoundInLis, int RawResponseUnavailable) GetFieldDiagnosticsSummary(
             List<FieldDiagnostic> diagnostics);
 
         /// <summary>
         /// Gets test diagnostic summary counts.
         /// </summary>
-        (int mapped, int unmapped, int emptyId, int total) GetTestDiagnosticsSummary(
+        (int TotalTests, int MappedCount, int UnmappedCount, int EmptyCount) GetTestDiagnosticsSummary(
             List<TestDiagnostic> diagnostics);
     }
 }

@@ -99,7 +99,7 @@ namespace PelreTo.Facades
         /// <param name="requestTimeout">Optional timeout override for this specific request.</param>
         /// <param name="useTestEnvironment">If true, uses lis_tests driver (for diagnostics). If false, uses production driver.</param>
         /// <returns>Tuple of (LisOrder, rawResponseBody). LisOrder may be null if not found.</returns>
-        (LisOrder? order, string? rawResponse) GetOrderWithRawResponse(
+        (LisOrder? order, string? rawResponseBody) GetOrderWithRawResponse(
             string sampleNumber, bool allTests = false, string deviceName = "", string sessionId = "",
             TimeSpan? requestTimeout = null, bool useTestEnvironment = false);
 

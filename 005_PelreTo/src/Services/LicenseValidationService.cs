@@ -34,7 +34,7 @@ namespace PelreTo.Services
             }
 
             // Server control state — block with the stored problem state
-            if (localCheck.ProblemType == LicenseProblemType.ServerControlBlocked && localCheck.ProblemState != null)
+            if (localCheck.ProblemType == LicenseProblemType.ProblemState && localCheck.ProblemState != null)
             {
                 var result = BuildProblemResult(localCheck.ProblemState);
                 // Copies the problem result and only adds the key fields, because
@@ -47,7 +47,7 @@ namespace PelreTo.Services
             }
 
             // Overflow without server state
-            if (localCheck.ProblemType == LicenseProblemType.DeviceOverflow)
+            if (localCheck.ProblemType == LicenseProblemType.AnalyzerOverflow)
             {
                 var overflowDevices = BuildOverflowDevices(localCheck.License);
                 // Overflow still reports Valid = true. The licence itself is usable, and the
@@ -65,7 +65,7 @@ namespace PelreTo.Services
             // Map problem type to ErrorType and messages
             LicenseErrorType errorType;
             string message, messageEn;
-            // Only the MinVersionBlocked branch sets this. Every other result carries null.
+            // Only the MinimumVersionRequired branch sets this. Every other result carries null.
             VersionInfoDto versionInfo = null;
 
             switch (localCheck.ProblemType)
@@ -75,7 +75,7 @@ namespace PelreTo.Services
                     (message, messageEn) = LicenseErrorMessages.GetMessages(LicenseErrorType.NoLicense);
                     break;
 
-                case LicenseProblemType.ServerMismatch:
+                case LicenseProblemType.ServerKeyMismatch:
                     errorType = LicenseErrorType.ServerMismatch;
                     (message, messageEn) = LicenseErrorMessages.GetMessages(LicenseErrorType.ServerMismatch);
                     break;
@@ -85,7 +85,7 @@ namespace PelreTo.Services
                     (message, messageEn) = LicenseErrorMessages.GetMessages(LicenseErrorType.Expired);
                     break;
 
-                case LicenseProblemType.MinVersionBlocked:
+                case LicenseProblemType.MinimumVersionRequired:
                     errorType = LicenseErrorType.MinimumVersionRequired;
                     (message, messageEn) = LicenseErrorMessages.GetMessages(LicenseErrorType.MinimumVersionRequired);
                     // RequiredVersion is null when the local check returned no licence model.

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace PelreTo.Services
 {

@@ -61,3 +61,21 @@ public static class DailyBackupPolicy
 
     public sealed record Decision(bool ShouldRun, string Reason);
 }
+
+public static class WeeklyRestoreTestPolicy
+{
+    public const DayOfWeek DefaultDay = DayOfWeek.Sunday;
+
+    /// <summary>
+    /// Due once a week, on the configured day (an unknown day name means Sunday).
+    /// </summary>
+    public static DailyBackupPolicy.Decision Evaluate(bool enabled, string day, DateTime now, DateTime? lastRunAt)
+    {
+        if (!enabled) return new DailyBackupPolicy.Decision(false, "Weekly restore test disabled");
+        var target = Enum.TryParse<DayOfWeek>(day, true, out var d) && Enum.IsDefined(d) ? d : DefaultDay;
+        if (now.DayOfWeek != target) return new DailyBackupPolicy.Decision(false, $"Scheduled for {target}");
+        if (lastRunAt.HasValue && (now.Date - lastRunAt.Value.Date).TotalDays < 7)
+            return new DailyBackupPolicy.Decision(false, "Restore test already ran this week");
+        return new DailyBackupPolicy.Decision(true, "Due");
+    }
+}

@@ -35,7 +35,7 @@ namespace PelreTo.Enums.Logging
         /// Matching ignores case. Null, empty or unrecognised text yields SYSTEM instead of
         /// throwing. Several extra names are folded into current categories below.
         /// </summary>
-        public static LogComponent ParseLogComponent(string? component)
+        public static LogComponent ParseLogComponent(this string? component)
         {
             return component?.ToUpperInvariant() switch
             {

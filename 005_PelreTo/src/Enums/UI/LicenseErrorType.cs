@@ -1,7 +1,7 @@
 namespace PelreTo.Enums.UI;
 
 /// <summary>
-/// Unknown is last, not 0. A default-initialised value therefore reports Expired, not Unknown.
+/// Expired is 0, so a default-initialised value reports Expired, not Unknown.
 /// </summary>
 public enum LicenseErrorType
 {
@@ -12,5 +12,8 @@ public enum LicenseErrorType
     ServerMismatch,        // Server ID in claims is not same as current server
     ConnectionError,       // Cannot connect to license server
     MinimumVersionRequired, // 426 or X-Min-Version present
-    Unknown                // Any other unhandled claims header
+    Unknown,               // Any other unhandled claims header
+    NoLicenseKey,          // No licence key stored locally
+    NotFoundOnServer,      // Server gave no licence for the key
+    SoftwareTemporarilyUnavailable // Software paused (service answers 503)
 }

@@ -38,15 +38,14 @@ public sealed class DiagnosticsFacade : IDiagnosticsFacade
     }
 
     /// <inheritdoc />
-    public (int critical, int high, int medium, int low, int total) GetFieldDiagnosticsSummary(
+    public (int TotalFields, int MissingFields, int EmptyFields, int FieldsNotFoundInLis, int RawResponseUnavailable) GetFieldDiagnosticsSummary(
         List<FieldDiagnostic> diagnostics)
     {
-        // Returns counts per severity plus the total; test diagnostics below have no low count.
         return OrderDiagnosticsService.GetFieldDiagnosticsSummary(diagnostics);
     }
 
     /// <inheritdoc />
-    public (int critical, int high, int medium, int total) GetTestDiagnosticsSummary(
+    public (int TotalTests, int MappedCount, int UnmappedCount, int EmptyCount) GetTestDiagnosticsSummary(
         List<TestDiagnostic> diagnostics)
     {
         return OrderDiagnosticsService.GetTestDiagnosticsSummary(diagnostics);
