@@ -63,7 +63,9 @@ public sealed partial class WebDavDestination : IBackupDestination
                 return result;
             }
 
-            // Write probe, same contract as S3: prove we can both create and remove.
+            // Write probe, same contract as S3: prove we can both create and remove. The folder is
+            // created first, as SendAsync does, so the probe also works on a fresh server.
+            await EnsureFolderAsync().ConfigureAwait(false);
             string probeUrl = FileUrl($"pelreto_probe_{Guid.NewGuid():N}.tmp");
             HttpRequestMessage put = new(HttpMethod.Put, probeUrl)
             {

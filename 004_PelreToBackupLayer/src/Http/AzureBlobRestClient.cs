@@ -172,13 +172,14 @@ public sealed class AzureBlobRestClient
         // Any restype key marks a container operation; the flag is passed on but the resource
         // string is built the same either way.
         var isContainerOperation = query?.Count > 0 && query.Any(q => q.Key == "restype");
-        // Query pairs are sorted by key ordinally and escaped once, so the URL and the signed
-        // resource use the identical string.
+        // Query pairs are sorted by key ordinally and escaped once for the URL; the signed
+        // resource decodes them again.
         var canonicalQuery = query is null || query.Count == 0 ? ""
             : string.Join("&", query.OrderBy(q => q.Key, StringComparer.Ordinal)
                 .Select(q => $"{Uri.EscapeDataString(q.Key)}={Uri.EscapeDataString(q.Value)}"));
         var relativePath = BuildPath(blobName);
-        var url = new Uri(_baseUri?.ToString() + relativePath + (canonicalQuery.Length > 0 ? "?" + canonicalQuery : ""));
+        // BuildPath already starts with the base path (container), so only the authority goes in front.
+        var url = new Uri(_baseUri.GetLeftPart(UriPartial.Authority) + relativePath + (canonicalQuery.Length > 0 ? "?" + canonicalQuery : ""));
         using var request = new HttpRequestMessage(method, url);
         // RFC1123 date signed as x-ms-date; the service rejects requests whose date drifts too far
         // from its clock.
@@ -220,7 +221,9 @@ public sealed class AzureBlobRestClient
         var pathWithBlob = basePath + (encoded.Length > 0 ? "/" + encoded : "");
         var result = "/" + _accountName + pathWithBlob;
         if (!string.IsNullOrEmpty(canonicalQuery))
-            result += "\n" + canonicalQuery.Replace("&", "\n").Replace("=", ":");
+            // Shared Key wants one "name:value" line per parameter, lower-case names, decoded values.
+            result += "\n" + string.Join("\n", canonicalQuery.Split('&').Select(pair => pair.Split('=', 2))
+                .Select(kv => Uri.UnescapeDataString(kv[0]).ToLowerInvariant() + ":" + Uri.UnescapeDataString(kv[1])));
         return result;
     }
 

@@ -38,7 +38,8 @@ internal static class SharedKeySigner
             contentLength,
             "",
             request.Content?.Headers?.ContentType?.MediaType ?? "",
-            "", "", "", "", "",
+            // Date, If-Modified-Since, If-Match, If-None-Match, If-Unmodified-Since, Range
+            "", "", "", "", "", "",
             canonicalHeaders,
             canonicalResource);
 
