@@ -385,7 +385,7 @@ public class DestinationsController : ControllerBase
                 return Ok(new GoogleConnectStatusResponse("complete", null, email));
             }
 
-        // Reached for any other status, including Success with no tokens; the session is dropped
+        // Reached for any other status, including Completed with no tokens; the session is dropped
         // so the client must start again.
         GoogleSessions.TryRemove(connectId, out _);
         return Ok(new GoogleConnectStatusResponse("error", poll.ErrorMessage, null));
@@ -397,7 +397,7 @@ public class DestinationsController : ControllerBase
         {
             var tokens = await GoogleDeviceFlow.RefreshTokenAsync(clientId, clientSecret, refreshToken).ConfigureAwait(false);
             using var request = new HttpRequestMessage(HttpMethod.Get,
-                "https://www.googleapis.com/drive/v3/about?fields=user(emailAddress)");
+                GoogleOAuthDefaults.ApiBaseUrl + "/drive/v3/about?fields=user(emailAddress)");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokens.AccessToken);
             using var response = await new HttpClient().SendAsync(request).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
