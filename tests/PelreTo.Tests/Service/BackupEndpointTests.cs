@@ -1,0 +1,138 @@
+using System.Net;
+using System.Net.Http.Headers;
+using PelreTo.DatabaseLayer.Helpers;
+using PelreTo.DatabaseLayer.Models;
+using PelreTo.Tests.Backup;
+
+namespace PelreTo.Tests.Service;
+
+/// <summary>
+/// A service of its own (restores replace its database) whose database was set up before the
+/// start with the daily backup due at 00:00, so the scheduler's first pass makes it.
+/// </summary>
+public sealed class BackupServiceHost() : IDisposable
+{
+    public ServiceHost Host { get; } = new(_ =>
+    {
+        Migration.DoMigrations(TestEnv.AppVersion);
+        Setting.SaveSettings(new Setting { Name = "BackupDailyTime", Value = "00:00" });
+    });
+
+    public void Dispose() => Host.Dispose();
+}
+
+/// <summary>Backups and off-site backup destinations through the web API (jobs 11, 12).</summary>
+public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<BackupServiceHost>
+{
+    private readonly ServiceHost host = fixture.Host;
+
+    [Fact]
+    public async Task TheSchedulerMadeTheDailyBackupAtTheStart()
+    {
+        using var client = await host.LoginAsync();
+
+        var settings = await client.GetJson("/api/backups/settings");
+
+        Assert.NotNull(settings["lastDailyBackupAt"]);
+        Assert.Contains("Daily", (await client.GetJson("/api/backups")).AsArray().Select(b => (string)b["backupType"]));
+    }
+
+    [Fact]
+    public async Task BackupsAreCreatedDownloadedRestoredAndDeleted()
+    {
+        using var client = await host.LoginAsync();
+
+        var created = await client.PostJson("/api/backups", new { note = "before the change" });
+        var path = (string)created["backupPath"];
+        var name = Path.GetFileName(path);
+        await client.PutJson("/api/settings/AfterTheBackup", new { value = "x" });
+        var file = await client.GetByteArrayAsync($"/api/backups/{name}/download");
+        await client.PostJson("/api/backups/restore", new { filePath = path });
+        var goneAfterRestore = await client.GetAsync("/api/settings/AfterTheBackup");
+        await client.PutJson("/api/settings/AfterTheBackup", new { value = "x" });
+        var upload = new ByteArrayContent(file);
+        upload.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+        await (await client.PostAsync("/api/backups/restore-upload", new MultipartFormDataContent { { upload, "file", name } })).Json();
+        var goneAfterUpload = await client.GetAsync("/api/settings/AfterTheBackup");
+        await client.DeleteJson($"/api/backups/{name}", HttpStatusCode.OK);
+        await client.DeleteJson("/api/backups/cleanup", HttpStatusCode.OK);
+
+        Assert.True((bool)created["success"]);
+        Assert.NotEmpty(file);
+        Assert.Equal(HttpStatusCode.NotFound, goneAfterRestore.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, goneAfterUpload.StatusCode);
+        Assert.DoesNotContain(name, (await client.GetJson("/api/backups")).ToJsonString());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/backups/{name}/download")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AFolderDestinationIsTestedSyncedBrowsedAndRestoredFrom()
+    {
+        using var client = await host.LoginAsync();
+        using var target = new LocalServer();
+        await client.PostJson("/api/backups", new { note = "to send off-site" });
+
+        var id = await RoundTrip(client, new { name = "NAS", type = "Folder", enabled = true, settings = new Dictionary<string, string> { ["Path"] = target.Dir } });
+
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/backup-destinations/{id}/browse")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AnSftpDestinationPinsTheHostKeyAndSyncs()
+    {
+        using var client = await host.LoginAsync();
+        using var server = new LocalServer();
+        var dir = server.Dir;
+        LocalServer.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/host_key");
+        LocalServer.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/client_key");
+        File.Copy($"{dir}/client_key.pub", $"{dir}/authorized_keys");
+        File.WriteAllText($"{dir}/sshd_config", $"""
+            Port {server.Port}
+            ListenAddress 127.0.0.1
+            HostKey {dir}/host_key
+            PidFile {dir}/sshd.pid
+            AuthorizedKeysFile {dir}/authorized_keys
+            StrictModes no
+            UsePAM no
+            Subsystem sftp internal-sftp
+            """);
+        if (Environment.UserName == "root") Directory.CreateDirectory("/run/sshd");
+        server.Start("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config");
+        await client.PostJson("/api/backups", new { note = "to send over SFTP" });
+
+        var id = await RoundTrip(client, new
+        {
+            name = "SFTP", type = "Sftp", enabled = true,
+            settings = new Dictionary<string, string>
+            {
+                ["Host"] = "127.0.0.1", ["Port"] = server.Port.ToString(), ["Username"] = Environment.UserName,
+                ["AuthMode"] = "Key", ["KeyFile"] = $"{dir}/client_key", ["RemotePath"] = $"{dir}/remote",
+            },
+        });
+
+        Assert.Empty((await client.GetJson("/api/backup-destinations")).AsArray().Where(d => (string)d["id"] == id));
+    }
+
+    /// <summary>
+    /// Creates the destination, tests it, syncs the local backups to it, browses, downloads and
+    /// restores one of them, then removes the destination with its remote files.
+    /// </summary>
+    private static async Task<string> RoundTrip(HttpClient client, object destination)
+    {
+        var id = (string)(await client.PostJson("/api/backup-destinations", destination))["id"];
+
+        var tested = await client.PostJson($"/api/backup-destinations/{id}/test", null);
+        var synced = await client.PostJson($"/api/backup-destinations/{id}/sync-now", null);
+        var files = (await client.GetJson($"/api/backup-destinations/{id}/browse")).AsArray();
+        var name = (string)files.First(f => ((string)f["fileName"]).EndsWith(".zip"))["fileName"];
+        var file = await client.GetByteArrayAsync($"/api/backup-destinations/{id}/download?fileName={Uri.EscapeDataString(name)}");
+        var restored = await client.PostJson($"/api/backup-destinations/{id}/restore", new { fileName = name });
+        await client.DeleteJson($"/api/backup-destinations/{id}?deleteRemote=true", HttpStatusCode.OK);
+
+        Assert.True((bool)tested["success"], tested.ToJsonString());
+        Assert.Equal("Sync completed.", (string)synced["message"]);
+        Assert.NotEmpty(file);
+        Assert.True((bool)restored["success"]);
+        return id;
+    }
+}
