@@ -26,6 +26,7 @@ namespace PelreTo.Services
         [ThreadStatic] private static bool _isLoggingError = false;
 
         private static LogLevel _minimumSystemLogLevel = LogLevel.INFO;
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _sessionTypes = new();
         public static event EventHandler<LogServiceEventArgs> OnLogServiceError;
 
         public static bool IsInitialized => _isInitialized;
@@ -143,12 +144,16 @@ namespace PelreTo.Services
                 // Session continuity: reuse type from first log in this session to prevent mid/late corrections
                 if (!string.IsNullOrEmpty(sessionId))
                 {
-                    var firstSessionLog = DeviceLog.GetFirstSessionLog(sessionId);
+                    // Entries are written in the background, so the first entry of a session may
+                    // not be stored yet: the type it set is remembered here (bounded map).
+                    if (_sessionTypes.Count > 10000) _sessionTypes.Clear();
+                    var firstSessionType = _sessionTypes.GetOrAdd(sessionId.Trim(),
+                        _ => DeviceLog.GetFirstSessionLog(sessionId)?.SessionType ?? correctedSessionType);
                     // The first entry of a session decides the type for all later entries, even
                     // when a later caller passes a different valid type.
-                    if (firstSessionLog != null && firstSessionLog.SessionType != correctedSessionType)
+                    if (firstSessionType != correctedSessionType)
                     {
-                        correctedSessionType = firstSessionLog.SessionType;
+                        correctedSessionType = firstSessionType;
                         wasCorrected = false; // silently reuse — not a correction, it's session continuity
                     }
                 }
