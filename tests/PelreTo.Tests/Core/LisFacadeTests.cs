@@ -1,0 +1,179 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PelreTo.DatabaseLayer.Models;
+using PelreTo.Facades.Implementations;
+using PelreTo.LisLayer.Exceptions;
+using PelreTo.LisLayer.Models;
+using PelreTo.LisLayer.Models.LabDataStructure;
+using PelreTo.LisLayer.Models.Settings;
+using PelreTo.Models;
+
+namespace PelreTo.Tests.Core;
+
+/// <summary>
+/// LIS jobs through ILISFacade and IDiagnosticsFacade against the stand-in stubs/lis_http.py,
+/// started per test on a free port with a copy of its example data file.
+/// </summary>
+public sealed class LisFacadeTests : IDisposable
+{
+    private readonly string dataFile;
+    private readonly Process lis;
+    private readonly LISFacade facade = new();
+
+    private static readonly LabDataStructure Structure = new()
+    {
+        Order = new Order
+        {
+            UseStructure = true,
+            Columns = new OrderColumns
+            {
+                SampleNumber = "sample_no", Patient = "patient", TransactionDate = "received_at",
+                SampleType = "sample_type", Priority = "priority", Tests = "tests",
+            },
+        },
+        Patient = new LabPatient
+        {
+            Columns = new PatientColumns { Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit" },
+        },
+        Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests
+        {
+            UseStructure = true,
+            Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" },
+        },
+    };
+
+    public LisFacadeTests()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "stubs", "lis_http.py"))) root = root.Parent!;
+        var dir = TestEnv.FreshDatabase();
+        dataFile = Path.Combine(dir, "lis.json");
+        File.Copy(Path.Combine(root.FullName, "stubs", "lis_http_data.json"), dataFile);
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new ProcessStartInfo("python3") { RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(root.FullName, "stubs", "lis_http.py"));
+        start.ArgumentList.Add(port.ToString());
+        start.ArgumentList.Add(dataFile);
+        lis = Process.Start(start)!;
+        lis.BeginErrorReadLine();
+
+        var url = $"http://127.0.0.1:{port}";
+        facade.SaveDriverTypeSettings(new HttpConnectionSettings
+        {
+            TransactionInfoAPI = url + "/orders", ResultAPI = url + "/results", OrderCompletedAPI = url + "/orders/completed",
+            LabTestsAPI = url + "/tests", BearerToken = "lis-token", LocalAPIAddress = "127.0.0.1",
+        });
+        Setting.SaveSettings(new Setting { Name = "LabDataStructure", Value = JsonConvert.SerializeObject(Structure) });
+
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) when (DateTime.UtcNow < deadline) { Thread.Sleep(50); }
+        }
+    }
+
+    public void Dispose()
+    {
+        facade.Dispose();
+        if (!lis.HasExited) lis.Kill();
+        lis.WaitForExit(5000);
+    }
+
+    private static void SetSetting(string name, string value)
+    {
+        var setting = Setting.GetSettingsByName(name);
+        setting.Value = value;
+        Setting.SaveSettings(setting);
+    }
+
+    [Fact]
+    public void OrdersResultsAndProcessedMarksGoThroughTheFacade()
+    {
+        var calls = new List<ApiCallDetails>();
+        facade.OnApiCallCompleted += (_, e) => calls.Add(e.Details);
+        facade.Initialize();
+
+        var (order, raw) = facade.GetOrderWithRawResponse("S1001", deviceName: "BS600M", sessionId: "session-1");
+        Assert.Equal("S1001", order!.SampleNumber);
+        Assert.Equal(["101", "102"], order.Tests);
+        Assert.Equal("Ann Smith", (string)JObject.Parse(raw!).SelectToken("$..full_name")!);
+        Assert.Contains(calls, c => c.IsSuccess && c.StatusCode == 200 && c.Method == "GET");
+
+        facade.SaveResult([new LisResult { SampleNumber = "S1001", TestCode = "101", Result = "5.4" }], "BS600M", "session-1");
+        facade.SetOrderAsProcessed("S1001", ["101"], "BS600M", "session-1");
+
+        Assert.Equal(["102"], facade.GetOrderBySampleNumber("S1001")!.Tests);
+        Assert.Contains("5.4", File.ReadAllText(dataFile));
+    }
+
+    [Fact]
+    public void TestCatalogueIsCachedAndSearchedInBothModes()
+    {
+        SetSetting("LisTestsCacheTtlSeconds", "300");
+        Assert.Equal(3, facade.GetAllTests().Count);
+
+        var data = JObject.Parse(File.ReadAllText(dataFile));
+        ((JArray)data["tests"]!).RemoveAt(2);
+        File.WriteAllText(dataFile, data.ToString());
+
+        Assert.Equal(3, facade.GetAllTests().Count);
+        Assert.Equal(2, facade.RefreshTestsCache().Count);
+
+        Assert.Equal("Local", facade.GetLisTestSearchMode());
+        Assert.Equal("GLU", Assert.Single(facade.GetLisTestDataByFilter(new TestWhere { Name = "gluc" })).Code);
+
+        SetSetting("LisTestSearchMode", "LisSide");
+        Assert.Equal("LisSide", facade.GetLisTestSearchMode());
+        Assert.Equal("CHOL", Assert.Single(facade.GetLisTestDataByFilter(new TestWhere { Code = "CHOL" })).Code);
+    }
+
+    [Fact]
+    public void AnUnreachableLisGivesTheFacadeErrorInBoundedTime()
+    {
+        lis.Kill();
+        lis.WaitForExit(5000);
+
+        var watch = Stopwatch.StartNew();
+        Assert.ThrowsAny<LISConnectionException>(() => facade.GetOrderBySampleNumber("S1001", requestTimeout: TimeSpan.FromSeconds(2)));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), watch.Elapsed.ToString());
+        Assert.Throws<LISConfigurationException>(() => facade.GetAllTests(useTestEnvironment: true));
+    }
+
+    [Fact]
+    public void DiagnosticsCheckOrderFieldsAgainstTheRawBodyAndTestsAgainstTheMappings()
+    {
+        var data = new DataAccessFacade();
+        var device = data.SaveDevice(new SupportedDevice { Name = "Diag analyzer", Class = "PelreTo.Evaluators.Diag, PelreTo" })!;
+        var list = data.SaveTestList(new TestList { Name = "Diag list", DeviceID = device.ID })!;
+        data.SaveTestsData(new TestData
+        {
+            DeviceID = device.ID, TestListID = list.ID, LISTestID = "101", Name = "Glucose", Code = "GLU", Priority = "R",
+        });
+        var structure = JsonConvert.DeserializeObject<LabDataStructure>(JsonConvert.SerializeObject(Structure))!;
+        structure.Order!.Columns!.Priority = "urgency";
+        Setting.SaveSettings(new Setting { ID = Setting.GetSettingsByName("LabDataStructure").ID, Name = "LabDataStructure", Value = JsonConvert.SerializeObject(structure) });
+        var diagnostics = new DiagnosticsFacade();
+
+        var (order, raw) = facade.GetOrderWithRawResponse("S1001");
+        var fields = diagnostics.DiagnoseOrderFields(order!, raw);
+        Assert.Equal(FieldDiagnosticStatus.MappedFieldNotFound, fields.Single(f => f.FieldName == "Priority").Status);
+        Assert.Equal(FieldDiagnosticStatus.Ok, fields.Single(f => f.FieldName == "Patient Name").Status);
+        var fieldSummary = diagnostics.GetFieldDiagnosticsSummary(fields);
+        Assert.Equal((1, 0, 0, 1, 0), fieldSummary);
+
+        var tests = diagnostics.DiagnoseTestMappings([.. order!.Tests, ""], device.ID, list.ID);
+        Assert.Equal(TestDiagnosticStatus.Mapped, tests[0].Status);
+        Assert.Equal("Glucose", tests[0].LisTestName);
+        Assert.Equal(TestDiagnosticStatus.Unmapped, tests[1].Status);
+        Assert.Equal("Cholesterol", tests[1].LisTestName);
+        Assert.Equal((3, 1, 1, 1), diagnostics.GetTestDiagnosticsSummary(tests));
+    }
+}
