@@ -62,10 +62,17 @@ namespace PelreTo.Models
         /// <summary>Runs the retention policy now, then compacts the log database.</summary>
         public LogCleanupResult ForceCleanup()
         {
-            var result = LogDatabaseCleaner.RunRetentionPolicy(Settings);
-            if (result.TotalDeleted > 0) LogDatabaseCleaner.CompactAfterCleanup(result);
-            _lastRunAt = DateTime.Now;
-            return result;
+            try
+            {
+                var result = LogDatabaseCleaner.RunRetentionPolicy(Settings);
+                if (result.TotalDeleted > 0) LogDatabaseCleaner.CompactAfterCleanup(result);
+                return result;
+            }
+            finally
+            {
+                // A failed run counts too, so the daily tick does not retry it every 10 s.
+                _lastRunAt = DateTime.Now;
+            }
         }
 
         private static bool IsDue(DateTime now)

@@ -33,8 +33,7 @@ public static class BackupTypeResolver
         code = code.Trim();
         foreach (var (type, c) in Codes)
             if (c.Equals(code, StringComparison.OrdinalIgnoreCase)) return type;
-        return Enum.TryParse<BackupType>(code, true, out var parsed) && Enum.IsDefined(parsed) && !int.TryParse(code, out _)
-            ? parsed : BackupType.Legacy;
+        return Enum.TryParse<BackupType>(code, true, out var parsed) && Enum.IsDefined(parsed) ? parsed : BackupType.Legacy;
     }
 
     /// <summary>
