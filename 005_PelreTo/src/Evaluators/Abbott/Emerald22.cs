@@ -5,7 +5,6 @@ using System.Linq;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Protocol;
 using PelreTo.Enums.Logging;
-using PelreTo.Exceptions;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LIS;
@@ -49,7 +48,7 @@ namespace PelreTo.Evaluators.Abbott
                 // Input can arrive in chunks, so keywords are tested against the growing buffer.
                 // The buffer is emptied after each phase is handled.
                 FullMessage += message;
-                LogVerbose(VerboseCategory.DataProcessing,
+                LogVerbose(VerboseCategory.DataParsing,
                           $"Abbott Emerald22 - Accumulated message length: {FullMessage?.Length ?? 0}");
 
                 // PHASE 1: CONNECT
@@ -158,7 +157,7 @@ namespace PelreTo.Evaluators.Abbott
                     LogVerboseParsing("Segment7_Field1", "SampleNumber", BarCode);
 
                     // Start session
-                    StartSession(BarCode, SessionType.Bidirectional);
+                    StartSession(BarCode, SessionType.Result);
                     LogDeviceMessage($"RESULT process started for sample {BarCode} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
                     LogSystem($"Session started: RESULT processing for sample {BarCode}", LogLevel.INFO);
                     LogOrderRequest(BarCode);

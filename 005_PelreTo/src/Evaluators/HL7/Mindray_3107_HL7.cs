@@ -1,10 +1,8 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
-using PelreTo.Helpers.LogHelpers.EvaluatorLogHelpers.ResultEvaluatorLogHelpers;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
-using PelreTo.Services.LogServices;
 using System;
 using System.Linq;
 

@@ -4,7 +4,6 @@ using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
 using PelreTo.Helpers.Core;
-using PelreTo.Helpers.LogHelpers.EvaluatorLogHelpers.ResultEvaluatorLogHelpers;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
 using System;
@@ -35,7 +34,7 @@ public class Norma_Icon_5 : HL7, IGroupResultSupport
         string deviceCode = tcs[1];
 
         // OBX-5 contains the result value (strip non-numeric characters)
-        string resultValue = seg[5].JustNumbers();
+        string resultValue = Helper.JustNumbers(seg[5]);
         LogVerboseParsing(ObservationResultRecordType, "Field3_Component1_TestCode", deviceCode);
         LogVerboseParsing(ObservationResultRecordType, "Field5_ResultValue_JustNumbers", resultValue);
 

@@ -3,7 +3,6 @@ namespace PelreTo.Evaluators.HL7;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
-using PelreTo.Helpers.LogHelpers.EvaluatorLogHelpers.ResultEvaluatorLogHelpers;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
 using System;

@@ -1,6 +1,5 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
-using PelreTo.Extensions;
 using PelreTo.LisLayer.LisEventArgs;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;

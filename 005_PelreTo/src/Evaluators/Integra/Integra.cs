@@ -586,7 +586,7 @@ namespace PelreTo.Evaluators.Integra
                     string sampleType = line.Substring(28, 3);
 
                     // Assign barcode to session now that we know it from the device order request
-                    StartSession(sampeNumber, SessionType.ORDER);
+                    StartSession(sampeNumber, SessionType.Order);
                     LogDeviceMessage($"ORDER process started for sample {sampeNumber} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
                     LogSystem($"Session started: ORDER processing for sample {sampeNumber}", LogLevel.INFO);
                     LogMonitorInfo($"New order found for sample: {sampeNumber}");
@@ -678,7 +678,7 @@ namespace PelreTo.Evaluators.Integra
                         barCode = sampe.Trim();
 
                         // Assign barcode to session now that we know it from the device
-                        StartSession(barCode, SessionType.RESULT);
+                        StartSession(barCode, SessionType.Result);
                         LogDeviceMessage($"RESULT process started for sample {barCode} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
                         LogSystem($"Session started: RESULT processing for sample {barCode}", LogLevel.INFO);
                         LogMonitorInfo("Result barCode is: " + sampe);

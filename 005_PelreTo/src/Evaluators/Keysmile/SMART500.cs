@@ -1,6 +1,4 @@
-using PelreTo.BL;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.DatabaseLayer.Logging;
 using PelreTo.Enums.Logging;
 using PelreTo.Models;
 using Newtonsoft.Json;
@@ -28,11 +26,11 @@ namespace PelreTo.Evaluators.Keysmile
         /// This is a static schema with the defaults "ASCII" and "Numeric Code". LoadSettings
         /// compares against these exact option strings.
         /// </summary>
-        public new static System.Collections.Generic.List<PelreTo.Models.ExtraOptionField> GetSchema()
+        public new static System.Collections.Generic.List<PelreTo.Evaluators.ExtraOptionField> GetSchema()
         {
-            return new System.Collections.Generic.List<PelreTo.Models.ExtraOptionField>
+            return new System.Collections.Generic.List<PelreTo.Evaluators.ExtraOptionField>
             {
-                new PelreTo.Models.ExtraOptionField
+                new PelreTo.Evaluators.ExtraOptionField
                 {
                     Key = "Encoding",
                     Label = "Encoding",
@@ -40,7 +38,7 @@ namespace PelreTo.Evaluators.Keysmile
                     Value = "ASCII",
                     Options = new System.Collections.Generic.List<string> { "ASCII", "UTF-8", "Unicode (UTF-16)", "BigEndianUnicode" }
                 },
-                new PelreTo.Models.ExtraOptionField
+                new PelreTo.Evaluators.ExtraOptionField
                 {
                     Key = "TestCodeSource",
                     Label = "Test Code Source",

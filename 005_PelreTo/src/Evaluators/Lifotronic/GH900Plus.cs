@@ -84,7 +84,7 @@ namespace PelreTo.Evaluators.Lifotronic
                 SID = message.Substring(9, codeLength).Trim();
                 LogVerboseParsing($"Position9_Length{codeLength}", "SampleNumber", SID);
 
-                StartSession(SID, SessionType.RESULT);
+                StartSession(SID, SessionType.Result);
                 LogDeviceMessage($"RESULT process started for sample {SID} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
                 LogSystem($"Session started: RESULT processing for sample {SID}", LogLevel.INFO);
                 LogResultsReceived(SID);

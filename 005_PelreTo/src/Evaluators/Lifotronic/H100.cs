@@ -1,7 +1,6 @@
 using PelreTo.Enums.Logging;
 using PelreTo.Models;
 
-using PelreTo.DatabaseLayer.Logging;
 using System;
 
 namespace PelreTo.Evaluators.Lifotronic

@@ -21,7 +21,7 @@ namespace PelreTo.Evaluators.Medconn
 
         private string _fullMessage = "";
 
-        public MQ3000(Analyzer analyzer) : base(analyzer, evalOnPort: false) {}
+        public MQ3000(Analyzer analyzer) : base(analyzer, false) {}
 
         protected override int GetTimeoutSeconds()
         {
@@ -82,7 +82,7 @@ namespace PelreTo.Evaluators.Medconn
 
             // The session opens before the results section is checked. The finally block below
             // resets it on every path, including missing results and LIS errors.
-            StartSession(sampleId, SessionType.RESULT);
+            StartSession(sampleId, SessionType.Result);
 
             LogSessionStart();
             LogResultsReceived(sampleId);

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using DatabaseLayer.Exceptions;
 using DatabaseLayer.Models;
 using PelreTo.Enums.Device.Advia2120;
 using PelreTo.Enums.Logging;

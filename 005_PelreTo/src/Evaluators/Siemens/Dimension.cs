@@ -1,7 +1,6 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
-using PelreTo.Evaluators.Helpers;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
 using PelreTo.Logging.Events;

@@ -5,7 +5,6 @@ using PelreTo.Models.AppEventArgs;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using PelreTo.DatabaseLayer.Exceptions;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.LisLayer.Models;

@@ -1,7 +1,7 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.DatabaseLayer.Models.DatabaseEventArgs;
 using PelreTo.Enums.Logging;
-using PelreTo.Enums.Device;
+using PelreTo.Enums.Device.HLC723G8;
 using PelreTo.Helpers.Logging;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;

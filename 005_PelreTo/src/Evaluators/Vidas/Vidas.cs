@@ -1,16 +1,11 @@
-using PelreTo.ApplicationServices;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
-using PelreTo.Evaluators.Constants;
-using PelreTo.LisLayer.Api;
-using PelreTo.LisLayer.DataAccess;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LIS;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
-using PelreTo.Services.LIS;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,7 +48,7 @@ namespace PelreTo.Evaluators.Vidas
         private static readonly string[] separator = new string[] { "\r" };
 
         #region Constructors
-        public Vidas(Analyzer analyzer) : base(analyzer, isAdvancedCommunication: false)
+        public Vidas(Analyzer analyzer) : base(analyzer, false)
         {
             LogVerbose(VerboseCategory.SessionLifecycle,
                 "bioMï¿½rieux Vidas evaluator initialized (3-phase state machine: Idle?Establishment?Transfer with ENQ/EOT/ACK protocol and bidirectional orders)");

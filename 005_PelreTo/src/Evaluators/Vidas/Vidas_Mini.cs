@@ -57,7 +57,7 @@ namespace PelreTo.Evaluators.Vidas
             // SaveResults.
             BarCode = GetSampleNumber(Message);
             LogVerboseParsing("Message", "SampleNumber", BarCode);
-            StartSession(BarCode, SessionType.RESULT);
+            StartSession(BarCode, SessionType.Result);
 
             LogDeviceMessage($"RESULT process started for sample {BarCode} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
             LogSystem("Session started: RESULT processing for sample " + BarCode, LogLevel.INFO);

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Evaluators.Behaviors;
-using PelreTo.Evaluators.Schemas;
 using PelreTo.Helpers.Protocol;
 using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LIS;
@@ -176,9 +175,9 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
     public LabPro(Analyzer analyzer) : base(analyzer, false)
     {
         _keepAlive = new KeepAliveBehavior(
-            settingKey: $"LabProExtraOptions_{Analyzer.ID}",
-            defaultMinutes: 10,
-            timerInterval: 60000);
+            $"LabProExtraOptions_{Analyzer.ID}",
+            10,
+            60000);
 
         // The keepalive ENQ goes out only when no transfer or order send is in progress, so it
         // cannot interleave with frames.
@@ -274,9 +273,9 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
             }
 
             // A bad checksum is NACKed and the frame is dropped, but the offset has already moved
-            // past it, so the device is expected to resend that frame. With ChecksumType.None
+            // past it, so the device is expected to resend that frame. With ChecksumType.Null
             // every parsed frame is accepted whatever its checksum flag.
-            if (!frame.ChecksumValid && _checksumType != ChecksumType.None)
+            if (!frame.ChecksumValid && _checksumType != ChecksumType.Null)
             {
                 SendNack();
                 continue;
@@ -333,7 +332,7 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
 
         // The range/type definition of the request is used as the barcode for the order lookup.
         _barcode = rangeTypeDefinition;
-        StartSession(_barcode, SessionType.Download);
+        StartSession(_barcode, SessionType.Order);
         _results.Clear();
 
         LisOrder order;
@@ -380,7 +379,7 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
                 if (string.IsNullOrWhiteSpace(_barcode))
                 {
                     _barcode = sampleNumber;
-                    StartSession(_barcode, SessionType.Upload);
+                    StartSession(_barcode, SessionType.Result);
                 }
 
                 // One hierarchical result per specimen (one LisResult), with all

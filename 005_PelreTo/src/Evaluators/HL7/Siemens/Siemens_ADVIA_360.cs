@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.DatabaseLayer.Models.QueryObjects;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
 using PelreTo.LisLayer;

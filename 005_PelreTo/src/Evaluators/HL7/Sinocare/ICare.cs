@@ -3,8 +3,6 @@ using PelreTo.Enums.Protocol;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.DatabaseLayer.Models.DatabaseEventArgs;
 using PelreTo.Evaluators;
-using PelreTo.Evaluators.Enums;
-using PelreTo.Evaluators.Logging;
 using PelreTo.Models;
 
 using Newtonsoft.Json.Linq;
@@ -12,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using static PelreTo.Evaluators.Logging.VerboseLogger;
 using VerboseCategory = PelreTo.Enums.Logging.VerboseCategory;
 
 namespace PelreTo.Evaluators.HL7.Sinocare
@@ -263,10 +260,10 @@ namespace PelreTo.Evaluators.HL7.Sinocare
             //   DisplayValue: "Unit-Less" (or numeric result)
             
             return ProcessDeviceResult(
-                parentDeviceCode: testCode,
-                subDeviceCode: value,
-                barcode: sampleId,
-                subtestCode: ""
+                testCode,
+                value,
+                sampleId,
+                ""
             );
         }
 

@@ -4,7 +4,6 @@ using PelreTo.Models;
 
 using System;
 using System.Linq;
-using static PelreTo.Evaluators.Logging.VerboseLogger;
 using VerboseCategory = PelreTo.Enums.Logging.VerboseCategory;
 
 namespace PelreTo.Evaluators.HL7.Spinreact
@@ -68,12 +67,12 @@ namespace PelreTo.Evaluators.HL7.Spinreact
 
                 // Process as GROUP (subtest) or INDIVIDUAL (test) based on whether subtests exist
                 Result result = isGroupMode
-                    ? ProcessDeviceResult(parentDeviceCode: "", subDeviceCode: resultValue, barcode: BarCode, subtestCode: deviceCode)
-                    : ProcessDeviceResult(parentDeviceCode: deviceCode, subDeviceCode: resultValue, barcode: BarCode, subtestCode: "");
+                    ? ProcessDeviceResult("", resultValue, BarCode, deviceCode)
+                    : ProcessDeviceResult(deviceCode, resultValue, BarCode, "");
                 
                 // In group mode the device code goes in as the subtest code with an empty parent.
-                // In individual mode it goes in as the parent code. The OBX value is passed as
-                // subDeviceCode in both cases.
+                // In individual mode it goes in as the parent code. The OBX value is passed as the
+                // result value in both cases.
                 LogVerbose(VerboseCategory.ResultProcessing, $"Result processed: TestCode={result.LisTestCode}, SubTestCode={result.LisSubTestCode}, CanSave={result.CanSave}");
                 return result;
             }

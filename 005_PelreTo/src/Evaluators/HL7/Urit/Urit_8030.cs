@@ -1,7 +1,6 @@
 using PelreTo.DatabaseLayer.Models;
 
 using System;
-using static PelreTo.Evaluators.Logging.VerboseLogger;
 using VerboseCategory = PelreTo.Enums.Logging.VerboseCategory;
 
 namespace PelreTo.Evaluators.HL7.Urit

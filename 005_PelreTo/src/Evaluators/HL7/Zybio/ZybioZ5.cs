@@ -1,7 +1,6 @@
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.Helpers.LogHelpers.EvaluatorLogHelpers.ResultEvaluatorLogHelpers;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
 using System;
