@@ -161,6 +161,14 @@ namespace PelreTo.Services
             }, requestTimeout);
         }
 
+        /// <summary>
+        /// Hands an order to the analyzer named, as an order the LIS pushes (manual send).
+        /// </summary>
+        public static void PublishOrder(LisOrder order, string deviceName)
+        {
+            OnLISAutomaticOrderMessage?.Invoke(null, new LISAutomaticOrderMessageEventArgs { Order = order, DeviceName = deviceName });
+        }
+
         #endregion
 
         #region Driver

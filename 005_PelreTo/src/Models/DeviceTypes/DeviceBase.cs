@@ -1,5 +1,4 @@
 using PelreTo.Evaluators;
-using PelreTo.Exceptions;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Helpers.Logging;
 using PelreTo.Models.AppEventArgs;

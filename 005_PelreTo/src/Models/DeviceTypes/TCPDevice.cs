@@ -405,7 +405,7 @@ namespace PelreTo.Models.DeviceTypes
                     _ = TCPIPHeartbeatAsync(_heartbeatCts.Token);
                 }
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10049)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressNotAvailable)
             {
                 _status = ConnectionStatus.Error;
                 var message = $"Failed to bind to IP address {DeviceAnalyzer.IPAddress}:{DeviceAnalyzer.Port}. " +
@@ -418,7 +418,7 @@ namespace PelreTo.Models.DeviceTypes
                 _status = ConnectionStatus.Error;
                 RegisterConnectFailure();
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10048)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
             {
                 // A non-null Listener means this device already holds the port, so the bind clash
                 // is not treated as a failure.
