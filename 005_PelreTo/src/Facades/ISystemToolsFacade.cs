@@ -1,7 +1,7 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Services;
-using PelreTo.Services.FirewallService;
-using PelreTo.Services.PowerManagementService;
+using static PelreTo.Services.FirewallService;
+using static PelreTo.Services.PowerManagementService;
 
 namespace PelreTo.Facades
 {
@@ -53,9 +53,9 @@ namespace PelreTo.Facades
         void ApplyRuleAction(string ruleName, string action);
         bool IsPortInUse(int port);
         /// <summary>
-        /// Each listener is paired with the rule name that covers its port.
+        /// Each listener's local IP address and port.
         /// </summary>
-        List<(string ruleName, int port)> GetActiveTcpListeners();
+        List<(string LocalAddress, int Port)> GetActiveTcpListeners();
         List<ListenerInfo> GetActiveTcpListenersDetailed();
         List<string> GetFirewallDiagnostics();
         PortScanResult ScanPort(int port);
@@ -63,7 +63,7 @@ namespace PelreTo.Facades
         /// Reports, for each analyzer port, whether a rule exists and whether the port is bound, as
         /// two separate flags.
         /// </summary>
-        List<(string analyzerName, int port, bool ruleExists, bool portInUse)> GetAnalyzerPortStatus();
+        List<(string AnalyzerName, int Port, bool RuleExists, bool PortInUse)> GetAnalyzerPortStatus();
         /// <summary>
         /// Acts on every analyzer port at once, not on a single analyzer.
         /// </summary>

@@ -161,7 +161,7 @@ public static class FirewallService
         return Manager.IsPortInUse(port);
     }
 
-    public static List<(string Address, int Port)> GetActiveTcpListeners()
+    public static List<(string LocalAddress, int Port)> GetActiveTcpListeners()
     {
         return Manager.GetActiveTcpListeners();
     }
@@ -181,7 +181,7 @@ public static class FirewallService
         return Manager.ScanPort(port);
     }
 
-    public static List<(string Name, int Port, bool HasRule, bool IsInUse)> GetAnalyzerPortStatus()
+    public static List<(string AnalyzerName, int Port, bool RuleExists, bool PortInUse)> GetAnalyzerPortStatus()
     {
         return Manager.GetAnalyzerPortStatus();
     }

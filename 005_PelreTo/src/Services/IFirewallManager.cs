@@ -28,10 +28,10 @@ public interface IFirewallManager
     List<FirewallService.FirewallRuleStatus> GetPelreToRuleStatus();
     void ApplyRuleAction(string ruleName, string action);
     bool IsPortInUse(int port);
-    List<(string ruleName, int port)> GetActiveTcpListeners();
+    List<(string LocalAddress, int Port)> GetActiveTcpListeners();
     List<FirewallService.ListenerInfo> GetActiveTcpListenersDetailed();
     PortScanResult ScanPort(int port);
-    List<(string analyzerName, int port, bool ruleExists, bool portInUse)> GetAnalyzerPortStatus();
+    List<(string AnalyzerName, int Port, bool RuleExists, bool PortInUse)> GetAnalyzerPortStatus();
     void FixAllMissingRules();
     void RemoveOrphanedRules();
     void RemoveUnusedPelreToRules();

@@ -4,7 +4,6 @@ using PelreTo.Helpers.Logging;
 using PelreTo.Services.Firewall.Providers;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using Console = PelreTo.Helpers.Console.Console;
 
 namespace PelreTo.Services;
 
@@ -131,21 +130,21 @@ public sealed class LinuxFirewallManager : IFirewallManager
     public FirewallService.DomainNetworkDiagnostics GetDomainNetworkDiagnostics()
     {
         return new FirewallService.DomainNetworkDiagnostics(
-            isDomainNetwork: false,
-            domainName: string.Empty,
-            activeProfile: GetActiveProfile(),
-            profileInfo: GetProfileFirewallInfo(),
-            effectiveRuleDescriptions: new List<string>(),
-            gpoDetection: null
+            IsDomainJoined: false,
+            DomainName: string.Empty,
+            ActiveProfile: GetActiveProfile(),
+            Profiles: GetProfileFirewallInfo(),
+            Warnings: new List<string>(),
+            GpoRule: null
         );
     }
 
     public FirewallService.LastResortReadinessResult EvaluateLastResortReadiness()
     {
         return new FirewallService.LastResortReadinessResult(
-            state: FirewallService.LastResortReadinessState.Hidden,
-            checks: new List<FirewallService.LastResortReadinessCheck>(),
-            recommendedMessage: "Last-resort rollback is a Windows-specific concept; not applicable on Linux."
+            State: FirewallService.LastResortReadinessState.Hidden,
+            Checks: new List<FirewallService.LastResortReadinessCheck>(),
+            Recommendation: "Last-resort rollback is a Windows-specific concept; not applicable on Linux."
         );
     }
 
@@ -226,14 +225,14 @@ public sealed class LinuxFirewallManager : IFirewallManager
             .ToList();
 
         var statuses = rules.Select(r => new FirewallService.FirewallRuleStatus(
-            Type: "Analyzer",
+            Category: "Analyzer",
             Name: r.Name,
             RuleName: r.Name,
             Port: r.Port.ToString(),
             Status: r.Enabled ? "OK" : "Disabled",
-            Description: $"Linux firewall rule (protocol: {r.Protocol}, direction: {r.Direction})",
-            ActionLabel: r.Enabled ? "Remove" : "",
-            KnownOutcome: ""
+            Details: $"Linux firewall rule (protocol: {r.Protocol}, direction: {r.Direction})",
+            Action: r.Enabled ? "Remove" : "",
+            Profiles: ""
         )).ToList();
 
         // Missing-rule rows are added only when the analyzer lookup succeeds; any failure there
@@ -250,14 +249,14 @@ public sealed class LinuxFirewallManager : IFirewallManager
                     if (!statuses.Any(s => s.RuleName == ruleName))
                     {
                         statuses.Add(new FirewallService.FirewallRuleStatus(
-                            Type: "Analyzer",
+                            Category: "Analyzer",
                             Name: analyzerName,
                             RuleName: ruleName,
                             Port: port.ToString(),
                             Status: "Missing",
-                            Description: "Port rule is not configured in the firewall",
-                            ActionLabel: "Fix",
-                            KnownOutcome: ""
+                            Details: "Port rule is not configured in the firewall",
+                            Action: "Fix",
+                            Profiles: ""
                         ));
                     }
                 }
@@ -327,7 +326,7 @@ public sealed class LinuxFirewallManager : IFirewallManager
         }
     }
 
-    public List<(string IP, int Port)> GetActiveTcpListeners()
+    public List<(string LocalAddress, int Port)> GetActiveTcpListeners()
     {
         try
         {
@@ -349,10 +348,10 @@ public sealed class LinuxFirewallManager : IFirewallManager
             var endpoints = ipGlobalProperties.GetActiveTcpListeners();
             // Process id and name are not resolved here, so they are always 0 and empty.
             return endpoints.Select(endpoint => new FirewallService.ListenerInfo(
-                ip: endpoint.Address.ToString(),
-                port: endpoint.Port,
-                pid: 0,
-                processName: string.Empty
+                LocalAddress: endpoint.Address.ToString(),
+                Port: endpoint.Port,
+                ProcessId: 0,
+                ProcessName: string.Empty
             )).ToList();
         }
         catch
@@ -390,7 +389,7 @@ public sealed class LinuxFirewallManager : IFirewallManager
     /// Only TCP/IP analyzers in client mode are reported; analyzers whose port is not an integer
     /// are skipped.
     /// </summary>
-    public List<(string AnalyzerName, int Port, bool RuleExists, bool PortSafe)> GetAnalyzerPortStatus()
+    public List<(string AnalyzerName, int Port, bool RuleExists, bool PortInUse)> GetAnalyzerPortStatus()
     {
         // Client-side only: PelreTo doesn't host sockets.
         if (!_isLinux)
@@ -414,8 +413,7 @@ public sealed class LinuxFirewallManager : IFirewallManager
                 var ruleName = FirewallService.GetAnalyzerRuleName(a.Name, port);
                 var ruleExists = RuleExists(ruleName);
                 var isPortInUse = IsPortInUse(port);
-                // For client-side: port is "safe" if not currently listening
-                results.Add((a.Name, port, ruleExists, !isPortInUse));
+                results.Add((a.Name, port, ruleExists, isPortInUse));
             }
 
             return results;
@@ -454,19 +452,31 @@ public sealed class LinuxFirewallManager : IFirewallManager
     }
 
     /// <summary>
-    /// Always a no-op; the field read only keeps the member non-static.
+    /// Removes this program's analyzer port rules whose name no TCP client analyzer produces. The
+    /// service rules ("PelreTo - Port n", "PelreTo Application") and other programs' rules stay.
     /// </summary>
     public void RemoveOrphanedRules()
     {
-        // Database rule tracking not implemented for Linux; always no-op.
-        _ = _isLinux;
+        if (!_isLinux || _factory is null)
+        {
+            return;
+        }
+
+        var expected = Analyzer.SearchAnalyzers()
+            .Where(a => a.ConnectionType == "TCP/IP" && a.TcpIPType == "Client" && int.TryParse(a.Port, out _))
+            .Select(a => FirewallService.GetAnalyzerRuleName(a.Name, int.Parse(a.Port)))
+            .ToHashSet();
+        var provider = _factory.GetActiveProvider();
+        foreach (var rule in provider.ListRules())
+        {
+            if (!expected.Contains(rule.Name) && rule.Name != FirewallService.GetServiceRuleName(rule.Port) && rule.Name != "PelreTo Application")
+            {
+                provider.RemovePortRule(rule.Port, rule.Name, rule.Protocol);
+            }
+        }
     }
 
-    public void RemoveUnusedPelreToRules()
-    {
-        // Database rule tracking not implemented for Linux; always no-op.
-        _ = _isLinux;
-    }
+    public void RemoveUnusedPelreToRules() => RemoveOrphanedRules();
 
     /// <summary>
     /// The old rule is removed before the new one is added, so an unchanged name and port ends with
@@ -551,10 +561,10 @@ public sealed class LinuxFirewallManager : IFirewallManager
     public FirewallService.RollbackResult RollbackLastResortDefaultInbound()
     {
         return new FirewallService.RollbackResult(
-            success: false,
-            message: "Last-resort rollback is a Windows-specific concept; not applicable on Linux.",
-            rolledBackAction: null,
-            rolledBackProfile: null
+            Success: false,
+            Message: "Last-resort rollback is a Windows-specific concept; not applicable on Linux.",
+            BackupId: null,
+            RestoredValue: null
         );
     }
 

@@ -28,13 +28,13 @@ public sealed class NullFirewallManager : IFirewallManager
     public List<FirewallService.FirewallRuleStatus> GetPelreToRuleStatus() => new();
     public void ApplyRuleAction(string ruleName, string action) { }
     public bool IsPortInUse(int port) => false;
-    public List<(string IP, int Port)> GetActiveTcpListeners() => new();
+    public List<(string LocalAddress, int Port)> GetActiveTcpListeners() => new();
     public List<FirewallService.ListenerInfo> GetActiveTcpListenersDetailed() => new();
     /// <summary>
     /// Only the port is filled; the scan always reports not listening and not in use.
     /// </summary>
     public PortScanResult ScanPort(int port) => new() { Port = port };
-    public List<(string AnalyzerName, int Port, bool RuleExists, bool PortSafe)> GetAnalyzerPortStatus() => new();
+    public List<(string AnalyzerName, int Port, bool RuleExists, bool PortInUse)> GetAnalyzerPortStatus() => new();
     public void FixAllMissingRules() { }
     public void RemoveOrphanedRules() { }
     public void RemoveUnusedPelreToRules() { }

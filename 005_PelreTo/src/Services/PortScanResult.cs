@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Console = PelreTo.Helpers.Console.Console;
 using PelreTo.Helpers;
 using PelreTo.Helpers.Logging;
 

@@ -137,18 +137,17 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
     {
         try
         {
-            // "advfirewall reset" restores the default firewall policy. Success is reported once
-            // netsh starts, without checking its exit code or whether it finished within 10
-            // seconds.
-            var psi = new ProcessStartInfo("netsh", "advfirewall reset")
+            // Restarts the firewall service (mpssvc); its rules and policy stay as they are.
+            var psi = new ProcessStartInfo("powershell", "-NoProfile -Command \"Restart-Service -Name mpssvc -Force\"")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
             using var p = Process.Start(psi);
-            p?.WaitForExit(10000);
-            return new FirewallService.RestartResult(true, "Windows Firewall reset completed.");
+            var restarted = p is not null && p.WaitForExit(30000) && p.ExitCode == 0;
+            return new FirewallService.RestartResult(restarted,
+                restarted ? "Windows Firewall service restarted." : "Windows Firewall service could not be restarted.");
         }
         catch (Exception ex)
         {
@@ -249,16 +248,16 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
             .ToList();
 
         statuses.Add(new FirewallService.FirewallRuleStatus(
-            Type: "Maintenance",
-            Target: "Unused PelreTo rules",
+            Category: "Maintenance",
+            Name: "Unused PelreTo rules",
             RuleName: unusedRuleNames.Count > 0 ? "__cleanup_unused_pelreto_rules__" : "",
-            PortText: "",
+            Port: "",
             Status: unusedRuleNames.Count > 0 ? "Cleanup Needed" : "OK",
             Details: unusedRuleNames.Count > 0
                 ? $"{unusedRuleNames.Count} unused rule(s): {FirewallService.FormatRuleList(unusedRuleNames)}"
                 : "No unused PelreTo firewall rules found.",
-            SuggestedAction: unusedRuleNames.Count > 0 ? "Fix" : "Fix",
-            ManualSteps: ""));
+            Action: unusedRuleNames.Count > 0 ? "Fix" : "Fix",
+            Profiles: ""));
 
         return statuses;
     }
@@ -380,11 +379,11 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
         return diag;
     }
 
-    public List<(string Ip, int Port)> GetActiveTcpListeners()
+    public List<(string LocalAddress, int Port)> GetActiveTcpListeners()
     {
         var props = IPGlobalProperties.GetIPGlobalProperties();
         return props.GetActiveTcpListeners()
-            .Select(l => (Ip: l.Address.ToString(), l.Port))
+            .Select(l => (LocalAddress: l.Address.ToString(), l.Port))
             .OrderBy(l => l.Port)
             .ToList();
     }
@@ -512,7 +511,7 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
             var portInUse = listeners.Any(l => l.Port == port) ||
                             IPGlobalProperties.GetIPGlobalProperties()
                                 .GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == port);
-            results.Add((analyzer.Name, port, ruleExists, !portInUse));
+            results.Add((analyzer.Name, port, ruleExists, portInUse));
         }
 
         return results;
@@ -576,10 +575,11 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
             {
                 var policy = GetPolicy();
                 var orphans = new List<string>();
-                foreach (INetFwRule rule in policy.Rules)
+                foreach (dynamic rule in policy.Rules)
                 {
-                    if (rule.Name.StartsWith("PelreTo") && !validAnalyzerNames.Contains(rule.Name))
-                        orphans.Add(rule.Name);
+                    string name = rule.Name;
+                    if (name.StartsWith("PelreTo") && !validAnalyzerNames.Contains(name))
+                        orphans.Add(name);
                 }
 
                 foreach (var name in orphans)
@@ -593,10 +593,11 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
             {
                 var policy = GetPolicy();
                 var orphans = new List<string>();
-                foreach (INetFwRule rule in policy.Rules)
+                foreach (dynamic rule in policy.Rules)
                 {
-                    if (rule.Name.StartsWith("PelreTo") && !validAnalyzerNames.Contains(rule.Name))
-                        orphans.Add(rule.Name);
+                    string name = rule.Name;
+                    if (name.StartsWith("PelreTo") && !validAnalyzerNames.Contains(name))
+                        orphans.Add(name);
                 }
 
                 // Enumerating through COM does not need elevation, but the deletion is handed to
@@ -1015,17 +1016,17 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
     }
 
     /// <summary>
-    /// Uses late-bound COM activation of HNetCfg.FwPolicy2. It throws if the ProgID is not
-    /// registered.
+    /// Uses late-bound COM activation of HNetCfg.FwPolicy2, and late binding (IDispatch) for its
+    /// members. It throws if the ProgID is not registered.
     /// </summary>
-    private INetFwPolicy2 GetPolicy()
+    private dynamic GetPolicy()
     {
         if (!OperatingSystem.IsWindows())
         {
             throw new PlatformNotSupportedException("Windows Firewall COM interop is only supported on Windows.");
         }
 
-        return (INetFwPolicy2)Activator.CreateInstance(
+        return Activator.CreateInstance(
             Type.GetTypeFromProgID("HNetCfg.FwPolicy2") ?? throw new InvalidOperationException("Windows Firewall policy COM type not found.")
         )!;
     }
@@ -1042,6 +1043,11 @@ public sealed partial class WindowsFirewallManager : IFirewallManager
         INetFwServiceRestriction ServiceRestriction { get; }
         bool get_FirewallEnabled(NET_FW_PROFILE_TYPE2_ profileType);
         void set_FirewallEnabled(NET_FW_PROFILE_TYPE2_ profileType, bool enabled);
+    }
+
+    [ComImport, Guid("8267BBE3-F890-491C-B7B6-2DB1EF0E5D2B")]
+    private interface INetFwServiceRestriction
+    {
     }
 
     [ComImport, Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2")]

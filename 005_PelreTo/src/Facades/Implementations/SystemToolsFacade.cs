@@ -36,11 +36,11 @@ public sealed class SystemToolsFacade : ISystemToolsFacade
     public List<FirewallRuleStatus> GetPelreToRuleStatus() => FirewallService.GetPelreToRuleStatus();
     public void ApplyRuleAction(string ruleName, string action) => FirewallService.ApplyRuleAction(ruleName, action);
     public bool IsPortInUse(int port) => FirewallService.IsPortInUse(port);
-    public List<(string processName, int port)> GetActiveTcpListeners() => FirewallService.GetActiveTcpListeners();
+    public List<(string LocalAddress, int Port)> GetActiveTcpListeners() => FirewallService.GetActiveTcpListeners();
     public List<ListenerInfo> GetActiveTcpListenersDetailed() => FirewallService.GetActiveTcpListenersDetailed();
     public List<string> GetFirewallDiagnostics() => FirewallService.GetFirewallDiagnostics();
     public PortScanResult ScanPort(int port) => FirewallService.ScanPort(port);
-    public List<(string analyzer, int port, bool isListening, bool isFirewallOpen)> GetAnalyzerPortStatus() => FirewallService.GetAnalyzerPortStatus();
+    public List<(string AnalyzerName, int Port, bool RuleExists, bool PortInUse)> GetAnalyzerPortStatus() => FirewallService.GetAnalyzerPortStatus();
     public void FixAllMissingRules() => FirewallService.FixAllMissingRules();
     public void RemoveOrphanedRules() => FirewallService.RemoveOrphanedRules();
     public void RemoveUnusedPelreToRules() => FirewallService.RemoveUnusedPelreToRules();
