@@ -1,0 +1,186 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using PelreTo.DatabaseLayer.Models;
+using PelreTo.Facades;
+using PelreTo.Facades.Implementations;
+using PelreTo.Services;
+
+namespace PelreTo.Tests.SystemTools;
+
+/// <summary>
+/// The host firewall through the facade as the service joins it. The tests run as root with Debian
+/// iptables installed (.ci/run); each one puts the INPUT chain back as it found it.
+/// </summary>
+public class FirewallTests
+{
+    private readonly ISystemToolsFacade _tools = new SystemToolsFacade();
+
+    [Fact]
+    public void AnalyzerPortRuleIsAddedListedShownRemovedAndCleanedUp()
+    {
+        TestEnv.FreshDatabase();
+        var before = InputRules();
+        try
+        {
+            var (port, unusedPort, servicePort) = (FreePort(), FreePort(), FreePort());
+            SaveClientAnalyzer("FW Analyzer", port);
+            var rule = FirewallService.GetAnalyzerRuleName("FW Analyzer", port);
+
+            _tools.EnsurePortRule("FW Analyzer", port);
+            _tools.EnsurePortRule("FW Analyzer", port);
+            Assert.Single(InputRules(), l => l.Contains($"--dport {port} ") && l.Contains($"--comment \"{rule}\" -j ACCEPT"));
+            Assert.True(_tools.RuleExists(rule));
+            var row = Assert.Single(_tools.GetPelreToRuleStatus(), r => r.RuleName == rule);
+            Assert.Equal(("OK", port.ToString()), (row.Status, row.Port));
+            Assert.Contains(("FW Analyzer", port, true, false), _tools.GetAnalyzerPortStatus());
+
+            _tools.RemovePortRule("FW Analyzer", port);
+            Assert.DoesNotContain(InputRules(), l => l.Contains(rule));
+            Assert.Equal("Missing", Assert.Single(_tools.GetPelreToRuleStatus(), r => r.RuleName == rule).Status);
+
+            // A rule of ours for a port no analyzer uses goes; the analyzer's rule, the service's
+            // port rule and another program's rule stay.
+            _tools.EnsurePortRule("FW Analyzer", port);
+            _tools.EnsurePortRule("Deleted Analyzer", unusedPort);
+            new LinuxFirewallProviderFactory().GetActiveProvider().AddPortRule(servicePort, FirewallService.GetServiceRuleName(servicePort));
+            Iptables("-I", "INPUT", "-p", "tcp", "--dport", unusedPort.ToString(), "-m", "comment", "--comment", "other program", "-j", "ACCEPT");
+            _tools.RemoveOrphanedRules();
+            var rules = InputRules();
+            Assert.DoesNotContain(rules, l => l.Contains("Deleted Analyzer"));
+            Assert.Contains(rules, l => l.Contains(rule));
+            Assert.Contains(rules, l => l.Contains(FirewallService.GetServiceRuleName(servicePort)));
+            Assert.Contains(rules, l => l.Contains("\"other program\""));
+
+            _tools.EnsurePortRule("Deleted Analyzer", unusedPort);
+            _tools.RemoveUnusedPelreToRules();
+            Assert.DoesNotContain(InputRules(), l => l.Contains("Deleted Analyzer"));
+        }
+        finally
+        {
+            Restore(before);
+        }
+    }
+
+    [Fact]
+    public void RuleActionsAndTheSaveSyncFollowTheAnalyzer()
+    {
+        TestEnv.FreshDatabase();
+        var before = InputRules();
+        try
+        {
+            var (oldPort, newPort) = (FreePort(), FreePort());
+            var old = SaveClientAnalyzer("Sync Analyzer", oldPort);
+            var rule = FirewallService.GetAnalyzerRuleName("Sync Analyzer", oldPort);
+
+            _tools.ApplyRuleAction(rule, "Fix");
+            Assert.True(_tools.RuleExists(rule));
+            _tools.RemoveRule(rule);
+            Assert.False(_tools.RuleExists(rule));
+
+            _tools.EnsurePortRule("Sync Analyzer", oldPort);
+            var saved = Analyzer.SaveAnalyzer(new Analyzer { ID = old.ID, Name = "Sync Analyzer", SupportedDeviceID = old.SupportedDeviceID, TestListID = old.TestListID, ConnectionType = "TCP/IP", TcpIPType = "Client", Port = newPort.ToString() });
+            _tools.SyncAnalyzerRuleAfterSave(old, saved);
+            Assert.False(_tools.RuleExists(rule));
+            Assert.True(_tools.RuleExists(FirewallService.GetAnalyzerRuleName("Sync Analyzer", newPort)));
+        }
+        finally
+        {
+            Restore(before);
+        }
+    }
+
+    [Fact]
+    public void StatusProfilesAndListenersReportTheHost()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+            Assert.True(_tools.IsRunningAsAdmin());
+            Assert.True(_tools.IsFirewallEnabled());
+            Assert.Equal("iptables", _tools.GetActiveProfile());
+            var profile = Assert.Single(_tools.GetProfileFirewallInfo());
+            Assert.Equal(("iptables", true), (profile.ProfileName, profile.IsEnabled));
+            Assert.Equal("Firewall provider: iptables (Active: True)", _tools.GetFirewallDiagnostics()[0]);
+            Assert.Contains(("127.0.0.1", port), _tools.GetActiveTcpListeners());
+            Assert.Contains(_tools.GetActiveTcpListenersDetailed(), l => l.LocalAddress == "127.0.0.1" && l.Port == port);
+            Assert.True(_tools.IsPortInUse(port));
+            Assert.True(_tools.ScanPort(port).IsListening);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void WithNoFirewallTheFacadeSaysSoAndHasNothingToOpen()
+    {
+        TestEnv.FreshDatabase();
+        var port = FreePort();
+        SaveClientAnalyzer("Open Analyzer", port);
+        var before = InputRules();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        // A search path without ufw, firewall-cmd or iptables: the host as it is without them.
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory("pelreto-nofw").FullName);
+        try
+        {
+            Assert.False(_tools.IsFirewallEnabled());
+            Assert.Equal("Inactive", _tools.GetActiveProfile());
+            Assert.Equal("Firewall provider: none (Active: False)", _tools.GetFirewallDiagnostics()[0]);
+            Assert.True(new LinuxFirewallProviderFactory().GetActiveProvider().AddPortRule(port, FirewallService.GetServiceRuleName(port)));
+            _tools.EnsurePortRule("Open Analyzer", port);
+            var enable = _tools.EnableFirewall();
+            Assert.False(enable.Success);
+            Assert.StartsWith("No firewall is active", enable.Message);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        Assert.Equal(before, InputRules());
+    }
+
+    private static Analyzer SaveClientAnalyzer(string name, int port)
+    {
+        var device = SupportedDevice.SaveDevice(new SupportedDevice { ID = 1, Name = "TCP device", Class = "PelreTo.Evaluators.Evaluator, PelreTo" })!;
+        var list = TestList.SaveTestList(new TestList { Name = name, DeviceID = device.ID });
+        return Analyzer.SaveAnalyzer(new Analyzer { Name = name, SupportedDeviceID = device.ID, TestListID = list.ID, ConnectionType = "TCP/IP", TcpIPType = "Client", Port = port.ToString() });
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static List<string> InputRules() => Iptables("-S", "INPUT").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+
+    /// <summary>Deletes every INPUT rule that was not there before the test.</summary>
+    private static void Restore(List<string> before)
+    {
+        foreach (var line in InputRules().Except(before).Where(l => l.StartsWith("-A INPUT ")))
+        {
+            Run("bash", "-c", "iptables -D" + line[2..]);
+        }
+    }
+
+    private static string Iptables(params string[] arguments) => Run("iptables", arguments);
+
+    private static string Run(string fileName, params string[] arguments)
+    {
+        var psi = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in arguments) psi.ArgumentList.Add(argument);
+        using var process = Process.Start(psi)!;
+        var output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(30000));
+        Assert.True(process.ExitCode == 0, $"{fileName} {string.Join(' ', arguments)}: {process.StandardError.ReadToEnd()}");
+        return output;
+    }
+}
