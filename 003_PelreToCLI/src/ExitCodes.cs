@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.Json;
-using PelreTo.ApplicationServices;
 using PelreTo.CLI.Output;
 using PelreTo.CLI.Settings;
 using PelreTo.DatabaseLayer;
@@ -26,4 +25,8 @@ public static class ExitCodes
     public const int ServiceError = 3;
     public const int ConfigError = 4;
     public const int PrerequisitesNotMet = 5;
+    /// <summary>Missing administrator/root rights: the same code as the privilege error.</summary>
+    public const int PermissionError = 5;
+    /// <summary>A service start, stop or restart failed: the same code as ServiceError.</summary>
+    public const int ServiceFail = 3;
 }

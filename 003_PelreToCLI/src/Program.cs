@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using PelreTo.ApplicationServices;
 using PelreTo.CLI.Commands;
 using PelreTo.CLI.Commands.Config;
 using PelreTo.CLI.Commands.Firewall;
@@ -36,6 +35,25 @@ namespace PelreTo.CLI;
 public class Program
 {
     private static readonly bool IsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+
+    public static int Main(string[] args)
+    {
+        // Both programs name the data folder the same way, so they share the database, the
+        // backups and the shared config.
+        Database.AppName = "PelreTo";
+        // The licence menu calls the licence server in-process, at the address the service reads
+        // from the shared config (LicenseServer:Url).
+        try
+        {
+            PelreTo.LicenseServerLayer.LicenseServerService.BaseUrl =
+                new ConfigProvider(PelreToDefaults.GetSharedConfigFilePath()).Get("LicenseServer.Url");
+        }
+        catch
+        {
+            // An unreadable config leaves the licence server unset; the commands report the file.
+        }
+        return RunSafe(args, InstallerMode.Detect(args));
+    }
 
     private static int RunSafe(string[] args, bool isInstallerMode)
     {
@@ -244,7 +262,7 @@ public class Program
                 config.SetApplicationVersion(System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "2.0.2");
 
                 // Configuration commands branch
-                config.AddBranch<PelreToSettings>("config", config =>
+                config.AddBranch<CommandSettings>("config", config =>
                 {
                     config.SetDescription("Configuration management commands");
                     config.AddCommand<ConfigGetCommand>("get").WithDescription("Get a configuration value");
@@ -253,7 +271,7 @@ public class Program
                 });
 
                 // WebUI commands branch
-                config.AddBranch<PelreToSettings>("webui", webui =>
+                config.AddBranch<CommandSettings>("webui", webui =>
                 {
                     webui.SetDescription("WebUI management commands");
                     webui.AddCommand<WebUiBuildCommand>("build").WithDescription("Build the WebUI from source");
@@ -269,14 +287,14 @@ public class Program
                 config.AddCommand<InstallRestoreCommand>("restore").WithDescription("Restore the PelreTo database from a backup file (.zip or .db)");
 
                 // Backup utility commands
-                config.AddBranch<PelreToSettings>("backup", backup =>
+                config.AddBranch<CommandSettings>("backup", backup =>
                 {
                     backup.SetDescription("Backup management commands");
                     backup.AddCommand<BackupValidateCommand>("validate").WithDescription("Validate a backup file without restoring it");
                 });
 
                 // Firewall commands branch
-                config.AddBranch<PelreToSettings>("firewall", firewall =>
+                config.AddBranch<CommandSettings>("firewall", firewall =>
                 {
                     firewall.SetDescription("Firewall management commands");
                     firewall.AddCommand<FirewallAddRuleCommand>("add-rule").WithDescription("Add a firewall rule");
@@ -291,7 +309,7 @@ public class Program
                 });
 
                 // Port commands branch
-                config.AddBranch<PelreToSettings>("port", port =>
+                config.AddBranch<CommandSettings>("port", port =>
                 {
                     port.SetDescription("Port management commands");
                     port.AddCommand<PortCheckCommand>("check").WithDescription("Check if a port is available");
@@ -300,7 +318,7 @@ public class Program
                 });
 
                 // Service commands branch
-                config.AddBranch<PelreToSettings>("service", service =>
+                config.AddBranch<CommandSettings>("service", service =>
                 {
                     service.SetDescription("Service management commands");
                     service.AddCommand<ServiceStartCommand>("start").WithDescription("Start a service");
@@ -310,7 +328,7 @@ public class Program
                 });
 
                 // User commands branch
-                config.AddBranch<PelreToSettings>("user", user =>
+                config.AddBranch<CommandSettings>("user", user =>
                 {
                     user.SetDescription("User management commands");
                     user.AddCommand<UserCreateServiceUserCommand>("create-service-user")
@@ -320,7 +338,7 @@ public class Program
                 });
 
                 // Power commands branch
-                config.AddBranch<PelreToSettings>("power", power =>
+                config.AddBranch<CommandSettings>("power", power =>
                 {
                     power.SetDescription("Power management commands");
                     power.AddCommand<PowerPreventSleepCommand>("prevent-sleep")
@@ -329,7 +347,7 @@ public class Program
                 });
 
                 // Shortcut commands branch
-                config.AddBranch<PelreToSettings>("shortcut", shortcut =>
+                config.AddBranch<CommandSettings>("shortcut", shortcut =>
                 {
                     shortcut.SetDescription("Shortcut management commands");
                     shortcut.AddCommand<ShortcutCreateCommand>("create").WithDescription("Create application shortcuts");
@@ -337,8 +355,9 @@ public class Program
                 });
             });
 
-            // Execute with full DI
-            return await app.RunAsync(args, CancellationToken.None);
+            // Execute with full DI. The installer flags were read by InstallerMode.Detect; Spectre
+            // knows no such options.
+            return await app.RunAsync(args.Where(a => a is not ("--silent" or "--installer")), CancellationToken.None);
         }
         finally
         {

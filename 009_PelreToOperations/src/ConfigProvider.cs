@@ -154,7 +154,7 @@ public class ConfigProvider : IConfigProvider
         var root = ReadConfigFile();
         if (root == null) return null;
 
-        var node = NavigateByDotNotation(root, key);
+        var node = Navigate(root, SplitKey(key));
         return node?.ToString();
     }
 
@@ -165,14 +165,14 @@ public class ConfigProvider : IConfigProvider
         var root = ReadConfigFile() ?? new JsonObject();
 
         // Navigate to the existing parent object
-        string? parentKey = key.Contains('.') ? key[..key.LastIndexOf('.')] : null;
-        string leafKey = key.Contains('.') ? key[(key.LastIndexOf('.') + 1)..] : key;
+        string[] parts = SplitKey(key);
+        string leafKey = parts[^1];
 
         JsonObject parent;
-        if (parentKey != null)
+        if (parts.Length > 1)
         {
             // Parents are never created. Setting "A.B" needs an existing object "A".
-            var parentNode = NavigateByDotNotation(root, parentKey);
+            var parentNode = Navigate(root, parts[..^1]);
             if (parentNode is not JsonObject parentObj)
                 return false;
             parent = parentObj;
@@ -221,13 +221,17 @@ public class ConfigProvider : IConfigProvider
     }
 
     /// <summary>
-    /// Navigates a JsonNode using dot-notation (e.g. "Https.Ip" → node["Https"]["Ip"]).
+    /// Splits a key into property names: on ':' when it holds one (the IConfiguration form, e.g.
+    /// "Logging:LogLevel:Microsoft.AspNetCore"), else on '.' (e.g. "Https.Ip"). In dot form,
+    /// names that contain dots cannot be reached.
     /// </summary>
-    private static JsonNode? NavigateByDotNotation(JsonNode node, string key)
+    private static string[] SplitKey(string key) => key.Split(key.Contains(':') ? ':' : '.');
+
+    /// <summary>
+    /// Navigates a JsonNode along property names (e.g. ["Https", "Ip"] → node["Https"]["Ip"]).
+    /// </summary>
+    private static JsonNode? Navigate(JsonNode node, string[] parts)
     {
-        // Every dot splits the key, so property names that contain dots, such as
-        // "Microsoft.AspNetCore" under Logging.LogLevel, cannot be reached here.
-        string[] parts = key.Split('.');
         JsonNode? current = node;
 
         foreach (string part in parts)

@@ -9,6 +9,6 @@ public interface IWebUiManager
     /// A null path leaves the choice of source or target location to the implementation.
     /// </summary>
     Task<WebUiBuildResult> BuildAsync(string? sourcePath = null);
-    Task<WebUiDeployResult> DeployAsync(string? targetPath = null);
-    WebUiStatusResult GetStatus();
+    Task<WebUiDeployResult> DeployAsync(string? targetPath = null, string? sourcePath = null);
+    WebUiStatusResult GetStatus(string? sourcePath = null);
 }

@@ -136,7 +136,7 @@ public class LicenseService : ILicenseService
 		// exactly 29.
 		if (string.IsNullOrWhiteSpace(licenseKey) || licenseKey.Length != 29)
 		{
-			return new LicenseUpdateResponse(IsValid: false, Error: "License key must be exactly 29 characters");
+			return new LicenseUpdateResponse(Success: false, Error: "License key must be exactly 29 characters");
 		}
 
 		try
@@ -146,9 +146,9 @@ public class LicenseService : ILicenseService
 			{
 				// Clear problem state on successful update
 				License.SaveLicenseProblemState(null);
-				return new LicenseUpdateResponse(IsValid: true, ValidationResult: LicenseValidationService.PerformLocalValidation());
+				return new LicenseUpdateResponse(Success: true, ValidationResult: LicenseValidationService.PerformLocalValidation());
 			}
-			return new LicenseUpdateResponse(IsValid: false, Error: "License validation failed");
+			return new LicenseUpdateResponse(Success: false, Error: "License validation failed");
 		}
 		catch (SimpleHttpResponseException httpEx)
 		{
@@ -173,7 +173,7 @@ public class LicenseService : ILicenseService
 			}
 
 			// Error carries the server's own message alongside the mapped result.
-			return new LicenseUpdateResponse(IsValid: false, ValidationResult: LicenseValidationService.MapErrorResponseToValidationResult(httpEx.FullMessage) with
+			return new LicenseUpdateResponse(Success: false, ValidationResult: LicenseValidationService.MapErrorResponseToValidationResult(httpEx.FullMessage) with
 			{
 				HasStoredKey = LicenseValidationService.HasStoredKey()
 			}, Error: httpEx.FullMessage.Message);
@@ -184,7 +184,7 @@ public class LicenseService : ILicenseService
 			var (connMessage, connMessageEn) = LicenseErrorMessages.GetMessages(LicenseErrorType.ConnectionError);
 			// Error gets only the English connection message, without the exception text.
 			return new LicenseUpdateResponse(
-				IsValid: false,
+				Success: false,
 				ValidationResult: new LicenseValidationResult
 				{
 					Valid = false,

@@ -46,21 +46,24 @@ public class WebUiManager : IWebUiManager
   if (!buildOk)
    return new WebUiBuildResult(false, $"npm run build failed: {buildOut}", null, "build_failed");
 
-  // Reports the default output path even when sourcePath was given, since the build output
-  // location is not read from the project.
-  return new WebUiBuildResult(true, "WebUI build completed successfully", _defaultWwwrootPath);
+  // The build output location is not read from the project: it is where the web project's own
+  // build writes it, beside the source as the default layout places it.
+  return new WebUiBuildResult(true, "WebUI build completed successfully", ResolveOutputPath(sourcePath));
  }
 
  /// <summary>
- /// Deploy only copies; it never builds, so it fails until the default output folder exists.
+ /// Deploy only copies; it never builds, so it fails until the build output folder exists.
  /// </summary>
- public async Task<WebUiDeployResult> DeployAsync(string? targetPath = null)
+ public async Task<WebUiDeployResult> DeployAsync(string? targetPath = null, string? sourcePath = null)
  {
-  var wwwrootSource = _defaultWwwrootPath;
+  var wwwrootSource = ResolveOutputPath(sourcePath);
   if (!Directory.Exists(wwwrootSource))
    return new WebUiDeployResult(false, $"Build output not found: {wwwrootSource}. Run 'webui build' first.", null, "build_output_missing");
 
   var target = ResolveTargetPath(targetPath);
+  // Deploying the output onto itself would delete it before the copy.
+  if (string.Equals(Path.GetFullPath(target).TrimEnd('/'), Path.GetFullPath(wwwrootSource).TrimEnd('/'), StringComparison.Ordinal))
+   return new WebUiDeployResult(false, $"Target is the build output itself: {target}. Give --target-path.", null, "target_is_source");
 
   // Ensure target parent exists
   var parent = Path.GetDirectoryName(target);
@@ -70,8 +73,6 @@ public class WebUiManager : IWebUiManager
   // The target is deleted and recopied so files dropped from a newer build do not linger.
   await Task.Run(() =>
   {
-   // When the target resolves to the default output path, this deletes the source itself before
-   // copying it.
    if (Directory.Exists(target))
     Directory.Delete(target, true);
    CopyDirectory(wwwrootSource, target);
@@ -81,20 +82,30 @@ public class WebUiManager : IWebUiManager
   return new WebUiDeployResult(true, $"Deployed {files.Length} files to: {target}", target);
  }
 
- public WebUiStatusResult GetStatus()
+ public WebUiStatusResult GetStatus(string? sourcePath = null)
  {
   var (nodeOk, nodeVer) = GetNodeJsInfo();
-  var wwwrootExists = Directory.Exists(_defaultWwwrootPath);
+  var wwwroot = ResolveOutputPath(sourcePath);
+  var wwwrootExists = Directory.Exists(wwwroot);
   var count = 0;
   if (wwwrootExists)
-   count = Directory.GetFiles(_defaultWwwrootPath, "*", SearchOption.AllDirectories).Length;
+   count = Directory.GetFiles(wwwroot, "*", SearchOption.AllDirectories).Length;
 
   // Counts as built only when the folder exists and holds at least one file.
-  return new WebUiStatusResult(wwwrootExists && count > 0, nodeOk, nodeVer, _defaultWwwrootPath, count);
+  return new WebUiStatusResult(wwwrootExists && count > 0, nodeOk, nodeVer, wwwroot, count);
  }
 
  private string ResolveWebSourcePath(string? sourcePath) =>
   !string.IsNullOrWhiteSpace(sourcePath) ? sourcePath : _defaultWebSourcePath;
+
+ /// <summary>
+ /// The build output of a source tree: placed relative to it as the default output is to the
+ /// default source (Web and the service's wwwroot in one tree).
+ /// </summary>
+ private string ResolveOutputPath(string? sourcePath) =>
+  string.IsNullOrWhiteSpace(sourcePath)
+   ? _defaultWwwrootPath
+   : Path.GetFullPath(Path.Combine(sourcePath, Path.GetRelativePath(_defaultWebSourcePath, _defaultWwwrootPath)));
 
  private string ResolveTargetPath(string? targetPath) =>
   !string.IsNullOrWhiteSpace(targetPath) ? targetPath : _defaultWwwrootPath;
@@ -146,9 +157,13 @@ public class WebUiManager : IWebUiManager
    var stderrTask = process.StandardError.ReadToEndAsync();
 
    using var cts = new CancellationTokenSource(timeoutMs);
-   // On timeout the child is left running; only the wait is abandoned.
+   // On timeout the child and its children (npm runs its scripts in a shell) are killed.
    try { await process.WaitForExitAsync(cts.Token); }
-   catch (OperationCanceledException) { return (false, $"Process timed out after {timeoutMs}ms"); }
+   catch (OperationCanceledException)
+   {
+    try { process.Kill(entireProcessTree: true); } catch { }
+    return (false, $"Process timed out after {timeoutMs}ms");
+   }
 
    await stdoutTask;
    var stderr = await stderrTask;

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 using PelreTo.DatabaseLayer;
 using PelreTo.DatabaseLayer.Helpers;
+using PelreTo.Services;
 
 namespace PelreTo.Operations.Linux
 {
@@ -68,7 +69,7 @@ namespace PelreTo.Operations.Linux
             if (existingStatus.Status != "NotFound" &&
                 existingStatus.Status != "Stopped" &&
                 existingStatus.Status != "inactive" &&
-                existingStatus.Status != "unknown")
+                existingStatus.Status.ToLowerInvariant() != "unknown")
             {
                 _progress.ReportStep("service_stop", "in_progress");
                 _serviceController.Stop(serviceName);
@@ -84,7 +85,7 @@ namespace PelreTo.Operations.Linux
                     if (stoppedStatus.Status == "Stopped" ||
                         stoppedStatus.Status == "inactive" ||
                         stoppedStatus.Status == "NotFound" ||
-                        stoppedStatus.Status == "unknown")
+                        stoppedStatus.Status.ToLowerInvariant() == "unknown")
                     {
                         stopVerified = true;
                         break;
@@ -148,9 +149,9 @@ namespace PelreTo.Operations.Linux
             {
                 _progress.ReportStep("user_create", "failed");
                 _progress.ReportStep("rollback", "in_progress");
-                // Rollback stops and deletes the service, removes the firewall rule for any port,
+                // Rollback stops and deletes the service, removes the port's firewall rule,
                 // deletes shortcuts and the service user.
-                PerformInstallRollback(serviceName, installDir);
+                PerformInstallRollback(serviceName, installDir, port);
                 return new InstallResult(false, "Failed to create service user '" + DefaultServiceName + "'", "user_create_failed");
             }
             _progress.ReportStep("user_create", "completed");
@@ -162,38 +163,40 @@ namespace PelreTo.Operations.Linux
             CopyFiles(sourcePath, installDir, percent => _progress.ReportProgress("file_copy", percent));
             _progress.ReportStep("file_copy", "completed");
 
+            _progress.ReportStep("config_write", "in_progress", new { port });
+            // Written before the ownership step, so the service user owns these files too. The port
+            // written here may differ from the requested one if it was reassigned above.
+            ConfigureAppSettings(installDir, port);
+            _progress.ReportStep("config_write", "completed");
+
+            WriteVersionFile(installDir, options.Version ?? GetAssemblyVersion());
+
             // Set file ownership to the service user
             _progress.ReportStep("ownership_set", "in_progress", new { user = DefaultServiceName });
             if (!SetFileOwnership(installDir, DefaultServiceName))
             {
                 _progress.ReportStep("ownership_set", "failed");
                 _progress.ReportStep("rollback", "in_progress");
-                PerformInstallRollback(serviceName, installDir);
+                PerformInstallRollback(serviceName, installDir, port);
                 return new InstallResult(false,
                     "Failed to set file ownership for '" + DefaultServiceName + "'. This protects the system from running the service with root-owned files.",
-                    "ownership_failed", exitCode: 4);
+                    "ownership_failed", ExitCode: 4);
             }
 
-            // The data directory is handed to the service user as well as the install directory;
-            // either chown failing aborts the install with exit code 4 and rolls back.
-            if (!SetFileOwnership("/var/lib/RenteDex", DefaultServiceName))
+            // The data directory (the parent of the app data folder, /var/lib/RenteDex) is handed
+            // to the service user as well as the install directory; either chown failing aborts
+            // the install with exit code 4 and rolls back.
+            if (!SetFileOwnership(Path.GetDirectoryName(Database.GetAppDataFolder())!, DefaultServiceName))
             {
                 _progress.ReportStep("ownership_set", "failed");
                 _progress.ReportStep("rollback", "in_progress");
-                PerformInstallRollback(serviceName, installDir);
-                return new InstallResult(false, "Failed to set data directory ownership for '" + DefaultServiceName + "'.", "ownership_failed", exitCode: 4);
+                PerformInstallRollback(serviceName, installDir, port);
+                return new InstallResult(false, "Failed to set data directory ownership for '" + DefaultServiceName + "'.", "ownership_failed", ExitCode: 4);
             }
 
             // Belt-and-braces verification
             VerifyFileOwnership(installDir, DefaultServiceName);
             _progress.ReportStep("ownership_set", "completed");
-
-            _progress.ReportStep("config_write", "in_progress", new { port });
-            // The port written here may differ from the requested one if it was reassigned above.
-            ConfigureAppSettings(installDir, port);
-            _progress.ReportStep("config_write", "completed");
-
-            WriteVersionFile(installDir, options.Version ?? GetAssemblyVersion());
 
             // Create shortcuts (non-critical, non-rollback)
             if (options.DesktopShortcut || options.StartMenuShortcut)
@@ -210,8 +213,8 @@ namespace PelreTo.Operations.Linux
             {
                 _progress.ReportStep("service_create", "failed");
                 _progress.ReportStep("rollback", "in_progress");
-                PerformInstallRollback(serviceName, installDir);
-                return new InstallResult(false, "Failed to create service", "service_create_failed", exitCode: 3);
+                PerformInstallRollback(serviceName, installDir, port);
+                return new InstallResult(false, "Failed to create service", "service_create_failed", ExitCode: 3);
             }
             _progress.ReportStep("service_create", "completed");
 
@@ -220,11 +223,12 @@ namespace PelreTo.Operations.Linux
             {
                 // Add firewall rule
                 _progress.ReportStep("firewall_add", "in_progress", new { port });
-                if (!_firewallManager.AddRule(port, "tcp", "PelreTo Application"))
+                // No name: the manager's own rule name for the port, the one the TUI looks for.
+                if (!_firewallManager.AddRule(port, "tcp"))
                 {
                     _progress.ReportStep("firewall_add", "failed");
                     _progress.ReportStep("rollback", "in_progress");
-                    PerformInstallRollback(serviceName, installDir);
+                    PerformInstallRollback(serviceName, installDir, port);
                     return new InstallResult(false, "Failed to add firewall rule", "firewall_rule_failed");
                 }
                 _progress.ReportStep("firewall_add", "completed");
@@ -238,11 +242,11 @@ namespace PelreTo.Operations.Linux
                     var diagnosis = (_serviceController as LinuxServiceController)?.DiagnoseServiceFailure(serviceName);
                     _progress.ReportStep("service_start", "failed");
                     _progress.ReportStep("rollback", "in_progress");
-                    PerformInstallRollback(serviceName, installDir);
+                    PerformInstallRollback(serviceName, installDir, port);
                     var errorMsg = "Failed to start service";
                     if (!string.IsNullOrEmpty(diagnosis))
                         errorMsg += "\n\nDiagnosis:\n" + diagnosis;
-                    return new InstallResult(false, errorMsg, "service_start_failed", exitCode: 3);
+                    return new InstallResult(false, errorMsg, "service_start_failed", ExitCode: 3);
                 }
                 _progress.ReportStep("service_start", "completed");
 
@@ -258,12 +262,12 @@ namespace PelreTo.Operations.Linux
                     ? "Installation completed successfully. Health check passed."
                     : "Installation completed. Health check did not respond (service may still be starting).";
                 _progress.ReportStep("install_complete", "completed", new { installDir, port });
-                return new InstallResult(true, resultMessage, installDir: installDir, port: port);
+                return new InstallResult(true, resultMessage, InstallPath: installDir, Port: port);
             }
             catch
             {
                 _progress.ReportStep("rollback", "in_progress");
-                PerformInstallRollback(serviceName, installDir);
+                PerformInstallRollback(serviceName, installDir, port);
                 throw;
             }
         }
@@ -285,7 +289,7 @@ namespace PelreTo.Operations.Linux
             if (initialStatus.Status != "NotFound" &&
                 initialStatus.Status != "Stopped" &&
                 initialStatus.Status != "inactive" &&
-                initialStatus.Status != "unknown")
+                initialStatus.Status.ToLowerInvariant() != "unknown")
             {
                 _progress.ReportStep("service_stop", "in_progress");
                 _serviceController.Stop(serviceName);
@@ -311,7 +315,7 @@ namespace PelreTo.Operations.Linux
             // The port is read from the installed config rather than the default, since install
             // may have reassigned it.
             var actualPort = SafeReadPortFromConfig(installDir);
-            _firewallManager.RemoveRule("PelreTo Application", actualPort);
+            _firewallManager.RemoveRule(FirewallService.GetServiceRuleName(actualPort), actualPort);
             _progress.ReportStep("firewall_remove", "completed");
 
             // Remove shortcuts
@@ -352,7 +356,7 @@ namespace PelreTo.Operations.Linux
             }
 
             _progress.ReportStep("uninstall_complete", "completed", new { installDir });
-            return new InstallResult(true, "Uninstallation completed successfully", installDir: installDir);
+            return new InstallResult(true, "Uninstallation completed successfully", InstallPath: installDir);
         }
 
         public override async Task<InstallResult> UpgradeAsync(UpgradeOptions options)
@@ -408,7 +412,7 @@ namespace PelreTo.Operations.Linux
             if (currentStatus.Status != "NotFound" &&
                 currentStatus.Status != "Stopped" &&
                 currentStatus.Status != "inactive" &&
-                currentStatus.Status != "unknown")
+                currentStatus.Status.ToLowerInvariant() != "unknown")
             {
                 try
                 {
@@ -480,7 +484,7 @@ namespace PelreTo.Operations.Linux
                     // then tries to start the service again.
                     PerformUpgradeRollback(serviceName, installDir, configBackupPath, dbBackupFiles);
                     CleanupBackupFiles(configBackupPath, dbBackupFiles);
-                    return new InstallResult(false, "Failed to recreate service during upgrade", "service_create_failed", exitCode: 3);
+                    return new InstallResult(false, "Failed to recreate service during upgrade", "service_create_failed", ExitCode: 3);
                 }
                 _progress.ReportStep("service_recreate", "completed");
             }
@@ -504,7 +508,7 @@ namespace PelreTo.Operations.Linux
                     _progress.ReportStep("rollback", "in_progress");
                     PerformUpgradeRollback(serviceName, installDir, configBackupPath, dbBackupFiles);
                     CleanupBackupFiles(configBackupPath, dbBackupFiles);
-                    return new InstallResult(false, "Failed to start service after upgrade", "service_start_failed", exitCode: 3);
+                    return new InstallResult(false, "Failed to start service after upgrade", "service_start_failed", ExitCode: 3);
                 }
                 _progress.ReportStep("service_start", "completed");
 
@@ -523,7 +527,7 @@ namespace PelreTo.Operations.Linux
                 // earlier returns before the stop they stay in place.
                 CleanupBackupFiles(configBackupPath, dbBackupFiles);
                 _progress.ReportStep("upgrade_complete", "completed", new { installDir });
-                return new InstallResult(true, upgradeResult, installDir: installDir);
+                return new InstallResult(true, upgradeResult, InstallPath: installDir);
             }
             catch
             {
@@ -563,7 +567,7 @@ namespace PelreTo.Operations.Linux
                 ? $"Version metadata updated from '{existingVersion ?? "unknown"}' to '{targetVersion}'."
                 : "Version metadata already up to date (" + targetVersion + ").";
 
-            return Task.FromResult(new InstallResult(true, message, installDir: installDir));
+            return Task.FromResult(new InstallResult(true, message, InstallPath: installDir));
         }
 
         public override async Task<InstallResult> RestoreBackupAsync(RestoreOptions options)
@@ -591,7 +595,7 @@ namespace PelreTo.Operations.Linux
             if (currentStatus.Status != "NotFound" &&
                 currentStatus.Status != "Stopped" &&
                 currentStatus.Status != "inactive" &&
-                currentStatus.Status != "unknown")
+                currentStatus.Status.ToLowerInvariant() != "unknown")
             {
                 _progress.ReportStep("service_stop", "in_progress");
                 _serviceController.Stop(serviceName);
@@ -650,7 +654,7 @@ namespace PelreTo.Operations.Linux
             return new InstallResult(true,
                 "Database restored successfully (backup version " + validation.BackupVersion
                 + "). Pending schema migrations are applied automatically at service startup.",
-                installDir: options.InstallDir);
+                InstallPath: options.InstallDir);
         }
 
         public override string? GetInstalledVersion()
@@ -853,14 +857,14 @@ namespace PelreTo.Operations.Linux
             }
         }
 
-        private void PerformInstallRollback(string serviceName, string installDir)
+        private void PerformInstallRollback(string serviceName, string installDir, int port)
         {
             // Stop and remove service
             try { _serviceController.Stop(serviceName); } catch { }
             try { _serviceController.DeleteService(serviceName); } catch { }
 
-            // Remove firewall rule regardless of port
-            try { _firewallManager.RemoveRule("PelreTo Application", null); } catch { }
+            // Remove the firewall rule the install adds for the port
+            try { _firewallManager.RemoveRule(FirewallService.GetServiceRuleName(port), port); } catch { }
 
             // Clean up shortcuts created before failure
             try { DeleteShortcuts(); } catch { }

@@ -10,10 +10,12 @@ namespace PelreTo.Operations.Linux;
 public sealed class LinuxPowerManager : IPowerManager, IDisposable
 {
     /// <summary>
-    /// Holds the running systemd-inhibit child; the sleep lock lasts exactly as long as this
-    /// process lives.
+    /// The systemd-inhibit child started by this process, if any. The lock it holds outlives the
+    /// CLI: its PID is kept in the data folder so a later AllowSleep can end it.
     /// </summary>
     private Process? _inhibitProcess;
+
+    private static string PidFile => Path.Combine(PelreTo.DatabaseLayer.Helpers.Database.GetAppDataFolder(), "sleep-inhibitor.pid");
 
     /// <summary>
     /// Prevents sleep by starting a systemd-inhibit process that blocks sleep.
@@ -23,20 +25,30 @@ public sealed class LinuxPowerManager : IPowerManager, IDisposable
     {
         try
         {
+            // An inhibitor left by an earlier call still holds the lock.
+            if (FindInhibitor() != null)
+                return true;
+
             // "sleep infinity" keeps the inhibitor alive until it is killed, so the lock is
-            // released only by AllowSleep or Dispose.
+            // released only by AllowSleep.
             var psi = new ProcessStartInfo("systemd-inhibit",
                 "--what=sleep --who=PelreTo --why=Prevent sleep during operation --mode=block sleep infinity")
             {
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            // Calling this again overwrites the field without stopping the earlier child, whose
-            // lock then stays held.
             _inhibitProcess = Process.Start(psi);
-            return _inhibitProcess != null;
+            if (_inhibitProcess == null)
+                return false;
+            // A refused inhibitor (no logind, no rights) exits at once.
+            if (_inhibitProcess.WaitForExit(1000))
+                return false;
+            Directory.CreateDirectory(Path.GetDirectoryName(PidFile)!);
+            File.WriteAllText(PidFile, _inhibitProcess.Id.ToString());
+            return true;
         }
         catch
         {
@@ -45,28 +57,40 @@ public sealed class LinuxPowerManager : IPowerManager, IDisposable
     }
 
     /// <summary>
-    /// Allows sleep by terminating the systemd-inhibit process.
+    /// Allows sleep by terminating the systemd-inhibit process recorded in the data folder.
     /// </summary>
     public bool AllowSleep()
     {
         try
         {
-            if (_inhibitProcess != null && !_inhibitProcess.HasExited)
-            {
-                // Kill(true) takes down the whole tree, including the child sleep, so the
-                // inhibitor lock is freed.
-                _inhibitProcess.Kill(true);
-                _inhibitProcess.Dispose();
-            }
+            // Kill(true) takes down the whole tree, including the child sleep, so the inhibitor
+            // lock is freed.
+            FindInhibitor()?.Kill(true);
+            File.Delete(PidFile);
             _inhibitProcess = null;
             return true;
         }
         catch
         {
-            // The field is cleared even on failure, so a later call never retries killing that
-            // process.
-            _inhibitProcess = null;
             return false;
+        }
+    }
+
+    /// <summary>
+    /// The recorded inhibitor while it still runs; null when none was recorded or it has ended.
+    /// </summary>
+    private static Process? FindInhibitor()
+    {
+        if (!File.Exists(PidFile) || !int.TryParse(File.ReadAllText(PidFile).Trim(), out var pid))
+            return null;
+        try
+        {
+            var process = Process.GetProcessById(pid);
+            return !process.HasExited && process.ProcessName == "systemd-inhibit" ? process : null;
+        }
+        catch (ArgumentException)
+        {
+            return null;
         }
     }
 
@@ -106,23 +130,11 @@ public sealed class LinuxPowerManager : IPowerManager, IDisposable
     }
 
     /// <summary>
-    /// Disposes the inhibit process if running.
+    /// Releases the process handle; the inhibitor itself keeps running until AllowSleep.
     /// </summary>
     public void Dispose()
     {
-        // Errors while killing are swallowed so disposal never throws.
-        if (_inhibitProcess != null)
-        {
-            try
-            {
-                if (!_inhibitProcess.HasExited)
-                {
-                    _inhibitProcess.Kill(true);
-                }
-                _inhibitProcess.Dispose();
-            }
-            catch { }
-            _inhibitProcess = null;
-        }
+        _inhibitProcess?.Dispose();
+        _inhibitProcess = null;
     }
 }

@@ -56,6 +56,7 @@ public sealed class LinuxServiceController : IServiceController
             var psi = new ProcessStartInfo("systemctl", new[] { "show", name, "--property=ActiveState,MainPID,ExecMainStartTimestamp" })
             {
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
@@ -94,8 +95,8 @@ public sealed class LinuxServiceController : IServiceController
     {
         try
         {
-            // The unit hardcodes user, group and working directory; startType is not used, and the
-            // service is always enabled at boot via WantedBy.
+            // The unit hardcodes user and group and runs from the folder of exePath; startType is
+            // not used, and the service is always enabled at boot via WantedBy.
             var unit = $@"[Unit]
 Description={displayName}
 After=network.target
@@ -107,8 +108,8 @@ StartLimitBurst=3
 Type=simple
 User=pelreto
 Group=pelreto
-WorkingDirectory=/opt/pelreto
-ExecStart=/usr/bin/dotnet {exePath}
+WorkingDirectory={Path.GetDirectoryName(exePath)}
+ExecStart={ResolveDotnet()} {exePath}
 Restart=always
 RestartSec=10
 SyslogIdentifier={serviceName}
@@ -205,6 +206,14 @@ WantedBy=multi-user.target
             return null;
         }
     }
+
+    /// <summary>
+    /// The dotnet host found on PATH, else the usual /usr/bin/dotnet.
+    /// </summary>
+    private static string ResolveDotnet() =>
+        (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries)
+            .Select(dir => Path.Combine(dir, "dotnet"))
+            .FirstOrDefault(File.Exists) ?? "/usr/bin/dotnet";
 
     /// <summary>
     /// Runs systemctl with the given arguments.

@@ -243,7 +243,7 @@ public class WindowsInstallManager : InstallManagerBase
 
             // Step 16: Complete
             _progress.ReportStep("install_complete", "completed", new { path = installDir, port });
-            return new InstallResult(true, "Installation completed successfully.", InstallPath: installDir, ServicePort: port);
+            return new InstallResult(true, "Installation completed successfully.", InstallPath: installDir, Port: port);
         }
         catch
         {

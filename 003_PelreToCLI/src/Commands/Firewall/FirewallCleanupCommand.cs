@@ -59,14 +59,24 @@ public class FirewallCleanupCommand : AsyncCommand<FirewallCleanupSettings>
             return Task.FromResult(0);
         }
 
-        // The listing and prompt are written to the console even in JSON mode, so JSON output is
-        // not the only text on stdout.
-        Console.WriteLine($"Found {inactiveRules.Count} inactive PelreTo firewall rule(s):");
-        Console.WriteLine();
-        for (int i = 0; i < inactiveRules.Count; i++)
+        // JSON callers cannot answer a prompt, so without --force the command refuses instead of
+        // waiting on stdin.
+        if (_output.IsJson && !settings.Force)
         {
-            var rule = inactiveRules[i];
-            Console.WriteLine($"  [{i + 1}] {rule.Name,-40} {rule.Protocol}/{rule.Port,-6} Inactive");
+            _output.WriteError("confirmation_required", $"Found {inactiveRules.Count} inactive rule(s); pass --force to remove them.", ExitCodes.GeneralError);
+            return Task.FromResult(ExitCodes.GeneralError);
+        }
+
+        // The listing and prompt are for text mode; JSON output stays the only text on stdout.
+        if (!_output.IsJson)
+        {
+            Console.WriteLine($"Found {inactiveRules.Count} inactive PelreTo firewall rule(s):");
+            Console.WriteLine();
+            for (int i = 0; i < inactiveRules.Count; i++)
+            {
+                var rule = inactiveRules[i];
+                Console.WriteLine($"  [{i + 1}] {rule.Name,-40} {rule.Protocol}/{rule.Port,-6} Inactive");
+            }
         }
 
         if (!settings.Force)

@@ -55,6 +55,7 @@ public class InstallCommandSettings : PelreToSettings
     /// Create desktop shortcut (default: true).
     /// </summary>
     [CommandOption("--desktop-shortcut")]
+    [DefaultValue(true)]
     [Description("Create desktop shortcut (default: true)")]
     public bool DesktopShortcut { get; set; } = true;
 
@@ -62,6 +63,7 @@ public class InstallCommandSettings : PelreToSettings
     /// Create Start Menu shortcut (default: true).
     /// </summary>
     [CommandOption("--start-menu-shortcut")]
+    [DefaultValue(true)]
     [Description("Create Start Menu shortcut (default: true)")]
     public bool StartMenuShortcut { get; set; } = true;
 }

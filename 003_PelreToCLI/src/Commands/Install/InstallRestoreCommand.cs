@@ -28,7 +28,7 @@ public class InstallRestoreCommand : AsyncCommand<RestoreCommandSettings>
 
         var options = new RestoreOptions
         (
-            From: settings.From,
+            BackupPath: settings.From,
             InstallDir: settings.InstallDir,
             ServiceName: settings.ServiceName
         );

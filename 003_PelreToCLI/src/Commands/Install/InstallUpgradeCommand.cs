@@ -1,6 +1,7 @@
 using PelreTo.CLI.Output;
 using PelreTo.CLI.Progress;
 using PelreTo.Operations;
+using Spectre.Console;
 using Spectre.Console.Cli;
 
 namespace PelreTo.CLI.Commands.Install;

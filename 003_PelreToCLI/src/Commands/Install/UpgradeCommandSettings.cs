@@ -48,6 +48,7 @@ public class UpgradeCommandSettings : PelreToSettings
     /// Create desktop shortcut (default: true).
     /// </summary>
     [CommandOption("--desktop-shortcut")]
+    [DefaultValue(true)]
     [Description("Create desktop shortcut (default: true)")]
     public bool DesktopShortcut { get; set; } = true;
 
@@ -55,6 +56,7 @@ public class UpgradeCommandSettings : PelreToSettings
     /// Create Start Menu shortcut (default: true).
     /// </summary>
     [CommandOption("--start-menu-shortcut")]
+    [DefaultValue(true)]
     [Description("Create Start Menu shortcut (default: true)")]
     public bool StartMenuShortcut { get; set; } = true;
 }

@@ -11,7 +11,7 @@ public class WebUiDeployCommand(IWebUiManager manager, IOutputFormatter output) 
         output.SetFormat(settings.Format);
 
         // TargetPath is null when --target-path is omitted.
-        var result = await manager.DeployAsync(settings.TargetPath);
+        var result = await manager.DeployAsync(settings.TargetPath, settings.SourcePath);
 
         if (!result.Success)
         {

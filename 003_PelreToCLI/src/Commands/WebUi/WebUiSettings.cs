@@ -5,7 +5,8 @@ using Spectre.Console.Cli;
 namespace PelreTo.CLI.Commands.WebUi;
 
 /// <summary>
-/// Format comes from the shared base settings. Both path options are optional.
+/// Format comes from the shared base settings. The path options are optional; build, deploy and
+/// status all take the source tree.
 /// </summary>
 public class WebUiSettings : PelreToSettings
 {
@@ -14,7 +15,7 @@ public class WebUiSettings : PelreToSettings
     public string? SourcePath { get; set; }
 }
 
-public class WebUiDeploySettings : PelreToSettings
+public class WebUiDeploySettings : WebUiSettings
 {
     [CommandOption("--target-path")]
     [Description("Target path for deploying wwwroot files")]
@@ -22,6 +23,6 @@ public class WebUiDeploySettings : PelreToSettings
 }
 
 /// <summary>
-/// This command takes only the shared base options.
+/// This command takes only the source path and the shared base options.
 /// </summary>
-public class WebUiStatusSettings : PelreToSettings;
+public class WebUiStatusSettings : WebUiSettings;

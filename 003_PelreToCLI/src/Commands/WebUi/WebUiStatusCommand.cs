@@ -13,7 +13,7 @@ public class WebUiStatusCommand(IWebUiManager manager, IOutputFormatter output) 
     {
         output.SetFormat(settings.Format);
 
-        var status = manager.GetStatus();
+        var status = manager.GetStatus(settings.SourcePath);
 
         // The message is empty, so the JSON result carries only the data object.
         if (output.IsJson)

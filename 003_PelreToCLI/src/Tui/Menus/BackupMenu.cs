@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using PelreTo.Facades;
 using PelreTo.Operations;
 using Spectre.Console;
@@ -236,7 +237,7 @@ public class BackupMenu
             bool restarted = AnsiConsole.Status()
                 .Spinner(Spinner.Known.Dots)
                 .SpinnerStyle(Style.Parse("blue"))
-                .Start("[blue]Restarting service...[/]", _ => _serviceController.Restart("PelreTo"));
+                .Start("[blue]Restarting service...[/]", _ => _serviceController.Restart(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "PelreTo" : "pelreto"));
 
             if (!restarted)
             {

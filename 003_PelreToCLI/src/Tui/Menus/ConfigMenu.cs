@@ -19,6 +19,8 @@ public class ConfigMenu(
 {
     private const string ChangePort = "Change Listening Port";
     private const string ChangeLogLevel = "ASP.NET Log Level";
+    private static string ServiceName =>
+        RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "PelreTo" : "pelreto";
     private static readonly string[] LogLevels =
         ["Trace", "Debug", "Information", "Warning", "Error", "Critical", "None"];
 
@@ -89,9 +91,8 @@ public class ConfigMenu(
         if (!portChecker.IsPortAvailable(newPort))
         {
             var checkResult = portChecker.CheckPortAvailability(newPort);
-            // The service name is title-case on Windows and lower-case elsewhere; the restart
-            // helper always passes the title-case name.
-            var serviceName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "PelreTo" : "pelreto";
+            // The service name is title-case on Windows and lower-case elsewhere.
+            var serviceName = ServiceName;
             try
             {
                 // When the status lookup fails, the first check result stands and the port counts
@@ -109,7 +110,7 @@ public class ConfigMenu(
 
             // Only a port held by this service may be reused; any other holder aborts before
             // config is touched.
-            if (checkResult.Status != PortAvailability.PelreTo)
+            if (checkResult.Status != PortAvailability.OwnedByUs)
             {
                 ShowError($"Port {newPort} is already in use.");
                 PressAnyKey();
@@ -117,7 +118,7 @@ public class ConfigMenu(
             }
         }
 
-        if (!TuiStyles.Confirm($"Update listening port to {newPort}?", defaultNo: true))
+        if (!TuiStyles.Confirm($"Update listening port to {newPort}?", defaultYes: false))
         {
             AnsiConsole.MarkupLine("[dim]Cancelled.[/]");
             return;
@@ -130,7 +131,7 @@ public class ConfigMenu(
         // new port and the operator is told to update the rule by hand.
         try
         {
-            firewallManager.AddRule(newPort, "tcp", serviceName: null);
+            firewallManager.AddRule(newPort, "tcp", name: null);
         }
         catch
         {
@@ -175,7 +176,7 @@ public class ConfigMenu(
             .Spinner(Spinner.Known.Dots)
             .SpinnerStyle(Style.Parse("blue"))
             .Start("[blue]Restarting service...[/]",
-                _ => serviceController.Restart("PelreTo"));
+                _ => serviceController.Restart(ServiceName));
 
         if (!success)
             AnsiConsole.MarkupLine(

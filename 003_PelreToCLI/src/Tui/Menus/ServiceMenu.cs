@@ -135,16 +135,18 @@ public class ServiceMenu
     {
         var choices = new List<string>();
 
-        // Choices depend on the exact status string. Only "Running" offers Stop and Restart, and
-        // only "Stopped" offers Start alone. Every other value falls to the default branch, which
-        // offers Recreate and Start.
+        // Choices depend on the exact status string, in its Windows or systemd spelling. Only
+        // "Running"/"active" offers Stop and Restart, and only "Stopped"/"inactive" offers Start
+        // alone. Every other value falls to the default branch, which offers Recreate and Start.
         switch (serviceStatus)
         {
             case "Running":
+            case "active":
                 choices.Add(StopService);
                 choices.Add(RestartService);
                 break;
             case "Stopped":
+            case "inactive":
                 choices.Add(StartService);
                 break;
             default:
@@ -216,7 +218,8 @@ public class ServiceMenu
 
         // The executable is expected in the default install directory: "PelreTo.Service.exe" on
         // Windows and "PelreTo.Service" elsewhere. Creation is refused if that file is missing.
-        var exeExtension = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : "";
+        // Linux units run the assembly through dotnet, as the install writes them.
+        var exeExtension = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : ".dll";
         var exePath = Path.Combine(_installManager.DefaultInstallDirectory, $"PelreTo.Service{exeExtension}");
 
         if (!File.Exists(exePath))
@@ -331,8 +334,8 @@ public class ServiceMenu
         if (isLinked)
         {
             actions.Add("Reset Password");
-            // A linked user can only be unlinked. Unlinking relinks the service to the account
-            // named "LocalSystem" instead of removing the account.
+            // A linked user can only be unlinked. Unlinking relinks the service to LocalSystem
+            // (on Linux to the install's service user) instead of removing the account.
             actions.Add("Unlink from Service (revert to LocalSystem)");
         }
         else
@@ -512,7 +515,9 @@ public class ServiceMenu
     {
         if (!TuiStyles.Confirm("Revert service to LocalSystem?", false)) return;
 
-        if (_userCreator.LinkServiceToUser(ServiceName, "LocalSystem", null))
+        // Linux has no LocalSystem: the unit goes back to the install's own service user.
+        var account = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "LocalSystem" : _userCreator.GetDefaultServiceUsername();
+        if (_userCreator.LinkServiceToUser(ServiceName, account, null))
         {
             _serviceController.Restart(ServiceName);
             AnsiConsole.Write(new Panel("[green]Service reverted to LocalSystem and restarting...[/]")

@@ -140,7 +140,7 @@ namespace PelreTo.CLI.Tui.Menus
                         .Border(BoxBorder.Rounded)
                         .BorderColor(Color.Yellow));
             }
-            else if (portStatus.Status == PortAvailability.InUseByOther)
+            else if (portStatus.Status == PortAvailability.OwnedByOther)
             {
                 AnsiConsole.Write(
                     new Panel($"[red]Port {currentPort} is in use by another program (PID: {portStatus.OwnerProcessId}).[/]\n\n" +
