@@ -1,5 +1,6 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.LisLayer.Models;
+using LIS = PelreTo.LisLayer.Models.LIS;
 using PelreTo.DatabaseLayer.Models.DatabaseEventArgs;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
@@ -395,7 +396,7 @@ namespace PelreTo.Evaluators.ASTM
                     // so repeated records for one sample share a session.
                     if (string.IsNullOrEmpty(SessionId) || BarCode != CurrentBarCode)
                     {
-                        StartSession(BarCode, SessionType.ORDER);
+                        StartSession(BarCode, SessionType.Order);
                         LogDeviceMessage($"ORDER process started (Isolated) for sample {BarCode} (SessionId: {SessionId})",LogDirection.In, Participant.Device);
                     }
 
@@ -414,7 +415,7 @@ namespace PelreTo.Evaluators.ASTM
                     RequestType = RequestType.Result;
                     if (string.IsNullOrEmpty(SessionId) || BarCode != CurrentBarCode)
                     {
-                        StartSession(BarCode, SessionType.RESULT);
+                        StartSession(BarCode, SessionType.Result);
                         LogDeviceMessage($"RESULT process started (Isolated) for sample {BarCode} (SessionId: {SessionId})",LogDirection.In, Participant.Device);
                     }
 

@@ -1,5 +1,6 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.LisLayer.Models;
+using LIS = PelreTo.LisLayer.Models.LIS;
 using PelreTo.Enums.Logging;
 using PelreTo.Models;
 using Exception = System.Exception;

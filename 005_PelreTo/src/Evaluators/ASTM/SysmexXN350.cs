@@ -4,8 +4,6 @@ using PelreTo.Models;
 using System;
 using System.IO.Ports;
 using System.Linq;
-using static PelreTo.DatabaseLayer.Models.Supported_Device;
-using static PelreTo.Evaluators.Helper;
 
 namespace PelreTo.Evaluators.ASTM
 {

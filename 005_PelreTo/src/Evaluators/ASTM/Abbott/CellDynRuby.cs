@@ -237,7 +237,7 @@ namespace PelreTo.Evaluators.ASTM.Abbott
                     BarCode = GetQuerySampleNumber(record);
                     // A Q record marks an order request. The response is built elsewhere from
                     // RequestType, BarCode and the specimen fields set here.
-                    StartSession(BarCode, SessionType.HostQuery);
+                    StartSession(BarCode, SessionType.Order);
                     DeviceSampleType = GetOrderSampleType(record);
                     InstrumentSpecimen = GetOrderInstrumentSpecimen(record);
                     RequestType = RequestType.Order;
@@ -255,7 +255,7 @@ namespace PelreTo.Evaluators.ASTM.Abbott
                     // follow are added to this list under this BarCode, so R records must follow
                     // their O record.
                     BarCode = GetOrderSampleNumber(record);
-                    StartSession(BarCode, SessionType.HostQuery);
+                    StartSession(BarCode, SessionType.Order);
                     Results = new List<LisResult>();
                     RequestType = RequestType.Result;
 

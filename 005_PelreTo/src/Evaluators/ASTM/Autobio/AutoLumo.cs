@@ -1,5 +1,4 @@
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.Evaluators.Checksum;
 using PelreTo.Helpers.Logging;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
@@ -358,7 +357,7 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                     LogVerbose(Enums.Logging.VerboseCategory.OrderRequest, "AutoLumo - Processing query record for order request");
 
                     BarCode = GetQuerySampleNumber(record);
-                    StartSession(BarCode, DatabaseLayer.Models.SessionType.OrderRequest);
+                    StartSession(BarCode, DatabaseLayer.Models.SessionType.Order);
                     DeviceSampleType = GetOrderSampleType(record);
                     InstrumentSpecimen = GetOrderInstrumentSpecimen(record);
                     RequestType = Enums.Protocol.RequestType.Order;
@@ -378,7 +377,7 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                     OrderRecord = record;
                     BarCode = GetOrderSampleNumber(record);
                     // The result path also opens an OrderRequest session type.
-                    StartSession(BarCode, DatabaseLayer.Models.SessionType.OrderRequest);
+                    StartSession(BarCode, DatabaseLayer.Models.SessionType.Order);
                     Results = new List<LisResult>();
                     RequestType = Enums.Protocol.RequestType.Result;
 

@@ -1,5 +1,4 @@
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.Evaluators.Checksum;
 using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LIS;
 using PelreTo.Models;

@@ -2,7 +2,6 @@ using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.LisLayer.Models;
 using PelreTo.Models;
-using PelreTo.Models.ETO;
 
 namespace PelreTo.Evaluators.ASTM.Erba;
 

@@ -1,19 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using PelreTo.DatabaseLayer.DAL.TableDataGateway;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.DatabaseLayer.Models.DatabaseEventArgs;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
 using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LIS;
-using PelreTo.Evaluators.ASTM.External;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RecordType = PelreTo.DatabaseLayer.Models.DatabaseEnums.RecordType;
 
 namespace PelreTo.Evaluators.ASTM.Liaison
 {
@@ -620,7 +617,7 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                     $"Combined barcode created: {BarCode} ({PendingBarcodes.Count} individual barcodes)");
 
                 // Start session (Q = Order request = Client-initiated)
-                StartSession(BarCode, DatabaseLayer.Models.SessionType.ClientInitiated);
+                StartSession(BarCode, DatabaseLayer.Models.SessionType.Order);
 
                 // Log to session-specific logs
                 LogDeviceMessage($"ORDER request received for multi-barcode query: {BarCode} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
@@ -665,7 +662,7 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                     $"Combined barcode created: {BarCode} ({PendingBarcodes.Count} individual samples)");
 
                 // Start session (R = Result sending = Device-initiated)
-                StartSession(BarCode, DatabaseLayer.Models.SessionType.DeviceInitiated);
+                StartSession(BarCode, DatabaseLayer.Models.SessionType.Result);
 
                 // Log to session-specific logs
                 LogDeviceMessage($"RESULT process started for multi-sample message: {BarCode} (SessionId: {SessionId})", LogDirection.In, Participant.Device);

@@ -1,6 +1,5 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
-using PelreTo.Evaluators.Base;
 using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LIS;
 using PelreTo.Models;

@@ -1,6 +1,5 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
-using PelreTo.Evaluators.Base;
 using PelreTo.Models;
 using System;
 

@@ -3,7 +3,6 @@ using PelreTo.DatabaseLayer;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
-using PelreTo.Evaluators.Base;
 using PelreTo.Evaluators.Behaviors;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
@@ -101,7 +100,7 @@ public class Infinity : ASTM, IHasExtraOptions, IDisposable
 
 
         // Initialize KeepAlive behavior (10 second default interval).
-        _keepAlive = new KeepAliveBehavior(SettingName, defaultIntervalSeconds: 10, defaultStartupDelayMs: 1000);
+        _keepAlive = new KeepAliveBehavior(SettingName, 10, 1000);
         // The handler runs on the ticker's schedule, alongside device traffic, so it checks the
         // phase before touching the link.
         _keepAlive.OnKeepAliveTick += (s, e) =>
@@ -376,7 +375,7 @@ public class Infinity : ASTM, IHasExtraOptions, IDisposable
         // starting a second message.
         if (message == enq)   // Device sent an ENQ (inquiry) message, we are busy now
         {
-            SendMessage(new AppEventArgs.EvaluatorMessageEventArgs(nack, ""));
+            SendMessage(new Models.AppEventArgs.EvaluatorMessageEventArgs(nack, ""));
             LogVerbose(VerboseCategory.ProtocolState, "Infinity - Incoming ENQ rejected (busy processing)");
         }
         else

@@ -50,9 +50,9 @@ namespace PelreTo.Evaluators.ASTM.Siemens
             CustomMaxFrameSize = 240;
 
             _keepAlive = new KeepAliveBehavior(
-                settingKey:     $"AtellicaAnalyzerExtraOptions_{Analyzer.ID}",
-                defaultMinutes: 10,
-                timeoutMs:      60_000);
+                $"AtellicaAnalyzerExtraOptions_{Analyzer.ID}",
+                10,
+                60_000);
 
             _keepAlive.OnKeepAliveTick += (s, e) =>
             {
@@ -277,10 +277,10 @@ namespace PelreTo.Evaluators.ASTM.Siemens
             }
 
             return ProcessDeviceResult(
-                deviceCode:   deviceCode,
-                resultValue:  resultValue,
-                sampleNumber: BarCode,
-                groupTestCode: "");
+                deviceCode,
+                resultValue,
+                BarCode,
+                "");
         }
 
         public override void OnDeviceConnected()

@@ -66,8 +66,8 @@ namespace PelreTo.Evaluators.ASTM.Sysmex
                 $"Processing mode: {processingMode} (HasSubTests={isGroupMode})");
 
             Result tempResult = isGroupMode
-                ? ProcessDeviceResult(deviceCode: "", resultValue: resultValue, sampleNumber: this.BarCode, groupTestCode: deviceCode)
-                : ProcessDeviceResult(deviceCode: deviceCode, resultValue: resultValue, sampleNumber: this.BarCode, groupTestCode: "");
+                ? ProcessDeviceResult("", resultValue, this.BarCode, deviceCode)
+                : ProcessDeviceResult(deviceCode, resultValue, this.BarCode, "");
 
             LogVerbose(VerboseCategory.ResultProcessing,
                 $"Result processed: TestCode={tempResult.LisTestCode}, SubTestCode={tempResult.LisSubTestCode}, CanSave={tempResult.CanSave}");

@@ -5,7 +5,6 @@ using PelreTo.Enums.Logging;
 using PelreTo.Helpers.Core;
 using PelreTo.LisLayer.Models;
 using PelreTo.Models;
-using static PelreTo.Evaluators.Helper;
 
 namespace PelreTo.Evaluators.ASTM.ThermoFisher
 {

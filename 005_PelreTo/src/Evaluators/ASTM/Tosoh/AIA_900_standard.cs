@@ -1,7 +1,6 @@
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Enums.Protocol;
-using PelreTo.Helpers.Database;
 using PelreTo.LisLayer.Models;
 using PelreTo.Models;
 using Microsoft.Data.Sqlite;
@@ -13,10 +12,7 @@ using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
-using static PelreTo.DatabaseLayer.Models.Supported_Device;
 using static PelreTo.Helpers.Core.Helper;
-using static PelreTo.Helpers.Database.Database;
-using ModelHelper = PelreTo.Evaluators.Helper;
 
 namespace PelreTo.Evaluators.ASTM.Tosoh
 {

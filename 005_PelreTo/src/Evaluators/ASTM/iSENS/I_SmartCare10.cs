@@ -79,7 +79,7 @@ namespace PelreTo.Evaluators.ASTM.iSENS
 
             // BarCode is the sample number set earlier in the session, so the result is tied to
             // that sample.
-            return ProcessDeviceResult(deviceTestCode, resultValue, barcode: BarCode);
+            return ProcessDeviceResult(deviceTestCode, resultValue, BarCode);
         }
     }
 }

@@ -274,9 +274,9 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
             }
 
             // A bad checksum is NACKed and the frame is dropped, but the offset has already moved
-            // past it, so the device is expected to resend that frame. With ChecksumType.None
+            // past it, so the device is expected to resend that frame. With ChecksumType.Null
             // every parsed frame is accepted whatever its checksum flag.
-            if (!frame.ChecksumValid && _checksumType != ChecksumType.None)
+            if (!frame.ChecksumValid && _checksumType != ChecksumType.Null)
             {
                 SendNack();
                 continue;
