@@ -278,15 +278,26 @@ public class LabProMessageParser
             TimeoutSeconds: int.TryParse(Field(record, delimiter, 10), out int t) ? t : 0);
     }
 
+    /// <summary>
+    /// A text field with its enclosing string delimiters removed.
+    /// </summary>
+    private static string Text(string record, string delimiter, string stringDelimiter, int index)
+    {
+        string value = Field(record, delimiter, index);
+        return string.IsNullOrEmpty(stringDelimiter) ? value : value.Trim(stringDelimiter.ToCharArray());
+    }
+
+    // The record fields follow the order of the record types, the sequence number first; P and B
+    // keep the positions of the records LabPro.cs sends (P: 5 is the middle initial, not kept).
     private static LabProPRecord ParsePRecord(string record, string delimiter, string stringDelimiter)
     {
         return new LabProPRecord(
-            PatientId: Field(record, delimiter, 1),
-            LabSpecimenNo: Field(record, delimiter, 2),
-            LisAccessionNo: Field(record, delimiter, 3),
-            LastName: Field(record, delimiter, 4),
-            FirstName: Field(record, delimiter, 5),
-            MiddleInitial: Field(record, delimiter, 6),
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            PatientId: Text(record, delimiter, stringDelimiter, 2),
+            LastName: Text(record, delimiter, stringDelimiter, 3),
+            FirstName: Text(record, delimiter, stringDelimiter, 4),
+            DateOfBirth: Field(record, delimiter, 6),
+            Gender: Field(record, delimiter, 7),
             Comments: [],
             FreeTexts: [],
             Specimens: []);
@@ -295,10 +306,10 @@ public class LabProMessageParser
     private static LabProBRecord ParseBRecord(string record, string delimiter, string stringDelimiter)
     {
         return new LabProBRecord(
-            FieldMarker: Field(record, delimiter, 1),
-            SpecimenId: Field(record, delimiter, 2),
-            LisSpecimenNumber: Field(record, delimiter, 3),
-            CollectionDateTime: Field(record, delimiter, 16),
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            SpecimenNumber: Text(record, delimiter, stringDelimiter, 2),
+            PatientId: Text(record, delimiter, stringDelimiter, 3),
+            SpecimenStatus: Field(record, delimiter, 4),
             Comments: [],
             FreeTexts: [],
             Isolates: []);
@@ -306,19 +317,18 @@ public class LabProMessageParser
 
     private static LabProRRecord ParseRRecord(string record, string delimiter, string stringDelimiter)
     {
-        // Only selected field positions are read. TestCodeToken is 0 when field 29 is missing or
-        // not an integer.
+        // NumberOfMicRecords is 0 when field 9 is missing or not an integer.
         return new LabProRRecord(
-            SequenceNumber: Field(record, delimiter, 1),
-            IsolateId: Field(record, delimiter, 2),
-            AnalyzerSerialNumber: Field(record, delimiter, 3),
-            ApplicationNumber: Field(record, delimiter, 4),
-            ResultValue: Field(record, delimiter, 11),
-            ResultUnit: Field(record, delimiter, 12),
-            LisVendorNumber: Field(record, delimiter, 13),
-            LisUnitNumber: Field(record, delimiter, 27),
-            TestCodeToken: int.TryParse(Field(record, delimiter, 29), out int tc) ? tc : 0,
-            CompletedDateTime: Field(record, delimiter, 37),
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            IsolateNumber: Field(record, delimiter, 2),
+            SpecimenNumber: Text(record, delimiter, stringDelimiter, 3),
+            TestGroupCode: Text(record, delimiter, stringDelimiter, 4),
+            OrganismCode: Text(record, delimiter, stringDelimiter, 5),
+            OrganismName: Text(record, delimiter, stringDelimiter, 6),
+            BiotypeNumber: Field(record, delimiter, 7),
+            EsblResult: Field(record, delimiter, 8),
+            NumberOfMicRecords: int.TryParse(Field(record, delimiter, 9), out int count) ? count : 0,
+            IsolateStatus: Field(record, delimiter, 10),
             Comments: [],
             FreeTexts: [],
             MicTests: [],
@@ -327,62 +337,60 @@ public class LabProMessageParser
 
     private static LabProMRecord ParseMRecord(string record, string delimiter)
     {
-        // HasNoGrowthsFlag is true only for an exact uppercase Y in field 25.
+        // ResultSuppressed is true only for an exact uppercase Y in field 8.
         return new LabProMRecord(
-            SequenceNumber: Field(record, delimiter, 1),
-            MicFlag: Field(record, delimiter, 2),
-            IsolateDescription: Field(record, delimiter, 3),
-            Organism: Field(record, delimiter, 4),
-            MicQuantitative: Field(record, delimiter, 6),
-            MicInterpretive: Field(record, delimiter, 7),
-            MicQualifier: Field(record, delimiter, 8),
-            HasNoGrowthsFlag: Field(record, delimiter, 25) == "Y");
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            DrugTestCode: Field(record, delimiter, 2),
+            DrugTestDescription: Field(record, delimiter, 3),
+            MicValue: Field(record, delimiter, 4),
+            UserDefinedInterpretation: Field(record, delimiter, 5),
+            ClsiSystemicInterpretation: Field(record, delimiter, 6),
+            ClsiUrineInterpretation: Field(record, delimiter, 7),
+            ResultSuppressed: Field(record, delimiter, 8) == "Y");
     }
 
     private static LabProQRecord ParseQRecord(string record, string delimiter)
     {
         return new LabProQRecord(
-            QualitySequence: Field(record, delimiter, 1),
-            QualityCategory: Field(record, delimiter, 2),
-            QualityDetail: Field(record, delimiter, 3),
-            QualityType: Field(record, delimiter, 4),
-            QualityNominalFlags: Field(record, delimiter, 5));
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            TraceType: Field(record, delimiter, 2),
+            TraceId: Field(record, delimiter, 3),
+            SerialNumber: Field(record, delimiter, 4),
+            TraceDate: Field(record, delimiter, 5));
     }
 
     private static LabProCRecord ParseCRecord(string record, string delimiter)
     {
-        // Fields 3 and 5 are not read.
         return new LabProCRecord(
-            SequenceNumber: Field(record, delimiter, 1),
-            FreeTextSign: Field(record, delimiter, 2),
-            CommentText: Field(record, delimiter, 4),
-            Qualifier1: Field(record, delimiter, 6),
-            Qualifier2: Field(record, delimiter, 7));
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            CommentCode: Field(record, delimiter, 2),
+            CommentDescription: Field(record, delimiter, 3),
+            CommentAssociationFlag: Field(record, delimiter, 4),
+            ReportableCommentFlag: Field(record, delimiter, 5));
     }
 
     private static LabProFRecord ParseFRecord(string record, string delimiter)
     {
         return new LabProFRecord(
-            RecordSequence: Field(record, delimiter, 1),
-            DelimitCharFlag: Field(record, delimiter, 2),
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            TextAssociation: Field(record, delimiter, 2),
             FreeText: Field(record, delimiter, 3));
     }
 
     private static LabProLRecord ParseLRecord(string record, string delimiter)
     {
-        // CompletionFlag is either Y or null. Any other value, including a lowercase y, becomes
-        // null.
         return new LabProLRecord(
-            CommandSequence: Field(record, delimiter, 1),
-            CompletionFlag: Field(record, delimiter, 2) == "Y" ? "Y" : null,
-            CompletionCode: Field(record, delimiter, 3));
+            RecordSequenceNumber: Field(record, delimiter, 1),
+            EndOfTransmissionFlag: Field(record, delimiter, 2),
+            ErrorReturnCode: Field(record, delimiter, 3));
     }
 
     private static LabProARecord ParseARecord(string record, string delimiter)
     {
+        // The A record carries no sequence number: its first field is the range/type definition.
         return new LabProARecord(
-            BarcodeQuery: Field(record, delimiter, 2),
-            WorkordinourQueryTypes: Field(record, delimiter, 5),
-            QuerySubtype: Field(record, delimiter, 6));
+            RangeTypeDefinition: Field(record, delimiter, 1),
+            TestTypeQualifier: Field(record, delimiter, 2),
+            RepeatTransmissionOk: Field(record, delimiter, 3));
     }
 }
