@@ -36,7 +36,6 @@ namespace PelreTo.Evaluators.ASTM
         protected const string HostName = "PelreTo";
 
         private static readonly char[] FrameEnds = ['\x03', '\x17'];
-        private static readonly char[] Handshake = ['\x04', '\x05', '\x06', '\x15'];
         private const int MaxRetries = 3;
 
         protected string DeviceName { get; set; }
@@ -152,26 +151,13 @@ namespace PelreTo.Evaluators.ASTM
             if (string.IsNullOrEmpty(message))
                 return;
 
-            // A chunk that carries handshake bytes next to other text (e.g. a last frame with its
-            // EOT) is dispatched piece by piece: each handshake byte alone, the text between them
-            // as one piece.
-            if (message.Length > 1 && message.IndexOfAny(Handshake) >= 0)
+            // A chunk is dispatched piece by piece along its control bytes: each control byte
+            // alone, the text between them as one piece. Frames are joined again in MessageFrame.
+            var parts = AstmCoalescedChunkSplitter.Split(message);
+            if (parts.Count > 1)
             {
-                var text = "";
-                foreach (var part in AstmCoalescedChunkSplitter.Split(message))
-                {
-                    if (part.Length == 1 && Array.IndexOf(Handshake, part[0]) >= 0)
-                    {
-                        if (text != "") Eval(text);
-                        text = "";
-                        Eval(part);
-                    }
-                    else
-                    {
-                        text += part;
-                    }
-                }
-                if (text != "") Eval(text);
+                foreach (var part in parts)
+                    Eval(part);
                 return;
             }
 
