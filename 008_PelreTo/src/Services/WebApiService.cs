@@ -84,7 +84,9 @@ private readonly IMonitorFacade _monitor;
         builder.Services.AddMemoryCache();
         builder.Services.AddSingleton<OverflowSessionService>();
 
-        builder.Services.AddControllers()
+        // The models of the database layer are plain data classes: their non-nullable strings are
+        // not required input.
+        builder.Services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddJsonOptions(o =>
             {
                 o.JsonSerializerOptions.Converters.Add(new DateTimeJsonConverter());

@@ -19,8 +19,12 @@ namespace PelreTo.DatabaseLayer.Helpers
 
         public override SqliteCommand CreateCommand()
         {
+            // As the base CreateCommand: the command joins the connection's open transaction, or
+            // its commit and rollback (which run commands of their own) and Dapper calls inside it fail.
             ChangeTrackingSqliteCommand command = new ChangeTrackingSqliteCommand();
             command.Connection = this;
+            command.CommandTimeout = DefaultTimeout;
+            command.Transaction = Transaction;
             return command;
         }
     }

@@ -101,10 +101,10 @@ public class AuthTests(ServiceHost host)
     }
 
     [Fact]
-    public async Task AUserCreatedWithoutAPasswordIsRefusedAtLogin()
+    public async Task AUserCreatedWithABlankPasswordIsRefusedAtLogin()
     {
         using var admin = await host.LoginAsync();
-        await admin.PostJson("/api/users", new { userName = "no-password", name = "N", active = true });
+        await admin.PostJson("/api/users", new { userName = "no-password", name = "N", password = "", active = true });
 
         var response = await host.Anonymous().PostAsJsonAsync("/api/auth/login", new { username = "no-password", password = "anything" });
 

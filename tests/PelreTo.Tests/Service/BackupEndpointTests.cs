@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text.Json.Nodes;
 using PelreTo.DatabaseLayer.Helpers;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Tests.Backup;
@@ -27,22 +28,13 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
     private readonly ServiceHost host = fixture.Host;
 
     [Fact]
-    public async Task TheSchedulerMadeTheDailyBackupAtTheStart()
+    public async Task TheDailyBackupAndBackupsCreatedDownloadedRestoredAndDeleted()
     {
         using var client = await host.LoginAsync();
 
-        var settings = await client.GetJson("/api/backups/settings");
-
-        Assert.NotNull(settings["lastDailyBackupAt"]);
-        Assert.Contains("Daily", (await client.GetJson("/api/backups")).AsArray().Select(b => (string)b["backupType"]));
-    }
-
-    [Fact]
-    public async Task BackupsAreCreatedDownloadedRestoredAndDeleted()
-    {
-        using var client = await host.LoginAsync();
-
-        var created = await client.PostJson("/api/backups", new { note = "before the change" });
+        var backupSettings = await client.GetJson("/api/backups/settings");
+        var daily = (await client.GetJson("/api/backups")).AsArray().Where(b => (string)b["backupType"] == "Daily");
+        var created = await CreateBackup(client);
         var path = (string)created["backupPath"];
         var name = Path.GetFileName(path);
         await client.PutJson("/api/settings/AfterTheBackup", new { value = "x" });
@@ -50,6 +42,7 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
         await client.PostJson("/api/backups/restore", new { filePath = path });
         var goneAfterRestore = await client.GetAsync("/api/settings/AfterTheBackup");
         await client.PutJson("/api/settings/AfterTheBackup", new { value = "x" });
+        await Task.Delay(1100); // the restore's own safety backup is named by the second too
         var upload = new ByteArrayContent(file);
         upload.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
         await (await client.PostAsync("/api/backups/restore-upload", new MultipartFormDataContent { { upload, "file", name } })).Json();
@@ -57,6 +50,8 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
         await client.DeleteJson($"/api/backups/{name}", HttpStatusCode.OK);
         await client.DeleteJson("/api/backups/cleanup", HttpStatusCode.OK);
 
+        Assert.True(backupSettings["lastDailyBackupAt"] is not null, host.Output);
+        Assert.NotEmpty(daily);
         Assert.True((bool)created["success"]);
         Assert.NotEmpty(file);
         Assert.Equal(HttpStatusCode.NotFound, goneAfterRestore.StatusCode);
@@ -70,7 +65,6 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
     {
         using var client = await host.LoginAsync();
         using var target = new LocalServer();
-        await client.PostJson("/api/backups", new { note = "to send off-site" });
 
         var id = await RoundTrip(client, new { name = "NAS", type = "Folder", enabled = true, settings = new Dictionary<string, string> { ["Path"] = target.Dir } });
 
@@ -98,7 +92,6 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
             """);
         if (Environment.UserName == "root") Directory.CreateDirectory("/run/sshd");
         server.Start("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config");
-        await client.PostJson("/api/backups", new { note = "to send over SFTP" });
 
         var id = await RoundTrip(client, new
         {
@@ -113,24 +106,33 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
         Assert.Empty((await client.GetJson("/api/backup-destinations")).AsArray().Where(d => (string)d["id"] == id));
     }
 
+    /// <summary>A manual backup; backup files are named by the second, so it waits for the next one.</summary>
+    private static async Task<JsonNode> CreateBackup(HttpClient client)
+    {
+        await Task.Delay(1100);
+        return await client.PostJson("/api/backups", new { note = "from the tests" });
+    }
+
     /// <summary>
-    /// Creates the destination, tests it, syncs the local backups to it, browses, downloads and
-    /// restores one of them, then removes the destination with its remote files.
+    /// Creates the destination, tests it, backs up (so the backup holds the destination), syncs
+    /// the local backups to it, browses, downloads and restores that backup, then removes the
+    /// destination with its remote files.
     /// </summary>
     private static async Task<string> RoundTrip(HttpClient client, object destination)
     {
         var id = (string)(await client.PostJson("/api/backup-destinations", destination))["id"];
 
         var tested = await client.PostJson($"/api/backup-destinations/{id}/test", null);
+        var name = Path.GetFileName((string)(await CreateBackup(client))["backupPath"]);
         var synced = await client.PostJson($"/api/backup-destinations/{id}/sync-now", null);
         var files = (await client.GetJson($"/api/backup-destinations/{id}/browse")).AsArray();
-        var name = (string)files.First(f => ((string)f["fileName"]).EndsWith(".zip"))["fileName"];
         var file = await client.GetByteArrayAsync($"/api/backup-destinations/{id}/download?fileName={Uri.EscapeDataString(name)}");
         var restored = await client.PostJson($"/api/backup-destinations/{id}/restore", new { fileName = name });
         await client.DeleteJson($"/api/backup-destinations/{id}?deleteRemote=true", HttpStatusCode.OK);
 
         Assert.True((bool)tested["success"], tested.ToJsonString());
         Assert.Equal("Sync completed.", (string)synced["message"]);
+        Assert.Contains(name, files.Select(f => (string)f["fileName"]));
         Assert.NotEmpty(file);
         Assert.True((bool)restored["success"]);
         return id;

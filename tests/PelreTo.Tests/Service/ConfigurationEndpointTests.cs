@@ -8,19 +8,23 @@ namespace PelreTo.Tests.Service;
 [Collection("service")]
 public class ConfigurationEndpointTests(ServiceHost host)
 {
-    private static object Analyzer(string name, string port, int testListId = 0) => new
+    internal static object Analyzer(string name, string port, int testListId, bool active = false) => new
     {
         name, supportedDeviceID = ServiceHost.LabPro, testListID = testListId, connectionType = "TCP/IP", tcpIPType = "Client",
-        ipAddress = "127.0.0.1", port, active = false,
+        ipAddress = "127.0.0.1", port, active,
     };
+
+    internal static async Task<int> TestList(HttpClient client, string name)
+        => (int)(await client.PostJson("/api/testlists", new { name, deviceID = ServiceHost.LabPro }, HttpStatusCode.Created))["id"];
 
     [Fact]
     public async Task AnalyzersAreCreatedReadUpdatedAndDeleted()
     {
         using var client = await host.LoginAsync();
+        var list = await TestList(client, "LabPro 1 tests");
 
-        var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro 1", "41001"), HttpStatusCode.Created))["id"];
-        await client.PutJson($"/api/analyzers/{id}", Analyzer("LabPro 1 renamed", "41002"));
+        var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro 1", "41001", list), HttpStatusCode.Created))["id"];
+        await client.PutJson($"/api/analyzers/{id}", Analyzer("LabPro 1 renamed", "41002", list));
         await client.PatchJson($"/api/analyzers/{id}/active", new { active = true });
         await client.PatchJson($"/api/analyzers/{id}/verbose", new { verboseLogging = true });
         var read = await client.GetJson($"/api/analyzers/{id}");
@@ -37,12 +41,13 @@ public class ConfigurationEndpointTests(ServiceHost host)
     public async Task ASecondClientAnalyzerOnTheSameListenPortIsRefused()
     {
         using var client = await host.LoginAsync();
-        var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro A", "41010"), HttpStatusCode.Created))["id"];
-        var other = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro B", "41011"), HttpStatusCode.Created))["id"];
+        var list = await TestList(client, "Port tests");
+        var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro A", "41010", list), HttpStatusCode.Created))["id"];
+        var other = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro B", "41011", list), HttpStatusCode.Created))["id"];
 
-        var created = await client.PostJson("/api/analyzers", Analyzer("LabPro C", " 41010"), HttpStatusCode.BadRequest);
-        var updated = await client.PutJson($"/api/analyzers/{other}", Analyzer("LabPro B", "41010"), HttpStatusCode.BadRequest);
-        await client.PutJson($"/api/analyzers/{id}", Analyzer("LabPro A", "41010")); // its own port is no conflict
+        var created = await client.PostJson("/api/analyzers", Analyzer("LabPro C", " 41010", list), HttpStatusCode.BadRequest);
+        var updated = await client.PutJson($"/api/analyzers/{other}", Analyzer("LabPro B", "41010", list), HttpStatusCode.BadRequest);
+        await client.PutJson($"/api/analyzers/{id}", Analyzer("LabPro A", "41010", list)); // its own port is no conflict
 
         Assert.Contains("LabPro A", (string)created["message"]);
         Assert.Contains("LabPro A", (string)updated["message"]);
@@ -54,7 +59,7 @@ public class ConfigurationEndpointTests(ServiceHost host)
     public async Task AnAnalyzersExtraOptionsFollowTheEvaluatorsSchema()
     {
         using var client = await host.LoginAsync();
-        var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro options", "41020"), HttpStatusCode.Created))["id"];
+        var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro options", "41020", await TestList(client, "Options tests")), HttpStatusCode.Created))["id"];
 
         await client.PutJson($"/api/analyzers/{id}/extra-options", new { values = new { KeepAliveTime = 99 } }, HttpStatusCode.BadRequest);
         var saved = await client.PutJson($"/api/analyzers/{id}/extra-options", new { values = new { KeepAliveTime = 5, DefaultResistantText = "Res" } });
@@ -84,10 +89,10 @@ public class ConfigurationEndpointTests(ServiceHost host)
     public async Task TestListsTestsSubTestsAndCopies()
     {
         using var client = await host.LoginAsync();
-        var list = (int)(await client.PostJson("/api/testlists", new { name = "Chemistry", deviceID = ServiceHost.LabPro }, HttpStatusCode.Created))["id"];
-        var copyList = (int)(await client.PostJson("/api/testlists", new { name = "Chemistry copy", deviceID = ServiceHost.LabPro }, HttpStatusCode.Created))["id"];
+        var list = await TestList(client, "Chemistry");
+        var copyList = await TestList(client, "Chemistry copy");
 
-        var test = (int)(await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "101", code = "GLU", name = "Glucose" }, HttpStatusCode.Created))["id"];
+        var test = (int)(await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "101", code = "GLU", name = "Glucose", priority = "" }, HttpStatusCode.Created))["id"];
         var sub = (int)(await client.PostJson("/api/subtests", new { testID = test, subTestCode = "G1", lisSubTestCode = "101-1", name = "Glucose 1" }))["id"];
         await client.PutJson($"/api/subtests/{sub}", new { testID = test, subTestCode = "G1", lisSubTestCode = "101-2", name = "Glucose 1" });
         await client.PostJson("/api/tests/copy", new { sourceDeviceId = ServiceHost.LabPro, sourceTestListId = list, targetDeviceId = ServiceHost.LabPro, targetTestListId = copyList }, HttpStatusCode.OK);
@@ -105,8 +110,8 @@ public class ConfigurationEndpointTests(ServiceHost host)
     public async Task PerTestExtraOptionsAreValidatedAndStored()
     {
         using var client = await host.LoginAsync();
-        var list = (int)(await client.PostJson("/api/testlists", new { name = "Microbiology", deviceID = ServiceHost.LabPro }, HttpStatusCode.Created))["id"];
-        var test = (int)(await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "301", code = "AMX", name = "Amoxicillin" }, HttpStatusCode.Created))["id"];
+        var list = await TestList(client, "Microbiology");
+        var test = (int)(await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "301", code = "AMX", name = "Amoxicillin", priority = "" }, HttpStatusCode.Created))["id"];
 
         var schema = await client.GetJson($"/api/tests/{test}/extra-options-schema");
         await client.PutJson($"/api/tests/{test}/extra-options", new { values = new { InterpretationChannel = "Blood" } }, HttpStatusCode.BadRequest);
@@ -135,9 +140,11 @@ public class ConfigurationEndpointTests(ServiceHost host)
         using var client = await host.LoginAsync();
 
         await client.PutJson("/api/settings/ServiceTestSetting", new { value = "on" });
+        var id = (int)(await client.GetJson("/api/settings/ServiceTestSetting"))["id"];
+        await client.PutJson("/api/settings/ServiceTestSetting", new { id, value = "off" });
         var read = await client.GetJson("/api/settings/ServiceTestSetting");
 
-        Assert.Equal("on", (string)read["value"]);
+        Assert.Equal((id, "off"), ((int)read["id"], (string)read["value"]));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/settings/NoSuchSetting")).StatusCode);
     }
 

@@ -55,7 +55,7 @@ public sealed class LisEndpointTests : IDisposable
             Patient = new LabPatient { Columns = new PatientColumns { Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit" } },
             Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests { UseStructure = true, Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" } },
         };
-        await client.PutJson("/api/settings/LabDataStructure", new { value = JsonConvert.SerializeObject(structure) });
+        await client.PutSetting("LabDataStructure", JsonConvert.SerializeObject(structure));
         await client.PutJson("/api/lis/settings", settings);
         await client.PutJson("/api/lis/settings/test", settings);
         return client;
@@ -105,8 +105,8 @@ public sealed class LisEndpointTests : IDisposable
     public async Task FieldAndTestMappingDiagnosticsWithTheirSummaries()
     {
         using var client = await ConfiguredClient();
-        var list = (int)(await client.PostJson("/api/testlists", new { name = "Diagnostics", deviceID = ServiceHost.LabPro }, HttpStatusCode.Created))["id"];
-        await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "101", code = "GLU", name = "Glucose" }, HttpStatusCode.Created);
+        var list = await ConfigurationEndpointTests.TestList(client, "Diagnostics");
+        await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "101", code = "GLU", name = "Glucose", priority = "" }, HttpStatusCode.Created);
         var order = await client.PostJson("/api/lis/order", new { sampleNumber = "S1001", allTests = true });
 
         var fields = await client.PostJson("/api/diagnostics/order-fields", new { order = order["order"], rawResponseBody = order["rawResponseBody"] });

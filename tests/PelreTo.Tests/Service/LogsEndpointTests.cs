@@ -10,8 +10,7 @@ public class LogsEndpointTests(ServiceHost host)
     [Fact]
     public async Task LogsAreQueriedCountedAndSummarised()
     {
-        using var client = await host.LoginAsync();
-        await client.PostJson("/api/logs/initialize", null);
+        using var client = await LogViewer();
         await client.PostJson("/api/logs/prepare", null);
 
         // The start-up warning of the licence check reaches the log database through its writer queue.
@@ -31,7 +30,7 @@ public class LogsEndpointTests(ServiceHost host)
     [Fact]
     public async Task RetentionSettingsAndACleanupFromPreviewToItsResult()
     {
-        using var client = await host.LoginAsync();
+        using var client = await LogViewer();
 
         var settings = await client.GetJson("/api/logs/retention-settings");
         await client.PutJson("/api/logs/retention-settings", settings);
@@ -60,6 +59,17 @@ public class LogsEndpointTests(ServiceHost host)
 
         Assert.True(enabled);
         Assert.False((bool)await client.GetJson("/api/logs/verbose/LabPro%20verbose"));
+    }
+
+    /// <summary>
+    /// A signed-in client, after the log database is set up: a paused service (no licence) does
+    /// not prepare its logging, an administrator does it through api/logs/initialize.
+    /// </summary>
+    private async Task<HttpClient> LogViewer()
+    {
+        var client = await host.LoginAsync();
+        await client.PostJson("/api/logs/initialize", null);
+        return client;
     }
 
     /// <summary>Repeats a read until the condition holds (20 s at most).</summary>

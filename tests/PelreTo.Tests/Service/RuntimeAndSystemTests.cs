@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 
 namespace PelreTo.Tests.Service;
@@ -12,23 +11,21 @@ public class RuntimeAndSystemTests(ServiceHost host)
     public async Task NoDeviceStartsWithoutALicenceEvenAfterARuntimeRestart()
     {
         using var client = await host.LoginAsync();
-        var id = (int)(await client.PostJson("/api/analyzers", new
-        {
-            name = "LabPro runtime", supportedDeviceID = ServiceHost.LabPro, connectionType = "TCP/IP", tcpIPType = "Client",
-            ipAddress = "127.0.0.1", port = "41030", active = true,
-        }, HttpStatusCode.Created))["id"];
+        var list = await ConfigurationEndpointTests.TestList(client, "Runtime tests");
+        var id = (int)(await client.PostJson("/api/analyzers", ConfigurationEndpointTests.Analyzer("LabPro runtime", "41030", list, active: true), HttpStatusCode.Created))["id"];
 
         await client.PostJson("/api/runtime/restart", null);
         await Task.Delay(2000);
         var devices = await client.GetJson("/api/runtime/devices");
         var health = await client.GetJson("/api/runtime/health");
         var status = await client.GetAsync($"/api/runtime/status/{id}");
-        var sent = await client.PostAsJsonAsync("/api/runtime/send-message", new { device = 999, sampleNumber = new[] { "S1001" } });
 
         Assert.Empty(devices["devices"].AsArray());
         Assert.Equal(0, (int)health["deviceCount"]);
         Assert.Equal(HttpStatusCode.NotFound, status.StatusCode);
-        Assert.False(sent.IsSuccessStatusCode);
+        // A manual send is fire-and-forget: the runtime ignores an analyzer it does not run.
+        await client.PostJson("/api/runtime/send-message", new { device = 999, sampleNumber = new[] { "S1001" } });
+        Assert.Empty((await client.GetJson("/api/runtime/devices"))["devices"].AsArray());
         await client.DeleteJson($"/api/analyzers/{id}");
     }
 

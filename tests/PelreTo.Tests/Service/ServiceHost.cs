@@ -27,7 +27,7 @@ public sealed class ServiceHost : IDisposable
     public ServiceHost() : this(null) { }
 
     /// <param name="prepare">Runs on the data folder before the service starts.</param>
-    public ServiceHost(Action<string>? prepare)
+    internal ServiceHost(Action<string>? prepare)
     {
         DataDir = Path.Combine(Path.GetTempPath(), "pelreto-tests", Guid.NewGuid().ToString("N"));
         Url = $"http://127.0.0.1:{LicenseServerStandIn.FreePort()}";
@@ -161,6 +161,14 @@ public static class Http
 
     public static async Task<JsonNode?> PatchJson(this HttpClient client, string url, object? body, HttpStatusCode expected = HttpStatusCode.OK)
         => await (await client.PatchAsJsonAsync(url, body)).Json(expected);
+
+    /// <summary>Writes a setting as a client does: the stored row's id (if any) with the new value.</summary>
+    public static async Task PutSetting(this HttpClient client, string name, string value)
+    {
+        var stored = await client.GetAsync($"/api/settings/{name}");
+        var id = stored.IsSuccessStatusCode ? (int)(await stored.Json())["id"] : 0;
+        await client.PutJson($"/api/settings/{name}", new { id, value });
+    }
 
     public static async Task<JsonNode?> DeleteJson(this HttpClient client, string url, HttpStatusCode expected = HttpStatusCode.NoContent)
         => await (await client.DeleteAsync(url)).Json(expected);
