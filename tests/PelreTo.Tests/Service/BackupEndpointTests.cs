@@ -17,6 +17,12 @@ public sealed class BackupServiceHost() : IDisposable
     {
         Migration.DoMigrations(TestEnv.AppVersion);
         Setting.SaveSettings(new Setting { Name = "BackupDailyTime", Value = "00:00" });
+        // A new database has changes to back up. The change flag of this test process persists that
+        // in the background, or not at all when another database armed it already: wait, then set it.
+        SpinWait.SpinUntil(() => Setting.GetSettingsByName("BackupPendingChanges").ID != 0, TimeSpan.FromSeconds(2));
+        var pending = Setting.GetSettingsByName("BackupPendingChanges");
+        pending.Value = "1";
+        Setting.SaveSettings(pending);
     });
 
     public void Dispose() => Host.Dispose();
