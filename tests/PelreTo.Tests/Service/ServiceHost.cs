@@ -20,7 +20,7 @@ public sealed class ServiceHost : IDisposable
     public const string ApiKey = "test-api-key-0123456789";
     private readonly LicenseServerStandIn _licenseServer = new();
     private readonly StringBuilder _output = new();
-    public Process Process { get; }
+    public Process Process { get; private set; } = null!;
     public string DataDir { get; }
     public string Url { get; }
 
@@ -38,39 +38,47 @@ public sealed class ServiceHost : IDisposable
             ["WebApi"] = new JsonObject { ["Url"] = Url, ["ApiKey"] = ApiKey },
             ["LicenseServer"] = new JsonObject { ["Url"] = _licenseServer.Url },
         }.ToJsonString());
-        if (prepare != null) InDataDir(() => prepare(DataDir));
-
-        var dll = ServiceDll();
-        var start = new ProcessStartInfo("dotnet")
+        try
         {
-            ArgumentList = { dll },
-            WorkingDirectory = Path.GetDirectoryName(dll)!,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["PELRETO_DATA_DIR"] = DataDir;
-        start.Environment.Remove("ASPNETCORE_ENVIRONMENT");
-        start.Environment.Remove("DOTNET_ENVIRONMENT");
-        Process = Process.Start(start)!;
-        Process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        Process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        Process.BeginOutputReadLine();
-        Process.BeginErrorReadLine();
+            if (prepare != null) InDataDir(() => prepare(DataDir));
 
-        using var probe = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(5) };
-        var deadline = DateTime.UtcNow.AddSeconds(90);
-        while (true)
-        {
-            if (Process.HasExited)
-                throw new InvalidOperationException("The service exited at its start:\n" + Output);
-            try
+            var dll = ServiceDll();
+            var start = new ProcessStartInfo("dotnet")
             {
-                if (probe.GetAsync("/health/ready").Result.IsSuccessStatusCode) break;
+                ArgumentList = { dll },
+                WorkingDirectory = Path.GetDirectoryName(dll)!,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.Environment["PELRETO_DATA_DIR"] = DataDir;
+            start.Environment.Remove("ASPNETCORE_ENVIRONMENT");
+            start.Environment.Remove("DOTNET_ENVIRONMENT");
+            Process = Process.Start(start)!;
+            Process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+            Process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+
+            using var probe = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(5) };
+            var deadline = DateTime.UtcNow.AddSeconds(90);
+            while (true)
+            {
+                if (Process.HasExited)
+                    throw new InvalidOperationException("The service exited at its start:\n" + Output);
+                try
+                {
+                    if (probe.GetAsync("/health/ready").Result.IsSuccessStatusCode) break;
+                }
+                catch (AggregateException) when (DateTime.UtcNow < deadline) { }
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("The service did not answer /health/ready:\n" + Output);
+                Thread.Sleep(200);
             }
-            catch (AggregateException) when (DateTime.UtcNow < deadline) { }
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("The service did not answer /health/ready:\n" + Output);
-            Thread.Sleep(200);
+        }
+        catch
+        {
+            Dispose();
+            throw;
         }
         // The licence server delivers the analyzer types a licence covers; none passes here, so
         // the test stands in for it with one type.
@@ -126,12 +134,12 @@ public sealed class ServiceHost : IDisposable
 
     public void Dispose()
     {
-        if (!Process.HasExited)
+        if (Process is { HasExited: false })
         {
             Process.Kill(entireProcessTree: true);
             Process.WaitForExit(10_000);
         }
-        Process.Dispose();
+        Process?.Dispose();
         _licenseServer.Dispose();
     }
 }
