@@ -80,10 +80,9 @@ namespace PelreTo.Models
 
         public void Dispose()
         {
-            // Cancels before disposing, so a running loop sees the request and ends after its
-            // current sleep.
+            // Only cancels, so a running loop ends after its current sleep while Stop, a second
+            // Dispose and a Start after a device reconnects still find a usable source.
             _cts.Cancel();
-            _cts.Dispose();
         }
     }
 }

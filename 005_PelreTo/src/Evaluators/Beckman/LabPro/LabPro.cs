@@ -195,6 +195,10 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
 
     protected override void Eval(string message)
     {
+        // Frames are joined in _receiveBuffer, so the transport's accumulated text is released on
+        // every call, control characters included.
+        NotifyMessageComplete();
+
         // ENQ: Device asking to send data, or response to our keepalive/order
         if (message == enq)
         {

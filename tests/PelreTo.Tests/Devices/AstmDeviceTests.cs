@@ -1,0 +1,197 @@
+using System.Text;
+using PelreTo.DatabaseLayer.Models;
+using PelreTo.Models.DeviceTypes;
+
+namespace PelreTo.Tests.Devices;
+
+/// <summary>
+/// ASTM analyzers (E1381 link, E1394 records) over TCP: devices built with DeviceBase.CreateDevice
+/// from an analyzer row, as MainTask builds them, and run by the test behind the licence check; the
+/// test plays the analyzer on 127.0.0.1 and the results go to the stubs/ LIS.
+/// </summary>
+public class AstmDeviceTests
+{
+    private const string ENQ = "\x05", ACK = "\x06", NAK = "\x15", EOT = "\x04", STX = "\x02", ETX = "\x03";
+    private const string PlainAstm = "PelreTo.Evaluators.ASTM.OPTI.CCA_TS2";
+    private static readonly Dictionary<string, string> Glucose = new() { ["GLU"] = "101", ["CHOL"] = "102" };
+
+    private static string Frame(int number, string text)
+    {
+        var body = number % 8 + text + ETX;
+        return STX + body + Checksum(body) + "\r\n";
+    }
+
+    private static string Checksum(string body) => (Encoding.Latin1.GetBytes(body).Sum(b => b) % 256).ToString("X2");
+
+    private static DeviceBase Start(AnalyzerPeer peer, Analyzer analyzer)
+    {
+        analyzer.Port = peer.Port.ToString();
+        Analyzer.SaveAnalyzer(analyzer);
+        var device = DeviceBase.CreateDevice(Analyzer.GetAnalyzersByID(analyzer.ID));
+        Task.Run(device.Run);
+        Assert.True(peer.Accept());
+        return device;
+    }
+
+    private static int Count(AnalyzerPeer peer, string control) => peer.Received.Count(c => c == control[0]);
+
+    /// <summary>Sends the text and waits for one more of the control character in reply.</summary>
+    private static void SendAndExpect(AnalyzerPeer peer, string text, string control)
+    {
+        var before = Count(peer, control);
+        peer.Send(text);
+        Assert.True(DeviceWorld.Until(() => Count(peer, control) > before, 10), $"no reply to {text.Replace(STX, "<STX>")}");
+    }
+
+    /// <summary>ENQ, one frame per record (each after the ACK of the one before), EOT.</summary>
+    private static void SendMessage(AnalyzerPeer peer, IEnumerable<string> records)
+    {
+        SendAndExpect(peer, ENQ, ACK);
+        var number = 1;
+        foreach (var record in records)
+            SendAndExpect(peer, Frame(number++, record + "\r"), ACK);
+        peer.Send(EOT);
+    }
+
+    [Fact]
+    public void AnAnalyzerSendsResultsAndTheyReachTheLis()
+    {
+        using var world = new DeviceWorld(new() { ["S1001"] = ["101", "102"] });
+        using var peer = new AnalyzerPeer();
+        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+
+        SendMessage(peer, ["H|\\^&|||Analyzer|||||||P|1", "P|1", "O|1|S1001||^^^GLU\\^^^CHOL|R", "R|1|^^^GLU|5.4|mmol/L||N||F",
+            "R|2|^^^CHOL|4.9|mmol/L||N||F", "L|1|N"]);
+
+        Assert.True(DeviceWorld.Until(() => world.Results("S1001").Count == 2, 10));
+        Assert.Equal([("101", "", "5.4"), ("102", "", "4.9")], world.Results("S1001"));
+        device.DisconnectDevice();
+    }
+
+    [Fact]
+    public void AHostQueryIsAnsweredWithTheLisOrderAndMarkedProcessedWhenTheAnalyzerAcceptsIt()
+    {
+        using var world = new DeviceWorld(new() { ["S1002"] = ["101", "102", "999"] });
+        using var peer = new AnalyzerPeer();
+        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+
+        SendMessage(peer, ["H|\\^&|||Analyzer|||||||P|1", "Q|1|^S1002||^^^ALL||||||||O", "L|1|N"]);
+
+        // The order comes after the analyzer accepts the host's ENQ, one ACK per frame.
+        Assert.True(peer.WaitFor(ENQ));
+        var cursor = peer.Received.Length;
+        peer.Send(ACK);
+        var records = "";
+        while (true)
+        {
+            Assert.True(DeviceWorld.Until(() => peer.Received.IndexOf("\r\n", cursor, StringComparison.Ordinal) > 0 || peer.Received.IndexOf(EOT, cursor, StringComparison.Ordinal) >= 0, 10));
+            var text = peer.Received[cursor..];
+            if (text[0] == EOT[0]) break;
+            var frame = text[..(text.IndexOf("\r\n", StringComparison.Ordinal) + 2)];
+            cursor += frame.Length;
+            var end = frame.IndexOfAny(['\x03', '\x17']);
+            Assert.Equal(Checksum(frame[1..(end + 1)]), frame.Substring(end + 1, 2));
+            records += frame[2..end];
+            // The order is marked processed only when the last frame is accepted.
+            if (frame[end] == '\x03') Assert.Empty(world.ProcessedTests("S1002"));
+            peer.Send(ACK);
+        }
+
+        var lines = records.Split('\r', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(["H", "P", "O", "L"], lines.Select(l => l[..1]));
+        Assert.StartsWith("P|1|P-1|||Ann^Smith||19800402|F", lines[1]);
+        Assert.StartsWith("O|1|S1002||^^^GLU\\^^^CHOL|R|", lines[2]);
+        Assert.True(DeviceWorld.Until(() => world.ProcessedTests("S1002").Count == 2, 10));
+        Assert.Equal(["101", "102"], world.ProcessedTests("S1002"));
+        device.DisconnectDevice();
+    }
+
+    [Fact]
+    public void AFrameWithAWrongChecksumIsRefusedItsResendAcceptedAndTheSessionTimesOutToIdle()
+    {
+        using var world = new DeviceWorld(new() { ["S1003"] = ["101"] });
+        using var peer = new AnalyzerPeer();
+        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+
+        SendAndExpect(peer, ENQ, ACK);
+        var header = Frame(1, "H|\\^&|||Analyzer|||||||P|1\r");
+        SendAndExpect(peer, header[..^4] + (header[^4..^2] == "00" ? "01" : "00") + "\r\n", NAK);
+        SendAndExpect(peer, header, ACK);
+        // Busy: a new ENQ during the transfer is refused.
+        SendAndExpect(peer, ENQ, NAK);
+
+        // The analyzer goes silent: after the 15 s timeout the host is idle and takes an ENQ again.
+        Thread.Sleep(16_000);
+        SendAndExpect(peer, ENQ, ACK);
+        Assert.Empty(world.Results("S1003"));
+        device.DisconnectDevice();
+    }
+
+    private static string MessagesFolder()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
+        return Path.Combine(root.FullName, "tests", "PelreTo.Tests", "Devices", "Messages");
+    }
+
+    private static readonly string[] AstmTransports = ["astm", "raw", "stx-etx", "labpro"];
+
+    private static (Dictionary<string, string> Header, List<string> Lines, List<string> Records) Read(string name)
+    {
+        var text = File.ReadAllText(Path.Combine(MessagesFolder(), name + ".txt")).Replace("\r\n", "\n");
+        var parts = text.Split("---\n", 2);
+        var lines = parts[0].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+        var header = lines.Select(l => l.Split(": ", 2)).GroupBy(p => p[0]).ToDictionary(g => g.Key, g => g.First()[1]);
+        return (header, lines, parts[1].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList());
+    }
+
+    public static IEnumerable<object[]> AstmMessages() =>
+        Directory.GetFiles(MessagesFolder(), "*.txt").Select(Path.GetFileNameWithoutExtension).Order()
+            .Where(n => AstmTransports.Contains(Read(n!).Header.GetValueOrDefault("transport", "astm")))
+            .Select(n => new object[] { n! });
+
+    /// <summary>
+    /// One message file a class: "class:", "transport:" (astm frames by default), "test: CODE=LISID",
+    /// "subtest: PARENT CODE LISSUBCODE", "result: SAMPLE|TEST|SUBTEST|VALUE", then "---" and the records.
+    /// </summary>
+    [Theory]
+    [MemberData(nameof(AstmMessages))]
+    public void EachAstmEvaluatorParsesAResultMessageInItsOwnFormat(string name)
+    {
+        var (header, lines, records) = Read(name);
+        string[] Values(string key) => lines.Where(l => l.StartsWith(key + ": ")).Select(l => l[(key.Length + 2)..]).ToArray();
+        var tests = Values("test").Select(t => t.Split('=')).ToDictionary(t => t[0], t => t[1]);
+        var subTests = Values("subtest").Select(s => s.Split(' ')).Select(s => (s[0], s[1], s[2])).ToList();
+        var expected = Values("result").Select(r => r.Split('|', 4)).ToList();
+
+        using var world = new DeviceWorld(expected.Select(r => r[0]).Distinct().ToDictionary(s => s, _ => tests.Values.Distinct().ToArray()));
+        using var peer = new AnalyzerPeer();
+        var device = Start(peer, world.AddAnalyzer(header["class"], tests, subTests: subTests));
+
+        switch (header.GetValueOrDefault("transport", "astm"))
+        {
+            case "raw":
+                peer.Send(string.Concat(records.Select(r => r + "\r")));
+                break;
+            case "stx-etx":
+                SendAndExpect(peer, ENQ, ACK);
+                SendAndExpect(peer, STX + string.Concat(records.Select(r => r + "\r")) + ETX, ACK);
+                peer.Send(EOT);
+                break;
+            case "labpro":
+                SendAndExpect(peer, ENQ, ACK);
+                foreach (var record in records)
+                    SendAndExpect(peer, STX + record + "\r\n" + ETX, ACK);
+                peer.Send(EOT);
+                break;
+            default:
+                SendMessage(peer, records);
+                break;
+        }
+
+        var sample = expected[0][0];
+        Assert.True(DeviceWorld.Until(() => world.Results(sample).Count >= expected.Count, 10), $"{name}: {world.Results(sample).Count} results");
+        Assert.Equal(expected.Select(r => (r[1], r[2], r[3])).Order(), world.Results(sample).Order());
+        device.DisconnectDevice();
+    }
+}
