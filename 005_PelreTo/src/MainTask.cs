@@ -100,6 +100,7 @@ namespace PelreTo
                 if (token.IsCancellationRequested) return;
                 foreach (var (id, entry) in _devices.ToList())
                 {
+                    if (entry.Config == "") continue;
                     if (wanted.TryGetValue(id, out var analyzer) && !_removed.Contains(id) && Config(analyzer) == entry.Config) continue;
                     _devices.Remove(id);
                     toStop.Add(entry.Device);
@@ -125,7 +126,7 @@ namespace PelreTo
                         changed = true;
                     }
                     // A device that dropped is started again; TCP devices keep their own backoff.
-                    if (entry.Runner.IsCompleted && entry.Device.Status is ConnectionStatus.NotConnected or ConnectionStatus.Error)
+                    if (entry.Config != "" && entry.Runner.IsCompleted && entry.Device.Status is ConnectionStatus.NotConnected or ConnectionStatus.Error)
                         entry.Runner = StartThread(entry.Device);
                 }
             }
@@ -178,6 +179,16 @@ namespace PelreTo
             {
                 Logger.LogSystem(LogComponent.CONNECTION, $"Device '{device.DeviceAnalyzer.Name}' did not stop cleanly: {ex.Message}", "", LogLevel.WARN);
             }
+        }
+
+        /// <summary>
+        /// Test seam: lists a device that the caller built and runs itself (tests start devices
+        /// behind the licence check); the supervisor leaves it alone.
+        /// </summary>
+        internal static void TrackRunningDevice(DeviceBase device)
+        {
+            lock (_lock) _devices[device.DeviceAnalyzer.ID] = new Entry(device, "");
+            OnRunningDevicesUpdated?.Invoke(null, EventArgs.Empty);
         }
 
         /// <summary>

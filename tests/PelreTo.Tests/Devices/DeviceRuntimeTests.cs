@@ -1,0 +1,149 @@
+using PelreTo.DatabaseLayer.Models;
+using PelreTo.Evaluators;
+using PelreTo.Facades;
+using PelreTo.Facades.Implementations;
+using PelreTo.Models.DeviceTypes;
+using PelreTo.Models.Monitoring;
+
+namespace PelreTo.Tests.Devices;
+
+/// <summary>
+/// Devices built with DeviceBase.CreateDevice from an analyzer row, as MainTask builds them, and run
+/// by the test behind the licence check; the test plays the analyzer on 127.0.0.1 and the results
+/// go to the stubs/ LIS.
+/// </summary>
+public class DeviceRuntimeTests
+{
+    private const string VT = "\x0b", FS = "\x1c", CR = "\r";
+    private static readonly Dictionary<string, string> Glucose = new() { ["GLU"] = "101", ["CHOL"] = "102" };
+
+    private static string Hl7(string type, string id, params string[] segments) =>
+        VT + $"MSH|^~\\&|Analyzer|Lab|||20260105083000||{type}|{id}|P|2.3.1||||0||ASCII|||" + CR + string.Concat(segments.Select(s => s + CR)) + FS + CR;
+
+    private static DeviceBase StartTcpDevice(DeviceWorld world, AnalyzerPeer peer, Analyzer analyzer)
+    {
+        analyzer.Port = peer.Port.ToString();
+        Analyzer.SaveAnalyzer(analyzer);
+        var device = DeviceBase.CreateDevice(Analyzer.GetAnalyzersByID(analyzer.ID));
+        Task.Run(device.Run);
+        Assert.True(peer.Accept());
+        return device;
+    }
+
+    [Fact]
+    public void Hl7OverTcpAcknowledgesResultsIntoTheLisAndAnswersAQueryWithTheOrder()
+    {
+        using var world = new DeviceWorld(new() { ["S1001"] = ["101", "102"], ["S1002"] = ["101", "102"] });
+        using var peer = new AnalyzerPeer();
+        var device = StartTcpDevice(world, peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
+        Assert.IsType<TCPDevice>(device);
+
+        peer.Send(Hl7("ORU^R01", "1001", "PID|1||P-1", "OBR|1|||^^^^S1001", "OBX|1|NM|GLU||5.2|mmol/L", "OBX|2|NM|CHOL||4.1|mmol/L"));
+        Assert.True(peer.WaitFor("MSA|AA|1001|Message accepted"));
+        Assert.Equal([("101", "", "5.2"), ("102", "", "4.1")], world.Results("S1001"));
+
+        peer.Send(Hl7("QRY^Q02", "1002", "QRD|20260105083000|R|D|1|||RD|S1002|OTH|||T|", "QRF|Analyzer|||||RCT|COR|ALL||"));
+        Assert.True(peer.WaitFor("DSC||"));
+        var reply = peer.Received;
+        Assert.Contains("QCK^Q02|1002", reply);
+        Assert.Contains("QAK|SR|OK|", reply);
+        Assert.Contains("DSR^Q03|1002", reply);
+        Assert.Contains("DSP|21||S1002|||", reply);
+        Assert.Contains("DSP|29||GLU^^^|||", reply);
+        Assert.Contains("DSP|30||CHOL^^^|||", reply);
+
+        // The order is marked processed once the analyzer acknowledges it.
+        Assert.Empty(world.ProcessedTests("S1002"));
+        peer.Send(Hl7("ACK^Q03", "1003", "MSA|AA|1002"));
+        Assert.True(DeviceWorld.Until(() => world.ProcessedTests("S1002").Count == 2, 10));
+        device.DisconnectDevice();
+    }
+
+    [Fact]
+    public void AFolderDeviceReadsAResultFileIntoTheLis()
+    {
+        using var world = new DeviceWorld(new() { ["S3001"] = ["101"] });
+        var results = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelreto-tests", Guid.NewGuid().ToString("N"))).FullName;
+        var analyzer = world.AddAnalyzer("PelreTo.Evaluators.Human.HumaStar", Glucose, a => { a.ConnectionType = "File Monitor"; a.ResultFolder = results; });
+        var device = DeviceBase.CreateDevice(analyzer);
+        Assert.IsType<FileMonitor>(device);
+        device.Run();
+        Assert.Equal(ConnectionStatus.Connected, device.Status);
+
+        var file = Path.Combine(results, "run1.txt");
+        File.WriteAllText(file, "H|\\^&|||HS100^V1.0^1|||||Host||P|1\rP|1||S3001||Ann Smith||19800402|F\rR|1|GLU||||||5.2\rL||N\r");
+
+        Assert.True(DeviceWorld.Until(() => world.Results("S3001").Count == 1, 10));
+        Assert.Equal(("101", "", "5.2"), world.Results("S3001")[0]);
+        Assert.True(DeviceWorld.Until(() => !File.Exists(file), 5));
+        device.DisconnectDevice();
+    }
+
+    [Fact]
+    public void MainTaskStartsNoDeviceWithoutALicenceAndTheRuntimeFacadeActsOnARunningDevice()
+    {
+        using var world = new DeviceWorld(new());
+        using var peer = new AnalyzerPeer();
+        var analyzer = world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose, a => a.Port = peer.Port.ToString());
+
+        new Thread(MainTask.Run) { IsBackground = true }.Start();
+        Assert.True(DeviceWorld.Until(() => DateTimeOffset.Now.ToUnixTimeSeconds() - MainTask.LastAliveTimestamp <= 1, 10));
+        Assert.False(peer.Accept(2));
+        Assert.Empty(MainTask.RunningDevices);
+
+        // The test starts the device itself and lets the runtime list it.
+        var device = DeviceBase.CreateDevice(analyzer);
+        Task.Run(device.Run);
+        Assert.True(peer.Accept());
+        MainTask.TrackRunningDevice(device);
+        using var runtime = new DeviceRuntimeFacade();
+        var changes = new List<ConnectionStatus>();
+        runtime.OnDeviceConnectionChanged += (_, e) => { lock (changes) changes.Add(e.State); };
+        Assert.Same(device, Assert.Single(runtime.GetRunningDevices()));
+        Assert.Equal(ConnectionStatus.Connected, runtime.GetDeviceStatus(analyzer.ID));
+
+        runtime.DisconnectDevice(analyzer.ID);
+        Assert.Equal(ConnectionStatus.NotConnected, runtime.GetDeviceStatus(analyzer.ID));
+        Assert.True(DeviceWorld.Until(() => peer.Closed, 5));
+
+        runtime.RequestDeviceRetry(analyzer.ID);
+        Assert.True(peer.Accept());
+        Assert.True(DeviceWorld.Until(() => runtime.GetDeviceStatus(analyzer.ID) == ConnectionStatus.Connected, 5));
+        lock (changes) Assert.Equal([ConnectionStatus.NotConnected, ConnectionStatus.Connected], changes);
+
+        runtime.RemoveDeviceFromRuntime(analyzer.ID);
+        Assert.Empty(runtime.GetRunningDevices());
+        Assert.Null(runtime.GetDeviceStatus(analyzer.ID));
+        Assert.Equal(ConnectionStatus.NotConnected, device.Status);
+    }
+
+    [Fact]
+    public void ABrokenHl7FrameIsRefusedAndAnUnknownTestCodeIsLoggedAsIgnored()
+    {
+        using var world = new DeviceWorld(new() { ["S5001"] = ["101"] });
+        using var peer = new AnalyzerPeer();
+        using var monitor = new MonitorFacade();
+        var messages = new List<MonitorMessage>();
+        monitor.OnMonitorMessageBatch += (_, e) => { lock (messages) messages.AddRange(e.Messages); };
+        Evaluator.SetMonitorFacade(monitor);
+        try
+        {
+            var device = StartTcpDevice(world, peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
+
+            // A second message start inside one frame: refused, nothing saved.
+            peer.Send(VT + "MSH|^~\\&|Analyzer|Lab|||20260105083000||ORU^R01|2001|P|2.3.1||||0||ASCII|||" + CR + VT + "OBX|1|NM|GLU||5.2" + CR + FS + CR);
+            Assert.True(peer.WaitFor("|Segment sequence error|"));
+            Assert.Empty(world.Results("S5001"));
+
+            peer.Send(Hl7("ORU^R01", "2002", "OBR|1|||^^^^S5001", "OBX|1|NM|XYZ||9.9", "OBX|2|NM|GLU||5.5"));
+            Assert.True(peer.WaitFor("MSA|AA|2002|Message accepted"));
+            Assert.Equal([("101", "", "5.5")], world.Results("S5001"));
+            Assert.True(DeviceWorld.Until(() => { lock (messages) return messages.Any(m => m.Message == "XYZ = 9.9 - IGNORED: not mapped"); }, 5));
+            device.DisconnectDevice();
+        }
+        finally
+        {
+            Evaluator.SetMonitorFacade(null!);
+        }
+    }
+}
