@@ -147,10 +147,14 @@ public class Program
             // Built once and registered as a single instance, so every command and the
             // shared-config bootstrap below read the same file.
             var configProvider = new ConfigProvider(configPath);
-            services.AddSingleton<IConfigProvider>(configProvider);
 
             // Ensure ProgramData config always exists (created on first run)
             EnsureSharedConfigExists(configProvider);
+            // On the first run the shared config exists only from here on; with no other config
+            // found, it is the one to use.
+            if (!configProvider.ConfigFileExists() && File.Exists(programDataConfigPath))
+                configProvider = new ConfigProvider(programDataConfigPath);
+            services.AddSingleton<IConfigProvider>(configProvider);
 
             // Register WebUiManager with absolute source and destination paths relative to the development tree
             var devSourcePath = Path.Combine(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..")), "PelreTo", "Web");

@@ -32,7 +32,7 @@ public sealed class LinuxPowerManager : IPowerManager, IDisposable
             // "sleep infinity" keeps the inhibitor alive until it is killed, so the lock is
             // released only by AllowSleep.
             var psi = new ProcessStartInfo("systemd-inhibit",
-                "--what=sleep --who=PelreTo --why=Prevent sleep during operation --mode=block sleep infinity")
+                "--what=sleep --who=PelreTo \"--why=Prevent sleep during operation\" --mode=block sleep infinity")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
