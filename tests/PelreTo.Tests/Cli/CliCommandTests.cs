@@ -239,6 +239,18 @@ public class CliCommandTests
         Assert.Equal("General", (string?)installer.ErrJson["error"]!["category"]);
     }
 
+    [Fact]
+    public void InstallWithoutTheSourceFilesFailsBeforeTouchingTheSystem()
+    {
+        TestEnv.FreshDataDir();
+
+        var install = Run("install", "--source-path", Path.Combine(DataDir, "missing"), "--install-dir", Path.Combine(DataDir, "opt"));
+
+        Assert.Equal(1, install.ExitCode);
+        Assert.Contains("source_not_found", install.Err);
+        Assert.False(Directory.Exists(Path.Combine(DataDir, "opt")));
+    }
+
     private static void SetSetting(string name, string value)
     {
         var setting = Setting.GetSettingsByName(name);
