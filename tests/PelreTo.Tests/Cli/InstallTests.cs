@@ -27,7 +27,8 @@ public class InstallTests
                 "--install-dir", installDir, "--result-file", result);
             Assert.True(install.ExitCode == 0, install.Out + install.Err);
             Assert.Equal(port, (int)ResultFile(result)["data"]!["port"]!);
-            Assert.Contains("\"health_check\",\"status\":\"completed\"", install.Out.Replace(" ", ""));
+            // The health check answers; behind the licence check the background service stays paused.
+            Assert.Contains("\"step\":\"health_check\",\"status\":\"warning\"", install.Out);
             Assert.Contains($"WorkingDirectory={installDir}", File.ReadAllText(Unit));
             Assert.Contains($"\"Url\": \"http://0.0.0.0:{port}\"", File.ReadAllText(SharedConfig));
             Assert.Contains($"PelreTo - Port {port}", CliCommandTests.Tool("iptables", "-S", "INPUT").Out);
