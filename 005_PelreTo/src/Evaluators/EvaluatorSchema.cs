@@ -68,10 +68,11 @@ namespace PelreTo.Evaluators
     internal static class StaticSchemaReflectionHelper
     {
         /// <summary>
-        /// Both schema helpers share this cache, keyed only by type. Null results are stored too,
-        /// so a type without the interface is checked only once.
+        /// Both schema helpers share this cache, keyed by evaluator type and schema type (an
+        /// evaluator may have both schemas). Null results are stored too, so a type without the
+        /// interface is checked only once.
         /// </summary>
-        private static readonly ConcurrentDictionary<Type, object?> _cache = new();
+        private static readonly ConcurrentDictionary<(Type, Type), object?> _cache = new();
 
 
         public static bool HasInterface(Type interfaceType, Type evaluatorType)
@@ -85,7 +86,7 @@ namespace PelreTo.Evaluators
             Func<Type, TSchema?> factory)
         {
             // Under contention the factory may run more than once, but only one result is kept.
-            return (TSchema?)_cache.GetOrAdd(evaluatorType, _ => factory(evaluatorType));
+            return (TSchema?)_cache.GetOrAdd((evaluatorType, typeof(TSchema)), _ => factory(evaluatorType));
         }
     }
 

@@ -61,8 +61,8 @@ public class ConfigurationEndpointTests(ServiceHost host)
         using var client = await host.LoginAsync();
         var id = (int)(await client.PostJson("/api/analyzers", Analyzer("LabPro options", "41020", await TestList(client, "Options tests")), HttpStatusCode.Created))["id"];
 
-        await client.PutJson($"/api/analyzers/{id}/extra-options", new { values = new { KeepAliveTime = 99 } }, HttpStatusCode.BadRequest);
-        var saved = await client.PutJson($"/api/analyzers/{id}/extra-options", new { values = new { KeepAliveTime = 5, DefaultResistantText = "Res" } });
+        await client.PutJson($"/api/analyzers/{id}/extra-options", new { values = Values(("KeepAliveTime", 99)) }, HttpStatusCode.BadRequest);
+        var saved = await client.PutJson($"/api/analyzers/{id}/extra-options", new { values = Values(("KeepAliveTime", 5), ("DefaultResistantText", "Res")) });
         var options = await client.GetJson($"/api/analyzers/{id}/extra-options");
 
         Assert.Equal($"LabProExtraOptions_{id}", (string)saved["name"]);
@@ -114,8 +114,8 @@ public class ConfigurationEndpointTests(ServiceHost host)
         var test = (int)(await client.PostJson("/api/tests", new { deviceID = ServiceHost.LabPro, testListID = list, lisTestID = "301", code = "AMX", name = "Amoxicillin", priority = "" }, HttpStatusCode.Created))["id"];
 
         var schema = await client.GetJson($"/api/tests/{test}/extra-options-schema");
-        await client.PutJson($"/api/tests/{test}/extra-options", new { values = new { InterpretationChannel = "Blood" } }, HttpStatusCode.BadRequest);
-        await client.PutJson($"/api/tests/{test}/extra-options", new { values = new { InterpretationChannel = "Urine" } });
+        await client.PutJson($"/api/tests/{test}/extra-options", new { values = Values(("InterpretationChannel", "Blood")) }, HttpStatusCode.BadRequest);
+        await client.PutJson($"/api/tests/{test}/extra-options", new { values = Values(("InterpretationChannel", "Urine")) });
 
         Assert.True((bool)schema["supported"]);
         Assert.Contains("InterpretationChannel", schema["fields"].AsArray().Select(f => (string)f["key"]));
@@ -147,6 +147,9 @@ public class ConfigurationEndpointTests(ServiceHost host)
         Assert.Equal((id, "off"), ((int)read["id"], (string)read["value"]));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/settings/NoSuchSetting")).StatusCode);
     }
+
+    /// <summary>Option values keyed by the schema's field keys, as the UI sends them.</summary>
+    private static Dictionary<string, object> Values(params (string Key, object Value)[] values) => values.ToDictionary(v => v.Key, v => v.Value);
 
     private static MultipartFormDataContent File(string name, string content)
     {
