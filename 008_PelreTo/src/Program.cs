@@ -20,6 +20,10 @@ GoogleOAuthDefaults.ClientSecret = builder.Configuration["BackupDestinations:Goo
 GoogleOAuthDefaults.OAuthBaseUrl = builder.Configuration["BackupDestinations:Google:OAuthBaseUrl"] ?? GoogleOAuthDefaults.OAuthBaseUrl;
 GoogleOAuthDefaults.ApiBaseUrl = builder.Configuration["BackupDestinations:Google:ApiBaseUrl"] ?? GoogleOAuthDefaults.ApiBaseUrl;
 
+// Under the Windows service manager (the installer registers PelreTo.Service.exe as "PelreTo") the
+// host reports its state to it; elsewhere this does nothing.
+builder.Services.AddWindowsService(options => options.ServiceName = "PelreTo");
+
 builder.Services.AddSingleton<IDataAccessFacade, DataAccessFacade>();
 builder.Services.AddSingleton<IConfigurationFacade, ConfigurationFacade>();
 builder.Services.AddSingleton<ILoggingFacade, LoggingFacade>();
