@@ -55,18 +55,19 @@ public static class LinuxDesktopIntegration
     }
 
     /// <summary>
-    /// Rewrites the launchers after a port change: the port comes from the install directory's
-    /// config, else the shared config. The menu launcher is always written; the desktop copy only
-    /// where one exists.
+    /// Rewrites the launchers that exist after a port change: the port comes from the install
+    /// directory's config, else the shared config.
     /// </summary>
     public static void RebuildMasterShortcut(string installDir)
     {
         var port = ReadPort(Path.Combine(installDir, "appsettings.json"))
             ?? ReadPort(PelreToDefaults.GetSharedConfigFilePath())
             ?? PelreToDefaults.DefaultPort;
-        Write(MenuPath, port);
-        if (File.Exists(DesktopPath))
-            Write(DesktopPath, port);
+        foreach (var path in new[] { MenuPath, DesktopPath })
+        {
+            if (File.Exists(path))
+                Write(path, port);
+        }
     }
 
     private static int? ReadPort(string configPath)
