@@ -198,6 +198,7 @@ namespace PelreTo.Evaluators
             SessionId = Helper.GenerateSessionId(barcode, DateTime.Now);
             CurrentBarCode = barcode ?? "";
             _sessionType = sessionType;
+            CurrentUsedTest = null;
             ClearSessionLisOrderCache();
         }
 
@@ -205,6 +206,7 @@ namespace PelreTo.Evaluators
         {
             SessionId = "";
             CurrentBarCode = "";
+            CurrentUsedTest = null;
             ClearSessionLisOrderCache();
         }
 
@@ -297,14 +299,25 @@ namespace PelreTo.Evaluators
             return result;
         }
 
+        /// <summary>
+        /// Maps one device result to its LIS test. A sub-test result with no parent yet takes the
+        /// sample's configured (or LIS-ordered) test as parent.
+        /// </summary>
         protected Result ProcessDeviceResult(string deviceCode, string resultValue, string selectedSampleNumber, string subTestCode = "")
         {
-            return CreateResultProcessor().ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
+            var processor = CreateResultProcessor();
+            if (string.IsNullOrEmpty(deviceCode) && !string.IsNullOrEmpty(subTestCode) && CurrentUsedTest == null)
+                CurrentUsedTest = processor.GetCurrentUsedTest(string.IsNullOrEmpty(selectedSampleNumber) ? CurrentBarCode : selectedSampleNumber);
+            return processor.ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
         }
 
+        /// <summary>
+        /// The configured test a (group) code belongs to; it becomes the parent of the sub-test
+        /// results that follow.
+        /// </summary>
         protected TestData? ResolveTestForGroupCapableDevice(string deviceCode, string sampleNumber)
         {
-            return CreateResultProcessor().ResolveTestForGroupCapableDevice(deviceCode, sampleNumber);
+            return CurrentUsedTest = CreateResultProcessor().ResolveTestForGroupCapableDevice(deviceCode, sampleNumber);
         }
 
         /// <summary>

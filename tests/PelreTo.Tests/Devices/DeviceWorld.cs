@@ -21,7 +21,7 @@ public sealed class DeviceWorld : IDisposable
     private const string Token = "device-tests";
     private readonly string dataFile;
     private readonly Process lis;
-    private static int nextDeviceId = 9000;
+    private static int nextDeviceId = 9000, nextTestId = 90000;
 
     /// <param name="orders">sample number → ordered LIS test IDs</param>
     public DeviceWorld(Dictionary<string, string[]> orders)
@@ -94,11 +94,12 @@ public sealed class DeviceWorld : IDisposable
         var deviceId = Interlocked.Increment(ref nextDeviceId);
         SupportedDevice.SaveDevice(new SupportedDevice { ID = deviceId, Name = "Device" + deviceId, Class = evaluatorClass + ", PelreTo" });
         var list = TestList.SaveTestList(new TestList { Name = "List" + deviceId, DeviceID = deviceId });
+        // IDs unique across the tests' databases: the sub-test cache is keyed by test ID.
         var saved = tests.ToDictionary(t => t.Key, t => TestData.SaveTestsData(new TestData
         {
-            DeviceID = deviceId, TestListID = list.ID, Code = t.Key, LISTestID = t.Value, Name = "Test " + t.Key, Priority = "Routine",
+            ID = Interlocked.Increment(ref nextTestId), DeviceID = deviceId, TestListID = list.ID, Code = t.Key, LISTestID = t.Value, Name = "Test " + t.Key, Priority = "Routine",
             SampleType = "Serum", SendToDevice = true, ReceiveFromDevice = true, ExtraOptions = "",
-        }));
+        }, forceInsert: true));
         foreach (var (parent, code, lisCode) in subTests ?? [])
             SubTest.SaveSubTest(new SubTest { TestID = saved[parent].ID, SubTestCode = code, LisSubTestCode = lisCode, Name = code, Precision = "" });
 
