@@ -299,15 +299,12 @@ namespace PelreTo.Evaluators
             return result;
         }
 
-        /// <summary>
-        /// Maps one device result to its LIS test. A sub-test result with no parent yet takes the
-        /// sample's configured (or LIS-ordered) test as parent.
-        /// </summary>
         protected Result ProcessDeviceResult(string deviceCode, string resultValue, string selectedSampleNumber, string subTestCode = "")
         {
             var processor = CreateResultProcessor();
+            // A sub-test result without a main code belongs to the test in use for the sample.
             if (string.IsNullOrEmpty(deviceCode) && !string.IsNullOrEmpty(subTestCode) && CurrentUsedTest == null)
-                CurrentUsedTest = processor.GetCurrentUsedTest(string.IsNullOrEmpty(selectedSampleNumber) ? CurrentBarCode : selectedSampleNumber);
+                CurrentUsedTest = processor.GetCurrentUsedTest(selectedSampleNumber);
             return processor.ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
         }
 
