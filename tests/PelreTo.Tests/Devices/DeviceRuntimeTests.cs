@@ -118,7 +118,29 @@ public class DeviceRuntimeTests
     }
 
     [Fact]
-    public void ABrokenHl7FrameIsRefusedAndAnUnknownTestCodeIsLoggedAsIgnored()
+    public void AnOrderSessionRefusesOtherMessagesUntilItTimesOut()
+    {
+        using var world = new DeviceWorld(new() { ["S6001"] = ["101"], ["S6002"] = ["101"] });
+        using var peer = new AnalyzerPeer();
+        var device = StartTcpDevice(world, peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
+
+        // The order is sent, but the analyzer never acknowledges it.
+        peer.Send(Hl7("QRY^Q02", "3001", "QRD|20260105083000|R|D|1|||RD|S6001|OTH|||T|"));
+        Assert.True(peer.WaitFor("DSC||"));
+        peer.Send(Hl7("ORU^R01", "3002", "OBR|1|||^^^^S6002", "OBX|1|NM|GLU||5.2"));
+        Assert.True(peer.WaitFor("MSA|AR|3002|Application record locked"));
+
+        // After the 15 s session timeout the evaluator is idle again and the order stays unprocessed.
+        Thread.Sleep(16000);
+        peer.Send(Hl7("ORU^R01", "3003", "OBR|1|||^^^^S6002", "OBX|1|NM|GLU||5.3"));
+        Assert.True(peer.WaitFor("MSA|AA|3003|Message accepted"));
+        Assert.Equal([("101", "", "5.3")], world.Results("S6002"));
+        Assert.Empty(world.ProcessedTests("S6001"));
+        device.DisconnectDevice();
+    }
+
+    [Fact]
+    public void ABrokenFrameIsRefusedAnUnknownCodeIgnoredAndALisFailureStillAcknowledged()
     {
         using var world = new DeviceWorld(new() { ["S5001"] = ["101"] });
         using var peer = new AnalyzerPeer();
@@ -139,6 +161,12 @@ public class DeviceRuntimeTests
             Assert.True(peer.WaitFor("MSA|AA|2002|Message accepted"));
             Assert.Equal([("101", "", "5.5")], world.Results("S5001"));
             Assert.True(DeviceWorld.Until(() => { lock (messages) return messages.Any(m => m.Message == "XYZ = 9.9 - IGNORED: not mapped"); }, 5));
+
+            // With the LIS gone the results are still acknowledged, and the failure is reported.
+            world.Dispose();
+            peer.Send(Hl7("ORU^R01", "2003", "OBR|1|||^^^^S5001", "OBX|1|NM|GLU||5.6"));
+            Assert.True(peer.WaitFor("MSA|AA|2003|Message accepted", 30));
+            Assert.True(DeviceWorld.Until(() => { lock (messages) return messages.Any(m => m.Message == "LIS connection failed - results not saved"); }, 5));
             device.DisconnectDevice();
         }
         finally

@@ -79,6 +79,7 @@ public sealed class DeviceWorld : IDisposable
 
     public void Dispose()
     {
+        if (lis.HasExited) return;
         lis.Kill();
         lis.WaitForExit(5000);
     }
