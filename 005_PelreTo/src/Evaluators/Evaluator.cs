@@ -75,7 +75,7 @@ namespace PelreTo.Evaluators
         /// <summary>
         /// Serial devices: the decoded text and the bytes it came from.
         /// </summary>
-        public void GetMessage(string msg, byte[] raw) => Receive(msg, MessageEncoding.GetString(raw));
+        public void GetMessage(string msg, byte[] raw) => Receive(msg, msg);
 
         /// <summary>
         /// TCP devices: the accumulated text (or the chunk when not accumulating), the chunk and its bytes.
