@@ -75,7 +75,7 @@ namespace PelreTo.Evaluators
         /// <summary>
         /// Serial devices: the decoded text and the bytes it came from.
         /// </summary>
-        public void GetMessage(string msg, byte[] raw) => Receive(msg, MessageEncoding.GetString(raw));
+        public void GetMessage(string msg, byte[] raw) => Receive(msg, msg);
 
         /// <summary>
         /// TCP devices: the accumulated text (or the chunk when not accumulating), the chunk and its bytes.
@@ -198,6 +198,7 @@ namespace PelreTo.Evaluators
             SessionId = Helper.GenerateSessionId(barcode, DateTime.Now);
             CurrentBarCode = barcode ?? "";
             _sessionType = sessionType;
+            CurrentUsedTest = null;
             ClearSessionLisOrderCache();
         }
 
@@ -205,6 +206,7 @@ namespace PelreTo.Evaluators
         {
             SessionId = "";
             CurrentBarCode = "";
+            CurrentUsedTest = null;
             ClearSessionLisOrderCache();
         }
 
@@ -299,12 +301,20 @@ namespace PelreTo.Evaluators
 
         protected Result ProcessDeviceResult(string deviceCode, string resultValue, string selectedSampleNumber, string subTestCode = "")
         {
-            return CreateResultProcessor().ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
+            var processor = CreateResultProcessor();
+            // A sub-test result without a main code belongs to the test in use for the sample.
+            if (string.IsNullOrEmpty(deviceCode) && !string.IsNullOrEmpty(subTestCode) && CurrentUsedTest == null)
+                CurrentUsedTest = processor.GetCurrentUsedTest(selectedSampleNumber);
+            return processor.ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
         }
 
+        /// <summary>
+        /// The configured test a (group) code belongs to; it becomes the parent of the sub-test
+        /// results that follow.
+        /// </summary>
         protected TestData? ResolveTestForGroupCapableDevice(string deviceCode, string sampleNumber)
         {
-            return CreateResultProcessor().ResolveTestForGroupCapableDevice(deviceCode, sampleNumber);
+            return CurrentUsedTest = CreateResultProcessor().ResolveTestForGroupCapableDevice(deviceCode, sampleNumber);
         }
 
         /// <summary>
