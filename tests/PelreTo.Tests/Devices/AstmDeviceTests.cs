@@ -126,4 +126,29 @@ public class AstmDeviceTests
         Assert.Empty(world.Results("S1003"));
         device.DisconnectDevice();
     }
+
+    [Fact]
+    public void AMergedMessageIsRefusedAndAQueryWhileTheLisIsDownGetsAnEmptyOrder()
+    {
+        using var world = new DeviceWorld(new() { ["S1004"] = ["101"] });
+        using var peer = new AnalyzerPeer();
+        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+
+        // A second header before the terminator: two messages merged into one, refused.
+        SendAndExpect(peer, ENQ, ACK);
+        SendAndExpect(peer, Frame(1, "H|\\^&|||Analyzer|||||||P|1\r"), ACK);
+        SendAndExpect(peer, Frame(2, "O|1|S1004||^^^GLU|R\rR|1|^^^GLU|5.4|mmol/L||N||F\r"), ACK);
+        SendAndExpect(peer, Frame(3, "H|\\^&|||Analyzer|||||||P|1\r"), NAK);
+        peer.Send(EOT);
+
+        // With the LIS gone the query is still answered: an order without tests (H, L).
+        world.Dispose();
+        SendMessage(peer, ["H|\\^&|||Analyzer|||||||P|1", "Q|1|^S1004||^^^ALL||||||||O", "L|1|N"]);
+        Assert.True(peer.WaitFor(ENQ, 30));
+        SendAndExpect(peer, ACK, ETX);
+        Assert.Matches("\x02" + "1H\\|[^\r]*\rL\\|1\\|N\r\x03", peer.Received);
+        SendAndExpect(peer, ACK, EOT);
+        Assert.Empty(world.Results("S1004"));
+        device.DisconnectDevice();
+    }
 }
