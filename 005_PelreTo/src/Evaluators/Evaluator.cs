@@ -198,6 +198,7 @@ namespace PelreTo.Evaluators
             SessionId = Helper.GenerateSessionId(barcode, DateTime.Now);
             CurrentBarCode = barcode ?? "";
             _sessionType = sessionType;
+            CurrentUsedTest = null;
             ClearSessionLisOrderCache();
         }
 
@@ -205,6 +206,7 @@ namespace PelreTo.Evaluators
         {
             SessionId = "";
             CurrentBarCode = "";
+            CurrentUsedTest = null;
             ClearSessionLisOrderCache();
         }
 
@@ -299,7 +301,11 @@ namespace PelreTo.Evaluators
 
         protected Result ProcessDeviceResult(string deviceCode, string resultValue, string selectedSampleNumber, string subTestCode = "")
         {
-            return CreateResultProcessor().ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
+            var processor = CreateResultProcessor();
+            // A sub-test result without a main code belongs to the test in use for the sample.
+            if (string.IsNullOrEmpty(deviceCode) && !string.IsNullOrEmpty(subTestCode) && CurrentUsedTest == null)
+                CurrentUsedTest = processor.GetCurrentUsedTest(selectedSampleNumber);
+            return processor.ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
         }
 
         protected TestData? ResolveTestForGroupCapableDevice(string deviceCode, string sampleNumber)
