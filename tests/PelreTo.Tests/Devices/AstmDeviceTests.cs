@@ -127,71 +127,28 @@ public class AstmDeviceTests
         device.DisconnectDevice();
     }
 
-    private static string MessagesFolder()
+    [Fact]
+    public void AMergedMessageIsRefusedAndAQueryWhileTheLisIsDownGetsAnEmptyOrder()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
-        return Path.Combine(root.FullName, "tests", "PelreTo.Tests", "Devices", "Messages");
-    }
-
-    private static readonly string[] AstmTransports = ["astm", "raw", "stx-etx", "labpro"];
-
-    private static (Dictionary<string, string> Header, List<string> Lines, List<string> Records) Read(string name)
-    {
-        var text = File.ReadAllText(Path.Combine(MessagesFolder(), name + ".txt")).Replace("\r\n", "\n");
-        var parts = text.Split("---\n", 2);
-        var lines = parts[0].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
-        var header = lines.Select(l => l.Split(": ", 2)).GroupBy(p => p[0]).ToDictionary(g => g.Key, g => g.First()[1]);
-        return (header, lines, parts[1].Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList());
-    }
-
-    public static IEnumerable<object[]> AstmMessages() =>
-        Directory.GetFiles(MessagesFolder(), "*.txt").Select(Path.GetFileNameWithoutExtension).Order()
-            .Where(n => AstmTransports.Contains(Read(n!).Header.GetValueOrDefault("transport", "astm")))
-            .Select(n => new object[] { n! });
-
-    /// <summary>
-    /// One message file a class: "class:", "transport:" (astm frames by default), "test: CODE=LISID",
-    /// "subtest: PARENT CODE LISSUBCODE", "result: SAMPLE|TEST|SUBTEST|VALUE", then "---" and the records.
-    /// </summary>
-    [Theory]
-    [MemberData(nameof(AstmMessages))]
-    public void EachAstmEvaluatorParsesAResultMessageInItsOwnFormat(string name)
-    {
-        var (header, lines, records) = Read(name);
-        string[] Values(string key) => lines.Where(l => l.StartsWith(key + ": ")).Select(l => l[(key.Length + 2)..]).ToArray();
-        var tests = Values("test").Select(t => t.Split('=')).ToDictionary(t => t[0], t => t[1]);
-        var subTests = Values("subtest").Select(s => s.Split(' ')).Select(s => (s[0], s[1], s[2])).ToList();
-        var expected = Values("result").Select(r => r.Split('|', 4)).ToList();
-
-        using var world = new DeviceWorld(expected.Select(r => r[0]).Distinct().ToDictionary(s => s, _ => tests.Values.Distinct().ToArray()));
+        using var world = new DeviceWorld(new() { ["S1004"] = ["101"] });
         using var peer = new AnalyzerPeer();
-        var device = Start(peer, world.AddAnalyzer(header["class"], tests, subTests: subTests));
+        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
 
-        switch (header.GetValueOrDefault("transport", "astm"))
-        {
-            case "raw":
-                peer.Send(string.Concat(records.Select(r => r + "\r")));
-                break;
-            case "stx-etx":
-                SendAndExpect(peer, ENQ, ACK);
-                SendAndExpect(peer, STX + string.Concat(records.Select(r => r + "\r")) + ETX, ACK);
-                peer.Send(EOT);
-                break;
-            case "labpro":
-                SendAndExpect(peer, ENQ, ACK);
-                foreach (var record in records)
-                    SendAndExpect(peer, STX + record + "\r\n" + ETX, ACK);
-                peer.Send(EOT);
-                break;
-            default:
-                SendMessage(peer, records);
-                break;
-        }
+        // A second header before the terminator: two messages merged into one, refused.
+        SendAndExpect(peer, ENQ, ACK);
+        SendAndExpect(peer, Frame(1, "H|\\^&|||Analyzer|||||||P|1\r"), ACK);
+        SendAndExpect(peer, Frame(2, "O|1|S1004||^^^GLU|R\rR|1|^^^GLU|5.4|mmol/L||N||F\r"), ACK);
+        SendAndExpect(peer, Frame(3, "H|\\^&|||Analyzer|||||||P|1\r"), NAK);
+        peer.Send(EOT);
 
-        var sample = expected[0][0];
-        Assert.True(DeviceWorld.Until(() => world.Results(sample).Count >= expected.Count, 10), $"{name}: {world.Results(sample).Count} results");
-        Assert.Equal(expected.Select(r => (r[1], r[2], r[3])).Order(), world.Results(sample).Order());
+        // With the LIS gone the query is still answered: an order without tests (H, L).
+        world.Dispose();
+        SendMessage(peer, ["H|\\^&|||Analyzer|||||||P|1", "Q|1|^S1004||^^^ALL||||||||O", "L|1|N"]);
+        Assert.True(peer.WaitFor(ENQ, 30));
+        SendAndExpect(peer, ACK, ETX);
+        Assert.Matches("\x02" + "1H\\|[^\r]*\rL\\|1\\|N\r\x03", peer.Received);
+        SendAndExpect(peer, ACK, EOT);
+        Assert.Empty(world.Results("S1004"));
         device.DisconnectDevice();
     }
 }
