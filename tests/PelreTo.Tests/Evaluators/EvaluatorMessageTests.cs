@@ -12,7 +12,9 @@ namespace PelreTo.Tests.Evaluators;
 /// <para>The .txt file is what the analyzer sends: each line is one chunk, sent on its own over
 /// TCP (or, with "folder": true, all lines together as one result file); control characters are
 /// written as &lt;STX&gt;, &lt;ETX&gt;, &lt;ETB&gt;, &lt;EOT&gt;, &lt;ENQ&gt;, &lt;ACK&gt;, &lt;NAK&gt;,
-/// &lt;VT&gt;, &lt;FS&gt;, &lt;GS&gt;, &lt;RS&gt;, &lt;HT&gt;, &lt;CR&gt;, &lt;LF&gt; or &lt;xHH&gt;.</para>
+/// &lt;VT&gt;, &lt;FS&gt;, &lt;GS&gt;, &lt;RS&gt;, &lt;HT&gt;, &lt;CR&gt;, &lt;LF&gt; or &lt;xHH&gt;. A line that starts
+/// with &lt;&lt; is not sent: the analyzer waits until the device has sent the rest of the line
+/// (after what the previous such line awaited), as in protocols where the analyzer answers polls.</para>
 /// <para>The .json file: "class" (evaluator type name), "sample", "tests" (device code → LIS
 /// test ID), optional "subTests" ([parent code, device sub code, LIS sub code]), "settings"
 /// (setting name → value; {id} stands for the analyzer ID), "folder", "reply" (text the device
@@ -44,7 +46,8 @@ public class EvaluatorMessageTests
     public void ParsesItsResultMessage(string name)
     {
         var spec = JObject.Parse(File.ReadAllText(Path.Combine(MessagesDir(), name + ".json")));
-        var chunks = File.ReadAllLines(Path.Combine(MessagesDir(), name + ".txt")).Select(Decode).ToList();
+        var lines = File.ReadAllLines(Path.Combine(MessagesDir(), name + ".txt"));
+        var chunks = lines.Where(l => !l.StartsWith("<<")).Select(Decode).ToList();
         var sample = (string)spec["sample"]!;
         var tests = spec["tests"]!.ToObject<Dictionary<string, string>>()!;
         var expected = spec["results"]!.Select(r => ((string)r[0]!, (string)r[1]!, (string)r[2]!)).Order().ToList();
@@ -79,9 +82,17 @@ public class EvaluatorMessageTests
             {
                 Task.Run(device.Run);
                 Assert.True(peer.Accept());
-                foreach (var chunk in chunks)
+                var seen = 0;
+                foreach (var line in lines)
                 {
-                    peer.Send(chunk);
+                    if (line.StartsWith("<<"))
+                    {
+                        var awaited = Decode(line[2..]);
+                        Assert.True(DeviceWorld.Until(() => peer.Received.IndexOf(awaited, seen, StringComparison.Ordinal) >= 0, 10), "no " + line);
+                        seen = peer.Received.IndexOf(awaited, seen, StringComparison.Ordinal) + awaited.Length;
+                        continue;
+                    }
+                    peer.Send(Decode(line));
                     Thread.Sleep(100);
                 }
             }
