@@ -151,10 +151,11 @@ namespace PelreTo.Evaluators.Diagon
                 try 
                 { 
                     string auxSt = st.Name ?? "";
-                    // The raw digits are scaled by MultiplyWith, e.g. "0452" with 0.1 gives 45.2.
+                    // The raw digits are scaled by MultiplyWith, e.g. "0452" with 0.1 gives 45.2;
+                    // 15 significant digits drop the binary noise of the product (452 * 0.01).
                     // double.Parse and ToString use the current culture, so the decimal separator
                     // follows the host locale.
-                    string auxVal = (double.Parse(message.Substring(st.Start, st.Size)) * st.MultiplyWith).ToString();
+                    string auxVal = (double.Parse(message.Substring(st.Start, st.Size)) * st.MultiplyWith).ToString("G15");
                     LogVerboseParsing($"Position{st.Start}", auxSt, auxVal);
 
                     // Diagon uses DeviceCode for test lookup
