@@ -49,6 +49,9 @@ namespace PelreTo.Evaluators
         {
             Analyzer = analyzer;
             Timer = new SessionTimer(_sync, GetTimeoutSeconds, OnSessionTimeout);
+            // Asked once at construction too: evaluators load their extra options when asked
+            // (HLC_723G8, Mythic_18) and log their start there (H100, MQ3000).
+            GetTimeoutSeconds();
         }
 
         #region Transport side
