@@ -76,7 +76,10 @@ public class EvaluatorMessageTests
             if (folder != null)
             {
                 device.Run();
-                File.WriteAllText(Path.Combine(folder, name + ".txt"), string.Concat(chunks));
+                // One write: File.WriteAllText first preallocates, and the watcher can take the
+                // still empty file on that change.
+                using (var file = new FileStream(Path.Combine(folder, name + ".txt"), FileMode.CreateNew))
+                    file.Write(System.Text.Encoding.UTF8.GetBytes(string.Concat(chunks)));
             }
             else
             {
