@@ -6,7 +6,6 @@ using PelreTo.LicenseServerLayer.Exceptions;
 
 namespace PelreTo.Tests.LicenseServer;
 
-/// <summary>Needs 005 (LicenseErrorClassifier): out of the build until 005 joins the tests.</summary>
 public class LicenseVerifyTests(LicenseServerStandIn standIn) : IClassFixture<LicenseServerStandIn>
 {
     [Fact]
