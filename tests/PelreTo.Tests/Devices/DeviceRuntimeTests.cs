@@ -71,7 +71,9 @@ public class DeviceRuntimeTests
         Assert.Equal(ConnectionStatus.Connected, device.Status);
 
         var file = Path.Combine(results, "run1.txt");
-        File.WriteAllText(file, "H|\\^&|||HS100^V1.0^1|||||Host||P|1\rP|1||S3001||Ann Smith||19800402|F\rR|1|GLU||||||5.2\rL||N\r");
+        // One write: File.WriteAllText first preallocates, and the watcher can take the still empty file.
+        using (var stream = new FileStream(file, FileMode.CreateNew))
+            stream.Write("H|\\^&|||HS100^V1.0^1|||||Host||P|1\rP|1||S3001||Ann Smith||19800402|F\rR|1|GLU||||||5.2\rL||N\r"u8);
 
         Assert.True(DeviceWorld.Until(() => world.Results("S3001").Count == 1, 10));
         Assert.Equal(("101", "", "5.2"), world.Results("S3001")[0]);
