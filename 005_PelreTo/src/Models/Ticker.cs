@@ -80,10 +80,9 @@ namespace PelreTo.Models
 
         public void Dispose()
         {
-            // Cancels before disposing, so a running loop sees the request and ends after its
-            // current sleep.
+            // Cancels, so a running loop ends after its current sleep. The source is not disposed:
+            // evaluators dispose their ticker on every disconnect and start it again on reconnect.
             _cts.Cancel();
-            _cts.Dispose();
         }
     }
 }
