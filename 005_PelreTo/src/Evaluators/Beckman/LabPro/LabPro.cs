@@ -195,6 +195,10 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
 
     protected override void Eval(string message)
     {
+        // Every chunk is consumed here (control bytes at once, data into _receiveBuffer), so the
+        // transport's accumulated text is cleared for each; an ENQ left in it would hide the frames.
+        NotifyMessageComplete();
+
         // ENQ: Device asking to send data, or response to our keepalive/order
         if (message == enq)
         {
