@@ -80,8 +80,8 @@ namespace PelreTo.Models
 
         public void Dispose()
         {
-            // Cancels, so a running loop ends after its current sleep. The source is not disposed:
-            // evaluators dispose their ticker on every disconnect and start it again on reconnect.
+            // Only cancels, so a running loop ends after its current sleep while Stop, a second
+            // Dispose and a Start after a device reconnects still find a usable source.
             _cts.Cancel();
         }
     }

@@ -195,8 +195,8 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
 
     protected override void Eval(string message)
     {
-        // Every chunk is consumed here (control bytes at once, data into _receiveBuffer), so the
-        // transport's accumulated text is cleared for each; an ENQ left in it would hide the frames.
+        // Frames are joined in _receiveBuffer, so the transport's accumulated text is released on
+        // every call, control characters included.
         NotifyMessageComplete();
 
         // ENQ: Device asking to send data, or response to our keepalive/order
