@@ -75,7 +75,7 @@ namespace PelreTo.Evaluators
         /// <summary>
         /// Serial devices: the decoded text and the bytes it came from.
         /// </summary>
-        public void GetMessage(string msg, byte[] raw) => Receive(msg, MessageEncoding.GetString(raw));
+        public void GetMessage(string msg, byte[] raw) => Receive(msg, msg);
 
         /// <summary>
         /// TCP devices: the accumulated text (or the chunk when not accumulating), the chunk and its bytes.
@@ -308,9 +308,13 @@ namespace PelreTo.Evaluators
             return processor.ProcessDeviceResult(deviceCode, resultValue, selectedSampleNumber, subTestCode, CurrentUsedTest);
         }
 
+        /// <summary>
+        /// The configured test a (group) code belongs to; it becomes the parent of the sub-test
+        /// results that follow.
+        /// </summary>
         protected TestData? ResolveTestForGroupCapableDevice(string deviceCode, string sampleNumber)
         {
-            return CreateResultProcessor().ResolveTestForGroupCapableDevice(deviceCode, sampleNumber);
+            return CurrentUsedTest = CreateResultProcessor().ResolveTestForGroupCapableDevice(deviceCode, sampleNumber);
         }
 
         /// <summary>
