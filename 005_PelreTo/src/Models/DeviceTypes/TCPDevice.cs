@@ -328,9 +328,6 @@ namespace PelreTo.Models.DeviceTypes
                     TCPIPSocket.Connect(ipEndPoint);
 
                     var state = new StateObject { workSocket = TCPIPSocket };
-                    // Receive starts before ConnectDevice so no bytes sent right after the
-                    // handshake are missed.
-                    TCPIPSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(TCPIPDataReceived), state);
                     ConnectDevice();
                     _connectedSince = DateTime.Now;
                     // Backoff and park state are cleared only after the socket is connected and
@@ -345,6 +342,9 @@ namespace PelreTo.Models.DeviceTypes
                     {
                         if (sender == DeviceEvaluator) state.sb.Clear();
                     };
+                    // Receive starts once ConnectDevice has reset the evaluator and the handler above is
+                    // in place; bytes sent right after the handshake wait in the socket meanwhile.
+                    TCPIPSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(TCPIPDataReceived), state);
 
                     CancelAndDisposeHeartbeat();
                     _heartbeatCts = new CancellationTokenSource();
@@ -385,8 +385,6 @@ namespace PelreTo.Models.DeviceTypes
                     TCPIPSocket = Listener.Accept();
                     ApplyKeepAlive();
                     var state = new StateObject { workSocket = TCPIPSocket };
-                    TCPIPSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(TCPIPDataReceived), state);
-                    VerboseLogger.Log(DeviceAnalyzer.Name, VerboseCategory.DataReceived, $"TCPIPDataReceived: Listener setup complete, calling BeginReceive");
 
                     SendLogMessage($"Client device {((IPEndPoint)TCPIPSocket.RemoteEndPoint).Address} Connected ...");
                     ConnectDevice();
@@ -399,6 +397,8 @@ namespace PelreTo.Models.DeviceTypes
                     {
                         if (sender == DeviceEvaluator) state.sb.Clear();
                     };
+                    VerboseLogger.Log(DeviceAnalyzer.Name, VerboseCategory.DataReceived, $"TCPIPDataReceived: Listener setup complete, calling BeginReceive");
+                    TCPIPSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(TCPIPDataReceived), state);
 
                     CancelAndDisposeHeartbeat();
                     _heartbeatCts = new CancellationTokenSource();
