@@ -16,7 +16,8 @@ namespace PelreTo.Tests.Evaluators;
 /// <para>The .json file: "class" (evaluator type name), "sample", "tests" (device code → LIS
 /// test ID), optional "subTests" ([parent code, device sub code, LIS sub code]), "settings"
 /// (setting name → value; {id} stands for the analyzer ID), "folder", "reply" (text the device
-/// must send back), and "results": the [TestCode, SubTestCode, Result] rows the LIS must get.</para>
+/// must send back), "ack" (a reply the analyzer waits for after each chunk but the last, as an
+/// E1381 sender waits for ACK), and "results": the [TestCode, SubTestCode, Result] rows the LIS must get.</para>
 /// </summary>
 public class EvaluatorMessageTests
 {
@@ -79,10 +80,15 @@ public class EvaluatorMessageTests
             {
                 Task.Run(device.Run);
                 Assert.True(peer.Accept());
-                foreach (var chunk in chunks)
+                var ack = (string?)spec["ack"] is { } a ? Decode(a) : null;
+                for (var i = 0; i < chunks.Count; i++)
                 {
-                    peer.Send(chunk);
-                    Thread.Sleep(100);
+                    var acks = ack == null ? 0 : peer.Received.Split(ack).Length;
+                    peer.Send(chunks[i]);
+                    if (ack != null && i < chunks.Count - 1)
+                        Assert.True(DeviceWorld.Until(() => peer.Received.Split(ack).Length > acks, 10), "no " + spec["ack"] + " to chunk " + (i + 1));
+                    else
+                        Thread.Sleep(100);
                 }
             }
 
