@@ -18,7 +18,8 @@ namespace PelreTo.Tests.Evaluators;
 /// <para>The .json file: "class" (evaluator type name), "sample", "tests" (device code → LIS
 /// test ID), optional "subTests" ([parent code, device sub code, LIS sub code]), "settings"
 /// (setting name → value; {id} stands for the analyzer ID), "folder", "reply" (text the device
-/// must send back), and "results": the [TestCode, SubTestCode, Result] rows the LIS must get.</para>
+/// must send back), "ack" (a reply the analyzer waits for after each chunk but the last, as an
+/// E1381 sender waits for ACK), and "results": the [TestCode, SubTestCode, Result] rows the LIS must get.</para>
 /// </summary>
 public class EvaluatorMessageTests
 {
@@ -85,7 +86,9 @@ public class EvaluatorMessageTests
             {
                 Task.Run(device.Run);
                 Assert.True(peer.Accept());
+                var ack = (string?)spec["ack"] is { } a ? Decode(a) : null;
                 var seen = 0;
+                var sent = 0;
                 foreach (var line in lines)
                 {
                     if (line.StartsWith("<<"))
@@ -95,8 +98,12 @@ public class EvaluatorMessageTests
                         seen = peer.Received.IndexOf(awaited, seen, StringComparison.Ordinal) + awaited.Length;
                         continue;
                     }
+                    var acks = ack == null ? 0 : peer.Received.Split(ack).Length;
                     peer.Send(Decode(line));
-                    Thread.Sleep(100);
+                    if (ack != null && ++sent < chunks.Count)
+                        Assert.True(DeviceWorld.Until(() => peer.Received.Split(ack).Length > acks, 10), "no " + spec["ack"] + " to chunk " + sent);
+                    else
+                        Thread.Sleep(100);
                 }
             }
 
