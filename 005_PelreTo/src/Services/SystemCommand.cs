@@ -3,10 +3,11 @@ using System.Diagnostics;
 namespace PelreTo.Services;
 
 /// <summary>
-/// Runs an OS tool (iptables, ufw, firewall-cmd, systemctl, powercfg) found on PATH and returns its
-/// exit code and output; a tool that cannot be started or does not finish in time gives -1.
+/// Runs an OS tool (iptables, ufw, firewall-cmd, systemctl, powercfg; the Windows operations' sc,
+/// net and secedit) found on PATH and returns its exit code and output; a tool that cannot be
+/// started or does not finish in time gives -1.
 /// </summary>
-internal static class SystemCommand
+public static class SystemCommand
 {
     private const int TimeoutMs = 30000;
 

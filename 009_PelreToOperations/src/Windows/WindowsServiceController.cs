@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.ServiceProcess;
+using PelreTo.Services;
 
 namespace PelreTo.Operations.Windows;
 
@@ -52,7 +53,7 @@ public sealed class WindowsServiceController : IServiceController
 
         // "sc queryex" prints the process id as "PID                : 1234".
         var pid = 0;
-        var (_, output) = RunSc("queryex", name);
+        var (_, output, _) = RunSc("queryex", name);
         foreach (var line in output.Split('\n'))
         {
             var parts = line.Split(':', 2);
@@ -75,7 +76,7 @@ public sealed class WindowsServiceController : IServiceController
     public bool DeleteService(string serviceName)
     {
         Stop(serviceName);
-        var (exitCode, _) = RunSc("delete", serviceName);
+        var (exitCode, _, _) = RunSc("delete", serviceName);
         // 1060: the service does not exist, so there is nothing left to delete.
         return exitCode is 0 or 1060;
     }
@@ -101,28 +102,5 @@ public sealed class WindowsServiceController : IServiceController
         }
     }
 
-    private static (int ExitCode, string Output) RunSc(params string[] args)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo("sc.exe", args)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-            using var process = Process.Start(psi);
-            if (process == null) return (-1, "");
-            var errTask = process.StandardError.ReadToEndAsync();
-            var output = process.StandardOutput.ReadToEnd();
-            errTask.Wait(15000);
-            process.WaitForExit(15000);
-            return (process.ExitCode, output);
-        }
-        catch
-        {
-            return (-1, "");
-        }
-    }
+    private static (int ExitCode, string Output, string Error) RunSc(params string[] args) => SystemCommand.Run("sc.exe", args);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using PelreTo.Services;
@@ -46,7 +45,7 @@ public sealed class WindowsUserCreator : IUserCreator
     public UserInfo? GetUserInfo(string? username = null)
     {
         var user = username ?? DefaultUsername;
-        var (exitCode, output) = RunNet("user", user);
+        var (exitCode, output, _) = RunNet("user", user);
         if (exitCode != 0) return null;
 
         var enabled = true;
@@ -81,7 +80,7 @@ public sealed class WindowsUserCreator : IUserCreator
     /// </summary>
     public string? GetServiceAccount(string serviceName)
     {
-        var (exitCode, output) = RunSc("qc", serviceName);
+        var (exitCode, output, _) = RunSc("qc", serviceName);
         if (exitCode != 0) return null;
         return output.Split('\n')
             .Select(line => line.Split(':', 2))
@@ -113,7 +112,7 @@ public sealed class WindowsUserCreator : IUserCreator
         {
             var sid = new NTAccount(Environment.MachineName, username).Translate(typeof(SecurityIdentifier)).Value;
             var cfg = Path.Combine(temp, "rights.inf");
-            if (Run("secedit.exe", "/export", "/cfg", cfg, "/areas", "USER_RIGHTS").ExitCode != 0)
+            if (SystemCommand.Run("secedit.exe", "/export", "/cfg", cfg, "/areas", "USER_RIGHTS").ExitCode != 0)
                 return false;
 
             var lines = File.ReadAllLines(cfg).ToList();
@@ -130,7 +129,7 @@ public sealed class WindowsUserCreator : IUserCreator
                 lines.Insert(section < 0 ? lines.Count : section + 1, "SeServiceLogonRight = *" + sid);
             }
             File.WriteAllLines(cfg, lines, System.Text.Encoding.Unicode);
-            return Run("secedit.exe", "/configure", "/db", Path.Combine(temp, "rights.sdb"), "/cfg", cfg, "/areas", "USER_RIGHTS").ExitCode == 0;
+            return SystemCommand.Run("secedit.exe", "/configure", "/db", Path.Combine(temp, "rights.sdb"), "/cfg", cfg, "/areas", "USER_RIGHTS").ExitCode == 0;
         }
         catch
         {
@@ -142,32 +141,7 @@ public sealed class WindowsUserCreator : IUserCreator
         }
     }
 
-    private static (int ExitCode, string Output) RunNet(params string[] args) => Run("net.exe", args);
+    private static (int ExitCode, string Output, string Error) RunNet(params string[] args) => SystemCommand.Run("net.exe", args);
 
-    private static (int ExitCode, string Output) RunSc(params string[] args) => Run("sc.exe", args);
-
-    private static (int ExitCode, string Output) Run(string fileName, params string[] args)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo(fileName, args)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-            using var process = Process.Start(psi);
-            if (process == null) return (-1, "");
-            var errTask = process.StandardError.ReadToEndAsync();
-            var output = process.StandardOutput.ReadToEnd();
-            errTask.Wait(30000);
-            process.WaitForExit(30000);
-            return (process.ExitCode, output);
-        }
-        catch
-        {
-            return (-1, "");
-        }
-    }
+    private static (int ExitCode, string Output, string Error) RunSc(params string[] args) => SystemCommand.Run("sc.exe", args);
 }
