@@ -57,7 +57,7 @@ public abstract class InstallManagerBase : IInstallManager
         }
     }
 
-    protected static int? ReadPortFromConfigFile(string configPath)
+    protected internal static int? ReadPortFromConfigFile(string configPath)
     {
         if (!File.Exists(configPath)) return null;
         try

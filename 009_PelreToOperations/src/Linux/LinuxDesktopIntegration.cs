@@ -39,7 +39,7 @@ public static class LinuxDesktopIntegration
 
     public static void CreateShortcuts(bool createDesktop, bool createStartMenu)
     {
-        var port = ReadPort(PelreToDefaults.GetSharedConfigFilePath()) ?? PelreToDefaults.DefaultPort;
+        var port = InstallManagerBase.ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath()) ?? PelreToDefaults.DefaultPort;
         if (createStartMenu)
             Write(MenuPath, port);
         if (createDesktop)
@@ -60,26 +60,13 @@ public static class LinuxDesktopIntegration
     /// </summary>
     public static void RebuildMasterShortcut(string installDir)
     {
-        var port = ReadPort(Path.Combine(installDir, "appsettings.json"))
-            ?? ReadPort(PelreToDefaults.GetSharedConfigFilePath())
+        var port = InstallManagerBase.ReadPortFromConfigFile(Path.Combine(installDir, "appsettings.json"))
+            ?? InstallManagerBase.ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath())
             ?? PelreToDefaults.DefaultPort;
         foreach (var path in new[] { MenuPath, DesktopPath })
         {
             if (File.Exists(path))
                 Write(path, port);
-        }
-    }
-
-    private static int? ReadPort(string configPath)
-    {
-        try
-        {
-            var url = File.Exists(configPath) ? new ConfigProvider(configPath).Get("WebApi.Url") : null;
-            return url is null ? null : PortHelper.ExtractPortFromUrl(url);
-        }
-        catch
-        {
-            return null;
         }
     }
 

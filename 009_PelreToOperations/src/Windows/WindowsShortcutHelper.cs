@@ -44,8 +44,8 @@ public static class WindowsShortcutHelper
     /// </summary>
     public static void RebuildMasterShortcut(string installDir)
     {
-        var port = ReadPort(Path.Combine(installDir, "appsettings.json"))
-            ?? ReadPort(PelreToDefaults.GetSharedConfigFilePath())
+        var port = InstallManagerBase.ReadPortFromConfigFile(Path.Combine(installDir, "appsettings.json"))
+            ?? InstallManagerBase.ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath())
             ?? PelreToDefaults.DefaultPort;
         var master = Path.Combine(installDir, FileName);
         if (!TryWrite(master, installDir, port, null))
@@ -54,19 +54,6 @@ public static class WindowsShortcutHelper
         {
             if (File.Exists(copy))
                 TryCopy(master, copy, null);
-        }
-    }
-
-    private static int? ReadPort(string configPath)
-    {
-        try
-        {
-            var url = File.Exists(configPath) ? new ConfigProvider(configPath).Get("WebApi.Url") : null;
-            return url is null ? null : PortHelper.ExtractPortFromUrl(url);
-        }
-        catch
-        {
-            return null;
         }
     }
 
