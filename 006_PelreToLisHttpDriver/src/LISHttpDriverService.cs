@@ -21,9 +21,10 @@ namespace PelreTo.LisHttpDriver
     /// list of LisResult; POST OrderCompletedAPI takes { SampleNumber, Tests }; GET LabTestsAPI gives
     /// the test catalogue and POST LabTestsAPI with the TestWhere filter gives the matching tests.
     /// Orders and tests are read through the LabDataStructure column names when UseStructure is set,
-    /// else under the model's own names. With LocalAPIPort set, the LIS may POST orders to /order.
+    /// else under the model's own names. With LocalAPIPort set, the LIS may POST orders to /order;
+    /// Dispose frees that port for the driver that replaces this one.
     /// </summary>
-    public class LISHttpDriverService : ILisDriver
+    public class LISHttpDriverService : ILisDriver, IDisposable
     {
         private readonly HttpConnectionSettings connectionSettings;
         private readonly LabDataStructure labDataStructure;
@@ -207,6 +208,11 @@ namespace PelreTo.LisHttpDriver
         {
             var value = Field(node, column);
             return value == null || value.Type == JTokenType.Null ? null : value.ToString();
+        }
+
+        public void Dispose()
+        {
+            listener?.Close();
         }
 
         private async Task ListenAsync(HttpListener httpListener)

@@ -189,6 +189,18 @@ namespace PelreTo.Services
                 var current = _drivers[Slot(useTestEnvironment)];
                 if (current != null && current.Key == key) return current;
 
+                // A replaced driver is detached and, when it can be, disposed before its successor
+                // is built (the HTTP driver frees its local API port). ILisDriver has no Dispose,
+                // so a driver that is not disposable only loses its events.
+                if (current != null)
+                {
+                    current.Driver.OnLISDriverLogMessage -= Driver_OnLogMessage;
+                    current.Driver.OnLISInternalError -= Driver_OnInternalError;
+                    current.Driver.OnLISDriverOrderMessage -= Driver_OnOrderMessage;
+                    (current.Driver as IDisposable)?.Dispose();
+                    _drivers[Slot(useTestEnvironment)] = null;
+                }
+
                 ILisDriver driver;
                 try
                 {
@@ -204,15 +216,6 @@ namespace PelreTo.Services
                     throw new LISConfigurationException("Can't create the LIS driver: " + ex.Message, ex);
                 }
 
-                // A replaced driver is detached; one that polls on its own cannot be stopped
-                // (ILisDriver has no Dispose), so only its events are dropped.
-                if (current != null)
-                {
-                    current.Driver.OnLISDriverLogMessage -= Driver_OnLogMessage;
-                    current.Driver.OnLISInternalError -= Driver_OnInternalError;
-                    current.Driver.OnLISDriverOrderMessage -= Driver_OnOrderMessage;
-                    (current.Driver as IDisposable)?.Dispose();
-                }
                 driver.OnLISDriverLogMessage += Driver_OnLogMessage;
                 driver.OnLISInternalError += Driver_OnInternalError;
                 driver.OnLISDriverOrderMessage += Driver_OnOrderMessage;

@@ -10,6 +10,7 @@ using PelreTo.LisLayer.Models;
 using PelreTo.LisLayer.Models.LabDataStructure;
 using PelreTo.LisLayer.Models.Settings;
 using PelreTo.Models;
+using PelreTo.Tests.Devices;
 
 namespace PelreTo.Tests.Core;
 
@@ -112,6 +113,27 @@ public sealed class LisFacadeTests : IDisposable
 
         Assert.Equal(["102"], facade.GetOrderBySampleNumber("S1001")!.Tests);
         Assert.Contains("5.4", File.ReadAllText(dataFile));
+    }
+
+    [Fact]
+    public async Task ChangedSettingsReplaceTheDriverWhichFreesItsLocalApiPort()
+    {
+        var settings = facade.GetDriverTypeSettings().HttpConnectionSettings;
+        settings.LocalAPIPort = DeviceWorld.FreePort();
+        facade.SaveDriverTypeSettings(settings);
+        Assert.Equal("S1001", facade.GetOrderBySampleNumber("S1001")!.SampleNumber);
+
+        // Another setting, the same local port: the new driver takes over the port.
+        settings.LabTestsAPI += "/";
+        facade.SaveDriverTypeSettings(settings);
+        Assert.Equal("S1001", facade.GetOrderBySampleNumber("S1001")!.SampleNumber);
+        var pushed = new TaskCompletionSource<string>();
+        facade.OnLISAutomaticOrderMessage += (_, e) => pushed.TrySetResult(e.Order.SampleNumber);
+        using var client = new HttpClient();
+        var reply = await client.PostAsync($"http://127.0.0.1:{settings.LocalAPIPort}/order",
+            new StringContent("""{"sample_no":"S2001","tests":["101"]}""", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+        Assert.Equal("S2001", await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
