@@ -39,22 +39,7 @@ public class BackupDestinationTests
     {
         using var server = new LocalServer();
         var dir = server.Dir;
-        LocalServer.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/host_key");
-        LocalServer.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/client_key");
-        File.Copy($"{dir}/client_key.pub", $"{dir}/authorized_keys");
-        File.WriteAllText($"{dir}/sshd_config", $"""
-            Port {server.Port}
-            ListenAddress 127.0.0.1
-            HostKey {dir}/host_key
-            PidFile {dir}/sshd.pid
-            AuthorizedKeysFile {dir}/authorized_keys
-            StrictModes no
-            UsePAM no
-            PasswordAuthentication yes
-            Subsystem sftp internal-sftp
-            """);
-        if (Environment.UserName == "root") Directory.CreateDirectory("/run/sshd");
-        server.Start("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config");
+        server.StartSshd();
 
         var config = Config(DestinationRegistry.SftpType, ("Host", "127.0.0.1"), ("Port", server.Port.ToString()),
             ("Username", Environment.UserName), ("AuthMode", "Key"), ("KeyFile", $"{dir}/client_key"), ("RemotePath", $"{dir}/remote"));
@@ -116,7 +101,7 @@ public class BackupDestinationTests
     public async Task GoogleDriveDeviceFlowRoundTripAndWrongSecret()
     {
         using var server = new LocalServer();
-        server.Start("python3", $"{LocalServer.RepoRoot}/stubs/google_oauth_drive.py {server.Port} test-client test-secret");
+        server.StartStub("google_oauth_drive.py", "test-client", "test-secret");
         var baseUrl = $"http://127.0.0.1:{server.Port}";
         GoogleOAuthDefaults.OAuthBaseUrl = GoogleOAuthDefaults.ApiBaseUrl = baseUrl;
         GoogleOAuthDefaults.ClientId = "test-client";

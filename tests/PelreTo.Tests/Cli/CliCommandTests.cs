@@ -93,7 +93,7 @@ public class CliCommandTests
     public void FirewallRulesAreAddedListedAndRemovedWithIptables()
     {
         TestEnv.FreshDataDir();
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         var name = $"PelreTo - Port {port}";
         try
         {

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace PelreTo.Tests.Cli;
@@ -20,17 +18,6 @@ internal static class CliRunner
 
     public static string DataDir => Environment.GetEnvironmentVariable("PELRETO_DATA_DIR")!;
 
-    public static string StubsDir
-    {
-        get
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "systemctl")))
-                dir = dir.Parent ?? throw new DirectoryNotFoundException("stubs/ not found above the test folder");
-            return Path.Combine(dir.FullName, "stubs");
-        }
-    }
-
     public static ProcessStartInfo StartInfo(IDictionary<string, string>? env, IEnumerable<string> args)
     {
         var psi = new ProcessStartInfo("dotnet")
@@ -44,7 +31,7 @@ internal static class CliRunner
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "pelreto-cli.dll"));
         foreach (var arg in args)
             psi.ArgumentList.Add(arg);
-        psi.Environment["PATH"] = StubsDir + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.Environment["PATH"] = Path.Combine(LocalServer.RepoRoot, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.Environment["SYSTEMCTL_STUB_DIR"] = Path.Combine(DataDir, "systemd");
         foreach (var (key, value) in env ?? new Dictionary<string, string>())
             psi.Environment[key] = value;
@@ -65,13 +52,6 @@ internal static class CliRunner
             throw new TimeoutException("pelreto-cli " + string.Join(' ', args) + " did not finish");
         }
         return new Result(process.ExitCode, stdout.Result, stderr.Result);
-    }
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     public static string SharedConfig => Path.Combine(DataDir, "PelreTo", "appsettings.json");

@@ -16,7 +16,7 @@ public class InstallTests
     public void InstallRunsTheServiceAndServiceSyncUpgradeAndUninstallOperateIt()
     {
         TestEnv.FreshDataDir();
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         var installDir = Path.Combine(DataDir, "opt", "pelreto");
         var home = Path.Combine(DataDir, "home");
         var env = new Dictionary<string, string> { ["HOME"] = home, ["XDG_DATA_HOME"] = Path.Combine(home, "share") };
@@ -87,9 +87,6 @@ public class InstallTests
     private static string ServiceBuildOutput()
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory);
-        var root = testOutput;
-        while (!File.Exists(Path.Combine(root.FullName, "PelreTo.sln")))
-            root = root.Parent!;
-        return Path.Combine(root.FullName, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name);
+        return Path.Combine(LocalServer.RepoRoot, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name);
     }
 }

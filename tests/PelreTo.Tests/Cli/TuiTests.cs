@@ -27,7 +27,7 @@ public partial class TuiTests
         backups.InitializeBackupSettings();
         var backup = backups.CreateBackup(BackupType.Manual, "tui");
         Assert.True(backup.Success, backup.ErrorMessage);
-        var port = FreePort();
+        var port = LocalServer.FreePort();
 
         using var tui = new Terminal();
         try

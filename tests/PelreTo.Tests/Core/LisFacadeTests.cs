@@ -1,16 +1,13 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Facades.Implementations;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
-using PelreTo.LisLayer.Models.LabDataStructure;
 using PelreTo.LisLayer.Models.Settings;
 using PelreTo.Models;
-using PelreTo.Tests.Devices;
 
 namespace PelreTo.Tests.Core;
 
@@ -21,71 +18,29 @@ namespace PelreTo.Tests.Core;
 public sealed class LisFacadeTests : IDisposable
 {
     private readonly string dataFile;
-    private readonly Process lis;
+    private readonly LocalServer lis = new();
     private readonly LISFacade facade = new();
-
-    private static readonly LabDataStructure Structure = new()
-    {
-        Order = new Order
-        {
-            UseStructure = true,
-            Columns = new OrderColumns
-            {
-                SampleNumber = "sample_no", Patient = "patient", TransactionDate = "received_at",
-                SampleType = "sample_type", Priority = "priority", Tests = "tests",
-            },
-        },
-        Patient = new LabPatient
-        {
-            Columns = new PatientColumns { Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit" },
-        },
-        Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests
-        {
-            UseStructure = true,
-            Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" },
-        },
-    };
 
     public LisFacadeTests()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "stubs", "lis_http.py"))) root = root.Parent!;
         var dir = TestEnv.FreshDatabase();
         dataFile = Path.Combine(dir, "lis.json");
-        File.Copy(Path.Combine(root.FullName, "stubs", "lis_http_data.json"), dataFile);
+        File.Copy(Path.Combine(LocalServer.RepoRoot, "stubs", "lis_http_data.json"), dataFile);
+        lis.StartStub("lis_http.py", dataFile);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var start = new ProcessStartInfo("python3") { RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(root.FullName, "stubs", "lis_http.py"));
-        start.ArgumentList.Add(port.ToString());
-        start.ArgumentList.Add(dataFile);
-        lis = Process.Start(start)!;
-        lis.BeginErrorReadLine();
-
-        var url = $"http://127.0.0.1:{port}";
+        var url = $"http://127.0.0.1:{lis.Port}";
         facade.SaveDriverTypeSettings(new HttpConnectionSettings
         {
             TransactionInfoAPI = url + "/orders", ResultAPI = url + "/results", OrderCompletedAPI = url + "/orders/completed",
             LabTestsAPI = url + "/tests", BearerToken = "lis-token", LocalAPIAddress = "127.0.0.1",
         });
-        Setting.SaveSettings(new Setting { Name = "LabDataStructure", Value = JsonConvert.SerializeObject(Structure) });
-
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); break; }
-            catch (SocketException) when (DateTime.UtcNow < deadline) { Thread.Sleep(50); }
-        }
+        Setting.SaveSettings(new Setting { Name = "LabDataStructure", Value = JsonConvert.SerializeObject(LocalServer.LisHttpStructure()) });
     }
 
     public void Dispose()
     {
         facade.Dispose();
-        if (!lis.HasExited) lis.Kill();
-        lis.WaitForExit(5000);
+        lis.Dispose();
     }
 
     private static void SetSetting(string name, string value)
@@ -119,7 +74,7 @@ public sealed class LisFacadeTests : IDisposable
     public async Task ChangedSettingsReplaceTheDriverWhichFreesItsLocalApiPort()
     {
         var settings = facade.GetDriverTypeSettings().HttpConnectionSettings;
-        settings.LocalAPIPort = DeviceWorld.FreePort();
+        settings.LocalAPIPort = LocalServer.FreePort();
         facade.SaveDriverTypeSettings(settings);
         Assert.Equal("S1001", facade.GetOrderBySampleNumber("S1001")!.SampleNumber);
 
@@ -160,8 +115,7 @@ public sealed class LisFacadeTests : IDisposable
     [Fact]
     public void AnUnreachableLisGivesTheFacadeErrorInBoundedTime()
     {
-        lis.Kill();
-        lis.WaitForExit(5000);
+        lis.Dispose();
 
         var watch = Stopwatch.StartNew();
         Assert.ThrowsAny<LISConnectionException>(() => facade.GetOrderBySampleNumber("S1001", requestTimeout: TimeSpan.FromSeconds(2)));
@@ -179,7 +133,7 @@ public sealed class LisFacadeTests : IDisposable
         {
             DeviceID = device.ID, TestListID = list.ID, LISTestID = "101", Name = "Glucose", Code = "GLU", Priority = "R",
         });
-        var structure = JsonConvert.DeserializeObject<LabDataStructure>(JsonConvert.SerializeObject(Structure))!;
+        var structure = LocalServer.LisHttpStructure();
         structure.Order!.Columns!.Priority = "urgency";
         Setting.SaveSettings(new Setting { ID = Setting.GetSettingsByName("LabDataStructure").ID, Name = "LabDataStructure", Value = JsonConvert.SerializeObject(structure) });
         var diagnostics = new DiagnosticsFacade();

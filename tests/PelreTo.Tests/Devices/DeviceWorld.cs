@@ -1,11 +1,9 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.LisLayer.Models.LabDataStructure;
 using PelreTo.LisLayer.Models.Settings;
 using PelreTo.LisLayer.Services;
 
@@ -20,7 +18,7 @@ public sealed class DeviceWorld : IDisposable
 {
     private const string Token = "device-tests";
     private readonly string dataFile;
-    private readonly Process lis;
+    private readonly LocalServer lis = new();
     private static int nextDeviceId = 9000, nextTestId = 90000;
 
     /// <param name="orders">sample number → ordered LIS test IDs</param>
@@ -40,49 +38,20 @@ public sealed class DeviceWorld : IDisposable
             }),
         }));
 
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "stubs", "lis_http.py"))) root = root.Parent!;
-        var port = FreePort();
-        var start = new ProcessStartInfo("python3") { RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(root.FullName, "stubs", "lis_http.py"));
-        start.ArgumentList.Add(port.ToString());
-        start.ArgumentList.Add(dataFile);
-        lis = Process.Start(start)!;
-        lis.BeginErrorReadLine();
-        Until(() => { try { using var probe = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, 10);
+        lis.StartStub("lis_http.py", dataFile);
 
-        var url = $"http://127.0.0.1:{port}";
+        var url = $"http://127.0.0.1:{lis.Port}";
         LISSettingsService.SaveDriverTypeSettings(new HttpConnectionSettings
         {
             TransactionInfoAPI = url + "/orders", ResultAPI = url + "/results", OrderCompletedAPI = url + "/orders/completed",
             LabTestsAPI = url + "/tests", BearerToken = Token,
         });
         var structure = Setting.GetSettingsByName("LabDataStructure");
-        structure.Value = JsonConvert.SerializeObject(new LabDataStructure
-        {
-            Order = new Order
-            {
-                UseStructure = true,
-                Columns = new OrderColumns
-                {
-                    SampleNumber = "sample_no", DeviceName = "device", Patient = "patient", TransactionDate = "received_at",
-                    SampleType = "sample_type", Priority = "priority", Tests = "tests",
-                },
-            },
-            Patient = new LabPatient
-            {
-                Columns = new PatientColumns { Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit" },
-            },
-        });
+        structure.Value = JsonConvert.SerializeObject(LocalServer.LisHttpStructure());
         Setting.SaveSettings(structure);
     }
 
-    public void Dispose()
-    {
-        if (lis.HasExited) return;
-        lis.Kill();
-        lis.WaitForExit(5000);
-    }
+    public void Dispose() => lis.Dispose();
 
     /// <summary>
     /// A supported device of the evaluator class, its test list with the mappings (device code →
@@ -126,15 +95,6 @@ public sealed class DeviceWorld : IDisposable
         (Order(sample)["results"] ?? new JArray()).Select(r => ((string)r["TestCode"]!, (string)r["SubTestCode"]!, (string)r["Result"]!)).ToList();
 
     public List<string> ProcessedTests(string sample) => (Order(sample)["processed_tests"] ?? new JArray()).Select(t => (string)t!).ToList();
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     public static bool Until(Func<bool> condition, double seconds) => SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds));
 }

@@ -52,7 +52,7 @@ public class LicenseServerTests(LicenseServerStandIn standIn) : IClassFixture<Li
     public async Task EveryCallFailsFastWhenNoServerIsReachable()
     {
         TestEnv.FreshDatabase();
-        LicenseServerService.BaseUrl = $"http://127.0.0.1:{LicenseServerStandIn.FreePort()}";
+        LicenseServerService.BaseUrl = $"http://127.0.0.1:{LocalServer.FreePort()}";
         var limit = TimeSpan.FromSeconds(15);
 
         await Assert.ThrowsAsync<HttpRequestException>(() => LicenseServerService.GetServerLicenceAsync(Key).WaitAsync(limit));

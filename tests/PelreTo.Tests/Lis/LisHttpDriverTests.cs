@@ -1,13 +1,10 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using PelreTo.LisHttpDriver;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.LisEventArgs;
 using PelreTo.LisLayer.Models;
-using PelreTo.LisLayer.Models.LabDataStructure;
 using PelreTo.LisLayer.Models.Settings;
 
 namespace PelreTo.Tests.Lis;
@@ -19,72 +16,18 @@ namespace PelreTo.Tests.Lis;
 public sealed class LisHttpDriverTests : IDisposable
 {
     private readonly string dataFile;
-    private readonly Process lis;
+    private readonly LocalServer lis = new();
     private readonly string baseUrl;
-
-    private static readonly LabDataStructure Structure = new()
-    {
-        Order = new Order
-        {
-            UseStructure = true,
-            Columns = new OrderColumns
-            {
-                SampleNumber = "sample_no", DeviceName = "device", Patient = "patient", TransactionDate = "received_at",
-                SampleType = "sample_type", Priority = "priority", Tests = "tests",
-            },
-        },
-        Patient = new LabPatient
-        {
-            Columns = new PatientColumns
-            {
-                Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit",
-            },
-        },
-        Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests
-        {
-            UseStructure = true,
-            Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" },
-        },
-    };
 
     public LisHttpDriverTests()
     {
-        var stubs = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(stubs.FullName, "stubs", "lis_http.py"))) stubs = stubs.Parent!;
         dataFile = Path.Combine(TestEnv.FreshDataDir(), "lis.json");
-        File.Copy(Path.Combine(stubs.FullName, "stubs", "lis_http_data.json"), dataFile);
-
-        var port = FreePort();
-        baseUrl = $"http://127.0.0.1:{port}";
-        var start = new ProcessStartInfo("python3") { RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(stubs.FullName, "stubs", "lis_http.py"));
-        start.ArgumentList.Add(port.ToString());
-        start.ArgumentList.Add(dataFile);
-        lis = Process.Start(start)!;
-        lis.BeginErrorReadLine();
-
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (true)
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return; }
-            catch (SocketException) when (DateTime.UtcNow < deadline) { Thread.Sleep(50); }
-        }
+        File.Copy(Path.Combine(LocalServer.RepoRoot, "stubs", "lis_http_data.json"), dataFile);
+        lis.StartStub("lis_http.py", dataFile);
+        baseUrl = $"http://127.0.0.1:{lis.Port}";
     }
 
-    public void Dispose()
-    {
-        lis.Kill();
-        lis.WaitForExit(5000);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    public void Dispose() => lis.Dispose();
 
     private LISHttpDriverService Driver(string token = "lis-token", int? localPort = null) => new(new HttpConnectionSettings
     {
@@ -95,7 +38,7 @@ public sealed class LisHttpDriverTests : IDisposable
         BearerToken = token,
         LocalAPIAddress = "127.0.0.1",
         LocalAPIPort = localPort,
-    }, Structure);
+    }, LocalServer.LisHttpStructure());
 
     [Fact]
     public async Task GetsAnOrderMappedThroughTheLabDataStructureAndReportsAnUnknownSample()
@@ -151,7 +94,7 @@ public sealed class LisHttpDriverTests : IDisposable
     [Fact]
     public async Task AnOrderPushedToTheLocalApiIsRaisedAndOneWithoutSampleNumberIsRefused()
     {
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         var driver = Driver(localPort: port);
         var pushed = new TaskCompletionSource<LISAutomaticOrderMessageEventArgs>();
         driver.OnLISDriverOrderMessage += (_, e) => pushed.TrySetResult(e);

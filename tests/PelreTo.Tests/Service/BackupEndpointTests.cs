@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
 using PelreTo.DatabaseLayer.Helpers;
 using PelreTo.DatabaseLayer.Models;
-using PelreTo.Tests.Backup;
 
 namespace PelreTo.Tests.Service;
 
@@ -83,21 +82,7 @@ public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<Back
         using var client = await host.LoginAsync();
         using var server = new LocalServer();
         var dir = server.Dir;
-        LocalServer.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/host_key");
-        LocalServer.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/client_key");
-        File.Copy($"{dir}/client_key.pub", $"{dir}/authorized_keys");
-        File.WriteAllText($"{dir}/sshd_config", $"""
-            Port {server.Port}
-            ListenAddress 127.0.0.1
-            HostKey {dir}/host_key
-            PidFile {dir}/sshd.pid
-            AuthorizedKeysFile {dir}/authorized_keys
-            StrictModes no
-            UsePAM no
-            Subsystem sftp internal-sftp
-            """);
-        if (Environment.UserName == "root") Directory.CreateDirectory("/run/sshd");
-        server.Start("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config");
+        server.StartSshd();
 
         var id = await RoundTrip(client, new
         {

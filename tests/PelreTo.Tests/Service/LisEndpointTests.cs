@@ -1,9 +1,7 @@
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PelreTo.LisLayer.Models.LabDataStructure;
 using PelreTo.LisLayer.Models.Settings;
-using PelreTo.Tests.Backup;
 
 namespace PelreTo.Tests.Service;
 
@@ -22,7 +20,7 @@ public sealed class LisEndpointTests : IDisposable
     {
         this.host = host;
         File.Copy(Path.Combine(LocalServer.RepoRoot, "stubs", "lis_http_data.json"), DataFile);
-        lis.Start("python3", $"{Path.Combine(LocalServer.RepoRoot, "stubs", "lis_http.py")} {lis.Port} {DataFile}");
+        lis.StartStub("lis_http.py", DataFile);
     }
 
     public void Dispose() => lis.Dispose();
@@ -41,21 +39,7 @@ public sealed class LisEndpointTests : IDisposable
                 LabTestsAPI = url + "/tests", BearerToken = "lis-token",
             }),
         };
-        var structure = new LabDataStructure
-        {
-            Order = new Order
-            {
-                UseStructure = true,
-                Columns = new OrderColumns
-                {
-                    SampleNumber = "sample_no", DeviceName = "device", Patient = "patient", TransactionDate = "received_at",
-                    SampleType = "sample_type", Priority = "priority", Tests = "tests",
-                },
-            },
-            Patient = new LabPatient { Columns = new PatientColumns { Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit" } },
-            Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests { UseStructure = true, Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" } },
-        };
-        await client.PutSetting("LabDataStructure", JsonConvert.SerializeObject(structure));
+        await client.PutSetting("LabDataStructure", JsonConvert.SerializeObject(LocalServer.LisHttpStructure()));
         await client.PutJson("/api/lis/settings", settings);
         await client.PutJson("/api/lis/settings/test", settings);
         return client;

@@ -30,7 +30,7 @@ public sealed class ServiceHost : IDisposable
     internal ServiceHost(Action<string>? prepare)
     {
         DataDir = Path.Combine(Path.GetTempPath(), "pelreto-tests", Guid.NewGuid().ToString("N"));
-        Url = $"http://127.0.0.1:{LicenseServerStandIn.FreePort()}";
+        Url = $"http://127.0.0.1:{LocalServer.FreePort()}";
         Directory.CreateDirectory(Path.Combine(DataDir, "PelreTo"));
         // The shared config of the data folder, as the installer and the CLI write it.
         File.WriteAllText(Path.Combine(DataDir, "PelreTo", "appsettings.json"), new JsonObject
@@ -103,9 +103,7 @@ public sealed class ServiceHost : IDisposable
     private static string ServiceDll()
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory); // tests/PelreTo.Tests/bin/<cfg>/net10.0
-        var root = testOutput;
-        while (!File.Exists(Path.Combine(root.FullName, "PelreTo.sln"))) root = root.Parent!;
-        return Path.Combine(root.FullName, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name, "PelreTo.Service.dll");
+        return Path.Combine(LocalServer.RepoRoot, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name, "PelreTo.Service.dll");
     }
 
     /// <summary>A client without credentials; the cookie it is given is kept.</summary>

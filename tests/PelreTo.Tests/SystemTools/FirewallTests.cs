@@ -23,7 +23,7 @@ public class FirewallTests
         var before = InputRules();
         try
         {
-            var (port, unusedPort, servicePort) = (FreePort(), FreePort(), FreePort());
+            var (port, unusedPort, servicePort) = (LocalServer.FreePort(), LocalServer.FreePort(), LocalServer.FreePort());
             SaveClientAnalyzer("FW Analyzer", port);
             var rule = FirewallService.GetAnalyzerRuleName("FW Analyzer", port);
 
@@ -69,7 +69,7 @@ public class FirewallTests
         var before = InputRules();
         try
         {
-            var (oldPort, newPort) = (FreePort(), FreePort());
+            var (oldPort, newPort) = (LocalServer.FreePort(), LocalServer.FreePort());
             var old = SaveClientAnalyzer("Sync Analyzer", oldPort);
             var rule = FirewallService.GetAnalyzerRuleName("Sync Analyzer", oldPort);
 
@@ -120,7 +120,7 @@ public class FirewallTests
     public void WithNoFirewallTheFacadeSaysSoAndHasNothingToOpen()
     {
         TestEnv.FreshDatabase();
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         SaveClientAnalyzer("Open Analyzer", port);
         var before = InputRules();
         var path = Environment.GetEnvironmentVariable("PATH");
@@ -149,15 +149,6 @@ public class FirewallTests
         var device = SupportedDevice.SaveDevice(new SupportedDevice { ID = 1, Name = "TCP device", Class = "PelreTo.Evaluators.Evaluator, PelreTo" })!;
         var list = TestList.SaveTestList(new TestList { Name = name, DeviceID = device.ID });
         return Analyzer.SaveAnalyzer(new Analyzer { Name = name, SupportedDeviceID = device.ID, TestListID = list.ID, ConnectionType = "TCP/IP", TcpIPType = "Client", Port = port.ToString() });
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private static List<string> InputRules() => Iptables("-S", "INPUT").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();

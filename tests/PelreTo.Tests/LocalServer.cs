@@ -2,12 +2,14 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using PelreTo.LisLayer.Models.LabDataStructure;
 
-namespace PelreTo.Tests.Backup;
+namespace PelreTo.Tests;
 
 /// <summary>
-/// A stand-in server (sshd, rclone, s3rver, azurite, the Google stub) run by a test on a free
-/// 127.0.0.1 port, in its own temporary folder; stopped on Dispose.
+/// A stand-in server (sshd, rclone, s3rver, azurite, the stubs/ python servers) run by a test on a
+/// free 127.0.0.1 port, in its own temporary folder; stopped on Dispose. Also the tests' shared
+/// helpers for a free port and the repository root.
 /// </summary>
 public sealed class LocalServer : IDisposable
 {
@@ -49,8 +51,59 @@ public sealed class LocalServer : IDisposable
         lock (_output) throw new InvalidOperationException($"{file} did not start on port {Port}: {_output}");
     }
 
+    /// <summary>The LabDataStructure that reads the orders and tests of stubs/lis_http.py (its column names).</summary>
+    public static LabDataStructure LisHttpStructure() => new()
+    {
+        Order = new Order
+        {
+            UseStructure = true,
+            Columns = new OrderColumns
+            {
+                SampleNumber = "sample_no", DeviceName = "device", Patient = "patient", TransactionDate = "received_at",
+                SampleType = "sample_type", Priority = "priority", Tests = "tests",
+            },
+        },
+        Patient = new LabPatient
+        {
+            Columns = new PatientColumns { Id = "patient_id", Name = "full_name", Sex = "sex", DateOfBirth = "birth_date", Age = "age", AgeUnit = "age_unit" },
+        },
+        Tests = new PelreTo.LisLayer.Models.LabDataStructure.Tests
+        {
+            UseStructure = true,
+            Columns = new TestsColumns { Id = "test_id", Name = "test_name", Code = "test_code", Type = "test_type" },
+        },
+    };
+
+    /// <summary>A stand-in of the stubs/ folder run with python3, e.g. StartStub("lis_http.py", dataFile).</summary>
+    public LocalServer StartStub(string script, params string[] arguments) =>
+        Start("python3", string.Join(' ', [Path.Combine(RepoRoot, "stubs", script), Port.ToString(), .. arguments]));
+
+    /// <summary>
+    /// Debian's sshd with its own host key and config in Dir; the client logs in with the key
+    /// Dir/client_key or a password.
+    /// </summary>
+    public LocalServer StartSshd()
+    {
+        Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {Dir}/host_key");
+        Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {Dir}/client_key");
+        File.Copy($"{Dir}/client_key.pub", $"{Dir}/authorized_keys");
+        File.WriteAllText($"{Dir}/sshd_config", $"""
+            Port {Port}
+            ListenAddress 127.0.0.1
+            HostKey {Dir}/host_key
+            PidFile {Dir}/sshd.pid
+            AuthorizedKeysFile {Dir}/authorized_keys
+            StrictModes no
+            UsePAM no
+            PasswordAuthentication yes
+            Subsystem sftp internal-sftp
+            """);
+        if (Environment.UserName == "root") Directory.CreateDirectory("/run/sshd");
+        return Start("/usr/sbin/sshd", $"-D -e -f {Dir}/sshd_config");
+    }
+
     /// <summary>Runs a helper command to its end (ssh-keygen and the like).</summary>
-    public static void Run(string file, string arguments)
+    private static void Run(string file, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         if (!process.WaitForExit(30_000) || process.ExitCode != 0)
@@ -64,7 +117,7 @@ public sealed class LocalServer : IDisposable
         try { Directory.Delete(Dir, true); } catch { }
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
