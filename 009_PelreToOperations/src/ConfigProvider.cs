@@ -7,7 +7,7 @@ namespace PelreTo.Operations;
 
 /// <summary>
 /// Configuration provider that manages the settings.json file.
-/// Reads/writes values using dot-notation keys (e.g. "Https.Ip", "WebApi.BaseUrl").
+/// Reads/writes values using dot-notation keys (e.g. "Https.Ip", "WebApi.BaseUrl") or ':' keys.
 /// </summary>
 public class ConfigProvider : IConfigProvider
 {

@@ -4,7 +4,7 @@ namespace PelreTo.Operations;
 
 /// <summary>
 /// Builds the web front end with npm and copies its output to a site folder; a build reports the
-/// default output path, which a deploy then reads.
+/// output path of the source tree it built, which a deploy of the same tree then reads.
 /// </summary>
 public class WebUiManager : IWebUiManager
 {

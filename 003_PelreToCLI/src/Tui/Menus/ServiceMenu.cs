@@ -217,8 +217,8 @@ public class ServiceMenu
         }
 
         // The executable is expected in the default install directory: "PelreTo.Service.exe" on
-        // Windows and "PelreTo.Service" elsewhere. Creation is refused if that file is missing.
-        // Linux units run the assembly through dotnet, as the install writes them.
+        // Windows and "PelreTo.Service.dll" elsewhere (Linux units run the assembly through
+        // dotnet, as the install writes them). Creation is refused if that file is missing.
         var exeExtension = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : ".dll";
         var exePath = Path.Combine(_installManager.DefaultInstallDirectory, $"PelreTo.Service{exeExtension}");
 
