@@ -84,8 +84,8 @@ public sealed class LocalServer : IDisposable
     /// </summary>
     public LocalServer StartSshd()
     {
-        Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {Dir}/host_key");
-        Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {Dir}/client_key");
+        foreach (var key in new[] { "host_key", "client_key" })
+            Assert.Equal(0, Tool("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", $"{Dir}/{key}").ExitCode);
         File.Copy($"{Dir}/client_key.pub", $"{Dir}/authorized_keys");
         File.WriteAllText($"{Dir}/sshd_config", $"""
             Port {Port}
@@ -102,12 +102,24 @@ public sealed class LocalServer : IDisposable
         return Start("/usr/sbin/sshd", $"-D -e -f {Dir}/sshd_config");
     }
 
-    /// <summary>Runs a helper command to its end (ssh-keygen and the like).</summary>
-    private static void Run(string file, string arguments)
+    /// <summary>Runs a tool to its end (30 s at most); a tool that is not installed gives -1.</summary>
+    public static (int ExitCode, string Out, string Err) Tool(string fileName, params string[] args)
     {
-        using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        if (!process.WaitForExit(30_000) || process.ExitCode != 0)
-            throw new InvalidOperationException($"{file} {arguments} failed: {process.StandardError.ReadToEnd()}");
+        var psi = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in args)
+            psi.ArgumentList.Add(arg);
+        try
+        {
+            using var process = Process.Start(psi)!;
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            process.WaitForExit(30_000);
+            return (process.ExitCode, stdout.Result, stderr.Result);
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return (-1, "", fileName + " not found");
+        }
     }
 
     public void Dispose()

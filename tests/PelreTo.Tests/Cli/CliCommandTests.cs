@@ -127,7 +127,7 @@ public class CliCommandTests
             var created = Run("user", "create-service-user", "--username", user);
             Assert.Equal(0, created.ExitCode);
             Assert.Equal(user, (string?)created.Json["data"]!["username"]);
-            Assert.Equal(0, Tool("id", user).ExitCode);
+            Assert.Equal(0, LocalServer.Tool("id", user).ExitCode);
 
             var permissions = Run("user", "check-permissions");
             Assert.Equal(0, permissions.ExitCode);
@@ -135,7 +135,7 @@ public class CliCommandTests
         }
         finally
         {
-            Tool("userdel", user);
+            LocalServer.Tool("userdel", user);
         }
     }
 
@@ -143,7 +143,7 @@ public class CliCommandTests
     public void PreventSleepReportsWhatTheOsToolAnswers()
     {
         TestEnv.FreshDataDir();
-        var toolWorks = Tool("systemd-inhibit", "--what=sleep", "true").ExitCode == 0;
+        var toolWorks = LocalServer.Tool("systemd-inhibit", "--what=sleep", "true").ExitCode == 0;
 
         var prevent = Run("power", "prevent-sleep");
         Assert.Equal(toolWorks ? 0 : 5, prevent.ExitCode);
@@ -258,24 +258,5 @@ public class CliCommandTests
         Setting.SaveSettings(setting);
     }
 
-    private static string Iptables(params string[] args) => Tool("iptables", args).Out;
-
-    internal static CliRunner.Result Tool(string fileName, params string[] args)
-    {
-        var psi = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args)
-            psi.ArgumentList.Add(arg);
-        try
-        {
-            using var process = Process.Start(psi)!;
-            var stdout = process.StandardOutput.ReadToEndAsync();
-            var stderr = process.StandardError.ReadToEndAsync();
-            process.WaitForExit(30_000);
-            return new CliRunner.Result(process.ExitCode, stdout.Result, stderr.Result);
-        }
-        catch (System.ComponentModel.Win32Exception)
-        {
-            return new CliRunner.Result(-1, "", fileName + " not found");
-        }
-    }
+    private static string Iptables(params string[] args) => LocalServer.Tool("iptables", args).Out;
 }

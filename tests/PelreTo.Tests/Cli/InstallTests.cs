@@ -31,7 +31,7 @@ public class InstallTests
             Assert.Contains("\"step\":\"health_check\",\"status\":\"warning\"", install.Out);
             Assert.Contains($"WorkingDirectory={installDir}", File.ReadAllText(Unit));
             Assert.Contains($"\"Url\": \"http://0.0.0.0:{port}\"", File.ReadAllText(SharedConfig));
-            Assert.Contains($"PelreTo - Port {port}", CliCommandTests.Tool("iptables", "-S", "INPUT").Out);
+            Assert.Contains($"PelreTo - Port {port}", LocalServer.Tool("iptables", "-S", "INPUT").Out);
             Assert.True(File.Exists(Path.Combine(home, "share", "applications", "pelreto.desktop")));
             Assert.True(Health(port));
 
@@ -57,8 +57,8 @@ public class InstallTests
             Assert.True(uninstall.ExitCode == 0, uninstall.Out + uninstall.Err);
             Assert.False(File.Exists(Unit));
             Assert.False(Directory.Exists(installDir));
-            Assert.DoesNotContain($"PelreTo - Port {port}", CliCommandTests.Tool("iptables", "-S", "INPUT").Out);
-            Assert.NotEqual(0, CliCommandTests.Tool("id", "pelreto").ExitCode);
+            Assert.DoesNotContain($"PelreTo - Port {port}", LocalServer.Tool("iptables", "-S", "INPUT").Out);
+            Assert.NotEqual(0, LocalServer.Tool("id", "pelreto").ExitCode);
             Assert.False(Health(port));
         }
         finally

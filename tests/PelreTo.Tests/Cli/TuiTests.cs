@@ -67,7 +67,7 @@ public partial class TuiTests
         }
         finally
         {
-            CliCommandTests.Tool("iptables", "-D", "INPUT", "-p", "tcp", "--dport", port.ToString(), "-m", "comment",
+            LocalServer.Tool("iptables", "-D", "INPUT", "-p", "tcp", "--dport", port.ToString(), "-m", "comment",
                 "--comment", $"PelreTo - Port {port}", "-j", "ACCEPT");
         }
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using PelreTo.DatabaseLayer.Models;
@@ -166,12 +165,8 @@ public class FirewallTests
 
     private static string Run(string fileName, params string[] arguments)
     {
-        var psi = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) psi.ArgumentList.Add(argument);
-        using var process = Process.Start(psi)!;
-        var output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(30000));
-        Assert.True(process.ExitCode == 0, $"{fileName} {string.Join(' ', arguments)}: {process.StandardError.ReadToEnd()}");
+        var (exitCode, output, error) = LocalServer.Tool(fileName, arguments);
+        Assert.True(exitCode == 0, $"{fileName} {string.Join(' ', arguments)}: {error}");
         return output;
     }
 }
