@@ -59,30 +59,21 @@ public class FirewallCleanupCommand : AsyncCommand<FirewallCleanupSettings>
             return Task.FromResult(0);
         }
 
-        // JSON callers cannot answer a prompt, so without --force the command refuses instead of
-        // waiting on stdin.
-        if (_output.IsJson && !settings.Force)
+        // The listing and prompt go to stderr in JSON mode, so JSON output stays the only text on
+        // stdout.
+        var console = _output.IsJson ? Console.Error : Console.Out;
+        console.WriteLine($"Found {inactiveRules.Count} inactive PelreTo firewall rule(s):");
+        console.WriteLine();
+        for (int i = 0; i < inactiveRules.Count; i++)
         {
-            _output.WriteError("confirmation_required", $"Found {inactiveRules.Count} inactive rule(s); pass --force to remove them.", ExitCodes.GeneralError);
-            return Task.FromResult(ExitCodes.GeneralError);
-        }
-
-        // The listing and prompt are for text mode; JSON output stays the only text on stdout.
-        if (!_output.IsJson)
-        {
-            Console.WriteLine($"Found {inactiveRules.Count} inactive PelreTo firewall rule(s):");
-            Console.WriteLine();
-            for (int i = 0; i < inactiveRules.Count; i++)
-            {
-                var rule = inactiveRules[i];
-                Console.WriteLine($"  [{i + 1}] {rule.Name,-40} {rule.Protocol}/{rule.Port,-6} Inactive");
-            }
+            var rule = inactiveRules[i];
+            console.WriteLine($"  [{i + 1}] {rule.Name,-40} {rule.Protocol}/{rule.Port,-6} Inactive");
         }
 
         if (!settings.Force)
         {
-            Console.WriteLine();
-            Console.Write("Remove all inactive rules? (y/N): ");
+            console.WriteLine();
+            console.Write("Remove all inactive rules? (y/N): ");
             // Only "y" or "yes", any case, confirms; empty input or end of input (null) cancels,
             // and cancelling still exits 0.
             var confirm = Console.ReadLine()?.Trim().ToLowerInvariant();
