@@ -16,7 +16,7 @@ public class InstallTests
     public void InstallRunsTheServiceAndServiceSyncUpgradeAndUninstallOperateIt()
     {
         TestEnv.FreshDataDir();
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         var installDir = Path.Combine(DataDir, "opt", "pelreto");
         var home = Path.Combine(DataDir, "home");
         var env = new Dictionary<string, string> { ["HOME"] = home, ["XDG_DATA_HOME"] = Path.Combine(home, "share") };
@@ -31,7 +31,7 @@ public class InstallTests
             Assert.Contains("\"step\":\"health_check\",\"status\":\"warning\"", install.Out);
             Assert.Contains($"WorkingDirectory={installDir}", File.ReadAllText(Unit));
             Assert.Contains($"\"Url\": \"http://0.0.0.0:{port}\"", File.ReadAllText(SharedConfig));
-            Assert.Contains($"PelreTo - Port {port}", CliCommandTests.Tool("iptables", "-S", "INPUT").Out);
+            Assert.Contains($"PelreTo - Port {port}", LocalServer.Tool("iptables", "-S", "INPUT").Out);
             Assert.True(File.Exists(Path.Combine(home, "share", "applications", "pelreto.desktop")));
             Assert.True(Health(port));
 
@@ -57,8 +57,8 @@ public class InstallTests
             Assert.True(uninstall.ExitCode == 0, uninstall.Out + uninstall.Err);
             Assert.False(File.Exists(Unit));
             Assert.False(Directory.Exists(installDir));
-            Assert.DoesNotContain($"PelreTo - Port {port}", CliCommandTests.Tool("iptables", "-S", "INPUT").Out);
-            Assert.NotEqual(0, CliCommandTests.Tool("id", "pelreto").ExitCode);
+            Assert.DoesNotContain($"PelreTo - Port {port}", LocalServer.Tool("iptables", "-S", "INPUT").Out);
+            Assert.NotEqual(0, LocalServer.Tool("id", "pelreto").ExitCode);
             Assert.False(Health(port));
         }
         finally
@@ -87,9 +87,6 @@ public class InstallTests
     private static string ServiceBuildOutput()
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory);
-        var root = testOutput;
-        while (!File.Exists(Path.Combine(root.FullName, "PelreTo.sln")))
-            root = root.Parent!;
-        return Path.Combine(root.FullName, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name);
+        return Path.Combine(LocalServer.RepoRoot, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name);
     }
 }

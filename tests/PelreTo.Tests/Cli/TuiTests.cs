@@ -27,7 +27,7 @@ public partial class TuiTests
         backups.InitializeBackupSettings();
         var backup = backups.CreateBackup(BackupType.Manual, "tui");
         Assert.True(backup.Success, backup.ErrorMessage);
-        var port = FreePort();
+        var port = LocalServer.FreePort();
 
         using var tui = new Terminal();
         try
@@ -67,7 +67,7 @@ public partial class TuiTests
         }
         finally
         {
-            CliCommandTests.Tool("iptables", "-D", "INPUT", "-p", "tcp", "--dport", port.ToString(), "-m", "comment",
+            LocalServer.Tool("iptables", "-D", "INPUT", "-p", "tcp", "--dport", port.ToString(), "-m", "comment",
                 "--comment", $"PelreTo - Port {port}", "-j", "ACCEPT");
         }
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using PelreTo.DatabaseLayer.Models;
@@ -23,7 +22,7 @@ public class FirewallTests
         var before = InputRules();
         try
         {
-            var (port, unusedPort, servicePort) = (FreePort(), FreePort(), FreePort());
+            var (port, unusedPort, servicePort) = (LocalServer.FreePort(), LocalServer.FreePort(), LocalServer.FreePort());
             SaveClientAnalyzer("FW Analyzer", port);
             var rule = FirewallService.GetAnalyzerRuleName("FW Analyzer", port);
 
@@ -69,7 +68,7 @@ public class FirewallTests
         var before = InputRules();
         try
         {
-            var (oldPort, newPort) = (FreePort(), FreePort());
+            var (oldPort, newPort) = (LocalServer.FreePort(), LocalServer.FreePort());
             var old = SaveClientAnalyzer("Sync Analyzer", oldPort);
             var rule = FirewallService.GetAnalyzerRuleName("Sync Analyzer", oldPort);
 
@@ -120,7 +119,7 @@ public class FirewallTests
     public void WithNoFirewallTheFacadeSaysSoAndHasNothingToOpen()
     {
         TestEnv.FreshDatabase();
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         SaveClientAnalyzer("Open Analyzer", port);
         var before = InputRules();
         var path = Environment.GetEnvironmentVariable("PATH");
@@ -151,15 +150,6 @@ public class FirewallTests
         return Analyzer.SaveAnalyzer(new Analyzer { Name = name, SupportedDeviceID = device.ID, TestListID = list.ID, ConnectionType = "TCP/IP", TcpIPType = "Client", Port = port.ToString() });
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     private static List<string> InputRules() => Iptables("-S", "INPUT").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
 
     /// <summary>Deletes every INPUT rule that was not there before the test.</summary>
@@ -175,12 +165,8 @@ public class FirewallTests
 
     private static string Run(string fileName, params string[] arguments)
     {
-        var psi = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) psi.ArgumentList.Add(argument);
-        using var process = Process.Start(psi)!;
-        var output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(30000));
-        Assert.True(process.ExitCode == 0, $"{fileName} {string.Join(' ', arguments)}: {process.StandardError.ReadToEnd()}");
+        var (exitCode, output, error) = LocalServer.Tool(fileName, arguments);
+        Assert.True(exitCode == 0, $"{fileName} {string.Join(' ', arguments)}: {error}");
         return output;
     }
 }
