@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using PelreTo.DatabaseLayer.Helpers;
+using PelreTo.DatabaseLayer.Models;
 using PelreTo.DatabaseLayer.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,5 +39,12 @@ public static class TestEnv
         var logs = LogMigrationRunner.RunMigrations(AppVersion);
         if (!logs.Success) throw new InvalidOperationException(logs.Message, logs.Exception);
         return dir;
+    }
+
+    public static void SetSetting(string name, string value)
+    {
+        var setting = Setting.GetSettingsByName(name);
+        setting.Value = value;
+        Setting.SaveSettings(setting);
     }
 }

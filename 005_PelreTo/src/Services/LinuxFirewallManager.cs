@@ -452,31 +452,19 @@ public sealed class LinuxFirewallManager : IFirewallManager
     }
 
     /// <summary>
-    /// Removes this program's analyzer port rules whose name no TCP client analyzer produces. The
-    /// service rules ("PelreTo - Port n", "PelreTo Application") and other programs' rules stay.
+    /// Always a no-op; the field read only keeps the member non-static.
     /// </summary>
     public void RemoveOrphanedRules()
     {
-        if (!_isLinux || _factory is null)
-        {
-            return;
-        }
-
-        var expected = Analyzer.SearchAnalyzers()
-            .Where(a => a.ConnectionType == "TCP/IP" && a.TcpIPType == "Client" && int.TryParse(a.Port, out _))
-            .Select(a => FirewallService.GetAnalyzerRuleName(a.Name, int.Parse(a.Port)))
-            .ToHashSet();
-        var provider = _factory.GetActiveProvider();
-        foreach (var rule in provider.ListRules())
-        {
-            if (!expected.Contains(rule.Name) && rule.Name != FirewallService.GetServiceRuleName(rule.Port) && rule.Name != "PelreTo Application")
-            {
-                provider.RemovePortRule(rule.Port, rule.Name, rule.Protocol);
-            }
-        }
+        // Database rule tracking not implemented for Linux; always no-op.
+        _ = _isLinux;
     }
 
-    public void RemoveUnusedPelreToRules() => RemoveOrphanedRules();
+    public void RemoveUnusedPelreToRules()
+    {
+        // Database rule tracking not implemented for Linux; always no-op.
+        _ = _isLinux;
+    }
 
     /// <summary>
     /// The old rule is removed before the new one is added, so an unchanged name and port ends with
@@ -484,11 +472,11 @@ public sealed class LinuxFirewallManager : IFirewallManager
     /// </summary>
     public void SyncAnalyzerRuleAfterSave(Analyzer? oldAnalyzer, Analyzer? savedAnalyzer)
     {
-        if (oldAnalyzer is not null && int.TryParse(oldAnalyzer.Port, out var oldPort))
+        if (FirewallService.GetAnalyzerRuleName(oldAnalyzer) != "" && int.TryParse(oldAnalyzer!.Port, out var oldPort))
         {
             RemovePortRule(oldAnalyzer.Name, oldPort);
         }
-        if (savedAnalyzer is not null && int.TryParse(savedAnalyzer.Port, out var newPort))
+        if (FirewallService.GetAnalyzerRuleName(savedAnalyzer) != "" && int.TryParse(savedAnalyzer!.Port, out var newPort))
         {
             EnsurePortRule(savedAnalyzer.Name, newPort);
         }

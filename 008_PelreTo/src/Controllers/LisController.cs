@@ -180,9 +180,9 @@ public class LisController : ControllerBase
                                 {
                                     LisTestId = lisTestId,
                                     LisCode = data.Code ?? "",
-                                    LisTestName = data.TestListName ?? lisTestId,
+                                    LisTestName = data.Name ?? lisTestId,
                                     HostCode = data.Code ?? "",
-                                    TestListName = data.Name ?? "",
+                                    TestListName = data.TestListName ?? "",
                                     DeviceName = data.DeviceName ?? "",
                                     IsMapped = true,
                                     MappingStatus = "Mapped"

@@ -55,13 +55,13 @@ public static class LinuxDesktopIntegration
     }
 
     /// <summary>
-    /// Rewrites the launchers that exist after a port change: the port comes from the install
-    /// directory's config, else the shared config.
+    /// Rewrites the launchers that exist after a port change: the port comes from the shared
+    /// config, else the install directory's config, as the service reads them.
     /// </summary>
     public static void RebuildMasterShortcut(string installDir)
     {
-        var port = InstallManagerBase.ReadPortFromConfigFile(Path.Combine(installDir, "appsettings.json"))
-            ?? InstallManagerBase.ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath())
+        var port = InstallManagerBase.ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath())
+            ?? InstallManagerBase.ReadPortFromConfigFile(Path.Combine(installDir, "appsettings.json"))
             ?? PelreToDefaults.DefaultPort;
         foreach (var path in new[] { MenuPath, DesktopPath })
         {

@@ -39,7 +39,7 @@ public sealed class LinuxFirewallRuleManager : IFirewallRuleManager
             .ToList();
 
     /// <inheritdoc />
-    public bool IsAvailable() => FirewallService.IsRunningAsAdmin() && _factory.GetActiveProvider().ProviderName != "none";
+    public bool IsAvailable() => FirewallService.IsRunningAsAdmin();
 
     /// <inheritdoc />
     public (bool success, string message) RestartFirewall() => _factory.GetActiveProvider().RestartFirewall();

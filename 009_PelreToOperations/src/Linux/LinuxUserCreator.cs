@@ -310,18 +310,14 @@ public class LinuxUserCreator : IUserCreator
 
     public bool CheckPermissions()
     {
-        // Any sudo session counts, because SUDO_USER being set is enough, whatever the effective
-        // user.
-        return Environment.UserName == "root" ||
-               Environment.GetEnvironmentVariable("USER") == "root" ||
-               Environment.GetEnvironmentVariable("SUDO_USER") != null;
+        // The process's own identity counts (root), not USER or SUDO_USER from the environment.
+        return Environment.IsPrivilegedProcess;
     }
 
     public string GetCurrentUser()
     {
-        // The USER variable wins over the process user name, so under sudo it may name the
-        // invoking user.
-        return Environment.GetEnvironmentVariable("USER") ?? Environment.UserName;
+        // The process's own user name, whatever the USER variable says.
+        return Environment.UserName;
     }
 
     public bool RequiresPassword() => false;

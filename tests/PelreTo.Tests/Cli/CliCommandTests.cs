@@ -68,10 +68,10 @@ public class CliCommandTests
         TestEnv.FreshDatabase();
         var backups = new BackupFacade();
         backups.InitializeBackupSettings();
-        SetSetting("Marker", "before");
+        TestEnv.SetSetting("Marker", "before");
         var backup = backups.CreateBackup(BackupType.Manual, "cli");
         Assert.True(backup.Success, backup.ErrorMessage);
-        SetSetting("Marker", "after");
+        TestEnv.SetSetting("Marker", "after");
         var broken = Path.Combine(DataDir, "broken.zip");
         File.WriteAllText(broken, "not a backup");
 
@@ -110,11 +110,37 @@ public class CliCommandTests
             Assert.Equal(0, Run("firewall", "remove-rule", "--name", name).ExitCode);
             Assert.DoesNotContain(Run("firewall", "list-rules").Json["data"]!["rules"]!.AsArray(), r => (string?)r!["name"] == name);
             Assert.DoesNotContain($"--dport {port}", Iptables("-S", "INPUT"));
+
+            // A rule without the PelreTo prefix is not listed, but removed by its own name.
+            Assert.Equal(0, Run("firewall", "add-rule", "--port", port.ToString(), "--name", $"Lab {port}").ExitCode);
+            Assert.Equal(0, Run("firewall", "remove-rule", "--name", $"Lab {port}").ExitCode);
+            Assert.DoesNotContain($"--dport {port}", Iptables("-S", "INPUT"));
+
+            // Inactive rules: a DROP goes with its own target; a REJECT with a match of its own
+            // (--syn) can't be removed, and the JSON answer exits 1 too.
+            Iptables("-I", "INPUT", "-p", "tcp", "--dport", port.ToString(), "-m", "comment", "--comment", name, "-j", "DROP");
+            Iptables("-I", "INPUT", "-p", "tcp", "--dport", port.ToString(), "--syn", "-m", "comment", "--comment", name + " syn", "-j", "REJECT");
+            var cleanup = Run("firewall", "cleanup", "--force");
+            Assert.Equal(1, cleanup.ExitCode);
+            Assert.Equal((1, 1), ((int)cleanup.Json["data"]!["removed"]!, (int)cleanup.Json["data"]!["failed"]!));
+            Assert.DoesNotContain($"--comment \"{name}\" -j DROP", Iptables("-S", "INPUT"));
         }
         finally
         {
-            Iptables("-D", "INPUT", "-p", "tcp", "--dport", port.ToString(), "-m", "comment", "--comment", name, "-j", "ACCEPT");
+            foreach (var line in Iptables("-S", "INPUT").Split('\n').Where(l => l.Contains($"--dport {port} ")))
+                LocalServer.Tool("bash", "-c", "iptables -D" + line[2..]);
         }
+    }
+
+    [Fact]
+    public void WithNoFirewallToolRootStillRunsTheFirewallCommands()
+    {
+        TestEnv.FreshDataDir();
+
+        // No ufw, firewall-cmd or iptables on this PATH (they lie in /usr/sbin).
+        var list = Run(new Dictionary<string, string> { ["PATH"] = "/usr/bin:/bin" }, "firewall", "list-rules");
+        Assert.Equal(0, list.ExitCode);
+        Assert.Empty(list.Json["data"]!["rules"]!.AsArray());
     }
 
     [Fact]
@@ -132,6 +158,13 @@ public class CliCommandTests
             var permissions = Run("user", "check-permissions");
             Assert.Equal(0, permissions.ExitCode);
             Assert.True((bool)permissions.Json["data"]!["hasPermissions"]!);
+
+            // Run as nobody (still able to read the checkout wherever it lies), USER and SUDO_USER
+            // do not make it root.
+            var nobody = LocalServer.Tool("setpriv", "--reuid=nobody", "--regid=nogroup", "--clear-groups", "--inh-caps=+dac_read_search",
+                "--ambient-caps=+dac_read_search", "env", "USER=root", "SUDO_USER=root", "dotnet", Path.Combine(AppContext.BaseDirectory, "pelreto-cli.dll"), "user", "check-permissions");
+            Assert.Equal(5, nobody.ExitCode);
+            Assert.Contains("\"currentUser\": \"nobody\"", nobody.Out);
         }
         finally
         {
@@ -140,33 +173,16 @@ public class CliCommandTests
     }
 
     [Fact]
-    public void PreventSleepReportsWhatTheOsToolAnswers()
-    {
-        TestEnv.FreshDataDir();
-        var toolWorks = LocalServer.Tool("systemd-inhibit", "--what=sleep", "true").ExitCode == 0;
-
-        var prevent = Run("power", "prevent-sleep");
-        Assert.Equal(toolWorks ? 0 : 5, prevent.ExitCode);
-        Assert.Equal(0, Run("power", "allow-sleep").ExitCode);
-    }
-
-    [Fact]
     public void TheSleepLockOutlivesTheCliUntilAllowSleep()
     {
         TestEnv.FreshDataDir();
-        // A systemd-inhibit that holds its lock by running the given command (sleep infinity).
-        var bin = Directory.CreateDirectory(Path.Combine(DataDir, "bin")).FullName;
-        var inhibit = Path.Combine(bin, "systemd-inhibit");
-        File.WriteAllText(inhibit, "#!/bin/sh\nwhile [ \"${1#--}\" != \"$1\" ]; do shift; done\n\"$@\"\n");
-        File.SetUnixFileMode(inhibit, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var env = new Dictionary<string, string> { ["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH") };
-
-        Assert.Equal(0, Run(env, "power", "prevent-sleep").ExitCode);
+        // stubs/systemd-inhibit holds the lock while its command (sleep infinity) runs.
+        Assert.Equal(0, Run("power", "prevent-sleep").ExitCode);
         var pid = int.Parse(File.ReadAllText(Path.Combine(DataDir, "PelreTo", "sleep-inhibitor.pid")));
         using var inhibitor = Process.GetProcessById(pid);
         Assert.False(inhibitor.HasExited);
 
-        Assert.Equal(0, Run(env, "power", "allow-sleep").ExitCode);
+        Assert.Equal(0, Run("power", "allow-sleep").ExitCode);
         Assert.True(inhibitor.WaitForExit(10_000));
     }
 
@@ -185,7 +201,9 @@ public class CliCommandTests
         Assert.Contains("Exec=xdg-open http://localhost:3101", File.ReadAllText(desktop));
 
         var installDir = Directory.CreateDirectory(Path.Combine(DataDir, "install")).FullName;
-        File.WriteAllText(Path.Combine(installDir, "appsettings.json"), """{ "WebApi": { "Url": "http://0.0.0.0:3102" } }""");
+        File.WriteAllText(Path.Combine(installDir, "appsettings.json"), """{ "WebApi": { "Url": "http://0.0.0.0:3101" } }""");
+        // The shared config wins over the install folder's file, as in the service.
+        Assert.Equal(0, Run(env, "config", "set", "WebApi.Url", "http://0.0.0.0:3102").ExitCode);
         Assert.Equal(0, Run(env, "shortcut", "rebuild", "--install-dir", installDir).ExitCode);
         Assert.Contains("Exec=xdg-open http://localhost:3102", File.ReadAllText(menu));
         Assert.Contains("Exec=xdg-open http://localhost:3102", File.ReadAllText(desktop));
@@ -249,13 +267,6 @@ public class CliCommandTests
         Assert.Equal(1, install.ExitCode);
         Assert.Contains("source_not_found", install.Err);
         Assert.False(Directory.Exists(Path.Combine(DataDir, "opt")));
-    }
-
-    private static void SetSetting(string name, string value)
-    {
-        var setting = Setting.GetSettingsByName(name);
-        setting.Value = value;
-        Setting.SaveSettings(setting);
     }
 
     private static string Iptables(params string[] args) => LocalServer.Tool("iptables", args).Out;

@@ -6,7 +6,7 @@ namespace PelreTo.Tests.Cli;
 /// <summary>
 /// Runs the built pelreto-cli (copied beside the tests) with dotnet as a child process: the test's
 /// data folder (PELRETO_DATA_DIR is inherited), working directory in that folder, and stubs/
-/// (systemctl, journalctl) first on PATH with their state in the data folder.
+/// (systemctl, journalctl, systemd-inhibit) first on PATH with their state in the data folder.
 /// </summary>
 internal static class CliRunner
 {

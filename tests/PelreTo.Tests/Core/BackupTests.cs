@@ -7,20 +7,13 @@ namespace PelreTo.Tests.Core;
 
 public class BackupTests
 {
-    private static void SetSetting(string name, string value)
-    {
-        var setting = Setting.GetSettingsByName(name);
-        setting.Value = value;
-        Setting.SaveSettings(setting);
-    }
-
     [Fact]
     public void ManualBackupIsListedRestoredAndRotated()
     {
         TestEnv.FreshDatabase();
         var backups = new BackupFacade();
         backups.InitializeBackupSettings();
-        SetSetting("Marker", "before");
+        TestEnv.SetSetting("Marker", "before");
 
         var created = backups.CreateBackup(BackupType.Manual, "first");
         Assert.True(created.Success, created.ErrorMessage);
@@ -31,7 +24,7 @@ public class BackupTests
         Assert.Equal(BackupType.Manual, listed.BackupType);
         Assert.Equal("first", listed.Note);
 
-        SetSetting("Marker", "after");
+        TestEnv.SetSetting("Marker", "after");
         Thread.Sleep(1100); // backup names carry the time to the second
         var restored = backups.RestoreFromBackup(created.BackupPath);
         Assert.True(restored.Success, restored.ErrorMessage);
@@ -39,7 +32,7 @@ public class BackupTests
         Assert.Contains(backups.GetAvailableBackups(), b => b.BackupType == BackupType.Restore);
         Assert.True(backups.RunRestoreTest().Success);
 
-        SetSetting("BackupMaxCount", "1");
+        TestEnv.SetSetting("BackupMaxCount", "1");
         Thread.Sleep(1100);
         var newest = backups.CreateBackup(BackupType.Manual);
         Assert.True(newest.Success, newest.ErrorMessage);

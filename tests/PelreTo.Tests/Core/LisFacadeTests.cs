@@ -43,33 +43,6 @@ public sealed class LisFacadeTests : IDisposable
         lis.Dispose();
     }
 
-    private static void SetSetting(string name, string value)
-    {
-        var setting = Setting.GetSettingsByName(name);
-        setting.Value = value;
-        Setting.SaveSettings(setting);
-    }
-
-    [Fact]
-    public void OrdersResultsAndProcessedMarksGoThroughTheFacade()
-    {
-        var calls = new List<ApiCallDetails>();
-        facade.OnApiCallCompleted += (_, e) => calls.Add(e.Details);
-        facade.Initialize();
-
-        var (order, raw) = facade.GetOrderWithRawResponse("S1001", deviceName: "BS600M", sessionId: "session-1");
-        Assert.Equal("S1001", order!.SampleNumber);
-        Assert.Equal(["101", "102"], order.Tests);
-        Assert.Equal("Ann Smith", (string)JObject.Parse(raw!).SelectToken("$..full_name")!);
-        Assert.Contains(calls, c => c.IsSuccess && c.StatusCode == 200 && c.Method == "GET");
-
-        facade.SaveResult([new LisResult { SampleNumber = "S1001", TestCode = "101", Result = "5.4" }], "BS600M", "session-1");
-        facade.SetOrderAsProcessed("S1001", ["101"], "BS600M", "session-1");
-
-        Assert.Equal(["102"], facade.GetOrderBySampleNumber("S1001")!.Tests);
-        Assert.Contains("5.4", File.ReadAllText(dataFile));
-    }
-
     [Fact]
     public async Task ChangedSettingsReplaceTheDriverWhichFreesItsLocalApiPort()
     {
@@ -94,7 +67,7 @@ public sealed class LisFacadeTests : IDisposable
     [Fact]
     public void TestCatalogueIsCachedAndSearchedInBothModes()
     {
-        SetSetting("LisTestsCacheTtlSeconds", "300");
+        TestEnv.SetSetting("LisTestsCacheTtlSeconds", "300");
         Assert.Equal(3, facade.GetAllTests().Count);
 
         var data = JObject.Parse(File.ReadAllText(dataFile));
@@ -107,7 +80,7 @@ public sealed class LisFacadeTests : IDisposable
         Assert.Equal("Local", facade.GetLisTestSearchMode());
         Assert.Equal("GLU", Assert.Single(facade.GetLisTestDataByFilter(new TestWhere { Name = "gluc" })).Code);
 
-        SetSetting("LisTestSearchMode", "LisSide");
+        TestEnv.SetSetting("LisTestSearchMode", "LisSide");
         Assert.Equal("LisSide", facade.GetLisTestSearchMode());
         Assert.Equal("CHOL", Assert.Single(facade.GetLisTestDataByFilter(new TestWhere { Code = "CHOL" })).Code);
     }

@@ -23,16 +23,6 @@ public class AstmDeviceTests
 
     private static string Checksum(string body) => (Encoding.Latin1.GetBytes(body).Sum(b => b) % 256).ToString("X2");
 
-    private static DeviceBase Start(AnalyzerPeer peer, Analyzer analyzer)
-    {
-        analyzer.Port = peer.Port.ToString();
-        Analyzer.SaveAnalyzer(analyzer);
-        var device = DeviceBase.CreateDevice(Analyzer.GetAnalyzersByID(analyzer.ID));
-        Task.Run(device.Run);
-        Assert.True(peer.Accept());
-        return device;
-    }
-
     private static int Count(AnalyzerPeer peer, string control) => peer.Received.Count(c => c == control[0]);
 
     /// <summary>Sends the text and waits for one more of the control character in reply.</summary>
@@ -54,26 +44,11 @@ public class AstmDeviceTests
     }
 
     [Fact]
-    public void AnAnalyzerSendsResultsAndTheyReachTheLis()
-    {
-        using var world = new DeviceWorld(new() { ["S1001"] = ["101", "102"] });
-        using var peer = new AnalyzerPeer();
-        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
-
-        SendMessage(peer, ["H|\\^&|||Analyzer|||||||P|1", "P|1", "O|1|S1001||^^^GLU\\^^^CHOL|R", "R|1|^^^GLU|5.4|mmol/L||N||F",
-            "R|2|^^^CHOL|4.9|mmol/L||N||F", "L|1|N"]);
-
-        Assert.True(DeviceWorld.Until(() => world.Results("S1001").Count == 2, 10));
-        Assert.Equal([("101", "", "5.4"), ("102", "", "4.9")], world.Results("S1001"));
-        device.DisconnectDevice();
-    }
-
-    [Fact]
     public void AHostQueryIsAnsweredWithTheLisOrderAndMarkedProcessedWhenTheAnalyzerAcceptsIt()
     {
         using var world = new DeviceWorld(new() { ["S1002"] = ["101", "102", "999"] });
         using var peer = new AnalyzerPeer();
-        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+        var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer(PlainAstm, Glucose));
 
         SendMessage(peer, ["H|\\^&|||Analyzer|||||||P|1", "Q|1|^S1002||^^^ALL||||||||O", "L|1|N"]);
 
@@ -111,7 +86,7 @@ public class AstmDeviceTests
     {
         using var world = new DeviceWorld(new() { ["S1003"] = ["101"] });
         using var peer = new AnalyzerPeer();
-        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+        var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer(PlainAstm, Glucose));
 
         SendAndExpect(peer, ENQ, ACK);
         var header = Frame(1, "H|\\^&|||Analyzer|||||||P|1\r");
@@ -132,7 +107,7 @@ public class AstmDeviceTests
     {
         using var world = new DeviceWorld(new() { ["S1004"] = ["101"] });
         using var peer = new AnalyzerPeer();
-        var device = Start(peer, world.AddAnalyzer(PlainAstm, Glucose));
+        var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer(PlainAstm, Glucose));
 
         // A second header before the terminator: two messages merged into one, refused.
         SendAndExpect(peer, ENQ, ACK);

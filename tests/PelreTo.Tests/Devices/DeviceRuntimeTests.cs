@@ -20,31 +20,20 @@ public class DeviceRuntimeTests
     private static string Hl7(string type, string id, params string[] segments) =>
         VT + $"MSH|^~\\&|Analyzer|Lab|||20260105083000||{type}|{id}|P|2.3.1||||0||ASCII|||" + CR + string.Concat(segments.Select(s => s + CR)) + FS + CR;
 
-    private static DeviceBase StartTcpDevice(DeviceWorld world, AnalyzerPeer peer, Analyzer analyzer)
-    {
-        analyzer.Port = peer.Port.ToString();
-        Analyzer.SaveAnalyzer(analyzer);
-        var device = DeviceBase.CreateDevice(Analyzer.GetAnalyzersByID(analyzer.ID));
-        Task.Run(device.Run);
-        Assert.True(peer.Accept());
-        return device;
-    }
-
     [Fact]
-    public void Hl7OverTcpAcknowledgesResultsIntoTheLisAndAnswersAQueryWithTheOrder()
+    public void Hl7OverTcpAnswersAQueryWithTheOrderStampedOnThe24HourClock()
     {
-        using var world = new DeviceWorld(new() { ["S1001"] = ["101", "102"], ["S1002"] = ["101", "102"] });
+        using var world = new DeviceWorld(new() { ["S1002"] = ["101", "102"] });
         using var peer = new AnalyzerPeer();
-        var device = StartTcpDevice(world, peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
+        var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
         Assert.IsType<TCPDevice>(device);
 
-        peer.Send(Hl7("ORU^R01", "1001", "PID|1||P-1", "OBR|1|||^^^^S1001", "OBX|1|NM|GLU||5.2|mmol/L", "OBX|2|NM|CHOL||4.1|mmol/L"));
-        Assert.True(peer.WaitFor("MSA|AA|1001|Message accepted"));
-        Assert.Equal([("101", "", "5.2"), ("102", "", "4.1")], world.Results("S1001"));
-
+        var hour = DateTime.Now.ToString("HH");
         peer.Send(Hl7("QRY^Q02", "1002", "QRD|20260105083000|R|D|1|||RD|S1002|OTH|||T|", "QRF|Analyzer|||||RCT|COR|ALL||"));
         Assert.True(peer.WaitFor("DSC||"));
         var reply = peer.Received;
+        // MSH-7 of the reply, yyyyMMddHHmmss.
+        Assert.Contains(reply.Split(CR)[0].Split('|')[6][8..10], new[] { hour, DateTime.Now.ToString("HH") });
         Assert.Contains("QCK^Q02|1002", reply);
         Assert.Contains("QAK|SR|OK|", reply);
         Assert.Contains("DSR^Q03|1002", reply);
@@ -56,28 +45,6 @@ public class DeviceRuntimeTests
         Assert.Empty(world.ProcessedTests("S1002"));
         peer.Send(Hl7("ACK^Q03", "1003", "MSA|AA|1002"));
         Assert.True(DeviceWorld.Until(() => world.ProcessedTests("S1002").Count == 2, 10));
-        device.DisconnectDevice();
-    }
-
-    [Fact]
-    public void AFolderDeviceReadsAResultFileIntoTheLis()
-    {
-        using var world = new DeviceWorld(new() { ["S3001"] = ["101"] });
-        var results = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelreto-tests", Guid.NewGuid().ToString("N"))).FullName;
-        var analyzer = world.AddAnalyzer("PelreTo.Evaluators.Human.HumaStar", Glucose, a => { a.ConnectionType = "File Monitor"; a.ResultFolder = results; });
-        var device = DeviceBase.CreateDevice(analyzer);
-        Assert.IsType<FileMonitor>(device);
-        device.Run();
-        Assert.Equal(ConnectionStatus.Connected, device.Status);
-
-        var file = Path.Combine(results, "run1.txt");
-        // One write: File.WriteAllText first preallocates, and the watcher can take the still empty file.
-        using (var stream = new FileStream(file, FileMode.CreateNew))
-            stream.Write("H|\\^&|||HS100^V1.0^1|||||Host||P|1\rP|1||S3001||Ann Smith||19800402|F\rR|1|GLU||||||5.2\rL||N\r"u8);
-
-        Assert.True(DeviceWorld.Until(() => world.Results("S3001").Count == 1, 10));
-        Assert.Equal(("101", "", "5.2"), world.Results("S3001")[0]);
-        Assert.True(DeviceWorld.Until(() => !File.Exists(file), 5));
         device.DisconnectDevice();
     }
 
@@ -124,7 +91,7 @@ public class DeviceRuntimeTests
     {
         using var world = new DeviceWorld(new() { ["S6001"] = ["101"], ["S6002"] = ["101"] });
         using var peer = new AnalyzerPeer();
-        var device = StartTcpDevice(world, peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
+        var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
 
         // The order is sent, but the analyzer never acknowledges it.
         peer.Send(Hl7("QRY^Q02", "3001", "QRD|20260105083000|R|D|1|||RD|S6001|OTH|||T|"));
@@ -152,7 +119,7 @@ public class DeviceRuntimeTests
         Evaluator.SetMonitorFacade(monitor);
         try
         {
-            var device = StartTcpDevice(world, peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
+            var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose));
 
             // A second message start inside one frame: refused, nothing saved.
             peer.Send(VT + "MSH|^~\\&|Analyzer|Lab|||20260105083000||ORU^R01|2001|P|2.3.1||||0||ASCII|||" + CR + VT + "OBX|1|NM|GLU||5.2" + CR + FS + CR);

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.LisLayer.Models.Settings;
 using PelreTo.LisLayer.Services;
+using PelreTo.Models.DeviceTypes;
 
 namespace PelreTo.Tests.Devices;
 
@@ -95,6 +96,17 @@ public sealed class DeviceWorld : IDisposable
         (Order(sample)["results"] ?? new JArray()).Select(r => ((string)r["TestCode"]!, (string)r["SubTestCode"]!, (string)r["Result"]!)).ToList();
 
     public List<string> ProcessedTests(string sample) => (Order(sample)["processed_tests"] ?? new JArray()).Select(t => (string)t!).ToList();
+
+    /// <summary>Builds the analyzer's device on the peer's port, as MainTask builds it, runs it and waits for it to dial in.</summary>
+    public static DeviceBase StartTcpDevice(AnalyzerPeer peer, Analyzer analyzer)
+    {
+        analyzer.Port = peer.Port.ToString();
+        Analyzer.SaveAnalyzer(analyzer);
+        var device = DeviceBase.CreateDevice(Analyzer.GetAnalyzersByID(analyzer.ID));
+        Task.Run(device.Run);
+        Assert.True(peer.Accept());
+        return device;
+    }
 
     public static bool Until(Func<bool> condition, double seconds) => SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds));
 }

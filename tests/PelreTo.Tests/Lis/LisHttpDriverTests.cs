@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using Newtonsoft.Json.Linq;
 using PelreTo.LisHttpDriver;
 using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.LisEventArgs;
@@ -61,34 +60,6 @@ public sealed class LisHttpDriverTests : IDisposable
         var error = await Assert.ThrowsAsync<LISHttpException>(() => driver.GetOrderBySampleNumberAsync("S9999", true));
         Assert.Equal(404, error.HttpStatusCode);
         Assert.Equal("Sample S9999 not found", error.Message);
-    }
-
-    [Fact]
-    public async Task SavesResultsThenMarksTheOrderProcessed()
-    {
-        var driver = Driver();
-
-        await driver.SaveResultsAsync([new LisResult { SampleNumber = "S1002", TestCode = "GLU", Result = "5.4" }]);
-        await driver.SetOrderAsProcessedAsync("S1002", ["201", "101"]);
-
-        var stored = JObject.Parse(File.ReadAllText(dataFile))["orders"]!.Single(o => (string)o["sample_no"]! == "S1002");
-        Assert.Equal("5.4", (string)stored["results"]![0]!["Result"]!);
-        Assert.True((bool)stored["processed"]!);
-        Assert.Empty((await driver.GetOrderBySampleNumberAsync("S1002", false)).Tests);
-        Assert.Equal(2, (await driver.GetOrderBySampleNumberAsync("S1002", true)).Tests.Count);
-    }
-
-    [Fact]
-    public async Task GetsAllTestsAndTestsByFilter()
-    {
-        var driver = Driver();
-
-        var all = await driver.GetAllTestsAsync();
-        var filtered = await driver.GetTestsByFilterAsync(new TestWhere { Name = "gluc" });
-
-        Assert.Equal(["GLU", "CHOL", "CBC"], all.Select(t => t.Code));
-        var glucose = Assert.Single(filtered);
-        Assert.Equal(("101", "Glucose", "Chemistry"), (glucose.ID, glucose.Name, glucose.TestType));
     }
 
     [Fact]

@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 
 namespace PelreTo.Tests.Service;
 
-/// <summary>The start of the service, sign-in and the user accounts (jobs 1-3).</summary>
+/// <summary>The start of the service, sign-in and the user accounts.</summary>
 [Collection("service")]
 public class AuthTests(ServiceHost host)
 {

@@ -27,7 +27,7 @@ public sealed class BackupServiceHost() : IDisposable
     public void Dispose() => Host.Dispose();
 }
 
-/// <summary>Backups and off-site backup destinations through the web API (jobs 11, 12).</summary>
+/// <summary>Backups and off-site backup destinations through the web API.</summary>
 public class BackupEndpointTests(BackupServiceHost fixture) : IClassFixture<BackupServiceHost>
 {
     private readonly ServiceHost host = fixture.Host;

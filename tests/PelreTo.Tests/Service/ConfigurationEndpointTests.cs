@@ -4,7 +4,7 @@ using System.Text;
 
 namespace PelreTo.Tests.Service;
 
-/// <summary>Analyzers, device types, test mappings and settings through the web API (jobs 5-7).</summary>
+/// <summary>Analyzers, device types, test mappings and settings through the web API.</summary>
 [Collection("service")]
 public class ConfigurationEndpointTests(ServiceHost host)
 {

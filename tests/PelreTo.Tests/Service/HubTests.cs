@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 
 namespace PelreTo.Tests.Service;
 
-/// <summary>The SignalR hubs, with the CLI's API key as credentials (job 15).</summary>
+/// <summary>The SignalR hubs, with the CLI's API key as credentials.</summary>
 [Collection("service")]
 public class HubTests(ServiceHost host)
 {

@@ -2,7 +2,7 @@ using System.Net;
 
 namespace PelreTo.Tests.Service;
 
-/// <summary>The licence endpoints against the licence-server stand-in, which refuses every key (job 4).</summary>
+/// <summary>The licence endpoints against the licence-server stand-in, which refuses every key.</summary>
 [Collection("service")]
 public class LicenseEndpointTests(ServiceHost host)
 {

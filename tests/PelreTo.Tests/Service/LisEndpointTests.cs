@@ -7,7 +7,7 @@ namespace PelreTo.Tests.Service;
 
 /// <summary>
 /// The LIS and mapping-diagnostics endpoints against the HTTP LIS stand-in stubs/lis_http.py,
-/// started per test with a copy of its example data (jobs 8, 9).
+/// started per test with a copy of its example data.
 /// </summary>
 [Collection("service")]
 public sealed class LisEndpointTests : IDisposable
@@ -98,6 +98,7 @@ public sealed class LisEndpointTests : IDisposable
         var tests = await client.PostJson("/api/diagnostics/test-mappings", new { lisTestIds = new[] { "101", "102" }, supportedDeviceId = ServiceHost.LabPro, testListId = list });
         var testSummary = await client.PostJson("/api/diagnostics/test-mappings/summary", new { diagnostics = tests["diagnostics"] });
 
+        Assert.Contains(order["testDisplayRows"].AsArray(), r => (string)r["lisTestName"] == "Glucose" && (string)r["testListName"] == "Diagnostics");
         Assert.NotEmpty(fields["diagnostics"].AsArray());
         Assert.Equal((int)fields["summary"]["totalIssues"], (int)fieldSummary["totalIssues"]);
         Assert.Equal((2, 1, 1), ((int)tests["summary"]["total"], (int)tests["summary"]["mapped"], (int)tests["summary"]["unmapped"]));

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace PelreTo.Tests.Service;
 
-/// <summary>The log viewer and log maintenance endpoints (job 10).</summary>
+/// <summary>The log viewer and log maintenance endpoints.</summary>
 [Collection("service")]
 public class LogsEndpointTests(ServiceHost host)
 {

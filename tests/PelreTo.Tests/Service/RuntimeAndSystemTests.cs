@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace PelreTo.Tests.Service;
 
-/// <summary>The device runtime and system endpoints (jobs 13, 14).</summary>
+/// <summary>The device runtime and system endpoints.</summary>
 [Collection("service")]
 public class RuntimeAndSystemTests(ServiceHost host)
 {
@@ -55,18 +55,20 @@ public class RuntimeAndSystemTests(ServiceHost host)
 
         var inUse = (bool)await client.GetJson($"/api/system/firewall/port-in-use/{port}");
         var listeners = await client.GetJson("/api/system/firewall/tcp-listeners");
-        await client.GetJson("/api/system/firewall/status");
-        await client.GetJson("/api/system/firewall/diagnostics");
+        var enabled = (bool)await client.GetJson("/api/system/firewall/status");
+        var diagnostics = await client.GetJson("/api/system/firewall/diagnostics");
         var power = await client.GetJson("/api/system/power");
         listener.Stop();
 
         Assert.True(inUse);
         Assert.Contains(port, listeners.AsArray().Select(l => (int)l["port"]));
-        Assert.NotNull(power);
+        Assert.True(enabled);
+        Assert.Equal("Firewall provider: iptables (Active: True)", (string)diagnostics[0]);
+        Assert.Equal("Linux", (string)power["platform"]);
     }
 }
 
-/// <summary>POST api/system/service/restart ends the process, so its supervisor can start it again (job 14).</summary>
+/// <summary>POST api/system/service/restart ends the process, so its supervisor can start it again.</summary>
 public class ServiceRestartTests
 {
     [Fact]

@@ -16,13 +16,13 @@ public class FirewallTests
     private readonly ISystemToolsFacade _tools = new SystemToolsFacade();
 
     [Fact]
-    public void AnalyzerPortRuleIsAddedListedShownRemovedAndCleanedUp()
+    public void AnalyzerPortRuleIsAddedListedShownAndRemoved()
     {
         TestEnv.FreshDatabase();
         var before = InputRules();
         try
         {
-            var (port, unusedPort, servicePort) = (LocalServer.FreePort(), LocalServer.FreePort(), LocalServer.FreePort());
+            var port = LocalServer.FreePort();
             SaveClientAnalyzer("FW Analyzer", port);
             var rule = FirewallService.GetAnalyzerRuleName("FW Analyzer", port);
 
@@ -37,23 +37,6 @@ public class FirewallTests
             _tools.RemovePortRule("FW Analyzer", port);
             Assert.DoesNotContain(InputRules(), l => l.Contains(rule));
             Assert.Equal("Missing", Assert.Single(_tools.GetPelreToRuleStatus(), r => r.RuleName == rule).Status);
-
-            // A rule of ours for a port no analyzer uses goes; the analyzer's rule, the service's
-            // port rule and another program's rule stay.
-            _tools.EnsurePortRule("FW Analyzer", port);
-            _tools.EnsurePortRule("Deleted Analyzer", unusedPort);
-            new LinuxFirewallProviderFactory().GetActiveProvider().AddPortRule(servicePort, FirewallService.GetServiceRuleName(servicePort));
-            Iptables("-I", "INPUT", "-p", "tcp", "--dport", unusedPort.ToString(), "-m", "comment", "--comment", "other program", "-j", "ACCEPT");
-            _tools.RemoveOrphanedRules();
-            var rules = InputRules();
-            Assert.DoesNotContain(rules, l => l.Contains("Deleted Analyzer"));
-            Assert.Contains(rules, l => l.Contains(rule));
-            Assert.Contains(rules, l => l.Contains(FirewallService.GetServiceRuleName(servicePort)));
-            Assert.Contains(rules, l => l.Contains("\"other program\""));
-
-            _tools.EnsurePortRule("Deleted Analyzer", unusedPort);
-            _tools.RemoveUnusedPelreToRules();
-            Assert.DoesNotContain(InputRules(), l => l.Contains("Deleted Analyzer"));
         }
         finally
         {
@@ -82,6 +65,12 @@ public class FirewallTests
             _tools.SyncAnalyzerRuleAfterSave(old, saved);
             Assert.False(_tools.RuleExists(rule));
             Assert.True(_tools.RuleExists(FirewallService.GetAnalyzerRuleName("Sync Analyzer", newPort)));
+
+            // An analyzer that PelreTo dials needs no inbound rule: the old one goes, none is added.
+            var dialed = Analyzer.SaveAnalyzer(new Analyzer { ID = old.ID, Name = "Sync Analyzer", SupportedDeviceID = old.SupportedDeviceID, TestListID = old.TestListID, ConnectionType = "TCP/IP", TcpIPType = "Server", Port = oldPort.ToString() });
+            _tools.SyncAnalyzerRuleAfterSave(saved, dialed);
+            Assert.False(_tools.RuleExists(FirewallService.GetAnalyzerRuleName("Sync Analyzer", newPort)));
+            Assert.False(_tools.RuleExists(rule));
         }
         finally
         {

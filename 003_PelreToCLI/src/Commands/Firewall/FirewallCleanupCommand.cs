@@ -127,16 +127,15 @@ public class FirewallCleanupCommand : AsyncCommand<FirewallCleanupSettings>
         {
             Console.WriteLine();
             Console.WriteLine($"Removed {removed} of {inactiveRules.Count} inactive rule(s).");
-            // Exit code 1 on partial failure happens only in text mode; in JSON mode failures show
-            // in failedRules but the exit code stays 0.
             if (failed.Count > 0)
             {
                 Console.WriteLine($"Failed to remove: {string.Join(", ", failed)}");
-                return Task.FromResult(1);
             }
         }
 
-        return Task.FromResult(0);
+        // Exit code 1 on partial failure, in both modes; in JSON mode failures also show in
+        // failedRules.
+        return Task.FromResult(failed.Count > 0 ? 1 : 0);
     }
 }
 

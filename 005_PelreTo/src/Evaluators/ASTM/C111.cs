@@ -145,8 +145,7 @@ namespace PelreTo.Evaluators.ASTM
             
             string header;
             string recordType = "H";
-            // "hh" is the 12-hour clock, as in the other headers.
-            string runDate = DateTime.Now.ToString("yyyyMMddhhmmss");
+            string runDate = DateTime.Now.ToString("yyyyMMddHHmmss");
             header = $"{recordType}" + "|\\^&" + "|||" + "host^1" + "|||||" + $"{DeviceName}" + "|TSDWN^REPLY|P|1|" + $"{runDate}" + $"{cr}";
             
             LogVerbose(VerboseCategory.DataSending, 

@@ -30,9 +30,7 @@ namespace PelreTo.Evaluators.ASTM
             LogVerbose(VerboseCategory.DataSending, "RandoxDaytona - Constructing header record (H)");
             string header;
             string recordType = "H";
-            // "hh" is the 12-hour clock with no AM/PM marker, so 15:05 and 03:05 give the same
-            // stamp.
-            string runDate = DateTime.Now.ToString("yyyyMMddhhmmss");
+            string runDate = DateTime.Now.ToString("yyyyMMddHHmmss");
             header = $"{recordType}" + "|\\^&" + "|||" + "Host" + "|||||||||" + $"{runDate}" + $"{cr}";
             LogVerbose(VerboseCategory.DataSending, $"Header record: {header.Replace(cr.ToString(), "<CR>")}");
             return header;

@@ -238,9 +238,7 @@ namespace PelreTo.Evaluators.HL7
         {
             LogVerboseDataSending($"Sending ACK ({(isOk ? "OK" : "ERROR")})");
 
-            // The "hh" format is a 12 hour clock without AM/PM, so for example 14:05:09 is written
-            // as 020509.
-            var dateTime = DateTime.Now.ToString("yyyyMMddhhmmss");
+            var dateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             if (RequestType == RequestType.Result)
             {
@@ -275,7 +273,7 @@ namespace PelreTo.Evaluators.HL7
             LogMonitorWarning("Rejecting incoming message");
 
             string dateTime, reqContID;
-            dateTime = DateTime.Now.ToString("yyyyMMddhhmmss");
+            dateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             // The control ID is taken from the rejected message itself, because
             // RequestMessageControlID still holds the active session's ID.
             reqContID = GetRequestMessageControlID(incomingMessage);
@@ -496,7 +494,7 @@ namespace PelreTo.Evaluators.HL7
             // MessageControlID counts orders sent since connection and appears only in the QRD;
             // the MSH still carries the request's control ID.
             MessageControlID++;
-            var datetime = DateTime.Now.ToString("yyyyMMddhhmmss");
+            var datetime = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             LogVerbose(VerboseCategory.DataSending, "Building MSH segment - message header");
             var outMessage = vt + $"MSH|^~\\&|PelreTo||" + DeviceName + $"||{datetime}||DSR^Q03|{RequestMessageControlID}|P|{VersionID}||||||{CharacterSet}|||" + cr;
@@ -752,7 +750,7 @@ namespace PelreTo.Evaluators.HL7
                 else if (i == 22) patientData += $"DSP|22||{BarCode}|||" + cr;
                 else if (i == 23)
                 {
-                    var colDate = DateTime.Now.ToString("yyyyMMddhhmmss");
+                    var colDate = DateTime.Now.ToString("yyyyMMddHHmmss");
                     patientData += $"DSP|23||{colDate}|||" + cr;
                 }
                 else if (i == 24) patientData += $"DSP|24||{defaultPriority}|||" + cr;

@@ -83,9 +83,7 @@ namespace PelreTo.Evaluators.HL7
         {
             LogVerbose(VerboseCategory.DataSending, $"Mindray 3107 - Building ACK^R01 acknowledgment (IsOk={isOk})");
 
-            // The "hh" pattern is a 12-hour clock with no AM/PM marker, so 18:37 and 06:37 give
-            // the same stamp.
-            string dt = DateTime.Now.ToString("yyyyMMddhhmmss");
+            string dt = DateTime.Now.ToString("yyyyMMddHHmmss");
             string message = vt + $"MSH|^~\\&|PelreTo||{DeviceName}||{dt}||ACK^R01|{RequestMessageControlID}|P|2.3.1||||||UNICODE" + cr;
             // The acknowledgement always uses AA and echoes the request control ID; isOk only
             // appears in the log.

@@ -71,7 +71,7 @@ public class Norma_Icon_5 : HL7, IGroupResultSupport
     {
         LogVerbose(VerboseCategory.DataSending, $"Norma Icon-5 - Building ACK acknowledgment (IsOk={isOk})");
 
-        var dt = DateTime.Now.ToString("yyyyMMddhhmmss");
+        var dt = DateTime.Now.ToString("yyyyMMddHHmmss");
 
         // Note: VersionID hardcoded to 2.5 for Norma Icon (instead of using VersionID variable)
         string msg = $"{vt}MSH|^~\\&|||{DeviceName}|            |{dt}||ACK|{RequestMessageControlID}|P|2.5" + cr;

@@ -90,7 +90,7 @@ public class SwelabAlfa : HL7, IGroupResultSupport
     {
         LogVerbose(VerboseCategory.DataSending, $"SwelabAlfa - Building ACK^R01 acknowledgment (IsOk={isOk})");
 
-        var dt = DateTime.Now.ToString("yyyyMMddhhmmss");
+        var dt = DateTime.Now.ToString("yyyyMMddHHmmss");
         var rnd = new Random();
 
         // Send MSH segment

@@ -91,10 +91,9 @@ public class URIT_5160 : HL7, IGroupResultSupport
     {
         LogVerbose(VerboseCategory.DataSending, $"URIT-5160 - Building ACK acknowledgment (IsOk={isOk})");
 
-        var dt = DateTime.Now.ToString("yyyyMMddhhmmss");
+        var dt = DateTime.Now.ToString("yyyyMMddHHmmss");
 
-        // The version is sent as the literal "2.x" and the stamp uses a 12-hour clock. AA is sent
-        // whether or not isOk is set.
+        // The version is sent as the literal "2.x". AA is sent whether or not isOk is set.
         string msg = vt + $"MSH|^~\\&|PelreTo||{DeviceName}||{dt}||ACK|{RequestMessageControlID}|P|2.x||||||UNICODE" + cr;
         msg += $"MSA|AA|{RequestMessageControlID}" + fs + cr;
 

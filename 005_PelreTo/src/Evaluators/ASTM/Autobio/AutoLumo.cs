@@ -428,7 +428,7 @@ namespace PelreTo.Evaluators.ASTM.Autobio
         protected override string GetHeaderRecord()
         {
             string recordType = "H";
-            string currentDateTime = DateTime.Now.ToString("yyyyMMddhhmmss");
+            string currentDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             // The response header echoes the request type as "RSP" + RequestMessageType, so
             // AnalyzeMessage must have seen the H record first.
             return $"{recordType}|\\^&{new string('|', 3)}A2000 Plus{new string('|', 2)}0{new string('|', 5)}RSP{RequestMessageType}|1394-97|{currentDateTime}{cr}";

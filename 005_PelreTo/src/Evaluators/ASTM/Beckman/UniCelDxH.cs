@@ -138,7 +138,7 @@ namespace PelreTo.Evaluators.ASTM.Beckman
         protected override string BuildOrderRecord(Models.OrderTestResolutionResult resolution, LisOrder order, string formattedTestPayload)
         {
             // The order time is the time the message is built, not the LIS transaction date.
-            string orderTransactionDateTime = DateTime.Now.ToString("yyyyMMddhhmmss");
+            string orderTransactionDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             // The field positions are fixed by the pipe counts. "N" is the action code, and the
             // sample type goes after four more pipes.
             return "O|1"

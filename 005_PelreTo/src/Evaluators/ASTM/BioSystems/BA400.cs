@@ -58,7 +58,7 @@ namespace PelreTo.Evaluators.ASTM.BioSystems
             string recordType = "H";
             Guid messageId = Guid.NewGuid();
             string messageIdString = messageId.ToString();
-            string currentDateTime = DateTime.Now.ToString("yyyyMMddhhmmss");
+            string currentDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             // The '|' runs keep fields in fixed positions. Two pipes after the ID put "host^1" in
             // the sender field, and five more put DeviceName in the receiver field. Changing

@@ -32,7 +32,7 @@ public class XL200 : ASTM
 		LogVerbose(VerboseCategory.DataSending, "XL200 - Building header record for order message");
 		string H = "H";
 
-		string DateTime = System.DateTime.Now.ToString("yyyyMMddhhmmss");
+		string DateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
 		// The characters after "H" declare the delimiters: ` for repeats, ^ for components and &
 		// for escapes. The pipe runs fix the positions of the host name and the device name.
 		var ASTMHeaderRecord = H + @"|`^&" + new string('|', 3)

@@ -483,9 +483,7 @@ public class Infinity : ASTM, IHasExtraOptions, IDisposable
     {
         #region H - Header Record
         var record = "H";
-        // "hh" is a 12-hour clock with no AM/PM marker, so 14:05 and 02:05 give the same
-        // timestamp.
-        string fn = DateTime.Now.ToString("yyyyMMddhhmmss");
+        string fn = DateTime.Now.ToString("yyyyMMddHHmmss");
         return record + "|" + @"\^&" + new string('|', 3) +   // 1-4
                HostName + new string('|', 7) +    // 5-11
                "P" + "||" +   // 12,13

@@ -171,7 +171,7 @@ namespace PelreTo.Evaluators.HL7.Zybio
         {
             LogVerbose(VerboseCategory.DataSending, $"Zybio Z5 - Building ACK acknowledgment (IsOk={isOk})");
 
-            var dt = DateTime.Now.ToString("yyyyMMddhhmmss");
+            var dt = DateTime.Now.ToString("yyyyMMddHHmmss");
 
             // Build and send MSH + MSA messages based on request type
             if (RequestType == RequestType.Result)

@@ -5,7 +5,7 @@ namespace PelreTo.Services.Firewall.Providers;
 /// <summary>
 /// iptables (filter table, INPUT chain). Each rule is an inbound ACCEPT for one port, tagged with
 /// its rule name as an iptables comment; only rules whose comment starts with the PelreTo prefix
-/// are listed or removed by name.
+/// are listed.
 /// </summary>
 public sealed partial class IptablesFirewallProvider : ILinuxFirewallProvider
 {
@@ -33,39 +33,47 @@ public sealed partial class IptablesFirewallProvider : ILinuxFirewallProvider
 
     public bool RemovePortRule(int port, string ruleName, string protocol = "tcp")
     {
+        // Each rule is deleted with its own target (ACCEPT, or a DROP or REJECT set by hand).
         // Duplicates are removed too: -D deletes one matching rule per call.
         var removed = false;
-        while (SystemCommand.Run(Tool, ["-D", Chain, .. RuleSpec(port, ruleName, protocol)]).ExitCode == 0)
+        foreach (var target in Rules().Where(r => r.Rule.Port == port && r.Rule.Name == ruleName).Select(r => r.Target).Distinct())
         {
-            removed = true;
+            while (SystemCommand.Run(Tool, ["-D", Chain, .. RuleSpec(port, ruleName, protocol, target)]).ExitCode == 0)
+            {
+                removed = true;
+            }
         }
         return removed;
     }
 
+    /// <summary>Finds the rule by its own name, with or without the PelreTo prefix.</summary>
     public bool RemoveRuleByName(string ruleName)
     {
-        var rules = ListRules().Where(r => r.Name == ruleName).ToList();
+        var rules = Rules().Select(r => r.Rule).Where(r => r.Name == ruleName).DistinctBy(r => (r.Port, r.Protocol)).ToList();
         return rules.Count > 0 && rules.All(r => RemovePortRule(r.Port, r.Name, r.Protocol));
     }
 
-    public List<FirewallRule> ListRules()
+    public List<FirewallRule> ListRules() =>
+        Rules().Select(r => r.Rule).Where(r => r.Name.StartsWith(FirewallService.RulePrefix, StringComparison.Ordinal)).ToList();
+
+    /// <summary>Every port rule of the chain that carries a comment, with its target.</summary>
+    private static List<(FirewallRule Rule, string Target)> Rules()
     {
         var (exitCode, output, _) = SystemCommand.Run(Tool, "-S", Chain);
         if (exitCode != 0)
         {
-            return new List<FirewallRule>();
+            return new List<(FirewallRule, string)>();
         }
 
         return output.Split('\n')
             .Select(line => RuleLine().Match(line.Trim()))
             .Where(m => m.Success)
-            .Select(m => new FirewallRule(
+            .Select(m => (new FirewallRule(
                 Unquote(m.Groups["name"].Value),
                 int.Parse(m.Groups["port"].Value),
                 m.Groups["proto"].Value,
                 "Inbound",
-                m.Groups["target"].Value == "ACCEPT"))
-            .Where(r => r.Name.StartsWith(FirewallService.RulePrefix, StringComparison.Ordinal))
+                m.Groups["target"].Value == "ACCEPT"), m.Groups["target"].Value))
             .ToList();
     }
 
@@ -81,8 +89,8 @@ public sealed partial class IptablesFirewallProvider : ILinuxFirewallProvider
             : (false, $"iptables is not usable: {error.Trim()}");
     }
 
-    private static string[] RuleSpec(int port, string ruleName, string protocol) =>
-        ["-p", protocol, "--dport", port.ToString(), "-m", "comment", "--comment", ruleName, "-j", "ACCEPT"];
+    private static string[] RuleSpec(int port, string ruleName, string protocol, string target = "ACCEPT") =>
+        ["-p", protocol, "--dport", port.ToString(), "-m", "comment", "--comment", ruleName, "-j", target];
 
     /// <summary>
     /// iptables -S quotes a comment that holds spaces and escapes quotes and backslashes in it.
