@@ -1,3 +1,4 @@
+using System.Reflection;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Evaluators;
 using PelreTo.Facades;
@@ -84,6 +85,10 @@ public class DeviceRuntimeTests
         Assert.Empty(runtime.GetRunningDevices());
         Assert.Null(runtime.GetDeviceStatus(analyzer.ID));
         Assert.Equal(ConnectionStatus.NotConnected, device.Status);
+
+        // The supervisor runs until cancelled: left running, it would create the licence key and
+        // database as root in later tests' data folders (the install test's service can't write them).
+        ((CancellationTokenSource)typeof(MainTask).GetField("_run", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Cancel();
     }
 
     [Fact]
