@@ -15,7 +15,7 @@ public static class TextResultFormatter
         }
 
         // Each public property gets one line. Nested objects print through their own ToString.
-        var properties = type.GetProperties();
+        var properties = type.GetProperties().Where(p => p.GetIndexParameters().Length == 0).ToArray();
         if (properties.Length == 0) return data.ToString() ?? "OK";
 
         var sb = new System.Text.StringBuilder();
