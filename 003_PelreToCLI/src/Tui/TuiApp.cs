@@ -98,7 +98,7 @@ public class TuiApp
             catch (Exception ex)
             {
                 AnsiConsole.Write(
-                    new Panel($"[red]{ex.Message}[/]")
+                    new Panel($"[red]{Markup.Escape(ex.Message)}[/]")
                         .Header("[red]Error[/]")
                         .BorderColor(Color.Red)
                         .RoundedBorder());
@@ -172,9 +172,10 @@ public class TuiApp
     /// </summary>
     private async Task<(string icon, string status)> GetWebApiStatusAsync()
     {
+        int? port = null;
         try
         {
-            int port = GetCurrentPort();
+            port = GetCurrentPort();
             var response = await _httpClient.GetAsync($"http://localhost:{port}/health");
             if (response.IsSuccessStatusCode)
             {
@@ -190,10 +191,8 @@ public class TuiApp
         }
         catch
         {
-            // The port is read again here because the one in the try block is out of scope; if
-            // reading it was what threw, this throws too.
-            int port = GetCurrentPort();
-            return ("[red]DOWN[/]", $"Not reachable on port {port}");
+            // The port is left unset when reading it was what threw; then no port is shown.
+            return ("[red]DOWN[/]", port is null ? "Not reachable" : $"Not reachable on port {port}");
         }
     }
 
