@@ -93,8 +93,8 @@ public sealed class FolderDestination : IBackupDestination, IDisposable
     {
         // Skip the .meta sidecars; only the backup archives count.
         var fullRoot = Path.GetFullPath(Root);
-        // A missing root yields an empty list instead of an exception; credentials are not
-        // attached here, so a share needing them may appear empty.
+        AttachCredentials(fullRoot);
+        // A missing root yields an empty list instead of an exception.
         return Task.FromResult(Directory.Exists(fullRoot)
             ? Directory.GetFiles(fullRoot, "PelreTo_Backup_*.*")
                 .Where(f => !f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase))
@@ -108,6 +108,7 @@ public sealed class FolderDestination : IBackupDestination, IDisposable
     {
         // GetFileName strips any directory part of the requested name so the source stays inside
         // the root.
+        AttachCredentials(Path.GetFullPath(Root));
         File.Copy(Path.Combine(Path.GetFullPath(Root), Path.GetFileName(fileName)), targetPath, overwrite: true);
         return Task.CompletedTask;
     }
@@ -116,6 +117,7 @@ public sealed class FolderDestination : IBackupDestination, IDisposable
     {
         if (_config.ManagedExternally) return Task.FromResult(false); // managed externally — not ours to delete
 
+        AttachCredentials(Path.GetFullPath(Root));
         // Only the bare file name is used, keeping deletion confined to the root folder.
         var blocked = Path.Combine(Path.GetFullPath(Root), Path.GetFileName(fileName));
         if (!File.Exists(blocked)) return Task.FromResult(false);
@@ -161,7 +163,7 @@ public sealed class FolderDestination : IBackupDestination, IDisposable
     private const int RESOURCETYPE_DISK = 1;
 
     [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-    private static extern int WNetAddConnection2(NETRESOURCE lpNetResource, string lpPassword,
+    private static extern int WNetAddConnection2(ref NETRESOURCE lpNetResource, string lpPassword,
         string lpUsername, int dwFlags);
 
     /// <summary>
@@ -183,19 +185,21 @@ public sealed class FolderDestination : IBackupDestination, IDisposable
         // next call rather than remembered.
         if (_connectionAttached) return true;
 
-        // Only the server part is kept, so "\\srv\share\sub" authenticates against "\\srv"; a path
-        // of just "\\" yields an empty server and is treated as nothing to attach.
-        var server = root.TrimStart('\\').Split('\\')[0];
+        // The server and share parts are kept, so "\\srv\share\sub" authenticates against "\\srv\share";
+        // a path of just "\\" yields an empty server and is treated as nothing to attach.
+        var parts = root.TrimStart('\\').Split('\\');
+        var server = parts[0];
         if (string.IsNullOrEmpty(server)) return true;
+        var remote = parts.Length > 1 && parts[1].Length > 0 ? @"\\" + server + @"\" + parts[1] : @"\\" + server;
 
-        var nr = new NETRESOURCE { dwType = RESOURCETYPE_DISK, lpRemoteName = @"\\" + server };
+        var nr = new NETRESOURCE { dwType = RESOURCETYPE_DISK, lpRemoteName = remote };
         var user = string.IsNullOrWhiteSpace(_config.Get("Domain"))
             ? username
             : _config.Get("Domain") + "\\" + username;
 
         // Any nonzero return code is reported as an authentication failure; the specific code is
         // not surfaced to the caller.
-        var rc = WNetAddConnection2(nr, password, user, 0);
+        var rc = WNetAddConnection2(ref nr, password, user, 0);
         if (rc != 0) return false;
 
         _connectionAttached = true;
