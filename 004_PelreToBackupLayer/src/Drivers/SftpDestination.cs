@@ -190,7 +190,7 @@ public sealed class SftpDestination : IBackupDestination
         string current = path.StartsWith('/') ? "/" : "";
         foreach (string part in parts)
         {
-            current = string.IsNullOrEmpty(current) || current == "/" ? "/" + part : current + "/" + part;
+            current = string.IsNullOrEmpty(current) ? part : current == "/" ? "/" + part : current + "/" + part;
             if (!client.Exists(current))
             {
                 try
