@@ -216,12 +216,12 @@ namespace PelreTo.Evaluators.ASTM.Abbott
                     string[] items = record.Split('|');
 
                     // Patient record field 15 contains "ESR^Group"
-                    if (!string.IsNullOrEmpty(items[15]))
+                    if (items.Length > 15 && !string.IsNullOrEmpty(items[15]))
                     {
-                        // Field 15 is expected as "ESR^Group", with both components present.
+                        // Field 15 is expected as "ESR^Group". A missing group component is read as empty.
                         string[] esrRes = items[15].Split('^');
                         ESRResult = esrRes[0].Trim();
-                        GroupResult = esrRes[1].Trim();
+                        GroupResult = esrRes.Length > 1 ? esrRes[1].Trim() : "";
 
                         LogVerboseParsing("P", "Field15_Component0_ESR", ESRResult);
                         LogVerboseParsing("P", "Field15_Component1_Group", GroupResult);
