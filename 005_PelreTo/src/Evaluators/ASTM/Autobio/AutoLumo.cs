@@ -164,8 +164,8 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                 }
                 else if (message == nack)
                 {
-                    // A NAKed frame is resent up to three times. On the fourth NAK the session is
-                    // dropped without sending EOT.
+                    // A NAKed frame, or the ENQ while no frame has been sent yet, is resent up to
+                    // three times. On the fourth NAK the session is dropped without sending EOT.
                     if (Retry < 3)
                     {
                         if (SendingResultResponse)
@@ -176,7 +176,10 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                         {
                             LogRetry(Retry + 1, 3, "Sending order - Device sent NAK");
                         }
-                        SendMessage(new EvaluatorMessageEventArgs(CurrentFrame));
+                        if (ProcessPhase == Enums.Protocol.ProcessPhase.Establishment)
+                            SendEnq();
+                        else
+                            SendMessage(new EvaluatorMessageEventArgs(CurrentFrame));
                         Retry += 1;
                     }
                     else
@@ -341,7 +344,7 @@ namespace PelreTo.Evaluators.ASTM.Autobio
             foreach (string record in records)
             {
                 // The branches depend on record order. The H record sets RequestMessageType before
-                // the header is rebuilt, and the O record resets Results before its R records
+                // the header is rebuilt, and the O record sets the bar code before its R records
                 // arrive.
                 string recordType = GetRecordType(record);
                 LogVerbose(Enums.Logging.VerboseCategory.DataParsing, "Processing record type: " + recordType);
@@ -378,7 +381,6 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                     BarCode = GetOrderSampleNumber(record);
                     // The result path also opens an OrderRequest session type.
                     StartSession(BarCode, DatabaseLayer.Models.SessionType.Order);
-                    Results = new List<LisResult>();
                     RequestType = Enums.Protocol.RequestType.Result;
 
                     LogVerbose(Enums.Logging.VerboseCategory.ResultProcessing, "Result message received for sample: " + BarCode);
@@ -570,6 +572,7 @@ namespace PelreTo.Evaluators.ASTM.Autobio
             Timer.Stop(); // Stop communication timer
             DeviceSampleType = ""; // Clear device sample type
             OrderMessage = new Queue<string>(); // Clear order
+            CurrentFrame = ""; // Clear last sent frame
             Retry = 0; // Reset retry counter to allow fresh attempts for next session
             RequestMessageType = ""; // Clear request message type
             SendingResultResponse = false; // Reset response flag
