@@ -146,8 +146,8 @@ namespace PelreTo.Evaluators.ASTM
             
             // Enhanced logging of tests sent to device
             LogTestsToSend(tests);
-            // Framing is identical to C111 and C311, including the one-digit frame number that
-            // repeats after nine frames.
+            // Framing follows C111 and C311; the one-digit frame number wraps modulo 8
+            // (1 to 7, then 0).
             var message = Encoding.ASCII.GetBytes(record);
             const int maxFrameSize = 200;
             int frameCount;
@@ -175,7 +175,7 @@ namespace PelreTo.Evaluators.ASTM
                 var subMsg = new byte[frameSize];
                 Array.Copy(message, messageIndex, subMsg, 1, frameSize - 2);
 
-                subMsg[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                subMsg[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
                 if (i == frameCount)
                 {
                     subMsg[frameSize - 1] = (byte)etxDec;
