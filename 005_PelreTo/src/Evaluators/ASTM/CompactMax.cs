@@ -145,14 +145,14 @@ namespace PelreTo.Evaluators.ASTM
             var idParts = fields[2].Split('^');
 
             // For Compact Max, the sample number is typically the last non-empty part of the ID field
-            var sampleNumber = idParts.Length > 0 ? idParts[^1].Trim() : string.Empty;
+            var sampleNumber = idParts.LastOrDefault(p => !string.IsNullOrWhiteSpace(p))?.Trim() ?? string.Empty;
 
             // Satellite Max Check: Modify Sample ID if Satellite MAX format detected
             // Pattern: SAMPLEID^^^1^
             // ID: A0-002^^^1^ → A0-002
-            if (_useSatelliteMaxFormat && !string.IsNullOrEmpty(sampleNumber) && sampleNumber.Contains('^'))
+            if (_useSatelliteMaxFormat && fields[2].Contains('^'))
             {
-                sampleNumber = sampleNumber.Split('^')[0].Trim();
+                sampleNumber = idParts[0].Trim();
             }
 
             LogVerboseParsing("Q", "SampleNumber", sampleNumber);
