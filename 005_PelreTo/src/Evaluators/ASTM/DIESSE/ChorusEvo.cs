@@ -1026,7 +1026,10 @@ namespace PelreTo.Evaluators.ASTM.DIESSE
                     if (Retry < 3)
                     {
                         LogRetry(Retry + 1, 3, "Device sent NAK");
-                        SendMessage(new EvaluatorMessageEventArgs(CurrentFrame));
+                        if (ProcessPhase == PelreTo.Enums.Protocol.ProcessPhase.Establishment)
+                            SendMessage(new EvaluatorMessageEventArgs(enq));
+                        else
+                            SendMessage(new EvaluatorMessageEventArgs(CurrentFrame));
                         Retry++;
                     }
                     else
