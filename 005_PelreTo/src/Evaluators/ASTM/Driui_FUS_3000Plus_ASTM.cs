@@ -69,10 +69,10 @@ public class Driui_FUS_3000Plus_ASTM : ASTM, IGroupResultSupport
         var resultComponents = fields[3].Split('^');
         string resultValue;
         // With several components, components 1 and 2 are joined, e.g. "x^3^mg" gives "3 mg";
-        // exactly two components would throw.
+        // exactly two components give component 1 alone.
         if (resultComponents.Length > 1)
         {
-            resultValue = resultComponents[1] + " " + resultComponents[2];
+            resultValue = resultComponents.Length > 2 ? resultComponents[1] + " " + resultComponents[2] : resultComponents[1];
             LogVerbose(VerboseCategory.DataParsing, $"Result value concatenated from multiple components: '{resultValue}'");
         }
         else
