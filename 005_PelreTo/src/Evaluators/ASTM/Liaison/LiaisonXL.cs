@@ -305,9 +305,9 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                 // index for the terminator.
                 Array.Copy(OrderMessageBytes, ReadNext, FrameBytes, 1, FrameBytesCount - 2);
 
-                // The frame number is the first ASCII character of the decimal index, so frames
-                // are numbered '1', '2', '3' and so on.
-                FrameBytes[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                // The frame number is the index modulo 8, so frames are numbered '1' to '7', then
+                // '0', '1' and so on.
+                FrameBytes[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
 
                 // Only the last frame ends with ETX (3). Every earlier frame ends with ETB (23),
                 // which tells the device more frames follow.
@@ -410,7 +410,7 @@ namespace PelreTo.Evaluators.ASTM.Liaison
 
                 Array.Copy(OrderMessageBytes, ReadNext, FrameBytes, 1, FrameBytesCount - 2);
 
-                FrameBytes[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                FrameBytes[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
 
                 if (i == FramesCount)
                     FrameBytes[FrameBytesCount - 1] = 3; // ETX terminator
@@ -1141,8 +1141,13 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                         LogSystem($"Unknown processing error during order preparation: {ex.Message}", "ERROR");
                         LogMonitorError($"Processing error: {ex.Message}");
                         SetToIdleMode();
+                        return;
                     }
                 }
+
+                // Neither a query nor a result was found, so the session ends here.
+                SetToIdleMode();
+                return;
             }
 
             LogVerbose(VerboseCategory.TimerEvent, "Resetting timer for frame reception");
@@ -1267,7 +1272,8 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                     LogVerbose(VerboseCategory.DataReceived, "NAK received from device");
                     LogDeviceMessage("<NAK>", LogDirection.In, Participant.Device);
 
-                    // A NAK resends the current frame. After three resends the transmission is
+                    // A NAK resends the current frame, or the ENQ while no frame has been sent
+                    // yet. After three resends the transmission is
                     // abandoned and the session goes idle without marking any barcode.
                     if (Retry < 3)
                     {
@@ -1275,7 +1281,10 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                             $"Retrying frame transmission (attempt {Retry + 1}/3)");
                         LogDeviceMessage($"Retry sending order (attempt {Retry + 1}/3)", LogDirection.Out, Participant.Device);
                         LogRetry(Retry + 1, 3, "Device sent NAK");
-                        SendMessage(new EvaluatorMessageEventArgs(CurrentFrame, ""));
+                        if (ProcessPhase == ProcessPhase.Establishment)
+                            SendEnq();
+                        else
+                            SendMessage(new EvaluatorMessageEventArgs(CurrentFrame, ""));
                         Retry++;
                     }
                     else
