@@ -62,7 +62,7 @@ namespace PelreTo.Evaluators.ASTM.Selectra
             // The result has the form "P|1||||<name>||<DOB>|<sex>". For example, a name "Doe
             // John", a DOB "19800101" and a sex M give "P|1||||Doe John||19800101|M" plus a CR.
             string patientRecord = "P";
-            string patientName = patient.Name;
+            string patientName = patient.Name ?? "";
 
             // Machine name limit is 20 chars
             string truncatedPatientName = patientName.Length <= 20 ? patientName : patientName.Substring(0, 20);
