@@ -160,7 +160,7 @@ namespace PelreTo.Evaluators.ASTM.Sysmex
             Queue<string> completeMessage = new Queue<string>();
             const int maxFrameSize = 200;
             // The value 4 is only a starting point; a record that splits replaces it with its
-            // frame count, and single-frame records compare their frame number against it.
+            // frame count.
             int endTransmissionDecVal = 4;
             int frameNumberDecVal = 1;
 
@@ -210,9 +210,8 @@ namespace PelreTo.Evaluators.ASTM.Sysmex
 
                         byte[] frameBytes = new byte[currentInputByteCount];
                         Array.Copy(recordBytes, totalInputByteCount, frameBytes, 1, currentInputByteCount - 2);
-                        // The frame digit restarts at 1 for every split record and is taken from
-                        // only the first character of the counter.
-                        frameBytes[0] = Encoding.ASCII.GetBytes(inputByteCounter.ToString())[0];
+                        // The frame digit continues the message-wide frame count, modulo 8.
+                        frameBytes[0] = Encoding.ASCII.GetBytes((frameNumberDecVal % 8).ToString())[0];
 
                         if (inputByteCounter == endTransmissionDecVal)
                         {
@@ -233,6 +232,10 @@ namespace PelreTo.Evaluators.ASTM.Sysmex
                         completeMessage.Enqueue(singlePart);
                         // Only payload bytes move the offset; the two framing bytes do not.
                         totalInputByteCount = totalInputByteCount + (currentInputByteCount - 2);
+                        if (inputByteCounter < endTransmissionDecVal)
+                        {
+                            frameNumberDecVal = frameNumberDecVal + 1;
+                        }
                     }
                 }
                 else
@@ -244,30 +247,21 @@ namespace PelreTo.Evaluators.ASTM.Sysmex
 
                     byte[] recordBytesWithIndicators = new byte[frameSize];
                     Array.Copy(recordBytes, 0, recordBytesWithIndicators, 1, recordBytes.Length);
-                    recordBytesWithIndicators[0] = Encoding.ASCII.GetBytes(frameNumberDecVal.ToString())[0];
+                    recordBytesWithIndicators[0] = Encoding.ASCII.GetBytes((frameNumberDecVal % 8).ToString())[0];
 
-                    // A short record gets ETX only when its position equals endTransmissionDecVal,
-                    // which is 4 or the count of the last split, so most single frames end in ETB.
-                    if (frameNumberDecVal == endTransmissionDecVal)
-                    {
-                        recordBytesWithIndicators[frameSize - 1] = (byte)this.etxDec;
-                    }
-                    else
-                    {
-                        recordBytesWithIndicators[frameSize - 1] = (byte)this.etbDec;
-                    }
+                    // A record that fits in one frame is complete, so its frame ends with ETX.
+                    recordBytesWithIndicators[frameSize - 1] = (byte)this.etxDec;
 
-                    string terminatorType = frameNumberDecVal == endTransmissionDecVal ? "ETX" : "ETB";
                     LogVerbose(VerboseCategory.DataSending,
-                        $"Frame {frameNumberDecVal} prepared: {frameSize} bytes, terminator={terminatorType}");
+                        $"Frame {frameNumberDecVal} prepared: {frameSize} bytes, terminator=ETX");
 
                     string singlePart = Encoding.ASCII.GetString(recordBytesWithIndicators, 0, frameSize);
                     singlePart = this.stx + singlePart + this.CalculateCheckSum(recordBytesWithIndicators) + this.cr + this.lf;
 
                     completeMessage.Enqueue(singlePart);
                 }
-                // This counter advances only per record and is separate from the split record's
-                // own counter.
+                // This counter advances once per frame; the split loop advances it for all but
+                // the last frame of a record.
                 frameNumberDecVal = frameNumberDecVal + 1;
             }
 
