@@ -219,9 +219,9 @@ namespace PelreTo.Evaluators.ASTM.Tosoh
                     "AIA-900 - Generating AIA-600II compatible header record (with timestamp)");
                 // Uses local time in 14-digit form, for example 20250101093000.
                 string dateString = DateTime.Now.ToString("yyyyMMddHHmmss");
-                // Three pipes after the delimiters put the sender name in field 5. Eight more put
+                // Three pipes after the delimiters put the sender name in field 5. Nine more put
                 // the timestamp in field 14.
-                return $"H|\\^&{new string('|', 3)}AIA-900{new string('|', 8)}{dateString}{cr}";
+                return $"H|\\^&{new string('|', 3)}AIA-900{new string('|', 9)}{dateString}{cr}";
             }
 
             // Standard mode: ASTM 1394 header (minimal)
@@ -521,6 +521,7 @@ namespace PelreTo.Evaluators.ASTM.Tosoh
             LogPreparingOrderMessage();
 
             Queue<string> toSend = new Queue<string>();
+            int iFrameSequence = 0;
 
             // The records are concatenated in the order header, patient, order, termination, and
             // are split back apart on CR below.
@@ -575,7 +576,7 @@ namespace PelreTo.Evaluators.ASTM.Tosoh
                 // Generate frames for THIS record
                 for (int iFrameNumber = 1; iFrameNumber <= iNumberOfFrames; iFrameNumber++)
                 {
-                    // Calculate frame size (max 230 bytes per frame plus 2 for frame number + ETX)
+                    // Calculate frame size (max 230 bytes per frame plus 2 for frame number + ETB or ETX)
                     if (oMessageRecord.Length - iStart >= FRAME_SIZE_BYTES)
                         iFrameSizeData = FRAME_SIZE_BYTES + 2;
                     else
@@ -585,16 +586,17 @@ namespace PelreTo.Evaluators.ASTM.Tosoh
                     Array.Copy(oMessageRecord, iStart, oMessageFrame, 1, iFrameSizeData - 2);
 
                     // Frame number (position 0)
-                    oMessageFrame[0] = Convert.ToByte(Convert.ToString(iFrameNumber)[0]);
-                    oMessageFrame[oMessageFrame.Length - 1] = (byte)etxDec;
+                    iFrameSequence = (iFrameSequence + 1) % 8;
+                    oMessageFrame[0] = Convert.ToByte(Convert.ToString(iFrameSequence)[0]);
+                    oMessageFrame[oMessageFrame.Length - 1] = iFrameNumber < iNumberOfFrames ? (byte)etbDec : (byte)etxDec;
 
                     LogVerbose(VerboseCategory.DataSending,
-                        $"Frame {iFrameNumber}/{iNumberOfFrames} prepared: {oMessageFrame.Length} bytes, terminator=ETX");
+                        $"Frame {iFrameNumber}/{iNumberOfFrames} prepared: {oMessageFrame.Length} bytes, terminator={(iFrameNumber < iNumberOfFrames ? "ETB" : "ETX")}");
 
                     // Get string and format according to AIA-900 spec: STX|FrameNumber|Data|ETX|Checksum|CR|LF
                     string sFrame = Encoding.ASCII.GetString(oMessageFrame, 0, iFrameSizeData);
-                    // The checksum is computed over the frame number, the data and ETX. STX is
-                    // added outside that range.
+                    // The checksum is computed over the frame number, the data and ETB or ETX. STX
+                    // is added outside that range.
                     sFrame = stx + sFrame + CalculateCheckSum(oMessageFrame) + cr + lf;
                     toSend.Enqueue(sFrame);
 
