@@ -82,9 +82,11 @@ namespace PelreTo.Evaluators.Beckman
             else
             {
                 LogVerbose(VerboseCategory.ProtocolState, "Beckman AU680/AU480 - CR detected, message complete");
-                // The frame is taken to end in ETX followed by CR, so the last two characters are
-                // dropped together. Anything that arrived in earlier fragments is kept in front.
-                FullMessage += message.Substring(0, message.Length - 2);
+                // The frame is taken to end in ETX followed by CR, so the last two characters of the
+                // accumulated buffer are dropped together, even when they arrived in separate
+                // fragments. Anything that arrived in earlier fragments is kept in front.
+                string received = FullMessage + message;
+                FullMessage = received.Substring(0, received.Length - 2);
                 // The leading STX is dropped here. For example, STX + "D 01..." + ETX + CR leaves
                 // "D 01..." with both framing bytes gone.
                 string cleanMessage = FullMessage.Substring(1, FullMessage.Length - 1);
