@@ -168,6 +168,7 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
     private readonly KeepAliveBehavior _keepAlive;
     private readonly List<LisResult> _results = new();
     private readonly Queue<byte[]> _outgoingFrames = new();
+    private byte[]? _pendingFrame;
     private int _retryCount = 0;
     private readonly List<byte> _receiveBuffer = new();
     private readonly List<string> _accumulatedRecords = new();
@@ -671,6 +672,7 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
         if (_outgoingFrames.Count > 0)
         {
             var frame = _outgoingFrames.Dequeue();
+            _pendingFrame = frame;
             SendMessage(new Models.AppEventArgs.EvaluatorMessageEventArgs(MessageEncoding.GetString(frame), ""));
         }
         else
@@ -684,12 +686,16 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
     private void HandleOrderNack()
     {
         _retryCount++;
-        // The third consecutive NACK abandons the order with EOT. Earlier NACKs restart from ENQ
-        // without requeuing the frames.
+        // The third consecutive NACK abandons the order with EOT. Earlier NACKs resend the frame
+        // in flight, or the ENQ when no frame has been sent yet.
         if (_retryCount >= 3)
         {
             SendEot();
             SetToIdleMode();
+        }
+        else if (_pendingFrame != null)
+        {
+            SendMessage(new Models.AppEventArgs.EvaluatorMessageEventArgs(MessageEncoding.GetString(_pendingFrame), ""));
         }
         else
         {
@@ -795,6 +801,7 @@ public class LabPro : Evaluator, IHasExtraOptions, ITestExtraOptionsSchema, IDis
         _barcode = "";
         _results.Clear();
         _outgoingFrames.Clear();
+        _pendingFrame = null;
         _retryCount = 0;
         _receiveBuffer.Clear();
         _accumulatedRecords.Clear();
