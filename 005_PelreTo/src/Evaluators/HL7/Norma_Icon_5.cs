@@ -30,8 +30,8 @@ public class Norma_Icon_5 : HL7, IGroupResultSupport
         // OBX-3 Component-1 contains the device test code
         var tcs = seg[3].Split('^');
         // Every OBX is processed with no value-type check. A code field without a '^' component
-        // throws, and the shown sample line "GLU_GLUCOSE" has no '^'.
-        string deviceCode = tcs[1];
+        // yields the whole field, as in the shown sample line "GLU_GLUCOSE".
+        string deviceCode = tcs.Length > 1 ? tcs[1] : tcs[0];
 
         // OBX-5 contains the result value (strip non-numeric characters)
         string resultValue = Helper.JustNumbers(seg[5]);
