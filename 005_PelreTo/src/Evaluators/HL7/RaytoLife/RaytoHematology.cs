@@ -31,10 +31,11 @@ namespace PelreTo.Evaluators.HL7.RaytoLife
         // Used in recieve message
         protected override string GetHeaderMessageType(string HeaderSegment)
         {
-            // Returns index 10 of a split on '|'. Because "MSH" sits at index 0 and the separator
-            // is field 1, this is the message control ID position and not the message type field.
-            // Throws IndexOutOfRangeException when the header has fewer than 11 parts.
-            return HeaderSegment.Split('|')[10];
+            // Returns index 8 of a split on '|'. Because "MSH" sits at index 0 and the separator
+            // is field 1, this is the message type field.
+            // Returns an empty string when the header has fewer than 9 parts.
+            var headerParts = HeaderSegment.Split('|');
+            return headerParts.Length > 8 ? headerParts[8] : "";
         }
         /// <summary>
         /// Verifying the resulttype of message to understand whether the message contains results or not
@@ -266,14 +267,13 @@ namespace PelreTo.Evaluators.HL7.RaytoLife
                 $"Building PID segment - patient info (PatientID={order.Patient.ID})");
             
             // Segment order is fixed: MSH, MSA, PID, ORC, OBR. GetPIDRecord and GetORCRecord
-            // supply their segments without a trailing cr, so no separator is written between PID,
-            // ORC and OBR.
-            responsePart += GetPIDRecord(order);
+            // supply their segments without a trailing cr, so a cr is appended after each of them.
+            responsePart += GetPIDRecord(order) + cr;
 
             LogVerbose(VerboseCategory.DataSending,
                 $"Building ORC segment - order control (SampleNumber={order.SampleNumber})");
             
-            responsePart += GetORCRecord(order);
+            responsePart += GetORCRecord(order) + cr;
 
             LogVerbose(VerboseCategory.DataSending,
                 $"Building OBR segment - observation request (status=W for work)");
