@@ -250,14 +250,13 @@ namespace PelreTo.Evaluators.HL7.RaytoLife
             LogVerbose(VerboseCategory.DataSending,
                 $"MSA segment built - message acknowledgment");
             
-            // PID and ORC are appended without a trailing cr, so the next segment follows them
-            // with no separator.
-            responsePart += GetPIDRecord(order);
+            // PID and ORC are each followed by a trailing cr so every segment stays separate.
+            responsePart += GetPIDRecord(order) + cr;
 
             LogVerbose(VerboseCategory.DataSending,
                 $"PID segment built - PatientID={order.Patient.ID}");
             
-            responsePart += GetORCRecord(order);
+            responsePart += GetORCRecord(order) + cr;
 
             LogVerbose(VerboseCategory.DataSending,
                 $"ORC segment built - SampleNumber={order.SampleNumber}");
