@@ -346,9 +346,8 @@ namespace PelreTo.Evaluators.HL7.Roche
             var obxArray = segment.Split(new[] { '|' });
             var testCode = obxArray[3].Split(new[] { '^' });
             // Only numeric OBX values are saved. A non-empty fourth component of OBX-3 marks raw
-            // data, which is skipped. The components must have at least four parts, or this
-            // throws.
-            if (obxArray[2] == "NM" && String.IsNullOrEmpty(testCode[3]))
+            // data, which is skipped. A missing fourth component counts as empty.
+            if (obxArray[2] == "NM" && (testCode.Length <= 3 || String.IsNullOrEmpty(testCode[3])))
             {
                 string analyteCode = testCode[0];
                 string value = obxArray[5];
