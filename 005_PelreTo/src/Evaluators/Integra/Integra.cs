@@ -6,6 +6,7 @@ using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -148,7 +149,8 @@ namespace PelreTo.Evaluators.Integra
 
             string EOTLF = eot + lf;
 
-            string lastCharachter = message.Substring(message.Length - 2, message.Length - (message.Length - 2));
+            string received = FullMessage + message;
+            string lastCharachter = received.Length < 2 ? received : received.Substring(received.Length - 2);
 
             if (lastCharachter != EOTLF)
             {
@@ -690,20 +692,20 @@ namespace PelreTo.Evaluators.Integra
                     }
                     else if (lineCode == "00")
                     {
-                        float value = float.Parse(line.Substring(3, 9).Trim());
+                        float value = float.Parse(line.Substring(3, 9).Trim(), CultureInfo.InvariantCulture);
                         string decimalPoint = line.Substring(14, 2).Trim();
                         string valueSign = line.Substring(13, 1);
 
-                        if (value.ToString() == "-9.999999")
+                        if (value.ToString(CultureInfo.InvariantCulture) == "-9.999999")
                         {
-                            value = float.Parse(line.Substring(40, 9).Trim());
+                            value = float.Parse(line.Substring(40, 9).Trim(), CultureInfo.InvariantCulture);
                             decimalPoint = line.Substring(51, 2).Trim();
                             valueSign = line.Substring(50, 1);
                             resultModifier = "< ";
                         }
-                        else if (value.ToString() == "9.999999")
+                        else if (value.ToString(CultureInfo.InvariantCulture) == "9.999999")
                         {
-                            value = float.Parse(line.Substring(40, 9).Trim());
+                            value = float.Parse(line.Substring(40, 9).Trim(), CultureInfo.InvariantCulture);
                             decimalPoint = line.Substring(51, 2).Trim();
                             valueSign = line.Substring(50, 1);
                             resultModifier = "> ";
@@ -712,22 +714,24 @@ namespace PelreTo.Evaluators.Integra
                         if (decimalPoint == "01")
                         {
                             if (valueSign == "+") { value *= 10; } else { value /= 10; }
-                            result.ResultValue = value.ToString("0.##");
+                            result.ResultValue = value.ToString("0.##", CultureInfo.InvariantCulture);
                         }
                         else if (decimalPoint == "02")
                         {
                             if (valueSign == "+") { value *= 100; } else { value /= 100; }
-                            result.ResultValue = value.ToString("0.##");
+                            result.ResultValue = value.ToString("0.##", CultureInfo.InvariantCulture);
                         }
                         else if (decimalPoint == "03")
                         {
                             if (valueSign == "+") { value *= 1000; } else { value /= 1000; }
-                            result.ResultValue = value.ToString("0.##");
+                            result.ResultValue = value.ToString("0.##", CultureInfo.InvariantCulture);
                         }
-                        else { result.ResultValue = value.ToString("0.##"); }
+                        else { result.ResultValue = value.ToString("0.##", CultureInfo.InvariantCulture); }
                     }
                 }
             }
+
+            if (!result.CanSave) { return; }
 
             List<LisLayer.Models.LisResult> lisResult = new List<LisLayer.Models.LisResult>();
             LisLayer.Models.LisResult str = new LisLayer.Models.LisResult
