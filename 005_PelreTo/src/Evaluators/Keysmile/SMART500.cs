@@ -169,18 +169,24 @@ namespace PelreTo.Evaluators.Keysmile
 
                 // Check if we have a complete HL7 message (ends with \x1C)
                 var currentMessage = _messageBuffer.ToString();
-                // The whole buffer is passed on, so any bytes after FS in the same read are
-                // dropped when ProcessCompleteMessage truncates.
+                // Only the text up to the first FS is passed on; any bytes after it stay in the
+                // buffer as the start of the next message.
                 if (currentMessage.Contains('\x1C'))
                 {
                     // Complete message received
-                    var completeMessage = _messageBuffer.ToString();
+                    int fsIndex = currentMessage.IndexOf('\x1C');
+                    var completeMessage = currentMessage.Substring(0, fsIndex + 1);
                     // The buffer is cleared before processing, so an exception during processing
                     // cannot make a message run again.
                     _messageBuffer.Clear();
+                    _messageBuffer.Append(currentMessage.Substring(fsIndex + 1));
 
                     LogVerbose(VerboseCategory.DataParsing, $"Complete HL7 message received: {completeMessage.Length} bytes");
                     ProcessCompleteMessage(completeMessage);
+                    if (_messageBuffer.ToString().Contains('\x1C'))
+                    {
+                        Eval(string.Empty);
+                    }
                 }
                 else
                 {
@@ -271,6 +277,7 @@ namespace PelreTo.Evaluators.Keysmile
             try
             {
                 // Extract sample number from OBR segment
+                _currentSampleNumber = "";
                 var obrSegment = segments.FirstOrDefault(s => s.StartsWith(SEGMENT_OBR));
                 // This reads the first OBR only. Later OBR segments in the same message are
                 // ignored.
@@ -289,8 +296,8 @@ namespace PelreTo.Evaluators.Keysmile
                     LogVerboseParsing("Result", "SampleNumber", _currentSampleNumber);
                 }
 
-                // _currentSampleNumber keeps the previous message's value. It is not cleared, so a
-                // message with no usable OBR ID reuses the old sample instead of falling back.
+                // _currentSampleNumber is cleared for each message, so a message with no usable
+                // OBR ID falls back to the message control ID.
                 if (string.IsNullOrEmpty(_currentSampleNumber))
                 {
                     // Fallback to message control ID if no sample number
