@@ -3,6 +3,7 @@ using PelreTo.DatabaseLayer.Models;
 using PelreTo.Models;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace PelreTo.Evaluators.Lifotronic
 {
@@ -129,13 +130,13 @@ namespace PelreTo.Evaluators.Lifotronic
                     int fieldLength = field.Length;
                     string rawToken = resultStr.Substring(pos, fieldLength);
                     pos += fieldLength;
-                    // double.Parse uses the current culture, so a '.' decimal can fail or be
-                    // misread under a comma culture. Any failure aborts all remaining fields for
+                    // double.Parse uses the invariant culture, so a '.' decimal is read the same
+                    // on every host. Any failure aborts all remaining fields for
                     // this sample, and nothing is saved.
-                    double numericValue = double.Parse(rawToken);
+                    double numericValue = double.Parse(rawToken, CultureInfo.InvariantCulture);
                     // Reformatting drops padding and leading zeros, e.g. "05.6" becomes "5.6", so
                     // the mapping sees normalised numbers.
-                    string result = numericValue.ToString();
+                    string result = numericValue.ToString(CultureInfo.InvariantCulture);
                     LogVerboseParsing($"ResultsPos_{pos - fieldLength}", fieldName, result);
                     var parsedResult = ProcessDeviceResult(fieldName, result, SID, "");
                     if (parsedResult.CanSave)
