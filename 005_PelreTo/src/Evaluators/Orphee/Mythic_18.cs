@@ -217,7 +217,7 @@ namespace PelreTo.Evaluators.Orphee
             LogVerbose(VerboseCategory.ResultProcessing, "Orphee Mythic 18 - Processing 24 parameters (lines 12-35) with group result support");
             List<LisResult> lisResults = new List<LisResult>();
             // DeviceCode line 12-35 :
-            for (int i = 12; i <= 35; i++)
+            for (int i = 12; i <= 35 && i < lines.Length; i++)
             {
                 Result result = GetResult(lines[i], sampleNumber);
                 // Unmapped codes come back with CanSave false, so only mapped codes with a value
