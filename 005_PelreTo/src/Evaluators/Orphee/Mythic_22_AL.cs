@@ -10,8 +10,8 @@ using System.Linq;
 namespace PelreTo.Evaluators.Orphee
 {
     /// <summary>
-    /// Evaluator for a semicolon-separated, CR-delimited protocol. A message is complete when a
-    /// chunk contains END_RESULT; or END_CALI;. Calibration, non-NORMAL and NORMAL messages are
+    /// Evaluator for a semicolon-separated, CR-delimited protocol. A message is complete when the
+    /// buffer contains END_RESULT; or END_CALI;. Calibration, non-NORMAL and NORMAL messages are
     /// each acknowledged and then the buffer is cleared.
     /// </summary>
     internal class Mythic_22_AL : Evaluator, IGroupResultSupport
@@ -41,10 +41,9 @@ namespace PelreTo.Evaluators.Orphee
             FullMessage += message;
             LogVerbose(VerboseCategory.DataParsing, $"Orphee Mythic 22 AL - Accumulated message length: {FullMessage?.Length ?? 0}");
 
-            // Only the newest chunk is checked for a terminator. A terminator split across two
-            // chunks is therefore not detected, and the buffer keeps growing until a later chunk
-            // holds a full one.
-            if (!message.Contains("END_RESULT;") && !message.Contains("END_CALI;"))
+            // The whole buffer is checked for a terminator, so one split across two chunks is
+            // still detected.
+            if (!FullMessage.Contains("END_RESULT;") && !FullMessage.Contains("END_CALI;"))
             {
                 LogVerbose(VerboseCategory.ProtocolState, "Orphee Mythic 22 AL - Waiting for END_RESULT or END_CALI, message incomplete");
                 return;
