@@ -211,7 +211,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
             }
             MessageToggleIncrement();
             WorkorderSubPhase = WorkorderQuerySubPhase.GettingWorkorderValidationMessage;
-            ClearVariables();
+            FullMessage = "";
             ResetTimer();
             return;
         }
@@ -253,6 +253,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         // Incorrect message toggle
         if (FullMessage[1] != Convert.ToChar(MessageToggle))
         {
+            FullMessage = "";
             RejectMessage();
             ResetTimer();
             return;
@@ -282,6 +283,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         }
         else
         {
+            FullMessage = "";
             RejectMessage();
         }
         ResetTimer();
@@ -540,6 +542,10 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
                     SendResultValidationMessage();
                 }
             }
+            else
+            {
+                SendResultValidationMessage();
+            }
         }
         catch (LISConnectionException ex)
         {
@@ -588,7 +594,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         if (FullMessage[2] == 'E')
         {
             // Order validation: "10" = accepted, anything else = rejected
-            if (message.Substring(11, 2) == "10")
+            if (FullMessage.Substring(11, 2) == "10")
             {
                 LogDeviceMessage("Order acknowledged by device (validation mode 10)", LogDirection.In, Participant.Device);
                 LogDeviceAcknowledged();
