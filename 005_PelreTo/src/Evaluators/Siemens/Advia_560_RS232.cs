@@ -155,11 +155,20 @@ namespace PelreTo.Evaluators.Siemens
 
         /// <summary>
         /// The record must have at least three tab-separated fields: code in field 0, value in
-        /// field 2; fewer fields throw IndexOutOfRangeException.
+        /// field 2; a record with fewer fields yields a Result that cannot be saved.
         /// </summary>
         protected virtual Result GetResult(string record, string BarCode)
         {
             var fields = record.Split(ht);
+
+            if (fields.Length < 3)
+            {
+                return new Result
+                {
+                    CanSave = false,
+                    DeviceTestCode = fields[0]
+                };
+            }
 
             var deviceCode = fields[0];
             var resultValue = fields[2];
