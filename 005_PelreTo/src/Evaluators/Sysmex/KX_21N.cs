@@ -72,10 +72,9 @@ internal class KX_21N : Evaluator, IGroupResultSupport
 
         // Extract Results variable (95 chars)
         LogVerbose(VerboseCategory.DataParsing, "Sysmex KX-21N - Extracting results string (position 35, length 95)");
-        // The 95 characters hold 19 values of 5 characters each. Trim leaves the slots in place
-        // only when the block has no leading or trailing spaces. If it does, the later offsets
-        // shift, and a shortened block makes Substring throw.
-        var Results  = message.Substring(35, 95).Trim();
+        // The 95 characters hold 19 values of 5 characters each. The block is kept untrimmed so
+        // every slot stays at its fixed offset, even when the first or last slot is space-padded.
+        var Results  = message.Substring(35, 95);
 
         // Results LIST
         var DeviceTestCode = new[]{
