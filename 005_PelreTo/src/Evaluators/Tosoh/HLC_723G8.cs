@@ -283,8 +283,8 @@ namespace PelreTo.Evaluators.Tosoh
             // Accumulate hi-level message across multiple reads
             _fullMessage += message;
 
-            // Check for complete message - find last ETX
-            int etxPos = _fullMessage.LastIndexOf(ETX);
+            // Check for complete message - find first ETX
+            int etxPos = _fullMessage.IndexOf(ETX);
             LogVerbose(VerboseCategory.DataParsing, $"Searching for ETX in message ({_fullMessage.Length} bytes), position: {etxPos}");
 
             // etxPos == Length - 1 means ETX is the last character and its checksum byte has not
@@ -542,11 +542,10 @@ namespace PelreTo.Evaluators.Tosoh
             LogVerbose(VerboseCategory.DataParsing, $"Short sample number extracted: {sampleNumber}");
 
             // Extract Sample ID (barcode) from TRAILING position for LIS lookup
-            // After sampleNumber (2 + configured length) + 50 + 2 = component data + trailing space
+            // After sampleNumber (2 + configured length) + component data + 2 trailing spaces
             int componentDataStartPos = 2 + sampleNumber.Length;
-            // The offset of the trailing barcode always assumes 50 bytes of component data,
-            // whatever component width ExtractComponents uses.
-            int componentDataLength = 50; // 10 components × 5 bytes
+            // The offset of the trailing barcode uses the same component width as ExtractComponents.
+            int componentDataLength = 10 * (_currentMode == CommunicationMode.Basic ? 5 : (PercentDecimal == 1 ? 5 : 6)); // 10 components
             int trailingStringStartPos = componentDataStartPos + componentDataLength + 2; // +2 spaces
             string barcode = ExtractTrailingSampleId(message, trailingStringStartPos);
 
@@ -774,9 +773,9 @@ namespace PelreTo.Evaluators.Tosoh
 
         private string WrapWithProtocol(string content)
         {
-            // The checksum here is taken over the content alone. STX and ETX are added around it
-            // afterwards.
-            byte checksum = CalculateChecksum(Encoding.ASCII.GetBytes(content));
+            // The checksum here is taken over the content and ETX, as on incoming frames. STX and
+            // ETX are added around it afterwards.
+            byte checksum = CalculateChecksum(Encoding.ASCII.GetBytes(content + ETX));
             string combined = $"{STX}{content}{ETX}{(char)checksum}";
             LogVerbose(VerboseCategory.DataSending, $"Protocol wrapper added: STX + {content.Length} bytes + ETX + checksum (0x{checksum:X2})");
             return combined;
@@ -789,9 +788,9 @@ namespace PelreTo.Evaluators.Tosoh
             if (protocolMessage.Length < 3) return "";
 
             int stxPos = protocolMessage.IndexOf(STX);
-            int etxPos = protocolMessage.LastIndexOf(ETX);
+            int etxPos = protocolMessage.IndexOf(ETX);
 
-            // Content is taken between the first STX and the last ETX. A missing marker, or ETX
+            // Content is taken between the first STX and the first ETX. A missing marker, or ETX
             // before STX, gives an empty string.
             if (stxPos == -1 || etxPos == -1 || etxPos <= stxPos)
                 return "";
@@ -813,7 +812,7 @@ namespace PelreTo.Evaluators.Tosoh
 
             try
             {
-                int etxPos = message.LastIndexOf(ETX);
+                int etxPos = message.IndexOf(ETX);
                 if (etxPos == -1)
                 {
                     LogVerbose(VerboseCategory.ValidationCheck, "ETX marker not found in message");
@@ -833,7 +832,7 @@ namespace PelreTo.Evaluators.Tosoh
                 string messageContent = message.Substring(1, etxPos);
                 byte[] data = Encoding.ASCII.GetBytes(messageContent);
                 byte calculatedChecksum = CalculateChecksum(data);
-                // The checksum travels as a single raw byte right after the last ETX, so it is
+                // The checksum travels as a single raw byte right after the first ETX, so it is
                 // compared as a char value and not as hex text.
                 byte receivedChecksum = (byte)message[etxPos + 1];
 
