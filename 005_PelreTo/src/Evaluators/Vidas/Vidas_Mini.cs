@@ -139,7 +139,7 @@ namespace PelreTo.Evaluators.Vidas
                 // Each field is read as one leading character, a two-letter id at index 1–2 and
                 // data from index 3, so every field needs at least three characters. For example,
                 // "?ci 12345 " gives "12345".
-                if (Field.Substring(1, 2).Equals("ci"))
+                if (Field.Length >= 3 && Field.Substring(1, 2).Equals("ci"))
                 {
                     string Data = Field.Substring(3, Field.Length - 3);
                     return Data.Trim();
@@ -158,9 +158,9 @@ namespace PelreTo.Evaluators.Vidas
 
             foreach (string Segment in Segments)
             {
-                // Skips the lone carriage return left after the last pipe, which has no id to
-                // read.
-                if (Segment != "\r")
+                // Skips the lone carriage return left after the last pipe, and any segment too
+                // short to hold an id.
+                if (Segment != "\r" && Segment.Length >= 3)
                 {
                     string segId = Segment.Substring(1, 2);
                     // If "rt" or "qn" appears more than once, the last one wins.
