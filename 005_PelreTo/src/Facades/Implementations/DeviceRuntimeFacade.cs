@@ -83,8 +83,8 @@ public sealed class DeviceRuntimeFacade : IDeviceRuntimeFacade, IDisposable
             var currentIds = new HashSet<int>();
             foreach (var device in currentDevices)
             {
-                // Devices with the same ID collapse into one entry, and only the first one seen in
-                // a sync gets handlers attached.
+                // Devices with the same ID collapse into one entry, and only the last one seen in
+                // a sync keeps handlers attached.
                 var id = device.DeviceAnalyzer.ID;
                 currentIds.Add(id);
 
@@ -93,14 +93,21 @@ public sealed class DeviceRuntimeFacade : IDeviceRuntimeFacade, IDisposable
                 {
                     device.OnDeviceConnected += HandleDeviceConnected;
                     device.OnDeviceDisconnected += HandleDeviceDisconnected;
-                    // When an ID is already tracked, only the reference is replaced, without
-                    // resubscribing the new instance; handlers stay on whichever instance was
-                    // first subscribed.
                     _trackedDevices[id] = device;
                 }
                 else
                 {
+                    // When an ID is already tracked with a different instance, handlers move from
+                    // the stored instance to the new one.
                     // Update reference in case device instance changed
+                    var previous = _trackedDevices[id];
+                    if (!ReferenceEquals(previous, device))
+                    {
+                        previous.OnDeviceConnected -= HandleDeviceConnected;
+                        previous.OnDeviceDisconnected -= HandleDeviceDisconnected;
+                        device.OnDeviceConnected += HandleDeviceConnected;
+                        device.OnDeviceDisconnected += HandleDeviceDisconnected;
+                    }
                     _trackedDevices[id] = device;
                 }
             }
