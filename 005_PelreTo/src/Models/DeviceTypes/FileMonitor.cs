@@ -212,10 +212,9 @@ public class FileMonitor : DeviceBase
         var exception = e.GetException();
         var errorMessage = exception?.Message ?? "Unknown error";
 
-        // A watcher error, such as a buffer overflow or a lost folder, stops only this watcher and
-        // clears its flag. Started then becomes false and later events from the other folder are
-        // refused, while the device status stays Connected.
-        DisconnectQueryFolderMonitor();
+        // A watcher error, such as a buffer overflow or a lost folder, disconnects the device, so
+        // the status goes back to NotConnected and a later Run can start the watchers again.
+        DisconnectDevice();
         SendLogMessage("Query folder monitor error: " + errorMessage);
         VerboseLogger.Log(DeviceAnalyzer.Name, VerboseCategory.ErrorRecovery,
             $"Query folder watcher error: {errorMessage}");
@@ -231,7 +230,7 @@ public class FileMonitor : DeviceBase
         var exception = e.GetException();
         var errorMessage = exception?.Message ?? "Unknown error";
 
-        DisconnectResultFolderMonitor();
+        DisconnectDevice();
         SendLogMessage("Result folder monitor error: " + errorMessage);
         VerboseLogger.Log(DeviceAnalyzer.Name, VerboseCategory.ErrorRecovery,
             $"Result folder watcher error: {errorMessage}");
