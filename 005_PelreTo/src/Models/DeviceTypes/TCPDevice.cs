@@ -420,9 +420,9 @@ namespace PelreTo.Models.DeviceTypes
             }
             catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
             {
-                // A non-null Listener means this device already holds the port, so the bind clash
+                // A bound Listener means this device already holds the port, so the bind clash
                 // is not treated as a failure.
-                if (Listener != null)
+                if (Listener != null && Listener.IsBound)
                 {
                     // Benign race: a Server-mode thread is already bound and listening on this port (either in this
                     // call or a prior one), so this second bind attempt hit WSAEADDRINUSE against our own socket.
