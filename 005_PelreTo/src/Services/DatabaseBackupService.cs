@@ -619,23 +619,6 @@ namespace PelreTo.Services
                     return result;
                 }
 
-                // Non-destructive restore: snapshot the CURRENT database (the state being
-                // replaced) before touching anything. PreRestoreBackupPath points to it.
-                string currentVersion = Helper.GetApplicationVersion();
-                // This goes through CreateBackup, so it also fires BackupCreated, resets the
-                // change flag and may run retention cleanup. The file being restored is not
-                // removed by that cleanup.
-                BackupResult preRestore = CreateBackup(BackupType.Restore, "v" + currentVersion);
-
-                // The restore stops if the current state cannot be saved first, so a restore never
-                // loses the data it replaces.
-                if (!preRestore.Success)
-                {
-                    result.Success = false;
-                    result.ErrorMessage = "Failed to backup current database before restore: " + preRestore.ErrorMessage;
-                    return result;
-                }
-
                 string databasePath = Database.GetDatabaseFileName();
                 // The temporary file sits beside the database, so the final Move stays on one
                 // volume.
@@ -648,6 +631,24 @@ namespace PelreTo.Services
                 else
                 {
                     File.Copy(backupPath, tempPath, true);
+                }
+
+                // Non-destructive restore: snapshot the CURRENT database (the state being
+                // replaced) before touching anything. PreRestoreBackupPath points to it.
+                string currentVersion = Helper.GetApplicationVersion();
+                // This goes through CreateBackup, so it also fires BackupCreated, resets the
+                // change flag and may run retention cleanup. The restore source was already
+                // copied to the temporary file, so that cleanup cannot take it away.
+                BackupResult preRestore = CreateBackup(BackupType.Restore, "v" + currentVersion);
+
+                // The restore stops if the current state cannot be saved first, so a restore never
+                // loses the data it replaces.
+                if (!preRestore.Success)
+                {
+                    File.Delete(tempPath);
+                    result.Success = false;
+                    result.ErrorMessage = "Failed to backup current database before restore: " + preRestore.ErrorMessage;
+                    return result;
                 }
 
                 // File.Move without overwrite throws when the target exists, so the old file is
