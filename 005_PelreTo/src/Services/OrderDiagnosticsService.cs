@@ -109,7 +109,14 @@ public static class OrderDiagnosticsService
         JToken? patientNode = null;
         if (hasRawResponse && rawJson is not null)
         {
-            patientNode = FindPatientNode(rawJson, structure);
+            try
+            {
+                patientNode = FindPatientNode(rawJson, structure);
+            }
+            catch (JsonException)
+            {
+                // A configured name that the path syntax cannot express leaves the patient node unfound.
+            }
         }
 
         // All patient fields we need to verify against the LIS raw response.
@@ -365,8 +372,16 @@ public static class OrderDiagnosticsService
             return null;
 
         // Try a few common JSON path patterns the API response might use for this key name
-        JToken? found = node.SelectToken($"$.{mappedColumnName}")
-                     ?? node.SelectToken($"$['{mappedColumnName}']");
+        JToken? found = null;
+        try
+        {
+            found = node.SelectToken($"$.{mappedColumnName}")
+                 ?? node.SelectToken($"$['{mappedColumnName}']");
+        }
+        catch (JsonException)
+        {
+            // Names the path syntax cannot express are matched by the property lookup below.
+        }
 
         // Case-insensitive fallback — the configured name may not match the case LIS uses in its keys
         if (found is null)
