@@ -247,7 +247,7 @@ public static class LogDatabaseCleaner
   {
     // This format matches what SQLite datetime() produces, so the comparison is between normalised
     // strings.
-    var cutoffStr = cutoff.ToString("yyyy-MM-dd HH:mm:ss");
+    var cutoffStr = cutoff.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
     var total = 0;
     using var conn = LogDatabase.GetSqLiteConnection();
     conn.Open();
@@ -296,7 +296,7 @@ public static class LogDatabaseCleaner
     conn.Open();
     var matched = conn.QuerySingle<int>(
       $"SELECT COUNT(*) FROM [{table}] WHERE datetime(timestamp) < datetime(@Cutoff)",
-      new { Cutoff = cutoff.ToString("yyyy-MM-dd HH:mm:ss") });
+      new { Cutoff = cutoff.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) });
     // Rows with a NULL or malformed timestamp never satisfy the less-than test, so they are
     // counted separately and do not overlap the first count.
     var unparseable = conn.QuerySingle<int>(
