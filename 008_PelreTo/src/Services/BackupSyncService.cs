@@ -40,7 +40,14 @@ public sealed class BackupSyncService : BackgroundService
         try
         {
             // One reconcile pass at startup, before the first queue drain.
-            await sync.ReconcileAsync().ConfigureAwait(false);
+            try
+            {
+                await sync.ReconcileAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "BackupSyncService: startup reconcile failed");
+            }
 
             while (!stoppingToken.IsCancellationRequested)
             {
