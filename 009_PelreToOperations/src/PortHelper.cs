@@ -16,7 +16,15 @@ public static class PortHelper
 			return PelreToDefaults.DefaultPort;
 
 		var lastColonIndex = url.LastIndexOf(':');
-		if (lastColonIndex < 0 || !int.TryParse(url.AsSpan(lastColonIndex + 1), out var port))
+		if (lastColonIndex < 0)
+			return PelreToDefaults.DefaultPort;
+
+		var portText = url.AsSpan(lastColonIndex + 1);
+		var portEndIndex = portText.IndexOfAny('/', '?', '#');
+		if (portEndIndex >= 0)
+			portText = portText[..portEndIndex];
+
+		if (!int.TryParse(portText, out var port))
 			return PelreToDefaults.DefaultPort;
 
 		return port;
