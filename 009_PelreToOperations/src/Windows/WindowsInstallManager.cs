@@ -597,9 +597,6 @@ public class WindowsInstallManager : InstallManagerBase
         var preRestorePath = targetDb + ".pre-restore";
         var hadCurrentDb = File.Exists(targetDb);
 
-        // Clear leftover SQLite wal/shm/journal sidecars before any file operation.
-        DeleteSqliteSidecars(targetDb);
-
         if (hadCurrentDb)
         {
             _progress.ReportStep("db_backup_current", "in_progress");
@@ -607,6 +604,7 @@ public class WindowsInstallManager : InstallManagerBase
             {
                 // Any copy failure aborts the restore before the live database is touched.
                 File.Copy(targetDb, preRestorePath, overwrite: true);
+                CopySqliteSidecars(targetDb, preRestorePath);
             }
             catch (Exception ex)
             {
@@ -615,6 +613,9 @@ public class WindowsInstallManager : InstallManagerBase
             }
             _progress.ReportStep("db_backup_current", "completed");
         }
+
+        // Clear leftover SQLite wal/shm/journal sidecars once they are stashed with the database.
+        DeleteSqliteSidecars(targetDb);
 
         // --- Step 5: Replace the database with the backup ---
         _progress.ReportStep("db_restore", "in_progress", new { backup = Path.GetFileName(options.BackupPath) });
@@ -1024,7 +1025,7 @@ public class WindowsInstallManager : InstallManagerBase
 
     /// <summary>
     /// Best-effort restore of the pre-restore database after a failed backup restore. Stops the
-    /// service, puts the stashed database back in place, clears WAL/SHM sidecars and restarts
+    /// service, puts the stashed database and its WAL/journal sidecars back in place and restarts
     /// the service. Errors are swallowed — partial rollback beats none.
     /// </summary>
     private void TryRestorePreRestoreDatabase(string serviceName, bool hadCurrentDb, string preRestorePath, string targetDb)
@@ -1041,7 +1042,7 @@ public class WindowsInstallManager : InstallManagerBase
             StopServiceVerified(serviceName);
             DeleteSqliteSidecars(targetDb);
             File.Copy(preRestorePath, targetDb, overwrite: true);
-            DeleteSqliteSidecars(targetDb);
+            CopySqliteSidecars(preRestorePath, targetDb);
         }
         catch
         {
@@ -1076,6 +1077,21 @@ public class WindowsInstallManager : InstallManagerBase
             {
                 // exthrow: discard sidecar delete failure (file may be locked or missing — best effort)
             }
+        }
+    }
+
+    /// <summary>
+    /// Copies the WAL and rollback-journal sidecars of one database path to another, removing
+    /// any destination sidecar that has no source counterpart.
+    /// </summary>
+    private static void CopySqliteSidecars(string sourceDbPath, string destDbPath)
+    {
+        foreach (var sidecar in new[] { "-wal", "-journal" })
+        {
+            var source = sourceDbPath + sidecar;
+            var dest = destDbPath + sidecar;
+            if (File.Exists(source)) File.Copy(source, dest, overwrite: true);
+            else if (File.Exists(dest)) File.Delete(dest);
         }
     }
 
