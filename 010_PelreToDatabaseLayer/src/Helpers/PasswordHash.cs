@@ -9,7 +9,7 @@ namespace PelreTo.DatabaseLayer.Helpers
         // These constants may be changed without breaking existing hashes.
         public const int SALT_BYTE_SIZE = 24;
         public const int HASH_BYTE_SIZE = 24;
-        public const int PBKDF2_ITERATIONS = 1000;
+        public const int PBKDF2_ITERATIONS = 210000;
 
         public const int ITERATION_INDEX = 0;
         public const int SALT_INDEX = 1;
