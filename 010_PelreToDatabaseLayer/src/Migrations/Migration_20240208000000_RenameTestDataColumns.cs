@@ -39,7 +39,7 @@ public class Migration_20240208000000_RenameTestDataColumns : BaseMigration
         bool receiveFromDeviceExists = ColumnExists("tests_data", "ReceiveFromDevice");
 
         // STEP 2: Add new columns if they don't exist
-        if (!sendToDeviceExists && sendExists)
+        if (!sendToDeviceExists)
         {
             // NOT NULL needs a DEFAULT here, because ALTER TABLE ADD COLUMN must fill every
             // existing row.
@@ -49,7 +49,7 @@ public class Migration_20240208000000_RenameTestDataColumns : BaseMigration
                 ");
         }
 
-        if (!receiveFromDeviceExists && reciveExists)
+        if (!receiveFromDeviceExists)
         {
             ExecuteSql( @"
                     ALTER TABLE tests_data
@@ -67,8 +67,8 @@ public class Migration_20240208000000_RenameTestDataColumns : BaseMigration
                 ");
         }
 
-        // If only one old column existed, the other new column is never added, and the rebuild's
-        // SELECT of SendToDevice and ReceiveFromDevice then fails.
+        // If only one old column existed, the other new column is still added above with its
+        // default, so the rebuild's SELECT of SendToDevice and ReceiveFromDevice finds both.
         if (reciveExists)
         {
             ExecuteSql( @"
