@@ -70,12 +70,11 @@ public class Setting
         }
 
         var insertQuery = "INSERT INTO [settings] (setting_name,setting_value) VALUES(@Name, @Value); SELECT last_insert_rowid();";
-        var id = connection.QuerySingle<int>(insertQuery, setting);
-        // The setting is re-read by name so that the event and the return value carry the ID that
-        // was just assigned.
-        var savedSetting = GetSettingsByName(setting.Name);
-        OnSettingsUpdated?.Invoke(null, new SettingsUpdatedEventArgs { NewSetting = savedSetting });
-        return savedSetting;
+        // The setting takes the ID returned by the insert, so the event and the return value carry
+        // the ID that was just assigned.
+        setting.ID = connection.QuerySingle<int>(insertQuery, setting);
+        OnSettingsUpdated?.Invoke(null, new SettingsUpdatedEventArgs { NewSetting = setting });
+        return setting;
     }
 
     /// <summary>
