@@ -23,6 +23,7 @@ public class SystemLog
     /// </summary>
     private static readonly Dictionary<string, List<SystemLog>> SessionCache = new();
     private static readonly Dictionary<string, List<SystemLog>> ComponentCache = new();
+    private static readonly object CacheLock = new();
 
     public JsonDocument? GetMessageContentDocument()
     {
@@ -209,8 +210,9 @@ public class SystemLog
     public static List<SystemLog> QuerySystemLogsBySessionId(string sessionId)
     {
         // A session that returned no rows is not cached, so it is queried again on the next call.
-        if (SessionCache.TryGetValue(sessionId, out var cachedLogs))
-            return cachedLogs;
+        lock (CacheLock)
+            if (SessionCache.TryGetValue(sessionId, out var cachedLogs))
+                return cachedLogs;
 
         var query = @"SELECT ID, timestamp, session_id, component, log_level,
                            message_content_json, exception_details
@@ -223,7 +225,7 @@ public class SystemLog
             connection.Open();
             var logs = connection.Query<SystemLog>(query, new { SessionId = sessionId }).ToList();
             if (logs.Count > 0)
-                SessionCache[sessionId] = logs;
+                lock (CacheLock) SessionCache[sessionId] = logs;
             return logs;
         }
         catch (Exception)
@@ -234,8 +236,9 @@ public class SystemLog
 
     public static List<SystemLog> QuerySystemLogsByComponent(string component)
     {
-        if (ComponentCache.TryGetValue(component, out var cachedLogs))
-            return cachedLogs;
+        lock (CacheLock)
+            if (ComponentCache.TryGetValue(component, out var cachedLogs))
+                return cachedLogs;
 
         var query = @"SELECT ID, timestamp, session_id, component, log_level,
                            message_content_json, exception_details
@@ -248,7 +251,7 @@ public class SystemLog
             connection.Open();
             var logs = connection.Query<SystemLog>(query, new { Component = component }).ToList();
             if (logs.Count > 0)
-                ComponentCache[component] = logs;
+                lock (CacheLock) ComponentCache[component] = logs;
             return logs;
         }
         catch (Exception)
@@ -280,8 +283,11 @@ public class SystemLog
         }
         // The caches are cleared only for the log's current session and component. If an update
         // changes either value, the old entry stays stale.
-        SessionCache.Remove(log.SessionId);
-        ComponentCache.Remove(log.Component);
+        lock (CacheLock)
+        {
+            SessionCache.Remove(log.SessionId);
+            ComponentCache.Remove(log.Component);
+        }
         return log;
     }
 
@@ -298,18 +304,24 @@ public class SystemLog
         // Dapper runs the INSERT once per element. The IDs that SQLite assigns are not written
         // back into the objects.
         connection.Execute(query, logs);
-        foreach (var sid in logs.Select(l => l.SessionId).Distinct())
-            SessionCache.Remove(sid);
-        foreach (var comp in logs.Select(l => l.Component).Distinct())
-            ComponentCache.Remove(comp);
+        lock (CacheLock)
+        {
+            foreach (var sid in logs.Select(l => l.SessionId).Distinct())
+                SessionCache.Remove(sid);
+            foreach (var comp in logs.Select(l => l.Component).Distinct())
+                ComponentCache.Remove(comp);
+        }
     }
 
     public static void DeleteSystemLog(SystemLog log)
     {
         // The caches are cleared by the values on the passed object, so these must match the
         // stored row.
-        SessionCache.Remove(log.SessionId);
-        ComponentCache.Remove(log.Component);
+        lock (CacheLock)
+        {
+            SessionCache.Remove(log.SessionId);
+            ComponentCache.Remove(log.Component);
+        }
         using var connection = LogDatabase.GetSqLiteConnection();
         connection.Open();
         var query = "DELETE FROM [system_logs] WHERE ID = @ID";
