@@ -255,10 +255,18 @@ namespace PelreTo.DatabaseLayer.Models
         public static void CopyTestsData(int sourceDeviceId, int sourceTestListId, int targetDeviceId, int targetTestListId)
         {
             Caching.Remove(targetDeviceId);
-            DeleteTestsDataByDeviceAndTestList(targetDeviceId, targetTestListId);
 
-            // A failed search returns an empty list, and the target list then ends up empty.
-            var sourceTests = SearchTestsData(sourceDeviceId, sourceTestListId, null, null, null, null, null);
+            // The source tests are read before the target is cleared; a failed read throws and
+            // leaves the target list as it was.
+            List<TestData> sourceTests;
+            using (IDbConnection readConn = Database.GetSqLiteConnection())
+            {
+                readConn.Open();
+                sourceTests = readConn.Query<TestData>(SelectAllColumns + " WHERE tests_data.device_id = @DeviceId AND tests_data.test_list_id = @TestListId",
+                    new { DeviceId = sourceDeviceId, TestListId = sourceTestListId }).ToList();
+            }
+
+            DeleteTestsDataByDeviceAndTestList(targetDeviceId, targetTestListId);
 
             using (IDbConnection conn = Database.GetSqLiteConnection())
             {
