@@ -118,10 +118,9 @@ namespace PelreTo.DatabaseLayer.Models
                         sqlInsert = "INSERT INTO [test_lists] (ID, name,device_id) VALUES(@ID,@Name, @DeviceID)";
                     }
                     conn.Execute(sqlInsert, testList);
-                    // The new row is looked up again by name, not by rowid. If another list
-                    // already has that name, QuerySingle fails and the caller's object is returned
-                    // without an ID.
-                    return GetTestListByName(testList.Name) ?? testList;
+                    // The new row is looked up again by the rowid of the insert on this connection.
+                    testList.ID = (int)conn.ExecuteScalar<long>("SELECT last_insert_rowid()");
+                    return GetTestListByID(testList.ID) ?? testList;
                 }
             }
         }
