@@ -33,27 +33,25 @@ namespace PelreTo.DatabaseLayer.Models
 
         /// <summary>
         /// Replaces the whole permission set: the old rows are deleted, then the new list is
-        /// inserted. The two steps are not in a transaction, and errors are swallowed, so a failed
-        /// insert can leave the user with no permissions and the caller is not told.
+        /// inserted. The two steps run in one transaction, so a failed insert leaves the old
+        /// permissions in place, and the error is passed on to the caller.
         /// </summary>
         public static void UpdateUserPermissions(int userID, List<UserPermission> permissions)
         {
             string sql = "DELETE FROM [user_permissions] WHERE user_id=@userID";
-            try
+            using (IDbConnection conn = Database.GetSqLiteConnection())
             {
-                using (IDbConnection conn = Database.GetSqLiteConnection())
+                conn.Open();
+                using (IDbTransaction tx = conn.BeginTransaction())
                 {
-                    conn.Open();
-                    conn.Execute(sql, new { userID });
+                    conn.Execute(sql, new { userID }, tx);
 
                     sql = "INSERT INTO [user_permissions] ([user_id],[permission]) VALUES(@UserID,@Permission)";
                     // Dapper runs the INSERT once for each item in the list. An empty list inserts
                     // nothing, which removes every permission the user had.
-                    conn.Execute(sql, permissions);
+                    conn.Execute(sql, permissions, tx);
+                    tx.Commit();
                 }
-            }
-            catch (Exception ex)
-            {
             }
         }
     }
