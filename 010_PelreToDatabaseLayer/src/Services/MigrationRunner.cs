@@ -151,33 +151,31 @@ public static class MigrationRunner
     /// <returns>Set of executed migration class names</returns>
     private static HashSet<string> GetExecutedMigrationClassNames()
     {
-        // The bare catch turns any read failure into an empty set, which makes every discovered
-        // migration count as pending.
-        try
+        // A missing tracking table gives an empty set, which makes every discovered migration
+        // count as pending; any other read failure is passed on to the caller.
+        using var conn = Database.GetSqLiteConnection();
+        conn.Open();
+
+        var tableExistsQuery = "SELECT 1 FROM sqlite_master WHERE type='table' AND name='migrations';";
+        if (conn.ExecuteScalar<int>(tableExistsQuery) == 0)
         {
-            using var conn = Database.GetSqLiteConnection();
-            conn.Open();
-
-            var query = "SELECT [class_name] FROM [migrations]";
-            var classNames = conn.Query<string>(query);
-
-            var allExecuted = new HashSet<string>();
-            foreach (var className in classNames)
-            {
-                // Map legacy version keys to current class names
-                var mappedName = MapLegacyClassName(className);
-                // The set holds current names only, so a legacy row and the current row for the
-                // same step collapse into one entry.
-                allExecuted.Add(mappedName);
-            }
-
-            return allExecuted;
-        }
-        catch
-        {
-            // If table doesn't exist or query fails, return empty set
             return new HashSet<string>();
         }
+
+        var query = "SELECT [class_name] FROM [migrations]";
+        var classNames = conn.Query<string>(query);
+
+        var allExecuted = new HashSet<string>();
+        foreach (var className in classNames)
+        {
+            // Map legacy version keys to current class names
+            var mappedName = MapLegacyClassName(className);
+            // The set holds current names only, so a legacy row and the current row for the
+            // same step collapse into one entry.
+            allExecuted.Add(mappedName);
+        }
+
+        return allExecuted;
     }
 
     /// <summary>
