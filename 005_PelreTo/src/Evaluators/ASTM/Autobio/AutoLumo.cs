@@ -314,10 +314,9 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                             }
                             else
                             {
-                                // This branch covers a complete message with no Q or O record. It
-                                // is buffered again and not answered.
-                                Timer.Reset();
-                                PrepareMessage(message);
+                                // This branch covers a complete message with no Q or O record, so
+                                // the session ends here.
+                                SetToIdleMode();
                             }
                         }
                     }
@@ -537,7 +536,7 @@ namespace PelreTo.Evaluators.ASTM.Autobio
                 else { frameSize = byteMessage.Length - startFrame + 2; }
                 byte[] framePart = new byte[frameSize];
                 Array.Copy(byteMessage, startFrame, framePart, 1, frameSize - 2);
-                framePart[0] = Encoding.ASCII.GetBytes(i.ToString())[0]; // frame number
+                framePart[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0]; // frame number, modulo 8
                 // ETX marks only the last frame. Every frame before it ends with ETB.
                 if (i == numFrames) { framePart[frameSize - 1] = (byte)etxDec; }
                 else { framePart[frameSize - 1] = (byte)etbDec; }
