@@ -203,9 +203,8 @@ namespace PelreTo.Evaluators.ASTM
                 var subMsg = new byte[frameSize];
                 Array.Copy(message, messageIndex, subMsg, 1, frameSize - 2);
 
-                // Only the first digit of i is kept, so frame 10 is numbered '1'. Messages of more
-                // than nine frames repeat numbers.
-                subMsg[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                // The one-digit frame number is i modulo 8 (1 to 7, then 0).
+                subMsg[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
                 if (i == frameCount)
                 {
                     subMsg[frameSize - 1] = (byte)etxDec;

@@ -208,7 +208,7 @@ namespace PelreTo.Evaluators.ASTM
                 var subMsg = new byte[frameSize];
                 Array.Copy(message, messageIndex, subMsg, 1, frameSize - 2);
 
-                subMsg[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                subMsg[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
                 if (i == frameCount)
                 {
                     subMsg[frameSize - 1] = (byte)etxDec;

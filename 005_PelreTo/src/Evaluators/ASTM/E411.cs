@@ -102,9 +102,8 @@ namespace PelreTo.Evaluators.ASTM
                 byte[] sendBytes = new byte[frameLength];
                 // Text goes in at index 1 so index 0 can take the frame number.
                 Array.Copy(messageBytes, textPos, sendBytes, 1, frameLength - 2);
-                // Only the first digit of i is used, so frames 10 and up would repeat digits 1, 2
-                // and so on.
-                sendBytes[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                // The one-digit frame number is i modulo 8 (1 to 7, then 0).
+                sendBytes[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
 
                 // Only the last frame ends in ETX; earlier ones end in ETB to show the message
                 // continues.
