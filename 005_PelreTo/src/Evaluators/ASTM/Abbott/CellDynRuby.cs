@@ -251,12 +251,10 @@ namespace PelreTo.Evaluators.ASTM.Abbott
                     LogVerbose(VerboseCategory.ResultProcessing,
                               "CellDynRuby - Processing test order record for results");
 
-                    // Each O record starts a new sample and replaces Results. R records that
-                    // follow are added to this list under this BarCode, so R records must follow
-                    // their O record.
+                    // Each O record starts a new sample. R records that follow are added to
+                    // Results under this BarCode, so R records must follow their O record.
                     BarCode = GetOrderSampleNumber(record);
                     StartSession(BarCode, SessionType.Order);
-                    Results = new List<LisResult>();
                     RequestType = RequestType.Result;
 
                     LogVerbose(VerboseCategory.ResultProcessing,

@@ -310,9 +310,7 @@ public class Infinity : ASTM, IHasExtraOptions, IDisposable
                 LogVerbose(VerboseCategory.ResultProcessing, "Infinity - Processing test order record for results");
 
                 BarCode = GetOrderSampleNumber(record);
-                // Each O record starts a new result list, so R records are credited to the sample
-                // of the O record before them.
-                Results = [];    // Results follow as separate R records
+                // R records are credited to the sample of the O record before them.
                 RequestType = RequestType.Result;
 
                 // Start new result session when device sends results for this sample
