@@ -923,6 +923,7 @@ namespace PelreTo.Evaluators.ASTM.DIESSE
                         LogSystem($"Can't connect to LIS: {ex.Message}", "ERROR");
                         LogLISError("order retrieval", ex);
                         SendEmptyOrder();
+                        return;
                     }
                     catch (Exception ex)
                     {
@@ -930,12 +931,16 @@ namespace PelreTo.Evaluators.ASTM.DIESSE
                         LogSystem($"Error during order retrieval: {ex.Message}", "ERROR");
                         LogMonitorError("Processing error: " + ex.Message);
                         SetToIdleMode();
+                        return;
                     }
                 }
+
+                // Neither a query nor a result was found, so the session ends here.
+                SetToIdleMode();
+                return;
             }
 
-            // Reached for ordinary data frames and for order-path failures after the catch blocks.
-            // The timer is reset and the chunk is buffered.
+            // Reached for ordinary data frames. The timer is reset and the chunk is buffered.
             Timer.Reset();
             PrepareMessage(message);
         }
@@ -1021,8 +1026,9 @@ namespace PelreTo.Evaluators.ASTM.DIESSE
                 {
                     LogDeviceMessage("<NAK>", LogDirection.In, Participant.Device);
                     
-                    // A NAK re-sends the same frame. Retry counts up to 3 re-sends, after which
-                    // the transfer is abandoned and the evaluator goes idle.
+                    // A NAK re-sends the same frame, or the ENQ while no frame has been sent yet.
+                    // Retry counts up to 3 re-sends, after which the transfer is abandoned and the
+                    // evaluator goes idle.
                     if (Retry < 3)
                     {
                         LogRetry(Retry + 1, 3, "Device sent NAK");
