@@ -166,7 +166,9 @@ namespace PelreTo.Evaluators.Orphee
             LogVerbose(VerboseCategory.ProtocolState, "Orphee Mythic 18 - Message terminator detected, parsing lines");
             // Lines are split on CR only and blank lines are dropped, so every fixed line index
             // below counts non-empty lines.
-            string[] lines = FullMessage.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+            string received = FullMessage;
+            FullMessage = "";
+            string[] lines = received.Split(separator, StringSplitOptions.RemoveEmptyEntries);
 
             // The third field of the first line decides the message type; anything other than
             // RESULT is answered with the calibration ACK and discarded.
@@ -208,10 +210,7 @@ namespace PelreTo.Evaluators.Orphee
             LogDeviceMessage($"RESULT process started for sample {sampleNumber} (SessionId: {SessionId})",
                 LogDirection.In, Participant.Device);
             this.LogSystem($"Session started: RESULT processing for sample {sampleNumber}");
-            LogDeviceMessage(FullMessage, LogDirection.In, Participant.Device);
-            // The buffer is cleared before the result loop, so an exception while parsing lines
-            // drops the message instead of reprocessing it.
-            FullMessage = "";
+            LogDeviceMessage(received, LogDirection.In, Participant.Device);
 
             LogOrderRequest(sampleNumber);
             LogVerbose(VerboseCategory.ResultProcessing, "Orphee Mythic 18 - Processing 24 parameters (lines 12-35) with group result support");

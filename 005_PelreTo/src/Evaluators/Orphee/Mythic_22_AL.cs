@@ -58,7 +58,9 @@ namespace PelreTo.Evaluators.Orphee
 
             LogVerbose(VerboseCategory.ProtocolState, "Orphee Mythic 22 AL - Message terminator detected, parsing lines");
 
-            string[] LINES = FullMessage.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+            string received = FullMessage;
+            FullMessage = "";
+            string[] LINES = received.Split(separator, StringSplitOptions.RemoveEmptyEntries);
 
             // Line 0 is the headline; its third ';' field decides result versus calibration. A
             // headline with fewer than three fields, or an empty buffer, throws here.
@@ -93,10 +95,7 @@ namespace PelreTo.Evaluators.Orphee
             LogVerbose(VerboseCategory.DataParsing, "Orphee Mythic 22 AL - Extracting sample number (Line6)");
             string barcode = GetSampleNumber(LINES[6]);
             LogVerboseParsing("Line6", "SampleNumber", barcode);
-            LogDeviceMessage(FullMessage, LogDirection.In, Participant.Device);
-            // Clearing happens before the result lines are read; LINES was already split, so the
-            // loop below does not depend on the buffer.
-            FullMessage = "";
+            LogDeviceMessage(received, LogDirection.In, Participant.Device);
 
             LogSystem($"Session started: RESULT processing for sample {barcode}", LogLevel.INFO);
             LogOrderRequest(barcode);
