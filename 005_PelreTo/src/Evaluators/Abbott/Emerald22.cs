@@ -180,7 +180,7 @@ namespace PelreTo.Evaluators.Abbott
                         List<LisResult> results = new List<LisResult>();
 
                         // Process all 22 parameters (segments 13-34)
-                        for (int i = 13; i <= 34; i++)
+                        for (int i = 13; i <= 34 && i < part.Length; i++)
                         {
                             string[] itemRes = part[i].Split(";");
                             string deviceCode = itemRes[0];

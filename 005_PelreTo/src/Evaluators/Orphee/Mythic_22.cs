@@ -117,7 +117,7 @@ namespace PelreTo.Evaluators.Orphee
             LogVerbose(VerboseCategory.ResultProcessing, "Orphee Mythic 22 - Processing 22 parameters (lines 25-46) with group result support");
             List<LisResult> lisResults = new List<LisResult>();
             // DeviceCode line 25-46 :
-            for (int i = 25; i <= 46; i++)
+            for (int i = 25; i <= 46 && i < lines.Length; i++)
             {
                 Result result = GetResult(lines[i], sampleNumber);
                 if (result.ResultValue != null && result.CanSave)

@@ -103,9 +103,8 @@ namespace PelreTo.Evaluators.Orphee
             LogVerbose(VerboseCategory.ResultProcessing, "Orphee Mythic 22 AL - Processing 28 parameters (lines 14-41) with group result support");
             List<LisResult> results = new List<LisResult>();
             // Fixed layout: result records occupy split lines 14 to 41 inclusive, 28 lines. A
-            // shorter message throws IndexOutOfRangeException, and nothing in Eval catches it, so
-            // FullMessage stays empty and the remaining lines are lost.
-            for (int i = 14; i <= 41; i++)
+            // shorter message gives the lines it has.
+            for (int i = 14; i <= 41 && i < LINES.Length; i++)
             {
                 var parsedResult = GetResult(LINES[i], barcode);
                 if (parsedResult.ResultValue != null && parsedResult.CanSave)
