@@ -582,6 +582,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         Now = DateTime.Now;
         if (FullMessage[1] != Convert.ToChar(MessageToggle))
         {
+            FullMessage = "";
             RejectMessage();
             ResetTimer();
             return;
@@ -623,6 +624,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         else
         {
             LogMonitorWarning("Unexpected message type during workorder validation");
+            FullMessage = "";
             RejectMessage();
             ResetTimer();
             return;
