@@ -6,7 +6,11 @@ namespace PelreTo.LisLayer.Models.LIS;
 public class Patient
 {
     public string ID { get; set; } = "";
-    public string Name { get; set; } = "";
+    private string name = "";
+    /// <summary>
+    /// A null name from the LIS is kept as "", so the patient records built from it don't throw.
+    /// </summary>
+    public string Name { get => name; set => name = value ?? ""; }
     public string DateOfBirth { get; set; } = "";
     public char Sex { get; set; }
     /// <summary>
