@@ -95,7 +95,7 @@ namespace PelreTo.Models
                 using var conn = LogDatabase.GetSqLiteConnection();
                 conn.Open();
                 var rate = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM system_logs WHERE datetime(timestamp) >= datetime(@Since)",
-                    new { Since = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss") });
+                    new { Since = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) });
                 Report("system log rate", HealthEvaluators.EvaluateLogRate(rate, t.LogRateWarningPerMin, t.LogRateCriticalPerMin), $"{rate} per minute");
             }
             catch (Exception ex)

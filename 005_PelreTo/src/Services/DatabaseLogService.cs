@@ -422,12 +422,12 @@ namespace PelreTo.Services
             if (filter.FromDate.HasValue)
             {
                 whereConditions.Add("datetime(timestamp) >= datetime(@FromDate)");
-                parameters.Add("FromDate", filter.FromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("FromDate", filter.FromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (filter.ToDate.HasValue)
             {
                 whereConditions.Add("datetime(timestamp) <= datetime(@ToDate)");
-                parameters.Add("ToDate", filter.ToDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("ToDate", filter.ToDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrEmpty(filter.DeviceName))
             {
@@ -529,12 +529,12 @@ namespace PelreTo.Services
             if (filter.FromDate.HasValue)
             {
                 whereConditions.Add("datetime(timestamp) >= datetime(@FromDate)");
-                parameters.Add("FromDate", filter.FromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("FromDate", filter.FromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (filter.ToDate.HasValue)
             {
                 whereConditions.Add("datetime(timestamp) <= datetime(@ToDate)");
-                parameters.Add("ToDate", filter.ToDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("ToDate", filter.ToDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrEmpty(filter.DeviceName))
             {

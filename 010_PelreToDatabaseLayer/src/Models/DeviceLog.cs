@@ -131,7 +131,7 @@ namespace PelreTo.DatabaseLayer.Models
                 conditions.Add("datetime(timestamp) >= datetime(@FromDate)");
                 // Formatted without fractional seconds. A fromDate of 08:00:00.750 therefore
                 // behaves as 08:00:00.
-                parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (toDate.HasValue)
             {
@@ -139,7 +139,7 @@ namespace PelreTo.DatabaseLayer.Models
                 // The fraction is dropped here too, so a toDate of 08:00:00.999 becomes 08:00:00.
                 // A row at 08:00:00.5 is kept only because datetime() on the stored side also
                 // truncates to whole seconds.
-                parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrEmpty(deviceName))
             {
@@ -238,12 +238,12 @@ namespace PelreTo.DatabaseLayer.Models
             if (fromDate.HasValue)
             {
                 conditions.Add("datetime(timestamp) >= datetime(@FromDate)");
-                parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (toDate.HasValue)
             {
                 conditions.Add("datetime(timestamp) <= datetime(@ToDate)");
-                parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrEmpty(deviceName))
             {

@@ -88,13 +88,13 @@ public class RawLog
         if (fromDate.HasValue)
         {
             conditions.Add("datetime(timestamp) >= datetime(@FromDate)");
-            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (toDate.HasValue)
         {
             conditions.Add("datetime(timestamp) <= datetime(@ToDate)");
-            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (!string.IsNullOrEmpty(deviceName))
@@ -177,13 +177,13 @@ public class RawLog
         if (fromDate.HasValue)
         {
             conditions.Add("datetime(timestamp) >= datetime(@FromDate)");
-            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (toDate.HasValue)
         {
             conditions.Add("datetime(timestamp) <= datetime(@ToDate)");
-            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (!string.IsNullOrEmpty(deviceName))

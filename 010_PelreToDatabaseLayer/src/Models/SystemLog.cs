@@ -78,13 +78,13 @@ public class SystemLog
             whereClauses.Add("datetime(timestamp) >= datetime(@FromDate)");
             // Both sides go through SQLite datetime() so stored text in any form datetime()
             // accepts compares as a time, not as a string.
-            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (toDate.HasValue)
         {
             whereClauses.Add("datetime(timestamp) <= datetime(@ToDate)");
-            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (!string.IsNullOrEmpty(sessionId))
@@ -157,13 +157,13 @@ public class SystemLog
         if (fromDate.HasValue)
         {
             whereClauses.Add("datetime(timestamp) >= datetime(@FromDate)");
-            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("FromDate", fromDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (toDate.HasValue)
         {
             whereClauses.Add("datetime(timestamp) <= datetime(@ToDate)");
-            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+            parameters.Add("ToDate", toDate.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         if (!string.IsNullOrEmpty(sessionId))
