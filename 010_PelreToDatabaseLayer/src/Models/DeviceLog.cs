@@ -17,6 +17,7 @@ namespace PelreTo.DatabaseLayer.Models
         /// the table again. Writes made outside this class are not seen until then.
         /// </summary>
         private static readonly Dictionary<string, List<DeviceLog>> SessionCache = new();
+        private static readonly object CacheLock = new();
         public int ID { get; set; }
 
         [Column("timestamp")]
@@ -313,8 +314,9 @@ namespace PelreTo.DatabaseLayer.Models
         /// </summary>
         public static List<DeviceLog> QueryDeviceLogsBySessionId(string sessionId)
         {
-            if (SessionCache.TryGetValue(sessionId, out var cached))
-                return cached;
+            lock (CacheLock)
+                if (SessionCache.TryGetValue(sessionId, out var cached))
+                    return cached;
 
             var query = @"SELECT ID, timestamp, device_name, sample_id, session_id,
                            direction, participant_name, message_content_json, log_level, session_type
@@ -330,7 +332,7 @@ namespace PelreTo.DatabaseLayer.Models
                 // again on every call.
                 if (result.Count > 0)
                 {
-                    SessionCache[sessionId] = result;
+                    lock (CacheLock) SessionCache[sessionId] = result;
                 }
                 return result;
             }
@@ -412,7 +414,7 @@ namespace PelreTo.DatabaseLayer.Models
 
             // Runs after both insert and update. If an update moves a log to a different
             // SessionId, only the new id's cache entry is removed here.
-            SessionCache.Remove(log.SessionId);
+            lock (CacheLock) SessionCache.Remove(log.SessionId);
             return log;
         }
 
@@ -435,10 +437,11 @@ namespace PelreTo.DatabaseLayer.Models
             dbCon.Execute(query, logs);
 
             // Invalidate cache for affected sessions
-            foreach (var sessionIdFromLog in logs.Select(l => l.SessionId).Distinct())
-            {
-                SessionCache.Remove(sessionIdFromLog);
-            }
+            lock (CacheLock)
+                foreach (var sessionIdFromLog in logs.Select(l => l.SessionId).Distinct())
+                {
+                    SessionCache.Remove(sessionIdFromLog);
+                }
         }
 
         /// <summary>
@@ -447,7 +450,7 @@ namespace PelreTo.DatabaseLayer.Models
         /// </summary>
         public static void DeleteDeviceLog(DeviceLog log)
         {
-            SessionCache.Remove(log.SessionId);
+            lock (CacheLock) SessionCache.Remove(log.SessionId);
 
             using IDbConnection dbCon = LogDatabase.GetSqLiteConnection();
             dbCon.Open();

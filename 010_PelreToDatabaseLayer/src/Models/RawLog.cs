@@ -25,6 +25,7 @@ public class RawLog
 
     // Cache of logs per connection id
     private static readonly Dictionary<string, List<RawLog>> ConnectionCache = new();
+    private static readonly object CacheLock = new();
 
     /// <summary>
     /// Returns null for blank or malformed JSON. The caller disposes the returned document.
@@ -244,10 +245,11 @@ public class RawLog
     {
 
         // Check cache first
-        if (ConnectionCache.TryGetValue(connectionId, out var cachedResult))
-        {
-            return cachedResult;
-        }
+        lock (CacheLock)
+            if (ConnectionCache.TryGetValue(connectionId, out var cachedResult))
+            {
+                return cachedResult;
+            }
 
         string query = @"SELECT ID, timestamp, device_name, connection_id,
                            direction, entity_name, message_content_json
@@ -263,7 +265,7 @@ public class RawLog
             // Cache the result
             if (result.Count > 0)
             {
-                ConnectionCache[connectionId] = result;
+                lock (CacheLock) ConnectionCache[connectionId] = result;
             }
 
             return result;
@@ -298,7 +300,7 @@ public class RawLog
         }
 
         // Invalidate the cache for this CONNECTION_ID
-        ConnectionCache.Remove(log.ConnectionId);
+        lock (CacheLock) ConnectionCache.Remove(log.ConnectionId);
 
         return log;
     }
@@ -321,16 +323,17 @@ public class RawLog
         connection.Execute(query, logs);
 
         // Invalidate all related connections from the cache to ensure fresh data
-        foreach (var connId in logs.Select(l => l.ConnectionId).Distinct())
-        {
-            ConnectionCache.Remove(connId);
-        }
+        lock (CacheLock)
+            foreach (var connId in logs.Select(l => l.ConnectionId).Distinct())
+            {
+                ConnectionCache.Remove(connId);
+            }
     }
 
     public static void DeleteRawLog(RawLog log)
     {
         // Removed before the delete runs, so the entry is dropped even if the delete throws.
-        ConnectionCache.Remove(log.ConnectionId);
+        lock (CacheLock) ConnectionCache.Remove(log.ConnectionId);
 
         using var connection = Helpers.LogDatabase.GetSqLiteConnection();
         connection.Open();
