@@ -61,7 +61,7 @@ public class BackupMenu
             }
             catch (Exception ex)
             {
-                ShowError($"{ex.GetType().Name}: {ex.Message}");
+                ShowError($"{ex.GetType().Name}: {Markup.Escape(ex.Message)}");
                 PressAnyKey();
             }
         }
@@ -207,7 +207,7 @@ public class BackupMenu
         }
         catch (Exception ex)
         {
-            ShowError($"Restore crashed: {ex.GetType().Name}: {ex.Message}");
+            ShowError($"Restore crashed: {ex.GetType().Name}: {Markup.Escape(ex.Message)}");
             PressAnyKey();
             return;
         }
