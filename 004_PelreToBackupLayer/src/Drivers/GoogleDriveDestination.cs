@@ -204,7 +204,7 @@ public sealed class GoogleDriveDestination : IBackupDestination, IDisposable
 
         using var req = new HttpRequestMessage(HttpMethod.Get, $"{GoogleOAuthDefaults.ApiBaseUrl}/drive/v3/files/{id}?alt=media");
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var resp = await Http.SendAsync(req).ConfigureAwait(false);
+        using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
         await using var stream = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
         // File.Create truncates an existing file at targetPath. It only runs after the lookup and

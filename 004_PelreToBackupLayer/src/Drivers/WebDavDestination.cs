@@ -29,8 +29,8 @@ public sealed partial class WebDavDestination : IBackupDestination
                 HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
         }
 
-        // The ten-minute timeout covers each whole request, including large archive uploads and
-        // downloads.
+        // The ten-minute timeout covers each whole request, including large archive uploads; a
+        // download is timed until its response headers arrive.
         _client = new (handler)
         {
             Timeout = TimeSpan.FromMinutes(10)
@@ -159,7 +159,7 @@ public sealed partial class WebDavDestination : IBackupDestination
     {
         HttpRequestMessage request = new(HttpMethod.Get, FileUrl(Path.GetFileName(fileName)));
         AddAuth(request);
-        using HttpResponseMessage response = await _client.SendAsync(request).ConfigureAwait(false);
+        using HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         await using Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         await using FileStream file = File.Create(targetPath);

@@ -18,7 +18,8 @@ public sealed class AzureBlobRestClient
 
     /// <summary>
     /// One shared HttpClient for all instances, so sockets are reused; the 10-minute timeout covers
-    /// whole-file uploads and downloads, and no retry wraps it.
+    /// each request until its response headers arrive, including whole-file uploads, and no retry
+    /// wraps it.
     /// </summary>
     private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
 
@@ -194,7 +195,7 @@ public sealed class AzureBlobRestClient
         // them.
         var auth = SharedKeySigner.Sign(method, request, _accountName, _accountKey, canonicalResource);
         request.Headers.TryAddWithoutValidation("Authorization", auth);
-        var response = await Http.SendAsync(request).ConfigureAwait(false);
+        var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         // Non-success responses always throw; callers only ever see successful responses.
         if (!response.IsSuccessStatusCode)
         {
