@@ -396,7 +396,7 @@ public class Program
             if (url is not null)
             {
                 var lastColon = url.LastIndexOf(':');
-                if (lastColon >= 0 && int.TryParse(url.AsSpan(lastColon + 1), out var parsedPort))
+                if (lastColon >= 0 && int.TryParse(url[(lastColon + 1)..].Split('/', '?', '#')[0], out var parsedPort))
                     port = parsedPort;
             }
 

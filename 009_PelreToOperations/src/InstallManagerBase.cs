@@ -67,7 +67,7 @@ public abstract class InstallManagerBase : IInstallManager
             if (webApiUrl is not null)
             {
                 var lastColon = webApiUrl.LastIndexOf(':');
-                if (lastColon >= 0 && int.TryParse(webApiUrl.AsSpan(lastColon + 1), out var customPort))
+                if (lastColon >= 0 && int.TryParse(webApiUrl[(lastColon + 1)..].Split('/', '?', '#')[0], out var customPort))
                     return customPort;
             }
         }
@@ -89,7 +89,7 @@ public abstract class InstallManagerBase : IInstallManager
         if (webApiUrl is not null)
         {
             var lastColon = webApiUrl.LastIndexOf(':');
-            if (lastColon >= 0 && int.TryParse(webApiUrl.AsSpan(lastColon + 1), out var port))
+            if (lastColon >= 0 && int.TryParse(webApiUrl[(lastColon + 1)..].Split('/', '?', '#')[0], out var port))
                 return port;
         }
         return 2021;

@@ -34,7 +34,7 @@ public class ShortcutCreateCommand : AsyncCommand<ShortcutCreateSettings>
         if (apiUrl is not null)
         {
             var lastColon = apiUrl.LastIndexOf(':');
-            if (lastColon >= 0 && int.TryParse(apiUrl.AsSpan(lastColon + 1), out var p))
+            if (lastColon >= 0 && int.TryParse(apiUrl[(lastColon + 1)..].Split('/', '?', '#')[0], out var p))
                 port = p;
         }
 
