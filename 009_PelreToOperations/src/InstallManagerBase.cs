@@ -221,6 +221,21 @@ public abstract class InstallManagerBase : IInstallManager
         }
     }
 
+    /// <summary>
+    /// Copies the WAL and rollback-journal sidecars of one database path to another, removing
+    /// any destination sidecar that has no source counterpart.
+    /// </summary>
+    protected static void CopySqliteSidecars(string sourceDbPath, string destDbPath)
+    {
+        foreach (var sidecar in new[] { "-wal", "-journal" })
+        {
+            var source = sourceDbPath + sidecar;
+            var dest = destDbPath + sidecar;
+            if (File.Exists(source)) File.Copy(source, dest, overwrite: true);
+            else if (File.Exists(dest)) File.Delete(dest);
+        }
+    }
+
     protected static void CopyFiles(string sourcePath, string targetPath, Action<int>? onProgress = null, Action<IReadOnlyList<string>>? onLockedFiles = null)
     {
         // Copying a folder onto itself would overwrite files with themselves, so it returns at

@@ -607,6 +607,14 @@ namespace PelreTo.Operations.Linux
             var preRestorePath = targetDbPath + ".pre-restore";
             var existingDbExists = File.Exists(targetDbPath);
 
+            // A copy of the current database, with its WAL and journal, is kept as ".pre-restore"
+            // so a failed restore can put the previous file back.
+            if (existingDbExists)
+            {
+                File.Copy(targetDbPath, preRestorePath, overwrite: true);
+                CopySqliteSidecars(targetDbPath, preRestorePath);
+            }
+
             // Remove leftover WAL files so they don't get replayed on top of the restored DB
             foreach (var suffix in new[] { "-wal", "-shm", "-journal" })
             {
@@ -617,11 +625,6 @@ namespace PelreTo.Operations.Linux
                 }
                 catch { }
             }
-
-            // A copy of the current database is kept as ".pre-restore" so a failed restore can put
-            // the previous file back.
-            if (existingDbExists)
-                File.Copy(targetDbPath, preRestorePath, overwrite: true);
 
             _progress.ReportStep("db_restore", "in_progress");
             try
@@ -637,7 +640,10 @@ namespace PelreTo.Operations.Linux
                     // The fallback only runs when a database existed before the restore; otherwise
                     // the failed target is left as is.
                     if (existingDbExists && File.Exists(preRestorePath))
+                    {
                         File.Copy(preRestorePath, targetDbPath, overwrite: true);
+                        CopySqliteSidecars(preRestorePath, targetDbPath);
+                    }
                 }
                 catch { }
                 return new InstallResult(false, "Failed to restore backup: " + ex.Message, "db_restore_failed");

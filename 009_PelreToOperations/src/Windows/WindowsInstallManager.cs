@@ -1081,21 +1081,6 @@ public class WindowsInstallManager : InstallManagerBase
     }
 
     /// <summary>
-    /// Copies the WAL and rollback-journal sidecars of one database path to another, removing
-    /// any destination sidecar that has no source counterpart.
-    /// </summary>
-    private static void CopySqliteSidecars(string sourceDbPath, string destDbPath)
-    {
-        foreach (var sidecar in new[] { "-wal", "-journal" })
-        {
-            var source = sourceDbPath + sidecar;
-            var dest = destDbPath + sidecar;
-            if (File.Exists(source)) File.Copy(source, dest, overwrite: true);
-            else if (File.Exists(dest)) File.Delete(dest);
-        }
-    }
-
-    /// <summary>
     /// Stop the PelreTo Windows service and confirm it reached Stopped state before
     /// returning. Sends the SCM stop signal and checks the state once; if the stop fails
     /// or the service is still running, it hard-kills the process via taskkill and then
