@@ -6,6 +6,7 @@ using PelreTo.LisLayer.Exceptions;
 using PelreTo.LisLayer.Models;
 using PelreTo.Models;
 using PelreTo.Models.AppEventArgs;
+using System.Globalization;
 
 namespace PelreTo.Helpers.Evaluator
 {
@@ -136,7 +137,7 @@ namespace PelreTo.Helpers.Evaluator
                             {
                                 // Non-numeric values such as text flags skip rounding and are kept
                                 // as sent.
-                                if (double.TryParse(resultValue, out double doubleValue))
+                                if (double.TryParse(resultValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleValue))
                                 {
                                     // int.Parse throws on a non-numeric precision setting; the
                                     // general catch below turns that into a skip reason.
@@ -224,7 +225,7 @@ namespace PelreTo.Helpers.Evaluator
             // keeps its original text.
             if (!string.IsNullOrEmpty(testConfig.Precision))
             {
-                if (double.TryParse(result.ResultValue, out double doubleValue))
+                if (double.TryParse(result.ResultValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleValue))
                 {
                     // A non-numeric precision throws here and is caught by the calling method.
                     int decimalPlaces = int.Parse(testConfig.Precision);
