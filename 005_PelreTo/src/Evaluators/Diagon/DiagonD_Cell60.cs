@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using PelreTo.Enums.Logging;
 using PelreTo.LisLayer.Models;
@@ -153,9 +154,9 @@ namespace PelreTo.Evaluators.Diagon
                     string auxSt = st.Name ?? "";
                     // The raw digits are scaled by MultiplyWith, e.g. "0452" with 0.1 gives 45.2;
                     // 15 significant digits drop the binary noise of the product (452 * 0.01).
-                    // double.Parse and ToString use the current culture, so the decimal separator
-                    // follows the host locale.
-                    string auxVal = (double.Parse(message.Substring(st.Start, st.Size)) * st.MultiplyWith).ToString("G15");
+                    // double.Parse and ToString use the invariant culture, so the decimal
+                    // separator is '.' on every host.
+                    string auxVal = (double.Parse(message.Substring(st.Start, st.Size), CultureInfo.InvariantCulture) * st.MultiplyWith).ToString("G15", CultureInfo.InvariantCulture);
                     LogVerboseParsing($"Position{st.Start}", auxSt, auxVal);
 
                     // Diagon uses DeviceCode for test lookup
