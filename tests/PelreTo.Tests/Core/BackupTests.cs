@@ -37,6 +37,11 @@ public class BackupTests
         var newest = backups.CreateBackup(BackupType.Manual);
         Assert.True(newest.Success, newest.ErrorMessage);
         Assert.Equal(newest.BackupPath, Assert.Single(backups.GetAvailableBackups()).FilePath);
+
+        // The snapshot taken before a restore rotates the only backup away; the restore still runs.
+        Thread.Sleep(1100);
+        var restoredAtLimit = backups.RestoreFromBackup(newest.BackupPath);
+        Assert.True(restoredAtLimit.Success, restoredAtLimit.ErrorMessage);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Enums.Logging;
 using PelreTo.Facades.Implementations;
@@ -92,12 +93,22 @@ public class LoggingTests
         };
         DeviceLog.SaveDeviceLogsBatch([Row(48), Row(30), Row(1)]);
 
-        var preview = LogDatabaseCleaner.PreviewManualCleanup(24, ["device"]);
-        Assert.Equal(2, preview.Device);
-        Assert.Equal(0, preview.Raw);
+        // A host whose calendar is not the Gregorian one counts the same hours.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var preview = LogDatabaseCleaner.PreviewManualCleanup(24, ["device"]);
+            Assert.Equal(2, preview.Device);
+            Assert.Equal(0, preview.Raw);
 
-        Assert.True(LogMaintenanceRunner.TryStart("manual-cleanup", () => LogDatabaseCleaner.RunManualCleanup(24, ["device"])));
-        Assert.True(SpinWait.SpinUntil(() => !LogMaintenanceRunner.IsRunning, TimeSpan.FromSeconds(30)));
+            Assert.True(LogMaintenanceRunner.TryStart("manual-cleanup", () => LogDatabaseCleaner.RunManualCleanup(24, ["device"])));
+            Assert.True(SpinWait.SpinUntil(() => !LogMaintenanceRunner.IsRunning, TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         Assert.Null(LogMaintenanceRunner.LastError);
         Assert.Equal("manual-cleanup", LogMaintenanceRunner.LastKind);

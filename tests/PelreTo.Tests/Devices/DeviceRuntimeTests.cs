@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using PelreTo.DatabaseLayer.Models;
 using PelreTo.Evaluators;
@@ -89,6 +91,28 @@ public class DeviceRuntimeTests
         // The supervisor runs until cancelled: left running, it would create the licence key and
         // database as root in later tests' data folders (the install test's service can't write them).
         ((CancellationTokenSource)typeof(MainTask).GetField("_run", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Cancel();
+    }
+
+    [Fact]
+    public void AListeningDeviceWhosePortIsTakenReportsAnErrorAndListensOnceItIsFree()
+    {
+        using var world = new DeviceWorld(new());
+        var taken = new TcpListener(IPAddress.Any, 0);
+        taken.Start();
+        var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+        var device = (TCPDevice)DeviceBase.CreateDevice(world.AddAnalyzer("PelreTo.Evaluators.HL7.HL7", Glucose, a =>
+        {
+            a.TcpIPType = "Client";
+            a.Port = port.ToString();
+        }));
+
+        device.Run();
+        Assert.Equal(ConnectionStatus.Error, device.Status);
+
+        taken.Stop();
+        device.RequestImmediateRetry();
+        Assert.True(DeviceWorld.Until(() => device.Status == ConnectionStatus.Listening, 10));
+        device.DisconnectDevice();
     }
 
     [Fact]

@@ -8,7 +8,8 @@ namespace PelreTo.Tests.Evaluators;
 
 /// <summary>
 /// Each evaluator parses one result message in its own format, through the device path: a case is
-/// Messages/&lt;Class&gt;.json plus Messages/&lt;Class&gt;.txt.
+/// Messages/&lt;Class&gt;.json plus Messages/&lt;Class&gt;.txt (more cases of a class add a suffix:
+/// &lt;Class&gt;_&lt;what they show&gt;).
 /// <para>The .txt file is what the analyzer sends: each line is one chunk, sent on its own over
 /// TCP (or, with "folder": true, all lines together as one result file); control characters are
 /// written as &lt;STX&gt;, &lt;ETX&gt;, &lt;ETB&gt;, &lt;EOT&gt;, &lt;ENQ&gt;, &lt;ACK&gt;, &lt;NAK&gt;,
