@@ -8,7 +8,7 @@ namespace PelreTo.DatabaseLayer.Migrations;
 /// </summary>
 public class Migration_20240207000000_AddVerboseToFileSetting : BaseMigration
 {
-    public override Version Version => new Version(1, 5, 0); // VERBOSE_REFACTORING.MD
+    public override Version Version => new Version(1, 5, 0);
 
     public override string Description =>
         "Add VerboseLoggingToFile setting for saving verbose messages to log file";

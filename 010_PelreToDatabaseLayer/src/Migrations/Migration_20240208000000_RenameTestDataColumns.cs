@@ -8,7 +8,7 @@ namespace PelreTo.DatabaseLayer.Migrations;
 /// </summary>
 public class Migration_20240208000000_RenameTestDataColumns : BaseMigration
 {
-    public override Version Version => new Version(1, 5, 0); // VERBOSE_REFACTORING.MD
+    public override Version Version => new Version(1, 5, 0);
 
     public override string Description =>
         "Rename send/recive columns to SendToDevice/ReceiveFromDevice (consistent naming) in tests_data table";

@@ -9,7 +9,7 @@ namespace PelreTo.DatabaseLayer.Migrations;
 /// </summary>
 public class Migration_20240301000000_AddLogTableChanges : BaseMigration
 {
-    public override Version Version => new Version(1, 5, 0); // VERBOSE_REFACTORING.MD
+    public override Version Version => new Version(1, 5, 0);
 
     public override string Description =>
         "Update backup permissions and add LogViewer permission";

@@ -8,7 +8,7 @@ namespace PelreTo.DatabaseLayer.Migrations;
 /// </summary>
 public class Migration_20241013120000_AddTCPTestAndLogViewerPermissions : BaseMigration
 {
-    public override Version Version => new Version(1, 5, 0); // VERBOSE_REFACTORING.MD
+    public override Version Version => new Version(1, 5, 0);
 
     public override string Description =>
         "Add TCPTest and LogViewer permissions to all existing users for system tools functionality";

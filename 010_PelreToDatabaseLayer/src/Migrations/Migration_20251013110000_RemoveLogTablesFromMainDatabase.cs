@@ -8,7 +8,7 @@ namespace PelreTo.DatabaseLayer.Migrations;
 /// </summary>
 public class Migration_20251013110000_RemoveLogTablesFromMainDatabase : BaseMigration
 {
-    public override Version Version => new Version(1, 5, 0); // VERBOSE_REFACTORING.MD
+    public override Version Version => new Version(1, 5, 0);
 
     public override string Description =>
         "Remove log tables from main database (moved to separate logs.db)";
