@@ -391,7 +391,7 @@ public class Program
                 Directory.CreateDirectory(sharedDir);
 
             // Determine service port from the current config: default 2021
-            var port = 2021;
+            var port = PelreToDefaults.DefaultPort;
             var url = localProvider.Get("WebApi.Url");
             if (url is not null)
             {

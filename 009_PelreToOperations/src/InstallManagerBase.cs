@@ -83,7 +83,7 @@ public abstract class InstallManagerBase : IInstallManager
     {
         var configPath = Path.Combine(installDir, "appsettings.json");
         if (!File.Exists(configPath))
-            return 2021;
+            return PelreToDefaults.DefaultPort;
         var provider = new ConfigProvider(configPath);
         var webApiUrl = provider.Get("WebApi.Url");
         if (webApiUrl is not null)
@@ -92,13 +92,13 @@ public abstract class InstallManagerBase : IInstallManager
             if (lastColon >= 0 && int.TryParse(webApiUrl[(lastColon + 1)..].Split('/', '?', '#')[0], out var port))
                 return port;
         }
-        return 2021;
+        return PelreToDefaults.DefaultPort;
     }
 
     protected static int SafeReadPortFromConfig(string installDir)
     {
         try { return ReadPortFromConfig(installDir); }
-        catch { return 2021; }
+        catch { return PelreToDefaults.DefaultPort; }
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public abstract class InstallManagerBase : IInstallManager
         var legacyPort = ReadPortFromConfigFile(Path.Combine(sourcePath, "appsettings.json"));
         if (legacyPort.HasValue)
             return legacyPort.Value;
-        return 2021;
+        return PelreToDefaults.DefaultPort;
     }
 
     protected static void ConfigureAppSettings(string installDir, int port)

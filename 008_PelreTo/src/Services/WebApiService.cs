@@ -60,7 +60,7 @@ private readonly IMonitorFacade _monitor;
         // The inner app sees the outer configuration too (shared config of the data folder: WebApi:ApiKey ...).
         builder.Configuration.AddConfiguration(_configuration);
 
-        var port = 2021;
+        var port = PelreToDefaults.DefaultPort;
         builder.WebHost.UseUrls(_configuration["WebApi:Url"] ?? $"http://0.0.0.0:{port}");
 
         // The factories return the instances injected into this hosted service, so both hosts

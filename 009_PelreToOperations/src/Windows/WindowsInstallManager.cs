@@ -1187,7 +1187,7 @@ public class WindowsInstallManager : InstallManagerBase
 
         // Order: installed appsettings.json, then the shared config file, then 2021 when neither
         // gives a valid port.
-        return ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath()) ?? 2021;
+        return ReadPortFromConfigFile(PelreToDefaults.GetSharedConfigFilePath()) ?? PelreToDefaults.DefaultPort;
     }
 
     /// <summary>

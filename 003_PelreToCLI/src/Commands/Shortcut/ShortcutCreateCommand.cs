@@ -28,7 +28,7 @@ public class ShortcutCreateCommand : AsyncCommand<ShortcutCreateSettings>
 
         var installDir = settings.InstallDir ?? _installManager.DefaultInstallDirectory;
         // Used when WebApi.Url is unset or ends without a numeric port.
-        var port = 2021;
+        var port = PelreToDefaults.DefaultPort;
         var apiUrl = _provider.Get("WebApi.Url");
 
         if (apiUrl is not null)
