@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for Google OAuth (device flow) and Google Drive v3, for runs and tests on this machine.
 
-Serves the calls that 004 GoogleDeviceFlow and GoogleDriveDestination make, on 127.0.0.1:
+Serves the calls that PelreTo.BackupLayer GoogleDeviceFlow and GoogleDriveDestination make, on 127.0.0.1:
   POST /device/code, POST /token (device_code and refresh_token grants),
   POST /device (user_code, decision=allow|deny: the approval a person gives on the sign-in page),
   GET /drive/v3/about, GET/POST /drive/v3/files, GET (alt=media)/DELETE /drive/v3/files/<id>,

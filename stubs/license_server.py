@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the licence server that 002 LicenseServerService calls (the real one can't be had here).
+"""Stand-in for the licence server that PelreTo.LicenseServerLayer LicenseServerService calls (the real one can't be had here).
 
 It answers the client's three routes and, like the real server for a key it does not know, always
 refuses: 422 with the ErrorResponse body ({"message": ..., "errors": [...]}). It knows no keys and

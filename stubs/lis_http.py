@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for a LIS reached over HTTP by the 006 driver LISHttpDriverService (no real LIS here).
+"""Stand-in for a LIS reached over HTTP by the PelreTo.LisHttpDriver driver LISHttpDriverService (no real LIS here).
 
 Orders (sample number, patient, ordered test IDs) and the test catalogue come from a JSON data file
 (example: stubs/lis_http_data.json). Every request needs "Authorization: Bearer <token>" with the

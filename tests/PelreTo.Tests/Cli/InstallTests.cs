@@ -4,7 +4,7 @@ using static PelreTo.Tests.Cli.CliRunner;
 namespace PelreTo.Tests.Cli;
 
 /// <summary>
-/// The install life cycle as root against the built service (008_PelreTo/bin), with the
+/// The install life cycle as root against the built service (PelreTo.Service/bin), with the
 /// stubs/systemctl stand-in first on PATH and the real iptables. The unit goes to
 /// /etc/systemd/system/pelreto.service and the user pelreto is created; uninstall takes both away.
 /// </summary>
@@ -83,10 +83,10 @@ public class InstallTests
         }
     }
 
-    /// <summary>The service's build output (the tests build 008 beside them).</summary>
+    /// <summary>The service's build output (the tests build PelreTo.Service beside them).</summary>
     private static string ServiceBuildOutput()
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory);
-        return Path.Combine(LocalServer.RepoRoot, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name);
+        return Path.Combine(LocalServer.RepoRoot, "PelreTo.Service", "bin", testOutput.Parent!.Name, testOutput.Name);
     }
 }

@@ -99,11 +99,11 @@ public sealed class ServiceHost : IDisposable
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
-    /// <summary>The build output of 008 in the configuration the tests were built in.</summary>
+    /// <summary>The build output of PelreTo.Service in the configuration the tests were built in.</summary>
     private static string ServiceDll()
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory); // tests/PelreTo.Tests/bin/<cfg>/net10.0
-        return Path.Combine(LocalServer.RepoRoot, "008_PelreTo", "bin", testOutput.Parent!.Name, testOutput.Name, "PelreTo.Service.dll");
+        return Path.Combine(LocalServer.RepoRoot, "PelreTo.Service", "bin", testOutput.Parent!.Name, testOutput.Name, "PelreTo.Service.dll");
     }
 
     /// <summary>A client without credentials; the cookie it is given is kept.</summary>
