@@ -12,10 +12,10 @@ namespace PelreTo.Models
         public string LisSubTestCode { get; set; } = "";
         public string ResultValue { get; set; } = "";
         public string TestName { get; set; } = "";
-        public bool Recive { get; set; }
+        public bool SendToDevice { get; set; }
         public string SkipReason { get; set; } = "";
         /// <summary>
-        /// Every flag starts false, so a result is neither received nor savable until set.
+        /// Every flag starts false, so a result is neither sent to the device nor savable until set.
         /// </summary>
         public bool CanSave { get; set; }
     }

@@ -61,7 +61,7 @@ public class Driui_FUS_3000Plus_ASTM : ASTM, IGroupResultSupport
         if (fields.Length < 5)
         {
             LogVerbose(VerboseCategory.ValidationCheck, $"Skipping result - insufficient fields (count: {fields.Length}, expected: >= 5)");
-            return new Result() { DeviceSubTestCode = fields[2], ResultValue = "", Recive = false, CanSave = false };
+            return new Result() { DeviceSubTestCode = fields[2], ResultValue = "", SendToDevice = false, CanSave = false };
         }
 
         var deviceCode = fields[2];

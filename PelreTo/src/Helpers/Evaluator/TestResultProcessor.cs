@@ -112,7 +112,7 @@ namespace PelreTo.Helpers.Evaluator
                         result.LisTestCode = currentUsedTest.LISTestID.ToString()!;
                         // Sub-tests copy the send and receive flags from their parent test, so
                         // disabling the parent disables its sub-results.
-                        result.Recive = currentUsedTest.SendToDevice; // Inherit from main test
+                        result.SendToDevice = currentUsedTest.SendToDevice; // Inherit from main test
                         result.CanSave = currentUsedTest.ReceiveFromDevice; // Inherit from main test for sub-tests
 
                         if (!result.CanSave)
@@ -238,7 +238,7 @@ namespace PelreTo.Helpers.Evaluator
 
             result.LisTestCode = testConfig.LISTestID.ToString()!;
             result.TestName = testConfig.Name;
-            result.Recive = testConfig.SendToDevice;
+            result.SendToDevice = testConfig.SendToDevice;
             result.CanSave = testConfig.ReceiveFromDevice; // Default from test config
         }
 
