@@ -24,7 +24,7 @@ namespace PelreTo.Evaluators.Integra
         protected int Retransmit;
         protected DateTime Now { get; set; }
 
-        protected Queue<IntegaOrder> OrderList = new();
+        protected Queue<IntegraOrder> OrderList = new();
         protected string CurrentOrder = "";
         protected string FullMessage = "";
         protected readonly string soh = char.ConvertFromUtf32(1);
@@ -150,9 +150,9 @@ namespace PelreTo.Evaluators.Integra
             string EOTLF = eot + lf;
 
             string received = FullMessage + message;
-            string lastCharachter = received.Length < 2 ? received : received.Substring(received.Length - 2);
+            string lastTwoCharacters = received.Length < 2 ? received : received.Substring(received.Length - 2);
 
-            if (lastCharachter != EOTLF)
+            if (lastTwoCharacters != EOTLF)
             {
                 LogVerbose(VerboseCategory.ProtocolState, "Roche Integra - Message fragment received (no EOT+LF), accumulating");
                 FullMessage = FullMessage + message;
@@ -257,8 +257,8 @@ namespace PelreTo.Evaluators.Integra
 
         protected virtual string GetMessageBlockCode(string headerMessage)
         {
-            string lastCharachter = headerMessage.Substring(headerMessage.Length - 2, headerMessage.Length - (headerMessage.Length - 2));
-            return lastCharachter;
+            string lastTwoCharacters = headerMessage.Substring(headerMessage.Length - 2, headerMessage.Length - (headerMessage.Length - 2));
+            return lastTwoCharacters;
         }
 
         protected virtual string GetLineCode(string messageLine)
@@ -500,7 +500,7 @@ namespace PelreTo.Evaluators.Integra
             }
         }
 
-        protected virtual string PrepareOrderMessage(IntegaOrder order)
+        protected virtual string PrepareOrderMessage(IntegraOrder order)
         {
             string firstSubMessage = soh + lf + "09 " + "PelreTo".PadRight(16, ' ') + " 10" + lf;
 
@@ -564,9 +564,9 @@ namespace PelreTo.Evaluators.Integra
             }
         }
 
-        protected virtual Queue<IntegaOrder> GetOrdersRequestList(string message)
+        protected virtual Queue<IntegraOrder> GetOrdersRequestList(string message)
         {
-            Queue<IntegaOrder> orderList = new Queue<IntegaOrder>();
+            Queue<IntegraOrder> orderList = new Queue<IntegraOrder>();
 
             string[] messages = message.Split(separatorArray, StringSplitOptions.RemoveEmptyEntries);
 
@@ -583,18 +583,18 @@ namespace PelreTo.Evaluators.Integra
                 {
                     if (line == etx) { return orderList; }
 
-                    string sampeNumber = line.Substring(12, 15).Trim();
+                    string sampleNumber = line.Substring(12, 15).Trim();
 
                     string sampleType = line.Substring(28, 3);
 
                     // Assign barcode to session now that we know it from the device order request
-                    StartSession(sampeNumber, SessionType.Order);
-                    LogDeviceMessage($"ORDER process started for sample {sampeNumber} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
-                    LogSystem($"Session started: ORDER processing for sample {sampeNumber}", LogLevel.INFO);
-                    LogMonitorInfo($"New order found for sample: {sampeNumber}");
-                    orderList.Enqueue(new IntegaOrder
+                    StartSession(sampleNumber, SessionType.Order);
+                    LogDeviceMessage($"ORDER process started for sample {sampleNumber} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
+                    LogSystem($"Session started: ORDER processing for sample {sampleNumber}", LogLevel.INFO);
+                    LogMonitorInfo($"New order found for sample: {sampleNumber}");
+                    orderList.Enqueue(new IntegraOrder
                     {
-                        SampleNumber = sampeNumber,
+                        SampleNumber = sampleNumber,
                         SampleType = sampleType,
                     });
                 }
@@ -676,14 +676,14 @@ namespace PelreTo.Evaluators.Integra
 
                     if (lineCode == "53")
                     {
-                        string sampe = line.Substring(3, 15).Trim();
-                        barCode = sampe.Trim();
+                        string sampleNumber = line.Substring(3, 15).Trim();
+                        barCode = sampleNumber.Trim();
 
                         // Assign barcode to session now that we know it from the device
                         StartSession(barCode, SessionType.Result);
                         LogDeviceMessage($"RESULT process started for sample {barCode} (SessionId: {SessionId})", LogDirection.In, Participant.Device);
                         LogSystem($"Session started: RESULT processing for sample {barCode}", LogLevel.INFO);
-                        LogMonitorInfo("Result barCode is: " + sampe);
+                        LogMonitorInfo("Result barCode is: " + sampleNumber);
                     }
                     else if (lineCode == "55")
                     {

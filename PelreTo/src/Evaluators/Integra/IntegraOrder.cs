@@ -3,7 +3,7 @@ namespace PelreTo.Evaluators.Integra
     /// <summary>
     /// Represents an Integra sample order.
     /// </summary>
-    public class IntegaOrder
+    public class IntegraOrder
     {
         /// <summary>
         /// Defaults to empty so the property is never null unless set to null.
