@@ -151,16 +151,16 @@ namespace PelreTo.Evaluators.Diagon
                 // that test and does not drop the whole sample.
                 try 
                 { 
-                    string auxSt = st.Name ?? "";
+                    string subTestName = st.Name ?? "";
                     // The raw digits are scaled by MultiplyWith, e.g. "0452" with 0.1 gives 45.2;
                     // 15 significant digits drop the binary noise of the product (452 * 0.01).
                     // double.Parse and ToString use the invariant culture, so the decimal
                     // separator is '.' on every host.
-                    string auxVal = (double.Parse(message.Substring(st.Start, st.Size), CultureInfo.InvariantCulture) * st.MultiplyWith).ToString("G15", CultureInfo.InvariantCulture);
-                    LogVerboseParsing($"Position{st.Start}", auxSt, auxVal);
+                    string scaledValue = (double.Parse(message.Substring(st.Start, st.Size), CultureInfo.InvariantCulture) * st.MultiplyWith).ToString("G15", CultureInfo.InvariantCulture);
+                    LogVerboseParsing($"Position{st.Start}", subTestName, scaledValue);
 
                     // Diagon uses DeviceCode for test lookup
-                    string deviceCode = auxSt;
+                    string deviceCode = subTestName;
 
                     // Resolve test from DB (supports both group mode via SubTestCode and individual mode via DeviceCode)
                     LogVerbose(VerboseCategory.TestMapping, $"Resolving test configuration for device code '{deviceCode}' (group-capable device)");
@@ -168,7 +168,7 @@ namespace PelreTo.Evaluators.Diagon
                     if (resolvedTest == null)
                     {
                         LogVerbose(VerboseCategory.TestMapping, $"Test resolution failed: Device code '{deviceCode}' not configured");
-                        LogTestIgnored(deviceCode, "", "not configured", "", auxVal);
+                        LogTestIgnored(deviceCode, "", "not configured", "", scaledValue);
                         continue;
                     }
 
@@ -180,8 +180,8 @@ namespace PelreTo.Evaluators.Diagon
                     LogVerbose(VerboseCategory.ResultProcessing, $"Processing mode: {modeDesc} (HasSubTests={isGroupMode})");
 
                     var result = isGroupMode
-                        ? ProcessDeviceResult("", auxVal, this.BarCode, deviceCode)
-                        : ProcessDeviceResult(deviceCode, auxVal, this.BarCode, "");
+                        ? ProcessDeviceResult("", scaledValue, this.BarCode, deviceCode)
+                        : ProcessDeviceResult(deviceCode, scaledValue, this.BarCode, "");
                     
                     // Results that ProcessDeviceResult marks as not savable are left out silently,
                     // beyond whatever it logs itself.

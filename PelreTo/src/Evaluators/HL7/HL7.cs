@@ -789,14 +789,14 @@ namespace PelreTo.Evaluators.HL7
                         // are sent to the LIS; others are logged with the reason.
                         if (res.ResultValue != null && res.CanSave)
                         {
-                            var ll = new LisResult()
+                            var lisResult = new LisResult()
                             {
                                 SampleNumber = BarCode,
                                 TestCode = res.LisTestCode,
                                 SubTestCode = res.LisSubTestCode,
                                 Result = res.ResultValue,
                             };
-                            list.Add(ll);
+                            list.Add(lisResult);
                             LogVerbose(VerboseCategory.ResultProcessing, $"Result added to collection (Total: {list.Count} results)");
                             LogTestResult(
                                 res.DeviceTestCode ?? "",

@@ -253,10 +253,10 @@ namespace PelreTo.Evaluators.Siemens
             SendMessage(new EvaluatorMessageEventArgs(message, ""));
         }
 
-        protected virtual void SendSampleRequestMessage(string IncommingMessage)
+        protected virtual void SendSampleRequestMessage(string incomingMessage)
         {
             // Extract barcode from request
-            BarCode = GetRequestSampleNumber(IncommingMessage);
+            BarCode = GetRequestSampleNumber(incomingMessage);
 
             LogVerbose(VerboseCategory.OrderRequest,
                 $"Siemens Dimension - Query received for sample: {BarCode}");
@@ -273,7 +273,7 @@ namespace PelreTo.Evaluators.Siemens
                 LogOrderRequest(BarCode);
 
                 // Log incoming query from device
-                LogDeviceMessage(IncommingMessage);
+                LogDeviceMessage(incomingMessage);
 
                 LogVerbose(VerboseCategory.OrderParsing,
                     $"Siemens Dimension - Building order response for {lisOrder.Tests.Count} test(s)");
@@ -331,7 +331,7 @@ namespace PelreTo.Evaluators.Siemens
                                  "1" + fs + priority + fs + "1" + fs + "**" + fs + "1" + fs + numberOfTests.ToString() + fs + tests;
                 // Checksum is over the ASCII bytes from STX through the last FS, inserted before
                 // ETX.
-                message += CaculateCheckSum(Encoding.ASCII.GetBytes(message)) + etx;
+                message += CalculateCheckSum(Encoding.ASCII.GetBytes(message)) + etx;
 
                 LogVerbose(VerboseCategory.DataSending,
                     "Siemens Dimension - Sending order message to device");
@@ -470,7 +470,7 @@ namespace PelreTo.Evaluators.Siemens
         /// Sum of all bytes as hex, keeping the last two digits; e.g. sum 0x3A7 gives "A7". A sum
         /// below 0x10 gives one hex digit and start -1, which throws.
         /// </summary>
-        protected virtual string CaculateCheckSum(byte[] frame)
+        protected virtual string CalculateCheckSum(byte[] frame)
         {
             int sum = 0;
             foreach (byte b in frame)

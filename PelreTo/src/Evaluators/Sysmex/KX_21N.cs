@@ -185,7 +185,7 @@ internal class KX_21N : Evaluator, IGroupResultSupport
             // empty and still be passed to SaveLisResults.
             if (processed.CanSave)
             {
-                var obj_result = new LisResult
+                var lisResult = new LisResult
                 {
                     SampleNumber = sampleNumber,
                     TestCode = processed.LisTestCode,
@@ -193,10 +193,10 @@ internal class KX_21N : Evaluator, IGroupResultSupport
                     Result = processed.ResultValue
                 };
 
-                results.Add(obj_result);
+                results.Add(lisResult);
 
                 LogVerbose(VerboseCategory.ResultProcessing, 
-                    $"Result saved: {deviceCode}={obj_result.Result}");
+                    $"Result saved: {deviceCode}={lisResult.Result}");
             }
         }
 

@@ -539,8 +539,8 @@ namespace PelreTo.Evaluators.Vidas
 
             // Qualitative and quantitative values are joined with one space. Example: "POS" and
             // "12.3" give "POS 12.3". If both are empty, a single space is passed on.
-            string firstresult = qualitativeResult + " " + quantitativeResult;
-            return ProcessDeviceResult(result.DeviceTestCode ?? "", firstresult, this.BarCode);
+            string combinedResult = qualitativeResult + " " + quantitativeResult;
+            return ProcessDeviceResult(result.DeviceTestCode ?? "", combinedResult, this.BarCode);
         }
         protected virtual void SaveResults(string message)
         {

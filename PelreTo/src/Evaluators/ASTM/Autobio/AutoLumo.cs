@@ -442,10 +442,10 @@ namespace PelreTo.Evaluators.ASTM.Autobio
         protected override string GetPatientRecord(Patient patient)
         {
             string recordType = "P";
-            string seperator = " ";
+            string nameSeparator = " ";
 
             string name = patient.Name;
-            string[] nameParts = (name ?? "").Split(seperator);
+            string[] nameParts = (name ?? "").Split(nameSeparator);
 
             string fname = nameParts[0];
             fname = fname.Length <= 20 ? fname.Trim() : fname.Trim()[..20];

@@ -161,12 +161,12 @@ namespace PelreTo.Evaluators.ASTM.Beckman
         protected override string GetPatientRecord(Patient patient)
         {
             string recordType = "P";
-            string seperator = " ";
+            string nameSeparator = " ";
 
             string name = patient.Name;
             // Only the first two space-separated words are used. A null name gives an empty first
             // name and an empty last name.
-            string[] nameParts = (name ?? "").Split(seperator);
+            string[] nameParts = (name ?? "").Split(nameSeparator);
 
             string fname = nameParts[0];
             // Each part is cut to 20 characters after trimming. A name "A B C" gives "A!B!" and

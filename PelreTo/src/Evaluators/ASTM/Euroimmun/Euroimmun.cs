@@ -133,7 +133,7 @@ namespace PelreTo.Evaluators.ASTM.Euroimmun
             LogVerbose(VerboseCategory.DataSending, "Euroimmun - Building empty order message frames");
 
             Queue<string> frames = new Queue<string>();
-            var msg = 0;
+            var frameCount = 0;
 
             string empty_rec =
             "H" + @"|\^&" + new string('|', 3) + "" + " LIS" +
@@ -159,16 +159,16 @@ namespace PelreTo.Evaluators.ASTM.Euroimmun
             // For example, a 450-byte message needs ceil(450/200) = 3 frames, carrying 200, 200
             // and 50 payload bytes.
             if (buffer.Length <= frame_length)
-                msg = 1;
+                frameCount = 1;
             else
-                msg = (int)Math.Ceiling((double)buffer.Length / (double)frame_length);
+                frameCount = (int)Math.Ceiling((double)buffer.Length / (double)frame_length);
 
-            LogVerbose(VerboseCategory.DataSending, $"Message size: {buffer.Length} bytes, splitting into {msg} frame(s) (max {frame_length} bytes/frame)");
+            LogVerbose(VerboseCategory.DataSending, $"Message size: {buffer.Length} bytes, splitting into {frameCount} frame(s) (max {frame_length} bytes/frame)");
 
             int bytes_to_send;
             int total_num_char = 0;
 
-            for (int i = 1; i <= msg; i++)
+            for (int i = 1; i <= frameCount; i++)
             {
                 // The two extra bytes in the buffer hold the frame number at the start and the ETB
                 // or ETX at the end.
@@ -177,31 +177,31 @@ namespace PelreTo.Evaluators.ASTM.Euroimmun
                 else
                     bytes_to_send = buffer.Length - total_num_char + 2;
 
-                byte[] buffer1 = new byte[bytes_to_send];
+                byte[] frameBytes = new byte[bytes_to_send];
 
                 // Copy the message to a buffer with 2 additional character spaces
                 // for the "STX" in the beginning and the "ETX" at the end
-                Array.Copy(buffer, total_num_char, buffer1, 1, bytes_to_send - 2);
+                Array.Copy(buffer, total_num_char, frameBytes, 1, bytes_to_send - 2);
 
                 // Include the frame # at the beginning of the buffer
-                buffer1[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
+                frameBytes[0] = Encoding.ASCII.GetBytes(i.ToString())[0];
                 // Add the "ETX" at the end of the buffer for only the last Frame
                 // and "ETB" for the rest
-                if (i == msg)
+                if (i == frameCount)
                 {
-                    buffer1[bytes_to_send - 1] = (byte)etxDec;
+                    frameBytes[bytes_to_send - 1] = (byte)etxDec;
                 }
                 else
                 {
-                    buffer1[bytes_to_send - 1] = (byte)etbDec;
+                    frameBytes[bytes_to_send - 1] = (byte)etbDec;
                 }
 
-                string order_record = Encoding.ASCII.GetString(buffer1, 0, bytes_to_send);
+                string order_record = Encoding.ASCII.GetString(frameBytes, 0, bytes_to_send);
                 // add the frame delimiters and the checksum to the message
-                order_record = stx + order_record + CalculateCheckSum(buffer1) + cr + lf;
+                order_record = stx + order_record + CalculateCheckSum(frameBytes) + cr + lf;
 
                 frames.Enqueue(order_record);
-                LogVerbose(VerboseCategory.DataSending, $"Frame {i}/{msg} prepared with checksum");
+                LogVerbose(VerboseCategory.DataSending, $"Frame {i}/{frameCount} prepared with checksum");
 
                 // If there are more than one Frame, increment the total num character 
                 // but account that we are using a buffer with 2 additional character spaces

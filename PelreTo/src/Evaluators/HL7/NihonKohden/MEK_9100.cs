@@ -279,49 +279,49 @@ public class MEK_9100 : HL7, IGroupResultSupport
 
             // The message is framed by vt here, then fs and cr at the end. The ACK echoes the
             // request's control ID in both MSH-10 and MSA-2.
-            string responseMesage = vt +
+            string responseMessage = vt +
                 $"MSH|^~¥&|{PelreToDeviceName}||{DeviceName}||{messageDateTimeString}||RSP^K11^RSP_K11|{RequestMessageControlID}|P|{VersionID}||||||{CharacterSet}|||{cr}" +
                 $"MSA|AA|{RequestMessageControlID}{cr}";
 
             // MSA is always AA; only QAK-2 changes with isOk, to OK or AR.
             if (isOk)
             {
-                responseMesage += $"QAK|{RequestMessageControlID}|OK|{QPDIdentifier}{cr}";
+                responseMessage += $"QAK|{RequestMessageControlID}|OK|{QPDIdentifier}{cr}";
                 LogVerbose(VerboseCategory.DataSending,
                     $"QAK segment added: Status=OK, QPDIdentifier={QPDIdentifier}");
             }
             else
             {
-                responseMesage += $"QAK|{RequestMessageControlID}|AR|{QPDIdentifier}{cr}";
+                responseMessage += $"QAK|{RequestMessageControlID}|AR|{QPDIdentifier}{cr}";
                 LogVerbose(VerboseCategory.DataSending,
                     $"QAK segment added: Status=AR (Application Reject), QPDIdentifier={QPDIdentifier}");
             }
 
             // QPDIdentifier must have been captured from the incoming message first, or QAK and
             // QPD carry an empty query name.
-            responseMesage +=
+            responseMessage +=
                 $"QPD|{QPDIdentifier}|OK|{RequestMessageControlID}|{BarCode}{cr}{fs}{cr}";
 
             LogVerbose(VerboseCategory.DataSending,
                 "Result acknowledgment complete with MSH, MSA, QAK, QPD segments");
 
-            LogDeviceMessage(responseMesage + "\r\n", LogDirection.Out, Participant.Device);
-            SendMessage(new EvaluatorMessageEventArgs(responseMesage, ""));
+            LogDeviceMessage(responseMessage + "\r\n", LogDirection.Out, Participant.Device);
+            SendMessage(new EvaluatorMessageEventArgs(responseMessage, ""));
         }
         else
         {
             LogVerbose(VerboseCategory.DataSending,
                 "Building RSP^K11 simple acknowledgment (MSH, MSA only)");
 
-            string responseMesage = vt +
+            string responseMessage = vt +
                 $"MSH|^~¥&|{PelreToDeviceName}||{DeviceName}||{messageDateTimeString}||RSP^K11^RSP_K11|{RequestMessageControlID}|P|{VersionID}||||||{CharacterSet}|||{cr}" +
                 $"MSA|AA|{RequestMessageControlID}{cr}{fs}{cr}";
 
             LogVerbose(VerboseCategory.DataSending,
                 "Simple acknowledgment sent (no QAK/QPD)");
 
-            LogDeviceMessage(responseMesage + "\r\n", LogDirection.Out, Participant.Device);
-            SendMessage(new EvaluatorMessageEventArgs(responseMesage, ""));
+            LogDeviceMessage(responseMessage + "\r\n", LogDirection.Out, Participant.Device);
+            SendMessage(new EvaluatorMessageEventArgs(responseMessage, ""));
         }
     }
 
@@ -384,38 +384,38 @@ public class MEK_9100 : HL7, IGroupResultSupport
         LogVerbose(VerboseCategory.DataSending,
             "Building message segments: MSH, PID, PV1, SPM, SAC, ORC, OBR");
 
-        string message1 = vt +
+        string orderMessage = vt +
             $"MSH|^~¥&|PelreTo||{DeviceName}||{messageDateTimeString}||OML^O33^OML_O33|{RequestMessageControlID}|P|{VersionID}||||||{CharacterSet}|||{cr}";
 
         LogVerbose(VerboseCategory.DataSending,
             "MSH segment built - OML^O33 order message header");
 
         // Sex is written with its enum name, and DateOfBirth with its default string form.
-        message1 +=
+        orderMessage +=
             $"PID|||{patient.ID}||{patientName}||{patient.DateOfBirth}|{patient.Sex.ToString()}{cr}";
 
         LogVerbose(VerboseCategory.DataSending,
             $"PID segment built - PatientID={patient.ID}, Sex={patient.Sex}, DOB={patient.DateOfBirth}");
 
-        message1 +=
+        orderMessage +=
             $"PV1|||{cr}"; // Minimal patient visit info
 
         LogVerbose(VerboseCategory.DataSending,
             "PV1 segment built - patient visit minimal");
 
-        message1 +=
+        orderMessage +=
             $"SPM|||||||||||P^Patientspecimen^HL70369{cr}"; // Specimen type: patient
 
         LogVerbose(VerboseCategory.DataSending,
             "SPM segment built - specimen type=Patient");
 
-        message1 +=
+        orderMessage +=
             $"SAC|||{BarCode}{cr}"; // Container ID = barcode
 
         LogVerbose(VerboseCategory.DataSending,
             $"SAC segment built - ContainerID={BarCode}");
 
-        message1 +=
+        orderMessage +=
             $"ORC|NW{cr}"; // Order control: New
 
         LogVerbose(VerboseCategory.DataSending,
@@ -423,14 +423,14 @@ public class MEK_9100 : HL7, IGroupResultSupport
 
         // GetTest writes its own ORC before each OBR, so an ORC|NW appears once more than there
         // are tests.
-        message1 +=
+        orderMessage +=
             $"{GetTest(orderUniqueIdentifier, orderTests)}{fs}{cr}";
 
         LogVerbose(VerboseCategory.DataSending,
-            $"Order message complete ({message1.Length} bytes) with {orderTests.Count} test records");
+            $"Order message complete ({orderMessage.Length} bytes) with {orderTests.Count} test records");
 
-        LogDeviceMessage(message1 + "\r\n", LogDirection.Out, Participant.Device);
-        SendMessage(new EvaluatorMessageEventArgs(message1, ""));
+        LogDeviceMessage(orderMessage + "\r\n", LogDirection.Out, Participant.Device);
+        SendMessage(new EvaluatorMessageEventArgs(orderMessage, ""));
     }
 
     /// <summary>
@@ -441,14 +441,14 @@ public class MEK_9100 : HL7, IGroupResultSupport
         LogVerbose(VerboseCategory.TestMapping,
             $"Building OBR segments for {orderTests.Count} tests");
 
-        string temp = "";
+        string segments = "";
 
         foreach (TestData test in orderTests)
         {
-            temp += $"ORC|NW{cr}";
+            segments += $"ORC|NW{cr}";
             // Every OBR uses set ID 1, and the same placer number is shared by all tests in the
             // order.
-            temp += $"OBR|1|{orderUniqueIdentifier}||{test.Code}^{test.Name}^99UNK||||||||||||{cr}";
+            segments += $"OBR|1|{orderUniqueIdentifier}||{test.Code}^{test.Name}^99UNK||||||||||||{cr}";
 
             LogVerbose(VerboseCategory.TestMapping,
                 $"OBR segment added: Code={test.Code}, Name={test.Name}");
@@ -457,7 +457,7 @@ public class MEK_9100 : HL7, IGroupResultSupport
         LogVerbose(VerboseCategory.TestMapping,
             $"OBR segments complete: {orderTests.Count} tests added");
 
-        return temp;
+        return segments;
     }
 
     /// <summary>
@@ -474,13 +474,13 @@ public class MEK_9100 : HL7, IGroupResultSupport
         // writes null as empty, giving six components.
         for (int i = 0; i < 5; i++)
         {
-            int LimiteSize = i > 0 ? 30 : 50;
+            int maxLength = i > 0 ? 30 : 50;
 
             // Only the family and given name are kept. For example, "Doe John Paul" becomes
             // "Doe^John^^^^".
             if (i < names.Length && i < 2)
             {
-                resultNames[i] = names[i].Length > LimiteSize ? names[i].Substring(0, LimiteSize) : names[i];
+                resultNames[i] = names[i].Length > maxLength ? names[i].Substring(0, maxLength) : names[i];
             }
             else
             {
