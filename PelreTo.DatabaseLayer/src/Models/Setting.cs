@@ -31,21 +31,21 @@ public class Setting
     {
         var query = "SELECT ID, setting_name, setting_value FROM [settings] WHERE setting_name =@Name";
         // The name travels in an object so Dapper binds it to @Name.
-        var setting1 = new Setting { Name = name};
+        var parameters = new Setting { Name = name};
         using var connection = Database.GetSqLiteConnection();
         connection.Open();
         try
         {
-            var Setting = connection.QuerySingleOrDefault<Setting>(query, setting1);
+            var setting = connection.QuerySingleOrDefault<Setting>(query, parameters);
             // An unknown name gives a Setting with ID 0 and a null Value, so a later SaveSettings
             // call inserts it instead of updating.
-            if (Setting == null)
+            if (setting == null)
             {
-                Setting = new Setting();
-                Setting.Name = name;
+                setting = new Setting();
+                setting.Name = name;
             }
 
-            return Setting;
+            return setting;
         }
         catch (Exception)
         {

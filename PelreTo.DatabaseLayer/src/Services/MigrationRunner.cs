@@ -352,10 +352,10 @@ public static class MigrationRunner
         else
         {
             // Check if this is an old schema (has version PRIMARY KEY instead of class_name)
-            var hasOldSchemaQuery = "SELECT COUNT(*) FROM pragma_table_info('migrations') WHERE name='class_name'";
+            var hasNewSchemaQuery = "SELECT COUNT(*) FROM pragma_table_info('migrations') WHERE name='class_name'";
             // A tracking table without a class_name column is taken to be the older layout and is
             // rebuilt.
-            var hasNewSchema = conn.ExecuteScalar<int>(hasOldSchemaQuery) > 0;
+            var hasNewSchema = conn.ExecuteScalar<int>(hasNewSchemaQuery) > 0;
 
             if (!hasNewSchema)
             {
