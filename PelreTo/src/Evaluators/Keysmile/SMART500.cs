@@ -75,7 +75,7 @@ namespace PelreTo.Evaluators.Keysmile
         private const string COMPONENT_SEPARATOR = "^";
 
         // Control Characters
-        private const char HL7_FIELD_SEPARATOR = '\x1C';       // <FS> - End of message marker
+        private const char END_OF_MESSAGE = '\x1C';           // <FS> - End of message marker
         private const char CARRIAGE_RETURN = '\r';            // <CR> - Segment terminator
         private const char VERTICAL_TAB = '\x0B';             // <VT> - Start of MSH segment
 
@@ -171,10 +171,10 @@ namespace PelreTo.Evaluators.Keysmile
                 var currentMessage = _messageBuffer.ToString();
                 // Only the text up to the first FS is passed on; any bytes after it stay in the
                 // buffer as the start of the next message.
-                if (currentMessage.Contains('\x1C'))
+                if (currentMessage.Contains(END_OF_MESSAGE))
                 {
                     // Complete message received
-                    int fsIndex = currentMessage.IndexOf('\x1C');
+                    int fsIndex = currentMessage.IndexOf(END_OF_MESSAGE);
                     var completeMessage = currentMessage.Substring(0, fsIndex + 1);
                     // The buffer is cleared before processing, so an exception during processing
                     // cannot make a message run again.
@@ -183,7 +183,7 @@ namespace PelreTo.Evaluators.Keysmile
 
                     LogVerbose(VerboseCategory.DataParsing, $"Complete HL7 message received: {completeMessage.Length} bytes");
                     ProcessCompleteMessage(completeMessage);
-                    if (_messageBuffer.ToString().Contains('\x1C'))
+                    if (_messageBuffer.ToString().Contains(END_OF_MESSAGE))
                     {
                         Eval(string.Empty);
                     }
@@ -212,16 +212,16 @@ namespace PelreTo.Evaluators.Keysmile
             {
                 // Remove the \x1C terminator
                 string cleanMessage = message;
-                if (cleanMessage.Contains('\x1C'))
+                if (cleanMessage.Contains(END_OF_MESSAGE))
                 {
                     // Text after the first FS is discarded.
-                    cleanMessage = cleanMessage.Substring(0, cleanMessage.IndexOf('\x1C'));
+                    cleanMessage = cleanMessage.Substring(0, cleanMessage.IndexOf(END_OF_MESSAGE));
                 }
 
                 // Split into segments by \r
-                var segments = cleanMessage.Split('\r')
+                var segments = cleanMessage.Split(CARRIAGE_RETURN)
                     .Where(s => !string.IsNullOrWhiteSpace(s))
-                    .Select(s => s.TrimStart('\x0B')) // Remove <VT> at start
+                    .Select(s => s.TrimStart(VERTICAL_TAB)) // Remove <VT> at start
                     .ToArray();
 
                 if (segments.Length == 0)
@@ -288,7 +288,7 @@ namespace PelreTo.Evaluators.Keysmile
                     if (!string.IsNullOrEmpty(patientId))
                     {
                         // Use the second component when present, otherwise the whole value
-                        var pidParts = patientId.Split("^");
+                        var pidParts = patientId.Split(COMPONENT_SEPARATOR);
                         // In "123^S42^^1" the sample becomes "S42". A value with no ^ is used
                         // whole.
                         _currentSampleNumber = pidParts.Length > 1 ? pidParts[1] : pidParts[0];
