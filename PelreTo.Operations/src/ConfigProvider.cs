@@ -75,7 +75,7 @@ public class ConfigProvider : IConfigProvider
             {
                 ["WebApi"] = new JsonObject
                 {
-                    ["Url"] = "http://0.0.0.0:2021"
+                    ["Url"] = $"http://0.0.0.0:{PelreToDefaults.DefaultPort}"
                 },
                 ["Logging"] = new JsonObject
                 {

@@ -182,8 +182,7 @@ public class TuiApp
                 var health = await response.Content.ReadFromJsonAsync<HealthCheckResponse>();
                 if (health?.Components?.WebApi is not null)
                 {
-                    var wa = health.Components.WebApi;
-                    return ("[green]OK[/]", wa.Message);
+                    return ("[green]OK[/]", health.Components.WebApi.Message);
                 }
                 return ("[green]OK[/]", $"Listening on port {port}");
             }

@@ -221,7 +221,7 @@ private readonly IMonitorFacade _monitor;
 
         _app.MapGet("/health", (IServer server, IDeviceRuntimeFacade deviceRuntime) =>
         {
-            var ts = (long)DateTimeOffset.Now.ToUnixTimeSeconds();
+            var ts = DateTimeOffset.Now.ToUnixTimeSeconds();
             var tsLastCheck = deviceRuntime.GetLastAliveTimestamp();
             var elapsedSeconds = ts - tsLastCheck;
 

@@ -136,7 +136,7 @@ namespace PelreTo.Evaluators.ASTM
             byte[] asciiBytes = Encoding.ASCII.GetBytes(message);
             // A final byte of 4 (EOT) ends the transmission. An ACK goes out only when the EOT
             // arrived appended to a frame; a bare EOT gets none.
-            if (message == eot || asciiBytes[asciiBytes.Length - 1] == 4)
+            if (message == eot || asciiBytes[asciiBytes.Length - 1] == eotDec)
             {
                 // Send ACK for the last frame before closing
                 if (message != eot)
@@ -145,7 +145,7 @@ namespace PelreTo.Evaluators.ASTM
                 }
                 
                 // Strip EOT character from end of message if present
-                if (asciiBytes.Length > 1 && asciiBytes[asciiBytes.Length - 1] == 4)
+                if (asciiBytes.Length > 1 && asciiBytes[asciiBytes.Length - 1] == eotDec)
                 {
                     PrepareMessage(message.Substring(0, message.Length - 1));
                 }

@@ -91,7 +91,7 @@ namespace PelreTo.Evaluators.HL7
         protected override void Eval(string message)
         {
             // STX is answered with ACK and is not part of the message body.
-            if (message == stx.ToString())
+            if (message == stx)
             {
                 // A lone STX is answered with ACK and returns early, so it never reaches the
                 // buffer or restarts the timer.

@@ -111,7 +111,7 @@ namespace PelreTo.Evaluators.Orphee
         /// </summary>
         private void Setting_OnSettingsUpdated(object sender, SettingsUpdatedEventArgs e)
         {
-            var setting = e.NewSetting as Setting;
+            var setting = e.NewSetting;
 
             if (setting.Name == SettingName)
             {

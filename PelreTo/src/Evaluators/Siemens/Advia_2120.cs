@@ -239,10 +239,8 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         // Index 1 is the toggle and index 2 is the message type, just after STX.
         FullMessage += message;
 
-        var ST = FullMessage;
-        
         // Wait for end of message
-        if (ST[^1].ToString() != etx)
+        if (FullMessage[^1].ToString() != etx)
         {
             ResetTimer();
             return;
@@ -573,7 +571,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
         FullMessage += message;
 
         // The ETX check looks at the newest piece only, while IdlePhase checks the joined buffer.
-        if (message.EndsWith(etx.ToString()) == false)
+        if (message.EndsWith(etx) == false)
         {
             ResetTimer();
             return;
@@ -690,7 +688,7 @@ internal class Advia_2120 : Evaluator, IGroupResultSupport
     ///</summary>
     private void SendNackMessage()
     {
-        SendMessage(new EvaluatorMessageEventArgs(nack.ToString(), ""));
+        SendMessage(new EvaluatorMessageEventArgs(nack, ""));
     }
 
 

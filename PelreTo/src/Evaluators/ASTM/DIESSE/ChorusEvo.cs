@@ -816,7 +816,7 @@ namespace PelreTo.Evaluators.ASTM.DIESSE
             byte[] rawMessage = Encoding.ASCII.GetBytes(message);
             // The last byte being 4 (EOT) covers both a bare EOT and a final chunk with EOT
             // attached. The attached case is handled below by processing the part before it.
-            if (message == eot || rawMessage[rawMessage.Length - 1] == 4)
+            if (message == eot || rawMessage[rawMessage.Length - 1] == eotDec)
             {
                 LogVerboseDataReceived("EOT received from device", 1);
                 
@@ -833,7 +833,7 @@ namespace PelreTo.Evaluators.ASTM.DIESSE
 
                 // message[..^1] drops the trailing EOT so only the data part is added to
                 // FullMessage.
-                if (rawMessage.Length > 1 && rawMessage[rawMessage.Length - 1] == 4)
+                if (rawMessage.Length > 1 && rawMessage[rawMessage.Length - 1] == eotDec)
                     PrepareMessage(message[..^1]);
 
                 // If there is an error or nothing was accumulated, the session ends without

@@ -312,9 +312,9 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                 // Only the last frame ends with ETX (3). Every earlier frame ends with ETB (23),
                 // which tells the device more frames follow.
                 if (i == FramesCount)
-                    FrameBytes[FrameBytesCount - 1] = 3; // ETX terminator
+                    FrameBytes[FrameBytesCount - 1] = (byte)etxDec; // ETX terminator
                 else
-                    FrameBytes[FrameBytesCount - 1] = 23; // ETB terminator
+                    FrameBytes[FrameBytesCount - 1] = (byte)etbDec; // ETB terminator
 
                 string Frame = Encoding.ASCII.GetString(FrameBytes, 0, FrameBytesCount);
                 // The checksum is computed over the whole buffer, from the frame number through
@@ -323,7 +323,7 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                 string CheckSumStr = CalculateCheckSum(FrameBytes);
 
                 // Wire layout: STX, frame number, data, ETX or ETB, checksum, CR, LF.
-                Frame = char.ConvertFromUtf32(2) + Frame + CheckSumStr + cr + char.ConvertFromUtf32(10);
+                Frame = stx + Frame + CheckSumStr + cr + lf;
 
                 LogVerbose(VerboseCategory.DataSending,
                     $"Frame {i}/{FramesCount} prepared: {FrameBytesCount} bytes, checksum={CheckSumStr}, terminator={(i == FramesCount ? "ETX" : "ETB")}");
@@ -413,14 +413,14 @@ namespace PelreTo.Evaluators.ASTM.Liaison
                 FrameBytes[0] = Encoding.ASCII.GetBytes((i % 8).ToString())[0];
 
                 if (i == FramesCount)
-                    FrameBytes[FrameBytesCount - 1] = 3; // ETX terminator
+                    FrameBytes[FrameBytesCount - 1] = (byte)etxDec; // ETX terminator
                 else
-                    FrameBytes[FrameBytesCount - 1] = 23; // ETB terminator
+                    FrameBytes[FrameBytesCount - 1] = (byte)etbDec; // ETB terminator
 
                 string Frame = Encoding.ASCII.GetString(FrameBytes, 0, FrameBytesCount);
                 string CheckSumStr = CalculateCheckSum(FrameBytes);
 
-                Frame = char.ConvertFromUtf32(2) + Frame + CheckSumStr + cr + char.ConvertFromUtf32(10);
+                Frame = stx + Frame + CheckSumStr + cr + lf;
 
                 LogVerbose(VerboseCategory.DataSending,
                     $"Frame {i}/{FramesCount} prepared: {FrameBytesCount} bytes, checksum={CheckSumStr}, terminator={(i == FramesCount ? "ETX" : "ETB")}");
@@ -920,7 +920,7 @@ namespace PelreTo.Evaluators.ASTM.Liaison
 
             // EOT can arrive as its own message or as a final byte 4 appended to the last data
             // chunk. Both cases finish the message.
-            if (message == eot || messageBytes[messageBytes.Length - 1] == 4)
+            if (message == eot || messageBytes[messageBytes.Length - 1] == eotDec)
             {
                 LogVerboseDataReceived("EOT received from device", 1);
                 LogVerboseState(ProcessPhase.ToString(), ProcessPhase.Termination.ToString(),
@@ -933,7 +933,7 @@ namespace PelreTo.Evaluators.ASTM.Liaison
 
                 // Only the data before the trailing EOT byte is appended to the buffer. A bare EOT
                 // adds nothing.
-                if (messageBytes.Length > 1 && messageBytes[messageBytes.Length - 1] == 4)
+                if (messageBytes.Length > 1 && messageBytes[messageBytes.Length - 1] == eotDec)
                 {
                     // Ignore the EOT character at the end of the message
                     PrepareMessage(message.Substring(0, message.Length - 1));

@@ -382,12 +382,12 @@ public class Infinity : ASTM, IHasExtraOptions, IDisposable
             #region END OF TRANSMISSION
             // The EOT may arrive alone or stuck to the end of the final chunk; in the second case
             // the chunk is ACKed and its data is kept.
-            if (message == eot || bytes[^1] == 0x04)   // End of ASTM Message
+            if (message == eot || bytes[^1] == eotDec)   // End of ASTM Message
             {
                 if (message != eot) { SendAck(); }
                 // A one-byte message that is only 0x04 is covered by the eot test and carries no
                 // data to append.
-                if (bytes.Length > 1 && bytes[^1] == 0x04)   // Remove end of text from the message
+                if (bytes.Length > 1 && bytes[^1] == eotDec)   // Remove end of text from the message
                 {
                     PrepareMessage(message[..^1]); // finalize the message
                 }
