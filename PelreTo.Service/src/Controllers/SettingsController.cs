@@ -27,6 +27,7 @@ public class SettingsController : ControllerBase
     }
 
     [HttpPut("{name}")]
+    [Authorize(Policy = "SettingsWrite")]
     public ActionResult<Setting> Update(string name, Setting setting)
     {
         // The route name always overrides any name in the body, so the body cannot point the save

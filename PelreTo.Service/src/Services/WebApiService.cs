@@ -126,7 +126,9 @@ private readonly IMonitorFacade _monitor;
         {
             // Each policy name matches the permission claim value it requires, so an
             // [Authorize(Policy = ...)] name and the stored claim must be spelled exactly the
-            // same.
+            // same. SettingsWrite is the exception: the settings written through api/settings
+            // belong to the LIS connection, backup and log pages, so any of their permissions
+            // grants it.
             options.AddPolicy("Dashboard",              p => p.RequireClaim("permission", "Dashboard"));
             options.AddPolicy("SecurityUsers",          p => p.RequireClaim("permission", "SecurityUsers"));
             options.AddPolicy("SecurityUserPermissions",p => p.RequireClaim("permission", "SecurityUserPermissions"));
@@ -145,6 +147,7 @@ private readonly IMonitorFacade _monitor;
             options.AddPolicy("FirewallDiagnostics",    p => p.RequireClaim("permission", "FirewallDiagnostics"));
             options.AddPolicy("TCPTest",                p => p.RequireClaim("permission", "TCPTest"));
             options.AddPolicy("CliAccess",              p => p.RequireClaim("permission", "CliAccess"));
+            options.AddPolicy("SettingsWrite",          p => p.RequireClaim("permission", "SettingsConnectionLis", "BackupManager", "LogViewer"));
         });
 
         _app = builder.Build();

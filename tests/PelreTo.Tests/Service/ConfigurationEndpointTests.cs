@@ -146,6 +146,12 @@ public class ConfigurationEndpointTests(ServiceHost host)
 
         Assert.Equal((id, "off"), ((int)read["id"], (string)read["value"]));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/settings/NoSuchSetting")).StatusCode);
+
+        // A user without the rights of the settings pages reads but does not write.
+        await client.PostJson("/api/users", new { userName = "reader", name = "R", password = "read", active = true });
+        using var reader = await host.LoginAsync("reader", "read");
+        await reader.PutJson("/api/settings/ServiceTestSetting", new { id, value = "on" }, HttpStatusCode.Forbidden);
+        Assert.Equal("off", (string)(await reader.GetJson("/api/settings/ServiceTestSetting"))["value"]);
     }
 
     /// <summary>Option values keyed by the schema's field keys, as the UI sends them.</summary>
