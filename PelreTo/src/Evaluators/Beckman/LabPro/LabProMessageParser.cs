@@ -166,8 +166,8 @@ public class LabProMessageParser
         // Saves any in-progress isolate into the current specimen, adding it to the specimen's Isolates list.
         void FlushIsolate()
         {
-            // Without an open specimen nothing is attached, and the isolate state is left as it
-            // is.
+            // Without an open specimen nothing is attached, and the isolate is dropped with its
+            // records.
             if (currentIsolate != null && currentSpecimen != null)
             {
                 // The accumulator lists are copied, not shared, because they are cleared right
@@ -185,12 +185,12 @@ public class LabProMessageParser
                 {
                     Isolates = [.. currentSpecimen.Isolates, currentIsolate]
                 };
-                currentIsolate = null;
-                isolateComments.Clear();
-                isolateFreeTexts.Clear();
-                isolateMicTests.Clear();
-                isolateTraces.Clear();
             }
+            currentIsolate = null;
+            isolateComments.Clear();
+            isolateFreeTexts.Clear();
+            isolateMicTests.Clear();
+            isolateTraces.Clear();
         }
 
         // Saves any in-progress specimen (including its current isolate) into the current patient,
@@ -201,6 +201,7 @@ public class LabProMessageParser
             // copied into the patient.
             FlushIsolate();
 
+            // Without an open patient the specimen is dropped with its records.
             if (currentSpecimen != null && currentPatient != null)
             {
                 currentSpecimen = currentSpecimen with
@@ -212,10 +213,10 @@ public class LabProMessageParser
                 {
                     Specimens = [.. currentPatient.Specimens, currentSpecimen]
                 };
-                currentSpecimen = null;
-                specimenComments.Clear();
-                specimenFreeTexts.Clear();
             }
+            currentSpecimen = null;
+            specimenComments.Clear();
+            specimenFreeTexts.Clear();
         }
 
         // Saves any in-progress patient and flushes all nested structures upward, adding the result to the patients list.
