@@ -116,6 +116,23 @@ public class DeviceRuntimeTests
     }
 
     [Fact]
+    public void ADimensionQueryAfterALoneEnqIsAnsweredAndMarkedProcessedWhenTheAnalyzerAcceptsIt()
+    {
+        using var world = new DeviceWorld(new() { ["S7001"] = ["101", "102"] });
+        using var peer = new AnalyzerPeer();
+        var device = DeviceWorld.StartTcpDevice(peer, world.AddAnalyzer("PelreTo.Evaluators.Siemens.Dimension", Glucose));
+
+        peer.Send("\x05");
+        Assert.True(peer.WaitFor("\x06"));
+        peer.Send("\x02I" + FS + "S7001" + FS + "\x03");
+        Assert.True(peer.WaitFor(FS + "GLU" + FS + "CHOL" + FS));
+        Assert.Empty(world.ProcessedTests("S7001"));
+        peer.Send("\x02M" + FS + "A" + FS + FS + "E2\x03");
+        Assert.True(DeviceWorld.Until(() => world.ProcessedTests("S7001").Count == 2, 10));
+        device.DisconnectDevice();
+    }
+
+    [Fact]
     public void AnOrderSessionRefusesOtherMessagesUntilItTimesOut()
     {
         using var world = new DeviceWorld(new() { ["S6001"] = ["101"], ["S6002"] = ["101"] });
@@ -153,6 +170,7 @@ public class DeviceRuntimeTests
             // A second message start inside one frame: refused, nothing saved.
             peer.Send(VT + "MSH|^~\\&|Analyzer|Lab|||20260105083000||ORU^R01|2001|P|2.3.1||||0||ASCII|||" + CR + VT + "OBX|1|NM|GLU||5.2" + CR + FS + CR);
             Assert.True(peer.WaitFor("|Segment sequence error|"));
+            Assert.Contains("MSA|AE|", peer.Received);
             Assert.Empty(world.Results("S5001"));
 
             peer.Send(Hl7("ORU^R01", "2002", "OBR|1|||^^^^S5001", "OBX|1|NM|XYZ||9.9", "OBX|2|NM|GLU||5.5"));

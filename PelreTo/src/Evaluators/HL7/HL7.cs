@@ -248,7 +248,7 @@ namespace PelreTo.Evaluators.HL7
                 if (isOk)
                     outMessage += $"MSA|AA|{RequestMessageControlID}|Message accepted|||0|" + cr + fs + cr;
                 else
-                    outMessage += $"MSA|AA|{RequestMessageControlID}|Segment sequence error|||100|" + cr + fs + cr;
+                    outMessage += $"MSA|AE|{RequestMessageControlID}|Segment sequence error|||100|" + cr + fs + cr;
 
                 LogDeviceMessage(outMessage + "\r\n", LogDirection.Out, Participant.Device);
                 SendMessage(new EvaluatorMessageEventArgs(outMessage, ""));

@@ -68,10 +68,18 @@ namespace PelreTo.Evaluators.Siemens
             }
             // ENQ is checked before ACK, so a fragment ending in ACK then ENQ has both removed;
             // the reverse order keeps the ENQ.
-            if (message[^1..] == ack)
+            if (message.Length > 0 && message[^1..] == ack)
             {
                 LogVerbose(VerboseCategory.DataParsing, "Siemens Dimension - Stripping ACK from end");
                 message = message[..^1];
+            }
+
+            // A lone ENQ (or ACK then ENQ) leaves nothing to accumulate; it is answered as a
+            // fragment is.
+            if (message.Length == 0)
+            {
+                SendAck();
+                return;
             }
 
             // Accumulate fragments until ETX
@@ -199,9 +207,11 @@ namespace PelreTo.Evaluators.Siemens
 
             LogVerbose(VerboseCategory.ProtocolState,
                 "Siemens Dimension - Clearing message buffer and processed tests");
-            // Buffer and processed tests are reset after every complete frame, whatever its type.
+            // The buffer is reset after every complete frame, whatever its type, and the processed
+            // tests after every frame but a Query, whose tests the RequestAcceptance frame marks.
             FullMessage = "";
-            ClearProcessedTests();
+            if (messageType != IncomingMessageType.Query)
+                ClearProcessedTests();
         }
 
         protected virtual IncomingMessageType GetMessageType(string message)
@@ -377,9 +387,8 @@ namespace PelreTo.Evaluators.Siemens
             var fields = strippedMessage.Substring(1).Split(fs);
 
             var barCode = fields[3].Trim();
-            // Convert.ToInt64 throws FormatException if field 10 is not numeric, and the save is
-            // then never attempted.
-            var numberOfResults = Convert.ToInt64(fields[10]);
+            // A field 10 that is not numeric counts as no results.
+            long.TryParse(fields[10], out var numberOfResults);
 
             LogVerboseParsing("Field3", "SampleNumber", barCode);
             LogVerboseParsing("Field10", "NumberOfTests", numberOfResults.ToString());
