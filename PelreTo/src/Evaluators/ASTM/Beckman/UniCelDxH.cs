@@ -93,9 +93,9 @@ namespace PelreTo.Evaluators.ASTM.Beckman
             string barCode = fields[2].Trim();
             string[] testCodes = fields[3].Split('!');
 
-            // The fourth '!' component is stored for later use. "!!!CBC+DIFF" gives "CBC+DIFF".
-            // Fewer components throw.
-            TestCode = testCodes[3];
+            // The fourth '!' component is stored for later use. "!!!CBC+DIFF" gives "CBC+DIFF";
+            // an empty field, as in the example above, gives "".
+            TestCode = testCodes.Length > 3 ? testCodes[3] : "";
 
             LogVerboseParsing("O", "Field2_Barcode", barCode );
             LogVerboseParsing("O", "Field3_Component3_TestCode", TestCode );
