@@ -285,8 +285,7 @@ namespace PelreTo.Evaluators.HL7.Roche
 
         /// <summary>
         /// Maps a LIS sample type name to a coded specimen type. A match is case-sensitive and
-        /// exact, and unknown names fall back to FLD. Urine maps to the same SERPLAS code as serum
-        /// and plasma.
+        /// exact, and unknown names fall back to FLD.
         /// </summary>
         protected static string GetSampleType(LisOrder order, string defaultSampleType)
         {
@@ -298,7 +297,7 @@ namespace PelreTo.Evaluators.HL7.Roche
                 case "Plasma":
                     return "SERPLAS^^99ROC";
                 case "Urine":
-                    return "SERPLAS^^HL70487";
+                    return "UR^^HL70487";
                 case "CSF":
                     return "CSF^^HL70487";
                 case "Suprnt":
