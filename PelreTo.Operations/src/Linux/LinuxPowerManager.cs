@@ -95,7 +95,8 @@ public sealed class LinuxPowerManager : IPowerManager, IDisposable
     }
 
     /// <summary>
-    /// Gets the current sleep status by checking if any sleep targets are masked.
+    /// Gets the current sleep status by checking if any sleep targets are masked or the
+    /// inhibitor runs.
     /// </summary>
     public PowerStatusInfo GetStatus()
     {
@@ -115,10 +116,10 @@ public sealed class LinuxPowerManager : IPowerManager, IDisposable
             var output = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit(5000);
 
-            // Any "masked" or "inactive" text in the combined status of both targets counts as
-            // sleep disabled.
+            // Masked sleep targets, or the inhibitor that PreventSleep started, count as sleep
+            // disabled.
             var sleepDisabled = output.Contains("masked", StringComparison.OrdinalIgnoreCase)
-                || output.Contains("inactive", StringComparison.OrdinalIgnoreCase);
+                || FindInhibitor() != null;
 
             return new PowerStatusInfo(sleepDisabled,
                 sleepDisabled ? "Sleep is inhibited" : "Sleep is allowed");

@@ -94,8 +94,8 @@ namespace PelreTo.DatabaseLayer.Migrations.LogMigrations
         }
 
         /// <summary>
-        /// Dropping the table also drops rows that other migrations added, such as the health
-        /// thresholds, so rolling this back after 1.6.2 loses them.
+        /// The table is dropped only when no rows are left, so rows that other migrations or an
+        /// earlier settings table added, such as the health thresholds, stay.
         /// </summary>
         public override void Down()
         {
@@ -113,8 +113,11 @@ namespace PelreTo.DatabaseLayer.Migrations.LogMigrations
             ExecuteSql("DELETE FROM settings WHERE setting_name = 'LogTimeRetentionDays'");
 
             // Drop settings table
-            ExecuteSql("DROP INDEX IF EXISTS settings_name;");
-            ExecuteSql("DROP TABLE IF EXISTS settings;");
+            if (ExecuteScalar<long>("SELECT COUNT(*) FROM settings") == 0)
+            {
+                ExecuteSql("DROP INDEX IF EXISTS settings_name;");
+                ExecuteSql("DROP TABLE IF EXISTS settings;");
+            }
         }
     }
 }
