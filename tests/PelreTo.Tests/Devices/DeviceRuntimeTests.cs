@@ -133,6 +133,31 @@ public class DeviceRuntimeTests
     }
 
     [Fact]
+    public void AnHlc723G8MarksEachQueriedSampleProcessedByItsOwnResult()
+    {
+        using var world = new DeviceWorld(new() { ["S8001"] = ["301"], ["S8002"] = ["301"] });
+        using var peer = new AnalyzerPeer();
+        var analyzer = world.AddAnalyzer("PelreTo.Evaluators.Tosoh.HLC_723G8", new Dictionary<string, string> { ["SA1c"] = "301" });
+        var setting = Setting.GetSettingsByName("HLC723G8ExtraOptions_" + analyzer.ID);
+        setting.Value = "{\"CommunicationMode\":\"Basic\"}";
+        Setting.SaveSettings(setting);
+        var device = DeviceWorld.StartTcpDevice(peer, analyzer);
+
+        // Both samples are queried before either result comes.
+        peer.Send("G,S8001\r");
+        Assert.True(peer.WaitFor("A,S8001"));
+        peer.Send("G,S8002\r");
+        Assert.True(peer.WaitFor("A,S8002"));
+        foreach (var sample in new[] { "S8001", "S8002" })
+        {
+            peer.Send("01021  0.8  0.7  0.9  0.4  1.6  5.6 85.3  0.0  0.0  7.2  " + sample + "\r");
+            Assert.True(DeviceWorld.Until(() => world.ProcessedTests(sample).Count > 0, 10));
+            Assert.Equal(["301"], world.ProcessedTests(sample));
+        }
+        device.DisconnectDevice();
+    }
+
+    [Fact]
     public void AnOrderSessionRefusesOtherMessagesUntilItTimesOut()
     {
         using var world = new DeviceWorld(new() { ["S6001"] = ["101"], ["S6002"] = ["101"] });

@@ -46,6 +46,7 @@ namespace PelreTo.Evaluators.Tosoh
         private bool _waitingForAck;
         private string _fullMessage = "";
         private string _currentBarCode = "";
+        private readonly Dictionary<string, List<string>> _processedTestsBySample = new();
 
         public HLC_723G8(Analyzer analyzer) : base(analyzer, false) { }
 
@@ -415,9 +416,9 @@ namespace PelreTo.Evaluators.Tosoh
                 SendMessage(new EvaluatorMessageEventArgs(response));
                 LogDeviceMessage(response, LogDirection.In);
 
-                // Processed LIS tests are recorded only after the order is sent. SaveResults later
-                // uses them to mark the order processed.
-                ProcessedTests.AddRange(resolved.ProcessedLisTests);
+                // Processed LIS tests are recorded under the sample only after the order is sent.
+                // SaveResults later uses them to mark that sample's order processed.
+                _processedTestsBySample[sampleId] = new List<string>(resolved.ProcessedLisTests);
                 LogVerbose(VerboseCategory.DataSending, $"Order response sent: {tests.Count} tests tracked");
             }
             catch (LISConnectionException ex)
@@ -920,13 +921,15 @@ namespace PelreTo.Evaluators.Tosoh
             try
             {
                 LogLISSaving(results.Count);
+                if (_processedTestsBySample.Remove(_currentBarCode, out var sampleTests))
+                    ProcessedTests.AddRange(sampleTests);
                 SaveLisResults(results);
 
                 // Mark order as processed
                 if (ProcessedTests.Count > 0)
                 {
-                    // The order is marked against _currentBarCode, which was last set from the
-                    // parsed result, not necessarily from the earlier query.
+                    // The order is marked against _currentBarCode, the parsed result's sample,
+                    // with the tests sent for that sample's query.
                     SetLisOrderProcessed(_currentBarCode, ProcessedTests);
                     LogMonitorInfo("Order marked as processed in LIS");
                 }
